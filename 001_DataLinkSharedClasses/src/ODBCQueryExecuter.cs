@@ -58,19 +58,38 @@ namespace DataLinkSharedClasses
         {
             List<object> results = new List<object>();
 
-            using (connection)
+            // Closed rather than disposed at the end, so the same executer can run the next query.
+            try
             {
+                connection.Open();
                 command = new OdbcCommand(query, connection);
                 // The timeout is in seconds, and the default is 3000.
                 command.CommandTimeout = timeout;
                 OdbcDataReader reader = command.ExecuteReader();
                 int numFields = reader.FieldCount;
+                // The first item holds the header row, the rest are pages of up to 1000 rows (at
+                // least one page, empty when there are no rows).
+                object[] rowData = new Object[numFields];
+                for (int i = 0; i < numFields; i++)
+                    rowData[i] = reader.GetName(i);
+                yield return new List<object> { rowData };
                 while (reader.Read())
                 {
                     Object[] values = new Object[reader.FieldCount];
                     reader.GetValues(values);
-                    yield return values;
+                    results.Add(values);
+                    if (results.Count == 1000)
+                    {
+                        yield return results;
+                        results = new List<object>();
+                    }
                 }
+                if (results.Count > 0 || !reader.HasRows)
+                    yield return results;
+            }
+            finally
+            {
+                connection.Close();
             }
         }
         public override string executeQueryAndCreateFile(string name, string value, string outputFileName)
