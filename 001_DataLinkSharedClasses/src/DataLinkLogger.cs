@@ -112,11 +112,17 @@ namespace DataLinkSharedClasses
                         //And then set the permissions to the existing directory as well
                         DirectoryInfo di = new DirectoryInfo(logFileName);
 
+                        try
+                        {
                         DirectorySecurity dSecurity = di.GetAccessControl();
 
                         dSecurity.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.Read, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, 
             PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
                         di.SetAccessControl(dSecurity);
+                        }
+                        catch (PlatformNotSupportedException)
+                        {   // No ACLs under Mono: the entry is still written
+                        }
                     }
                     else
                     {

@@ -773,11 +773,11 @@ namespace DataLinkSharedClasses
         private Dataset dataSetToJSON(dataLinkDataSet.DataSetRow set)
         {
             var datasets = new List<DatasetFile>();
-            foreach (dataLinkDataSet.FileRow dataset in allDataLinkSettings.File.Select("dataSetID=" + set.dataSetID))
+            foreach (dataLinkDataSet.FileRow datasetFile in allDataLinkSettings.File.Select("dataSetID=" + set.dataSetID))
             {
                 var ds = new DatasetFile();
-                ds.id = dataset.fileID;
-                ds.dataPath = dataset.dataPath;
+                ds.id = datasetFile.fileID;
+                ds.dataPath = datasetFile.dataPath;
                 datasets.Add(ds);
             }
 
