@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using FlexObject;
+using static DataLinkSharedClasses.FlexObject;
 
 namespace DataLinkSharedClasses
 {
