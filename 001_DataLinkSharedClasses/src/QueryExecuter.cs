@@ -83,6 +83,14 @@ namespace DataLinkSharedClasses
                 case "Oracle": return new OracleQueryExecuter(o[0], o[1], o[2], o[3], o[4], testMode, o[5]);
                 case "SQLAnywhere": return new SQLAnywhereQueryExecuter(o[0], o[1], o[2], o[3], o[4], testMode, o[5]);
                 case "Access": return new AccessQueryExecuter(o[0], o[1], o[2], o[3]);
+                case "OneRoster": return new OneRosterExecuter(o[0], o[1], o[2]);
+                case "Learn": return new LearnQueryExecuter(o[0], o[1], o[2]);
+                case "eSchoolData": return new eSchoolDataQueryExecuter(o[0], o[1], o[2]);
+                case "eSchoolPlus-API": return new eSchoolPlusQueryExecuter(o[0], o[1], o[2]);
+                case "Illuminate": return new IlluminateQueryExecutor(o[0], o[1], o[2], o[3], o[4], o[5]);
+                case "InformationNow-API": return new InformationNowQueryExecuter(o[0], o[1], o[2]);
+                case "VendorLink": return new VendorLinkAPIExecuter(o[0], o[1], o[2], o[3]);
+                case "Ed-Fi": return new EdFiQueryExecuter(o[0], o[1], o[2]);
                 default: return null;
             }
         }
