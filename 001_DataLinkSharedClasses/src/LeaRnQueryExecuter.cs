@@ -607,7 +607,8 @@ namespace DataLinkSharedClasses
             }
 
 
-            return result;
+            // The service reads a list holding the header row, then a list of the rows.
+            return new List<object> { result.Take(1).ToList<object>(), result.Skip(1).ToList<object>() };
         }
         public override string executeQueryAndCreateFile(string name, string value, string outputFileName)
         {

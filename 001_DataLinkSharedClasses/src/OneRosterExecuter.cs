@@ -118,7 +118,7 @@ namespace DataLinkSharedClasses
                                 OneRosterDataObjects.Org fullOrg = orgDict[org.sourcedId];
                                 FlexObject.FlexStudent store = new FlexObject.FlexStudent();
                                 store.organizationinternalID = org.sourcedId;
-                                store.organizationid = org.identifier.ToString();
+                                store.organizationid = fullOrg.identifier.ToString();
                                 store.studentid = student.userId;
                                 store.studentinternalID = student.sourcedId;
                                 store.firstName = student.givenName;

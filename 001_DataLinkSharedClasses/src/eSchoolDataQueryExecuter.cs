@@ -289,7 +289,8 @@ namespace DataLinkSharedClasses
                     break;
             }
             
-            return results;
+            // The service reads a list holding the header row, then a list of the rows.
+            return new List<object> { results.Take(1).ToList<object>(), results.Skip(1).ToList<object>() };
             //-----------------------END ESCHOOLDATA QUERY REPORTS-----------------------------------------//
         }
 
