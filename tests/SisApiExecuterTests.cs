@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -91,8 +92,12 @@ namespace DataLink.Tests
             string output = Path.Combine(Path.GetTempPath(), "sis-" + dbType + "-" + name.Replace(' ', '_') + ".csv");
             File.Delete(output);
             var executer = Executer(dbType, "s3cret", out HttpServer server);
+            // Dates are written in the current culture (and turned to UTC in the machine's time zone, UTC here).
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             using (server)
                 executer.executeQueryAndCreateFile(name, value, output);
+            CultureInfo.CurrentCulture = culture;
 
             // Header first; rows fetched in parallel arrive in any order, so the rest is compared sorted.
             Func<string, string[]> rows = text =>
