@@ -133,6 +133,10 @@ namespace StandIns
                     state.uploadConfigs.Add(config);
             }
 
+            // rows with an id of 0 or below are new: they get ids above every one the state holds before the deletions
+            Func<List<Row>> rows = () => state.uploadConfigs.Cast<Row>().Concat(state.dataSources.SelectMany(d => d.Rows())).ToList();
+            var next = rows().Select(r => r.id).DefaultIfEmpty(0).Max();
+
             Func<string, List<int>> deleted = name => deleteItems?[name]?.ToObject<List<int>>() ?? new List<int>();
             state.dataSources.RemoveAll(d => deleted("dataSourceIDs").Contains(d.id));
             state.uploadConfigs.RemoveAll(u => deleted("uploadConfigids").Contains(u.id));
@@ -153,11 +157,8 @@ namespace StandIns
                 }
             }
 
-            // rows with an id of 0 or below are new: they get ids above every existing one
-            var rows = state.uploadConfigs.Cast<Row>().Concat(state.dataSources.SelectMany(d => d.Rows())).ToList();
-            var next = rows.Select(r => r.id).DefaultIfEmpty(0).Max();
             var newUploadConfigIDs = new Dictionary<int, int>();
-            foreach (var row in rows.Where(r => r.id <= 0))
+            foreach (var row in rows().Where(r => r.id <= 0))
             {
                 if (row is UploadConfig && !newUploadConfigIDs.ContainsKey(row.id))
                     newUploadConfigIDs[row.id] = next + 1;
