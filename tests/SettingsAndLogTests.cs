@@ -6,6 +6,9 @@ using DataLinkSharedClasses;
 using IniParser;
 using Xunit;
 
+// The tests share /usr/share/DataLink and the registry's MasterLocation, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DataLink.Tests
 {
     [Collection("DataLink folder")]
