@@ -15,6 +15,8 @@ namespace StandIns
         /// <summary>The servers by name: each starts on the given port with the remaining arguments.</summary>
         public static readonly Dictionary<string, Func<int, string[], HttpServer>> Servers = new Dictionary<string, Func<int, string[], HttpServer>>
         {
+            { "vendorlink", VendorLinkServer.Start },
+            { "edfi", EdFiServer.Start },
         };
 
         public static int Main(string[] args)
@@ -38,9 +40,11 @@ namespace StandIns
     {
         private readonly HttpListener listener = new HttpListener();
 
-        public HttpServer(int port, Action<HttpListenerContext> handle, string scheme = "http")
+        /// <param name="alsoOn">Further prefixes, such as a host name the code names ("https://name:443/").</param>
+        public HttpServer(int port, Action<HttpListenerContext> handle, string scheme = "http", params string[] alsoOn)
         {
             listener.Prefixes.Add(scheme + "://127.0.0.1:" + port + "/");
+            foreach (string prefix in alsoOn) listener.Prefixes.Add(prefix);
             listener.Start();
             new Thread(() =>
             {
