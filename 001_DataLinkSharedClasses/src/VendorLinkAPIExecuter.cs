@@ -169,6 +169,8 @@ namespace DataLinkSharedClasses
                 // The loop's exit test compares collected results against this starting count, so
                 // URLs must not be enqueued while the loop is running.
                 int originalCount = this.urlsToSend.Count();
+                // Each call returns the responses of its own queue only.
+                this.responses = new List<string>();
                 while (true)
                 {
                     // Caps in-flight requests at 11 and starts one per loop pass.
@@ -551,6 +553,9 @@ namespace DataLinkSharedClasses
                 public string UsedForPeriodAttendance { get; set; }
 
                 public List<SifExtendedElement> SifExtendedElements { get; set; }
+
+                // The period attendance export looks a record's code up by its ToString(): the code's RefId.
+                public override string ToString() { return this.RefId; }
             }
 
 

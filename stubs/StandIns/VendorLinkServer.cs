@@ -22,13 +22,16 @@ namespace StandIns
     {
         private const string tokenHost = "auth.progressbook.com";
 
-        // The record fields (JSON paths) a query parameter matches; others match the field of their own name.
+        // The record fields (JSON paths) each query parameter matches; others match the field of their own name.
         // requestedDate is the date the gradebook answers as of: the data is that answer.
         private static readonly Dictionary<string, string[]> fieldsOf = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
         {
             { "leaOrSchoolInfoRefId", new[] { "LeaInfoRefId", "SchoolInfoRefId" } },
+            { "schoolInfoRefId", new[] { "SchoolInfoRefId" } },
             { "schoolId", new[] { "SchoolId", "SchoolInfoRefId" } },
             { "studentId", new[] { "StudentPersonalId" } },
+            { "date", new[] { "Date" } },
+            { "schoolYear", new[] { "SchoolYear" } },
             { "TeacherID", new[] { "Teachers[*].TeacherID" } },
             { "requestedDate", new string[0] },
         };
@@ -85,7 +88,7 @@ namespace StandIns
                 }
 
                 // Dates stay the text the data file holds.
-                IEnumerable<JToken> records = (JArray)JToken.ReadFrom(new JsonTextReader(new StringReader(File.ReadAllText(file))) { DateParseHandling = DateParseHandling.None });
+                List<JToken> records = JToken.ReadFrom(new JsonTextReader(new StringReader(File.ReadAllText(file))) { DateParseHandling = DateParseHandling.None }).ToList();
                 var query = ctx.Request.QueryString;
                 foreach (string name in query.AllKeys.Where(k => k != null))
                 {
@@ -94,12 +97,20 @@ namespace StandIns
                     records = records.Where(r =>
                     {
                         var found = fields.SelectMany(f => r.SelectTokens(f)).ToList();
-                        return found.Count == 0 || found.Any(t => t.ToString() == value);
+                        return found.Count == 0 || found.Any(t => SameValue(t.ToString(), value));
                     }).ToList();
                 }
                 var result = new JArray(records);
                 HttpServer.Reply(ctx, 200, new JObject { ["count"] = result.Count, ["result"] = result }.ToString(Formatting.None));
             }, "http", "https://" + tokenHost + ":443/");
+        }
+
+        /// <summary>Ids are GUIDs, the same in any of their forms (the API is asked for "5a1c...10" and answers
+        /// "5a1c0b6e-...-10"); other values are compared as text.</summary>
+        private static bool SameValue(string field, string value)
+        {
+            Guid a, b;
+            return Guid.TryParse(field, out a) && Guid.TryParse(value, out b) ? a == b : field == value;
         }
 
         /// <summary>The fields of an application/x-www-form-urlencoded body.</summary>
