@@ -3,6 +3,8 @@
 // Answered over TLS (/etc/hosts points the name here and stubs/make-test-ca.sh makes the certificate).
 // Start: mono StandIns.exe edfi 443 <app key> <app secret>
 // Both calls carry the app key and secret as HTTP Basic credentials; a code is good for one token.
+// vendorlink and edfi share 127.0.0.1:443 when started in one process (as the tests do); as two processes,
+// only one of them can hold it.
 using System;
 using System.Collections.Concurrent;
 using System.Text;

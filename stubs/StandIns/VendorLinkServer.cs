@@ -7,6 +7,8 @@
 // {"count":n,"result":[...]} from the data folder: sisservice/<resource>.json and gbservice/<resource>.json
 // (names in lower case), each a JSON array of all records. Query parameters filter the records (below);
 // a record without the parameter's field is not filtered by it.
+// vendorlink and edfi share 127.0.0.1:443 when started in one process (as the tests do); as two processes,
+// only one of them can hold it.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
