@@ -19,6 +19,8 @@ namespace StandIns
             { "learn", LearnServer.Start },
             { "eschooldata", ESchoolDataServer.Start },
             { "master", MasterServer.Start },
+            { "vendorlink", VendorLinkServer.Start },
+            { "edfi", EdFiServer.Start },
         };
 
         public static int Main(string[] args)
@@ -42,9 +44,11 @@ namespace StandIns
     {
         private readonly HttpListener listener = new HttpListener();
 
-        public HttpServer(int port, Action<HttpListenerContext> handle, string scheme = "http")
+        /// <param name="alsoOn">Further prefixes, such as a host name the code names ("https://name:443/").</param>
+        public HttpServer(int port, Action<HttpListenerContext> handle, string scheme = "http", params string[] alsoOn)
         {
             listener.Prefixes.Add(scheme + "://127.0.0.1:" + port + "/");
+            foreach (string prefix in alsoOn) listener.Prefixes.Add(prefix);
             listener.Start();
             new Thread(() =>
             {
