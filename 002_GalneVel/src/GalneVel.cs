@@ -81,8 +81,11 @@ namespace GalneVel {
 
 			this.GalneVelEventLog.Source = "PLSource";
 			this.GalneVelEventLog.Log = "PLExtractorLog";
+            try {
             this.GalneVelEventLog.MaximumKilobytes = 10240;
             this.GalneVelEventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 5);
+            } catch (NotSupportedException) { // Mono's event log has no size or overflow settings
+            }
 
 			// Instantiate the DLL that consists of all the (reusable) classes.
 			// This handles all multi-threaded logging in one place for the service as a whole.
@@ -376,9 +379,12 @@ namespace GalneVel {
 
 				//Give our service uninhibted access to the config file. It is more important for it to run than for regular non-service type access
                 //to be restricted to administrators for security purposes!
+				try {
 				FileSecurity fileSecurity = File.GetAccessControl(Constants.configFilePath);
 				fileSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
 				File.SetAccessControl(Constants.configFilePath, fileSecurity);
+				} catch (PlatformNotSupportedException) { // no file ACLs under Mono
+				}
 			}
 		}
 
@@ -1303,6 +1309,7 @@ namespace GalneVel {
 				log.writeLog("Since we got an error setting up HTTPS, API will launch as HTTP instead", false);
 			}
 
+			try {
 			if (findFirewallRuleStatus() == "DNE") {
 				try {
 					addFirewallRule();
@@ -1310,6 +1317,9 @@ namespace GalneVel {
 				} catch {
 					log.writeLog("Error adding firewall rule", false);
 				}
+			}
+			} catch (NotImplementedException) { // no COM (Windows firewall) under Mono
+				log.writeLog("Error adding firewall rule", false);
 			}
 
 			string[] prefixes;
@@ -1325,8 +1335,11 @@ namespace GalneVel {
 			log.writeLog("Stopping web server", false);
 			ws.Stop();
 			//Try removing the firewall rule
+			try {
 			if (findFirewallRuleStatus() != "DNE")
 				removeFirewallRule();
+			} catch (NotImplementedException) { // no COM (Windows firewall) under Mono
+			}
 
 			string param = @"http delete sslcert ipport=0.0.0.0:8888";
 			ProcessStartInfo psi = new ProcessStartInfo("netsh", param);

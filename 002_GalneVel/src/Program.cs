@@ -1,0 +1,9 @@
+using System.ServiceProcess;
+
+namespace GalneVel {
+	static class Program {
+		static void Main() {
+			ServiceBase.Run(new GalneVel());
+		}
+	}
+}
