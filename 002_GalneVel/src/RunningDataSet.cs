@@ -53,8 +53,18 @@ namespace GalneVel {
 				foreach (string oldFile in Directory.GetFiles(folder))
 					File.Delete(oldFile);
 
-				var dataSource = allData.DataSource.FindBydataSourceID(configuration.dataSourceID);
-				var queries = getQueries(dataSource);
+				dataLinkDataSet.DataSourceRow dataSource;
+				List<KeyValuePair<string, string>> queries;
+				string fileNameFormat;
+				var files = new List<string>();
+				// Data sets run side by side, and DataTable.Select is not safe on several threads at once.
+				lock (allData) {
+					dataSource = allData.DataSource.FindBydataSourceID(configuration.dataSourceID);
+					queries = getQueries(dataSource);
+					fileNameFormat = getFileNameFormat();
+					foreach (DataRow row in allData.File.Select("dataSetID=" + dataSet.dataSetID))
+						files.Add(((dataLinkDataSet.FileRow) row).dataPath);
+				}
 				if (queries.Count > 0) {
 					var software = dataSource.SoftwareRow;
 					QueryExecuter queryExecuter = null;
@@ -65,21 +75,20 @@ namespace GalneVel {
 					} else {
 						foreach (var query in queries) {
 							log.writeLog("Running query " + query.Key, false);
-							string result = queryExecuter.executeQueryAndCreateFile(query.Key, query.Value, Path.Combine(folder, outputFileName(query.Key)));
+							string result = queryExecuter.executeQueryAndCreateFile(query.Key, query.Value, Path.Combine(folder, outputFileName(query.Key, fileNameFormat)));
 							log.writeLog("Query " + query.Key + " finished: " + result, false);
 						}
 					}
 				}
 
-				foreach (DataRow row in allData.File.Select("dataSetID=" + dataSet.dataSetID)) {
-					var file = (dataLinkDataSet.FileRow) row;
-					if (Directory.Exists(file.dataPath)) {
-						foreach (string folderFile in Directory.GetFiles(file.dataPath))
+				foreach (string dataPath in files) {
+					if (Directory.Exists(dataPath)) {
+						foreach (string folderFile in Directory.GetFiles(dataPath))
 							File.Copy(folderFile, Path.Combine(folder, Path.GetFileName(folderFile)), true);
-					} else if (File.Exists(file.dataPath)) {
-						File.Copy(file.dataPath, Path.Combine(folder, Path.GetFileName(file.dataPath)), true);
+					} else if (File.Exists(dataPath)) {
+						File.Copy(dataPath, Path.Combine(folder, Path.GetFileName(dataPath)), true);
 					} else {
-						log.writeLog("File or folder not found: " + file.dataPath, EventLogEntryType.Warning, false);
+						log.writeLog("File or folder not found: " + dataPath, EventLogEntryType.Warning, false);
 					}
 				}
 
@@ -128,18 +137,24 @@ namespace GalneVel {
 		}
 
 		/// <summary>
-		///     The export file of a query, named after the upload setting's file name format: the query's name by
-		///     default; configuration, data set and query names joined by the delimiter when delimited.
+		///     The file name format of the configuration's upload setting (the default one when it has none).
 		/// </summary>
-		private string outputFileName(string queryName) {
-			var configuration = dataSet.ConfigurationRow;
+		private string getFileNameFormat() {
 			string format = Constants.FileNameFormatDefault;
-			foreach (DataRow row in allData.UploadSetting.Select("uploadSettingID=" + configuration.uploadSettingID)) {
+			foreach (DataRow row in allData.UploadSetting.Select("uploadSettingID=" + dataSet.ConfigurationRow.uploadSettingID)) {
 				if (!row.IsNull("fileNameFormat"))
 					format = ((dataLinkDataSet.UploadSettingRow) row).fileNameFormat;
 			}
+			return format;
+		}
+
+		/// <summary>
+		///     The export file of a query: the query's name by default; configuration, data set and query names
+		///     joined by the delimiter when delimited.
+		/// </summary>
+		private string outputFileName(string queryName, string format) {
 			if (format == Constants.FileNameFormatDelimited)
-				return string.Join(Constants.FileNameDelimiter, configuration.name, dataSet.name, queryName) + ".csv";
+				return string.Join(Constants.FileNameDelimiter, dataSet.ConfigurationRow.name, dataSet.name, queryName) + ".csv";
 			return queryName + ".csv";
 		}
 	}
