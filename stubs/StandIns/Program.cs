@@ -15,6 +15,9 @@ namespace StandIns
         /// <summary>The servers by name: each starts on the given port with the remaining arguments.</summary>
         public static readonly Dictionary<string, Func<int, string[], HttpServer>> Servers = new Dictionary<string, Func<int, string[], HttpServer>>
         {
+            { "eschoolplus", ESchoolPlusServer.Start },
+            { "illuminate", IlluminateServer.Start },
+            { "informationnow", InformationNowServer.Start },
         };
 
         public static int Main(string[] args)
