@@ -65,10 +65,10 @@ namespace DataLinkSharedClasses
             APIRequest test = request.getCopy();
             test.setURL(url + "/Api/Sites");
             test.sendRequest();
-            // Sites come from one unpaged call; if the body does not deserialize to a list, Count
-            // throws instead of reaching the failure message.
+            // Sites come from one unpaged call; a refused or failed call leaves a body that is not a
+            // list, which reaches the failure message.
             List<Site> sites = deserializeJson<List<Site>>(test.result);
-            if(sites.Count() > 0)
+            if(sites != null && sites.Count() > 0)
             {
                 log.writeLog("Connection is working.", false);
             } else

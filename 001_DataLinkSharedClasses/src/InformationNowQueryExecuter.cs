@@ -1497,9 +1497,9 @@ namespace DataLinkSharedClasses
                     var students = (List<Student>)sender.sendRequest<List<Student>>("/students");
                     // The file name is stripped from outputFileName and "\Photos" is appended. For
                     // example, "C:\out\photos.csv" becomes "C:\out\Photos".
-                    var filesList = outputFileName.Split('\\').ToList<string>();
+                    var filesList = outputFileName.Split(Path.DirectorySeparatorChar).ToList<string>();
                     filesList.RemoveAt(filesList.Count - 1);
-                    var outputFile = string.Join("\\", filesList) + "\\Photos";
+                    var outputFile = string.Join(Path.DirectorySeparatorChar.ToString(), filesList) + Path.DirectorySeparatorChar + "Photos";
                     sender.downloadLocation = outputFile;
                     foreach (Student s in students)
                     {
@@ -2019,7 +2019,7 @@ namespace DataLinkSharedClasses
                             // the id. For example, "/persons/42/photo" is saved as "42.jpg" inside
                             // downloadLocation.
                             string studentId = filenameInfo.Split('/').ToList()[2];
-                            string fileName = string.Format(@"\{0}.jpg", studentId);
+                            string fileName = string.Format(Path.DirectorySeparatorChar + "{0}.jpg", studentId);
                             toRun.downloadLocation = downloadLocation + fileName;
                             toRun.url = baseURL + filenameInfo;
                             newThread = new Thread(toRun.downloadFile);
