@@ -312,7 +312,7 @@ namespace DataLink.Tests
                     sisCentral("staff").Cast<Person>().Select(p => p.sourcedId.sourcedId + " " + p.names["full"].first).OrderBy(s => s));
                 Assert.Equal(new[] { "101 500 English 9 101 2026-08-20", "102 501 Reading 3 B2 2026-08-21" },
                     sisCentral("courses").Cast<CourseSection>().Select(c => c.sourcedId.refAgentInstanceId + " " + c.sourcedId.sourcedId + " " + c.title + " " + c.location + " " + c.timeFrame[0].begin).OrderBy(s => s));
-                var learner = sisCentral("schedule").Cast<Membership>().First(m => m.member.role[0].roleType == "learner");
+                var learner = sisCentral("schedule").Cast<Membership>().Where(m => m.member.role[0].roleType == "learner").OrderBy(m => m.member.personSourcedId.sourcedId).First();
                 Assert.Equal("101 500 1001 2026-08-20", learner.collectionSourcedId.refAgentInstanceId + " " + learner.collectionSourcedId.sourcedId + " "
                     + learner.member.personSourcedId.sourcedId + " " + learner.member.role[0].timeFrame.begin);
             }
