@@ -13,6 +13,7 @@ namespace GalneVel {
 	/// </summary>
 	public class RunningDataSet {
 		private readonly dataLinkDataSet.DataSetRow dataSet;
+		private readonly dataLinkDataSet.ConfigurationRow configuration;
 		private readonly dataLinkDataSet allData;
 		private readonly MasterCommunicator master;
 		private readonly Dictionary<string, string> dataSourceDict;
@@ -25,14 +26,14 @@ namespace GalneVel {
 
 		public RunningDataSet(dataLinkDataSet.DataSetRow dataSet, dataLinkDataSet allData, EventLog eventLog, MasterCommunicator master, Dictionary<string, string> dataSourceDict) {
 			this.dataSet = dataSet;
+			configuration = dataSet.ConfigurationRow;
 			this.allData = allData;
 			this.master = master;
 			this.dataSourceDict = dataSourceDict;
-			log = new DataLinkLogger(dataSet.ConfigurationRow.name, eventLog);
+			log = new DataLinkLogger(configuration.name, eventLog);
 		}
 
 		public void runDataSet() {
-			var configuration = dataSet.ConfigurationRow;
 			bool canImpersonate = false;
 			WindowsImpersonator impersonator = null;
 			try {
@@ -54,19 +55,20 @@ namespace GalneVel {
 					File.Delete(oldFile);
 
 				dataLinkDataSet.DataSourceRow dataSource;
+				dataLinkDataSet.SoftwareRow software;
 				List<KeyValuePair<string, string>> queries;
 				string fileNameFormat;
 				var files = new List<string>();
 				// Data sets run side by side, and DataTable.Select is not safe on several threads at once.
 				lock (allData) {
 					dataSource = allData.DataSource.FindBydataSourceID(configuration.dataSourceID);
+					software = dataSource.SoftwareRow;
 					queries = getQueries(dataSource);
 					fileNameFormat = getFileNameFormat();
 					foreach (DataRow row in allData.File.Select("dataSetID=" + dataSet.dataSetID))
 						files.Add(((dataLinkDataSet.FileRow) row).dataPath);
 				}
 				if (queries.Count > 0) {
-					var software = dataSource.SoftwareRow;
 					QueryExecuter queryExecuter = null;
 					if (software != null)
 						queryExecuter = QueryExecuter.getQueryExecuter(dataSourceDict, software.name, software.dbType, false, dataSource.useODBC);
@@ -141,7 +143,7 @@ namespace GalneVel {
 		/// </summary>
 		private string getFileNameFormat() {
 			string format = Constants.FileNameFormatDefault;
-			foreach (DataRow row in allData.UploadSetting.Select("uploadSettingID=" + dataSet.ConfigurationRow.uploadSettingID)) {
+			foreach (DataRow row in allData.UploadSetting.Select("uploadSettingID=" + configuration.uploadSettingID)) {
 				if (!row.IsNull("fileNameFormat"))
 					format = ((dataLinkDataSet.UploadSettingRow) row).fileNameFormat;
 			}
@@ -154,7 +156,7 @@ namespace GalneVel {
 		/// </summary>
 		private string outputFileName(string queryName, string format) {
 			if (format == Constants.FileNameFormatDelimited)
-				return string.Join(Constants.FileNameDelimiter, dataSet.ConfigurationRow.name, dataSet.name, queryName) + ".csv";
+				return string.Join(Constants.FileNameDelimiter, configuration.name, dataSet.name, queryName) + ".csv";
 			return queryName + ".csv";
 		}
 	}
