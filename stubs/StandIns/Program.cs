@@ -21,6 +21,9 @@ namespace StandIns
             { "master", MasterServer.Start },
             { "vendorlink", VendorLinkServer.Start },
             { "edfi", EdFiServer.Start },
+            { "eschoolplus", ESchoolPlusServer.Start },
+            { "illuminate", IlluminateServer.Start },
+            { "informationnow", InformationNowServer.Start },
             { "s3", S3Server.Start },
         };
 
