@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Principal;
+using Amazon.S3;
+using Amazon.S3.Model;
 using DataLinkSharedClasses;
 
 namespace GalneVel {
@@ -94,7 +97,7 @@ namespace GalneVel {
 					}
 				}
 
-				// The folder now holds everything this run sends; its delivery per the upload setting goes here.
+				deliver(folder);
 
 				log.writeLog("Finished data set " + dataSet.name, EventLogEntryType.Information, false);
 			} catch (Exception ex) {
@@ -102,6 +105,32 @@ namespace GalneVel {
 			} finally {
 				if (canImpersonate) impersonator.stopImpersonation();
 				isFinished = true;
+			}
+		}
+
+		/// <summary>
+		///     Delivers the files of the run's folder per the configuration's upload setting: an s3://region/bucket/folder
+		///     url gets each file in that bucket and folder, with the credentials' login and password as access key and
+		///     secret; any other url leaves them in the folder.
+		/// </summary>
+		private void deliver(string folder) {
+			var uploadSetting = (dataLinkDataSet.UploadSettingRow) allData.UploadSetting.Select("uploadSettingID=" + configuration.uploadSettingID).FirstOrDefault();
+			var credentials = uploadSetting == null ? null : (dataLinkDataSet.CredentialsRow) allData.Credentials.Select("credentialID=" + uploadSetting.credentialID).FirstOrDefault();
+			if (credentials == null || credentials.url == "" || !S3LocationInfo.IsS3Url(credentials.url)) {
+				log.writeLog("The upload setting is not an S3 location; the files stay in " + folder, EventLogEntryType.Information, false);
+				return;
+			}
+			var location = new S3LocationInfo(credentials.url);
+			using (var client = new AmazonS3Client(credentials.login, credentials.password, location.Region)) {
+				foreach (string file in Directory.GetFiles(folder)) {
+					string key = location.Folder == null ? Path.GetFileName(file) : location.Folder + "/" + Path.GetFileName(file);
+					try {
+						client.PutObject(new PutObjectRequest { BucketName = location.Bucket, Key = key, FilePath = file });
+						log.writeLog("Uploaded " + Path.GetFileName(file) + " to " + credentials.url, false);
+					} catch (Exception ex) {
+						log.writeLog("Upload of " + Path.GetFileName(file) + " failed: " + ex.Message, EventLogEntryType.Error, false);
+					}
+				}
 			}
 		}
 
