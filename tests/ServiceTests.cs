@@ -21,9 +21,10 @@ namespace DataLink.Tests
     /// stand-in over a copy of tests/data/service/state.json, with its PostgreSQL data source through the
     /// datalink_test ODBC DSN; settings and exports go to a folder of the test's own.</summary>
     [Collection("DataLink folder")]
-    public class ServiceTests : IDisposable
+    public partial class ServiceTests : IDisposable
     {
         private const string Live = "http://127.0.0.1:8888/apiv1/";
+        private const int S3Port = 9467;
         private static readonly FieldInfo checkTime = typeof(Service).GetField("checkTime", BindingFlags.Static | BindingFlags.NonPublic);
         private static readonly FieldInfo runService = typeof(ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic);
         private static ServiceBase started;
@@ -32,6 +33,7 @@ namespace DataLink.Tests
         private readonly string statePath;
         private readonly JObject state;
         private HttpServer master;
+        private readonly HttpServer s3;
         private Service service;
 
         public ServiceTests()
@@ -42,6 +44,8 @@ namespace DataLink.Tests
             Constants.logFilePath = Path.Combine(folder, "log.txt");
             statePath = Path.Combine(folder, "state.json");
             state = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "service", "state.json")));
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", "http://127.0.0.1:" + S3Port); // the AWS SDK's own endpoint setting
+            s3 = S3Server.Start(S3Port, new[] { Path.Combine(folder, "s3") });
         }
 
         public void Dispose()
@@ -51,6 +55,7 @@ namespace DataLink.Tests
             runService.SetValue(null, null);
             ((System.Timers.Timer)checkTime.GetValue(null))?.Dispose();
             master?.Dispose();
+            s3.Dispose();
             Constants.baseSavePath = savedPaths[0];
             Constants.configFilePath = savedPaths[1];
             Constants.logFilePath = savedPaths[2];
