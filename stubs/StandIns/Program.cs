@@ -15,6 +15,7 @@ namespace StandIns
         /// <summary>The servers by name: each starts on the given port with the remaining arguments.</summary>
         public static readonly Dictionary<string, Func<int, string[], HttpServer>> Servers = new Dictionary<string, Func<int, string[], HttpServer>>
         {
+            { "siscentral", SisCentralServer.Start },
         };
 
         public static int Main(string[] args)
