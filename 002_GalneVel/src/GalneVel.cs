@@ -480,7 +480,10 @@ namespace GalneVel {
 							//however, if we call move next I was worried it would skip to the 2nd row. Thus, we set headers to the value of
 							//Current right now, then call move next. We also have a condition in our while to make sure headers don't get re-set.
 							//Essentially we are hijacking the iteration to set the first row to headers. 
-							enr.MoveNext();
+							try { enr.MoveNext(); } catch (Exception ex) { //the query runs (and fails) at the first MoveNext
+								log.writeLog("No results due to error running the query. " + ex.Message, false);
+								break;
+							}
 							var thisSection = (List<object>)enr.Current;
 							headers = (object[]) thisSection[0];
 							enr.MoveNext();
