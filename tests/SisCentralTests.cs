@@ -78,7 +78,6 @@ namespace DataLink.Tests
         }
     }
 
-    [Collection("DataLink folder")]
     public class SisCentralTests : IClassFixture<SisCentralRun>
     {
         private readonly SisCentralRun run;
