@@ -27,10 +27,10 @@ namespace DataLink.Tests
         private static readonly FieldInfo checkTime = typeof(Service).GetField("checkTime", BindingFlags.Static | BindingFlags.NonPublic);
         private static readonly FieldInfo runService = typeof(ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic);
         private static ServiceBase started;
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
+        internal readonly string folder = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
         private readonly string[] savedPaths = { Constants.baseSavePath, Constants.configFilePath, Constants.logFilePath };
         private readonly string statePath;
-        private readonly JObject state;
+        internal readonly JObject state;
         private HttpServer master;
         private Service service;
 
@@ -74,7 +74,7 @@ namespace DataLink.Tests
 
         // The master stand-in points MasterLocation at itself; then the service starts as mono-service starts it:
         // GalneVel.exe's Main hands its service through ServiceBase.Run to Mono's RunService hook, then OnStart.
-        private void Start()
+        internal void Start()
         {
             if (master == null)
             {
@@ -94,7 +94,7 @@ namespace DataLink.Tests
             ((System.Timers.Timer)checkTime.GetValue(null)).Enabled = false;
         }
 
-        private object Call(string method, params object[] args)
+        internal object Call(string method, params object[] args)
         {
             return typeof(Service).GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(service, args);
         }

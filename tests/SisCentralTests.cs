@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using DataLinkSharedClasses;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,45 +12,40 @@ using Xunit;
 
 namespace DataLink.Tests
 {
-    /// <summary>One run of the service's SIS Central job as users run it: GalneVel under mono-service against the master
-    /// stand-in over tests/data/siscentral/state.json, whose check-in (at the next half minute) delivers the requests;
-    /// their queries run on PostgreSQL through the ODBC DSN datalink_test and the pages go to SIS Central receiver
-    /// stand-ins (site-7/s3cret, and 1234/secret12345 for the old key format).</summary>
+    /// <summary>One run of the service's SIS Central job, the service started and checked in as ServiceTests does over its
+    /// state (data source 100: PostgreSQL through the datalink_test DSN) with the requests, types and queries of
+    /// tests/data/siscentral/requests.json; the pages go to SIS Central receiver stand-ins (site-7/s3cret, and
+    /// 1234/secret12345 for the old key format).</summary>
     public class SisCentralRun : IDisposable
     {
-        public readonly string Pages = Path.Combine(Path.GetTempPath(), "siscentral-" + Guid.NewGuid().ToString("N"));
-        public readonly string OldKeysPages = Path.Combine(Path.GetTempPath(), "siscentral-old-" + Guid.NewGuid().ToString("N"));
-        public readonly string Log;
-        private readonly string statePath = Path.Combine(Path.GetTempPath(), "siscentral-state-" + Guid.NewGuid().ToString("N") + ".json");
-        private readonly string lockPath = Path.Combine(Path.GetTempPath(), "siscentral-" + Guid.NewGuid().ToString("N") + ".lock");
-        private readonly List<HttpServer> servers = new List<HttpServer>();
-        private readonly Process service;
+        public readonly string Pages, OldKeysPages, Log;
+        private readonly ServiceTests service = new ServiceTests();
+        private readonly List<HttpServer> receivers = new List<HttpServer>();
 
         public SisCentralRun()
         {
-            int receiver = FreePort(), oldKeysReceiver = FreePort(), master = FreePort();
-            File.WriteAllText(statePath, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "siscentral", "state.json"))
+            Pages = Path.Combine(service.folder, "pages");
+            OldKeysPages = Path.Combine(service.folder, "old-keys-pages");
+            int receiver = FreePort(), oldKeysReceiver = FreePort();
+            receivers.Add(SisCentralServer.Start(receiver, new[] { "site-7", "s3cret", Pages }));
+            receivers.Add(SisCentralServer.Start(oldKeysReceiver, new[] { "1234", "secret12345", OldKeysPages }));
+            var requests = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "siscentral", "requests.json"))
                 .Replace("{receiver}", receiver.ToString()).Replace("{oldKeysReceiver}", oldKeysReceiver.ToString()));
-            servers.Add(MasterServer.Start(master, new[] { statePath })); // points MasterLocation at itself
-            servers.Add(SisCentralServer.Start(receiver, new[] { "site-7", "s3cret", Pages }));
-            servers.Add(SisCentralServer.Start(oldKeysReceiver, new[] { "1234", "secret12345", OldKeysPages }));
-            var logStart = File.Exists(Constants.logFilePath) ? new FileInfo(Constants.logFilePath).Length : 0;
+            foreach (var list in requests)
+                service.state[list.Key] = list.Value;
 
-            service = Process.Start(new ProcessStartInfo("mono-service", "--debug -l:" + lockPath + " " + Path.Combine(AppContext.BaseDirectory, "GalneVel.exe"))
+            try
             {
-                UseShellExecute = false,
-                WorkingDirectory = Path.GetTempPath(),
-            });
-            for (var i = 0; i < 1000 && !Directory.Exists(Path.Combine(OldKeysPages, "r-old")); i++) // r-old is the last request
-                Thread.Sleep(100);
-            Thread.Sleep(500);
-
-            using (var stream = new FileStream(Constants.logFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = new StreamReader(stream))
-            {
-                stream.Seek(logStart, SeekOrigin.Begin);
-                Log = reader.ReadToEnd();
+                service.Start();
+                service.Call("checkIn"); // the master delivers the requests; the service runs them before it returns
             }
+            catch
+            {
+                Dispose(); // puts back the save paths ServiceTests moved
+                throw;
+            }
+
+            Log = File.ReadAllText(Constants.logFilePath);
         }
 
         private static int FreePort()
@@ -66,15 +59,9 @@ namespace DataLink.Tests
 
         public void Dispose()
         {
-            if (!service.HasExited)
-                service.Kill();
-            foreach (var server in servers)
-                server.Dispose();
-            File.Delete(statePath);
-            File.Delete(lockPath);
-            foreach (var folder in new[] { Pages, OldKeysPages })
-                if (Directory.Exists(folder))
-                    Directory.Delete(folder, true);
+            foreach (var receiver in receivers)
+                receiver.Dispose();
+            service.Dispose();
         }
     }
 
