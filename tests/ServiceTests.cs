@@ -54,7 +54,10 @@ namespace DataLink.Tests
             Constants.baseSavePath = savedPaths[0];
             Constants.configFilePath = savedPaths[1];
             Constants.logFilePath = savedPaths[2];
-            Directory.Delete(folder, true);
+            // A check-in thread the timer handler started may still be writing config.bin.
+            for (int tries = 1; ; tries++)
+                try { Directory.Delete(folder, true); break; }
+                catch (IOException) when (tries < 20) { Thread.Sleep(250); }
         }
 
         private JToken DataSet(int id) => state.SelectToken("$..dataSets[?(@.id == " + id + ")]");
