@@ -15,6 +15,7 @@ namespace StandIns
         /// <summary>The servers by name: each starts on the given port with the remaining arguments.</summary>
         public static readonly Dictionary<string, Func<int, string[], HttpServer>> Servers = new Dictionary<string, Func<int, string[], HttpServer>>
         {
+            { "updates", UpdateFeed.Start },
         };
 
         public static int Main(string[] args)
@@ -38,9 +39,9 @@ namespace StandIns
     {
         private readonly HttpListener listener = new HttpListener();
 
-        public HttpServer(int port, Action<HttpListenerContext> handle, string scheme = "http")
+        public HttpServer(int port, Action<HttpListenerContext> handle, string scheme = "http", string host = "127.0.0.1")
         {
-            listener.Prefixes.Add(scheme + "://127.0.0.1:" + port + "/");
+            listener.Prefixes.Add(scheme + "://" + host + ":" + port + "/");
             listener.Start();
             new Thread(() =>
             {
