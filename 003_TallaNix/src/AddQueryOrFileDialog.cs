@@ -102,7 +102,7 @@ namespace TallaNix
             software = softwareID;
             // The copy is taken before any edit so closing without saving has a snapshot to
             // restore.
-            clonedDataLinkSettings = (dataLinkDataSet)allData.Clone();
+            clonedDataLinkSettings = (dataLinkDataSet)allData.Copy();
             allDataLinkSettings = allData;
             dataSetID = dsID;
             cancel = true;
@@ -140,7 +140,7 @@ namespace TallaNix
             // Custom queries are bound to the same row objects stored in the table, so editing a
             // row updates the list.
             customQueryListBox.DisplayMember = "name";
-            customQueryListBox.ValueMember = "queryID";
+            customQueryListBox.ValueMember = "customerQueryID";
             customQueryListBox.DataSource = customQueries;
 
             // Software -1 shows only files, 0 shows custom queries and files, and any other id
@@ -596,7 +596,7 @@ namespace TallaNix
         {
             //if the user closes this via the little x we need to reset what they've done
             if(cancel)
-                allDataLinkSettings = (dataLinkDataSet)clonedDataLinkSettings.Clone();
+                { allDataLinkSettings.Clear(); allDataLinkSettings.Merge(clonedDataLinkSettings); deletedCustomerQueries.Clear(); deletedFiles.Clear(); }
         } 
 #endregion
         #region auto generated code
