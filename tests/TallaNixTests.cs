@@ -108,9 +108,13 @@ namespace DataLink.Tests
             var before = Normalized();
             var messages = new List<string>();
             bool openAfterRefusals = false;
+            DataLinkSharedClasses.dataLinkDataSet data = null;
+            string loaded = null;
 
             RunTallaNix(dialog =>
             {
+                data = Get<DataLinkSharedClasses.dataLinkDataSet>(dialog, "allDataLinkSettings"); // Main's own
+                loaded = data.GetXml();
                 Action<string> save = handler => Answering(box =>
                 {
                     messages.Add(Get<string>(box, "msgbox_text"));
@@ -144,6 +148,7 @@ namespace DataLink.Tests
             Assert.StartsWith("Slashes", messages[1]);
             Assert.All(messages.Skip(2), m => Assert.StartsWith("Only queries that begin with SELECT", m));
             Assert.True(openAfterRefusals);
+            Assert.Equal(loaded, data.GetXml());
             Assert.Equal(before, Normalized());
         }
 
