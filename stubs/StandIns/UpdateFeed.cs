@@ -20,7 +20,7 @@ namespace StandIns
                     HttpServer.Reply(ctx, 200, File.ReadAllText(feedPath), "text/xml");
                 else
                     HttpServer.Reply(ctx, 404, "Not found", "text/plain");
-            }, "http", Host);
+            }, "http", "http://" + Host + ":" + port + "/");
         }
     }
 }
