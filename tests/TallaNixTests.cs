@@ -18,7 +18,6 @@ namespace DataLink.Tests
     /// <summary>TallaNix as its users run it: Main against the master stand-in (a copy of
     /// tests/data/tallanix/state.json), the dialog driven through its own controls and handlers on its UI thread
     /// (needs an X display: run under xvfb-run). Main reads the master's location from the registry.</summary>
-    [Collection("LordeRix registry")]
     public class TallaNixTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "tallanix-" + Guid.NewGuid().ToString("N"));
