@@ -68,7 +68,9 @@ namespace TallaNix
             if (!Uri.TryCreate(url, UriKind.Absolute, out downloadUri) ||
                 (downloadUri.Scheme != Uri.UriSchemeHttp && downloadUri.Scheme != Uri.UriSchemeHttps))
                 return;
-            Process.Start(url);
+            // Mono 6.x cannot hand a URL to the desktop (Win32Exception "Cannot find the specified file"):
+            // the link is then not opened, as for an unusable url above.
+            try { Process.Start(url); } catch (System.ComponentModel.Win32Exception) { }
         }
 
     }
