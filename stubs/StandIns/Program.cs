@@ -24,6 +24,7 @@ namespace StandIns
             { "eschoolplus", ESchoolPlusServer.Start },
             { "illuminate", IlluminateServer.Start },
             { "informationnow", InformationNowServer.Start },
+            { "siscentral", SisCentralServer.Start },
             { "updates", UpdateFeed.Start },
         };
 
