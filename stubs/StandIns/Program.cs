@@ -26,6 +26,7 @@ namespace StandIns
             { "informationnow", InformationNowServer.Start },
             { "siscentral", SisCentralServer.Start },
             { "s3", S3Server.Start },
+            { "updates", UpdateFeed.Start },
         };
 
         public static int Main(string[] args)
