@@ -1,4 +1,4 @@
-// What the OAuth 1.0 signed API stand-ins (ESchoolPlusServer, IlluminateServer) share: the RFC 5849 check of
+// What the OAuth 1.0 signed stand-ins (ESchoolPlusServer, IlluminateServer, SisCentralServer) share: the RFC 5849 check of
 // an HMAC-SHA1 signed request (Authorization: OAuth header), as the API providers make it.
 using System;
 using System.Collections.Generic;
