@@ -169,6 +169,11 @@ namespace DataLink.Tests
             Assert.Equal(new[] { "courses.csv", "extra.txt", "students.csv" }, Files("Nightly", "Rostering"));
             Assert.Equal("id,first_name,last_name\r\n1,Ada,Lovelace\r\n2,Alan,Turing\r\n3,Grace,Hopper\r\n",
                 File.ReadAllText(Path.Combine(folder, "Nightly", "Rostering", "students.csv")));
+            // Delivered per the upload setting s3://us-east-1/datalink-uploads/district
+            var bucketFolder = Path.Combine(folder, "s3", "datalink-uploads", "district");
+            foreach (var name in Files("Nightly", "Rostering"))
+                Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "Nightly", "Rostering", name)), File.ReadAllBytes(Path.Combine(bucketFolder, name)));
+            Assert.Equal(3, Directory.GetFiles(bucketFolder).Length);
         }
 
         [Fact]
