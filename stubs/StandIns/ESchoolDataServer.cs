@@ -1,4 +1,4 @@
-// Stands in for the eSchoolData (Skyward) v1 API, the parts eSchoolDataQueryExecuter reads.
+// Stands in for the eSchoolData v1 API, the parts eSchoolDataQueryExecuter reads.
 // Start: mono StandIns.exe eschooldata <port> <client id> <client secret> <data folder>
 // The executer is given the URL http://127.0.0.1:<port>/api/v1. The data folder holds one file per
 // resource path, named in lower case, as the resource answers without its pagingInfo:

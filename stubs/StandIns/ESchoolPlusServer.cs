@@ -1,4 +1,4 @@
-// Stands in for the eSchoolPLUS (PowerSchool PLUS 360) API, the parts eSchoolPlusQueryExecuter reads: two-legged
+// Stands in for the eSchoolPLUS API, the parts eSchoolPlusQueryExecuter reads: two-legged
 // OAuth 1.0 HMAC-SHA1 signed GETs of the eSchoolPLUS and OneRoster collections.
 // Start: mono StandIns.exe eschoolplus <port> <consumer key> <consumer secret> <data folder>
 // The executer is given the URL http://127.0.0.1:<port>/plus360/api/v1. The data folder holds one file per

@@ -1,4 +1,4 @@
-// Stands in for the InformationNow (SchoolPathways) API, the parts InformationNowQueryExecuter reads: the token
+// Stands in for the InformationNow API, the parts InformationNowQueryExecuter reads: the token
 // call, then GETs carrying "Authorization: Session <token>" and the application's ApplicationKey header.
 // Start: mono StandIns.exe informationnow <port> <user name> <password> <application key> <data folder>
 // The executer is given the URL http://127.0.0.1:<port>/api. POST /api/token takes the user name and password
