@@ -161,9 +161,8 @@ namespace DataLink.Tests
             File.WriteAllText(Path.Combine(folder, "shared", "extra.txt"), "extra");
             DataSet(120)["datasetfiles"] = new JArray(new JObject { ["id"] = 123, ["dataPath"] = Path.Combine(folder, "shared") });
             Start();
-            Call("checkIn"); // the master's first answer, so the timer's own check-in finds nothing new
 
-            Call("checkTime_Elapsed", null, null);
+            Call("checkTime_Elapsed", null, null); // its check-in applies the master's first answer while the data set runs
             WaitForRuns();
 
             Assert.Equal(new[] { "courses.csv", "extra.txt", "students.csv" }, Files("Nightly", "Rostering"));
@@ -174,6 +173,10 @@ namespace DataLink.Tests
             foreach (var name in Files("Nightly", "Rostering"))
                 Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "Nightly", "Rostering", name)), File.ReadAllBytes(Path.Combine(bucketFolder, name)));
             Assert.Equal(3, Directory.GetFiles(bucketFolder).Length);
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Constants.logFilePath).Contains("Finished applying updates."), 30000));
+            using (var client = new WebClient())
+                Assert.Equal("[{\"id\":\"1\",\"first_name\":\"Ada\",\"last_name\":\"Lovelace\"}]",
+                    client.UploadString(Live, "{\"dataSourceID\":100,\"liveDataType\":2,\"varmap\":{\"name\":\"Lovelace\"}}"));
         }
 
         [Fact]

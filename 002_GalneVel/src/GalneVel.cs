@@ -1198,10 +1198,6 @@ namespace GalneVel {
 				//Check in
 				log.writeLog("Checking in...", false);
 
-				//Use a parallel thread for check in, since we want to get this done ASAP
-				Thread checkInThread = new Thread(checkIn);
-				checkInThread.Start();
-
 				var setDict = new Dictionary<TimeSpan, HashSet<dataLinkDataSet.DataSetRow>>();
 
 				//Look at each configuration, to see if it is time to run.
@@ -1254,6 +1250,10 @@ namespace GalneVel {
 			} catch (Exception ex) {
 				log.writeLog(ex.Message, false);
 			}
+
+			//Use a parallel thread for check in, since we want to get this done ASAP. It starts after the due data sets, so it waits for them
+			Thread checkInThread = new Thread(checkIn);
+			checkInThread.Start();
 
 			if (checkToEnableLive() && !liveEnabled) {
 				enableLive();

@@ -12,12 +12,16 @@ using DataLinkSharedClasses;
 namespace GalneVel {
 	/// <summary>
 	///     One run of a data set: its queries are exported through its data source's executer into the folder of
-	///     its configuration and data set, and its files (and the files of its folders) are added there.
+	///     its configuration and data set, and its files (and the files of its folders) are added there. What it reads
+	///     of the settings it takes when it is made: a check-in may replace the settings' rows while it runs.
 	/// </summary>
 	public class RunningDataSet {
-		private readonly dataLinkDataSet.DataSetRow dataSet;
-		private readonly dataLinkDataSet.ConfigurationRow configuration;
-		private readonly dataLinkDataSet allData;
+		private readonly string configurationName, runAsUser, runAsPass, runAsDomain, dataSetName, dataSourceName, fileNameFormat;
+		private readonly string softwareName, softwareDbType; // null for a data source without software
+		private readonly bool useODBC;
+		private readonly List<KeyValuePair<string, string>> queries;
+		private readonly List<string> files = new List<string>();
+		private readonly string uploadUrl, uploadLogin, uploadPassword; // null when the upload setting has no credentials
 		private readonly MasterCommunicator master;
 		private readonly Dictionary<string, string> dataSourceDict;
 		private readonly DataLinkLogger log;
@@ -28,55 +32,64 @@ namespace GalneVel {
 		public bool isFinished { get; private set; }
 
 		public RunningDataSet(dataLinkDataSet.DataSetRow dataSet, dataLinkDataSet allData, EventLog eventLog, MasterCommunicator master, Dictionary<string, string> dataSourceDict) {
-			this.dataSet = dataSet;
-			configuration = dataSet.ConfigurationRow;
-			this.allData = allData;
 			this.master = master;
 			this.dataSourceDict = dataSourceDict;
-			log = new DataLinkLogger(configuration.name, eventLog);
+			// Data sets run side by side, and DataTable.Select is not safe on several threads at once.
+			lock (allData) {
+				var configuration = dataSet.ConfigurationRow;
+				configurationName = configuration.name;
+				runAsUser = configuration.runAsUser;
+				runAsPass = configuration.runAsPass;
+				runAsDomain = configuration.runAsDomain;
+				dataSetName = dataSet.name;
+				var dataSource = allData.DataSource.FindBydataSourceID(configuration.dataSourceID);
+				dataSourceName = dataSource.name;
+				useODBC = dataSource.useODBC;
+				var software = dataSource.SoftwareRow;
+				softwareName = software?.name;
+				softwareDbType = software?.dbType;
+				queries = getQueries(allData, dataSet, dataSource);
+				foreach (DataRow row in allData.File.Select("dataSetID=" + dataSet.dataSetID))
+					files.Add(((dataLinkDataSet.FileRow) row).dataPath);
+				var uploadSetting = (dataLinkDataSet.UploadSettingRow) allData.UploadSetting.Select("uploadSettingID=" + configuration.uploadSettingID).FirstOrDefault();
+				fileNameFormat = uploadSetting == null || uploadSetting.IsNull("fileNameFormat") ? Constants.FileNameFormatDefault : uploadSetting.fileNameFormat;
+				var credentials = uploadSetting == null ? null : (dataLinkDataSet.CredentialsRow) allData.Credentials.Select("credentialID=" + uploadSetting.credentialID).FirstOrDefault();
+				if (credentials != null) {
+					uploadUrl = credentials.url;
+					uploadLogin = credentials.login;
+					uploadPassword = credentials.password;
+				}
+			}
+			log = new DataLinkLogger(configurationName, eventLog);
 		}
 
 		public void runDataSet() {
 			bool canImpersonate = false;
 			WindowsImpersonator impersonator = null;
 			try {
-				if (configuration.runAsUser != "" && configuration.runAsPass != "") {
-					impersonator = new WindowsImpersonator(configuration.runAsUser, configuration.runAsPass, configuration.runAsDomain);
+				if (runAsUser != "" && runAsPass != "") {
+					impersonator = new WindowsImpersonator(runAsUser, runAsPass, runAsDomain);
 					if (impersonator.Impersonate()) {
 						canImpersonate = true;
 						log.writeLog(" Running as user: " + WindowsIdentity.GetCurrent().Name, EventLogEntryType.Information, false);
 					} else {
-						log.writeLog(" Could not run as user " + configuration.runAsUser + ". Reverting to default user.", EventLogEntryType.Information, false);
+						log.writeLog(" Could not run as user " + runAsUser + ". Reverting to default user.", EventLogEntryType.Information, false);
 					}
 				} else
 					log.writeLog("Running as: " + WindowsIdentity.GetCurrent().Name, EventLogEntryType.Information, false);
 
-				log.writeLog("Running data set " + dataSet.name, EventLogEntryType.Information, false);
-				string folder = Path.Combine(Constants.baseSavePath, configuration.name, dataSet.name);
+				log.writeLog("Running data set " + dataSetName, EventLogEntryType.Information, false);
+				string folder = Path.Combine(Constants.baseSavePath, configurationName, dataSetName);
 				Directory.CreateDirectory(folder);
 				foreach (string oldFile in Directory.GetFiles(folder))
 					File.Delete(oldFile);
 
-				dataLinkDataSet.DataSourceRow dataSource;
-				dataLinkDataSet.SoftwareRow software;
-				List<KeyValuePair<string, string>> queries;
-				string fileNameFormat;
-				var files = new List<string>();
-				// Data sets run side by side, and DataTable.Select is not safe on several threads at once.
-				lock (allData) {
-					dataSource = allData.DataSource.FindBydataSourceID(configuration.dataSourceID);
-					software = dataSource.SoftwareRow;
-					queries = getQueries(dataSource);
-					fileNameFormat = getFileNameFormat();
-					foreach (DataRow row in allData.File.Select("dataSetID=" + dataSet.dataSetID))
-						files.Add(((dataLinkDataSet.FileRow) row).dataPath);
-				}
 				if (queries.Count > 0) {
 					QueryExecuter queryExecuter = null;
-					if (software != null)
-						queryExecuter = QueryExecuter.getQueryExecuter(dataSourceDict, software.name, software.dbType, false, dataSource.useODBC);
+					if (softwareName != null)
+						queryExecuter = QueryExecuter.getQueryExecuter(dataSourceDict, softwareName, softwareDbType, false, useODBC);
 					if (queryExecuter == null) {
-						log.writeLog("No query executer for the data source " + dataSource.name + "; its queries are not run.", EventLogEntryType.Error, false);
+						log.writeLog("No query executer for the data source " + dataSourceName + "; its queries are not run.", EventLogEntryType.Error, false);
 					} else {
 						foreach (var query in queries) {
 							log.writeLog("Running query " + query.Key, false);
@@ -99,9 +112,9 @@ namespace GalneVel {
 
 				deliver(folder);
 
-				log.writeLog("Finished data set " + dataSet.name, EventLogEntryType.Information, false);
+				log.writeLog("Finished data set " + dataSetName, EventLogEntryType.Information, false);
 			} catch (Exception ex) {
-				log.writeLog("Data set " + dataSet.name + " failed: " + ex, EventLogEntryType.Error, false);
+				log.writeLog("Data set " + dataSetName + " failed: " + ex, EventLogEntryType.Error, false);
 			} finally {
 				if (canImpersonate) impersonator.stopImpersonation();
 				isFinished = true;
@@ -114,19 +127,17 @@ namespace GalneVel {
 		///     secret; any other url leaves them in the folder.
 		/// </summary>
 		private void deliver(string folder) {
-			var uploadSetting = (dataLinkDataSet.UploadSettingRow) allData.UploadSetting.Select("uploadSettingID=" + configuration.uploadSettingID).FirstOrDefault();
-			var credentials = uploadSetting == null ? null : (dataLinkDataSet.CredentialsRow) allData.Credentials.Select("credentialID=" + uploadSetting.credentialID).FirstOrDefault();
-			if (credentials == null || credentials.url == "" || !S3LocationInfo.IsS3Url(credentials.url)) {
+			if (uploadUrl == null || uploadUrl == "" || !S3LocationInfo.IsS3Url(uploadUrl)) {
 				log.writeLog("The upload setting is not an S3 location; the files stay in " + folder, EventLogEntryType.Information, false);
 				return;
 			}
-			var location = new S3LocationInfo(credentials.url);
-			using (var client = new AmazonS3Client(credentials.login, credentials.password, location.Region)) {
+			var location = new S3LocationInfo(uploadUrl);
+			using (var client = new AmazonS3Client(uploadLogin, uploadPassword, location.Region)) {
 				foreach (string file in Directory.GetFiles(folder)) {
 					string key = location.Folder == null ? Path.GetFileName(file) : location.Folder + "/" + Path.GetFileName(file);
 					try {
 						client.PutObject(new PutObjectRequest { BucketName = location.Bucket, Key = key, FilePath = file });
-						log.writeLog("Uploaded " + Path.GetFileName(file) + " to " + credentials.url, false);
+						log.writeLog("Uploaded " + Path.GetFileName(file) + " to " + uploadUrl, false);
 					} catch (Exception ex) {
 						log.writeLog("Upload of " + Path.GetFileName(file) + " failed: " + ex.Message, EventLogEntryType.Error, false);
 					}
@@ -139,7 +150,7 @@ namespace GalneVel {
 		///     -1 the queries picked in its DataSetQueryList, for the "all" class every query of the data source's
 		///     software, for another class that class's queries of the software; then the data set's own queries.
 		/// </summary>
-		private List<KeyValuePair<string, string>> getQueries(dataLinkDataSet.DataSourceRow dataSource) {
+		private static List<KeyValuePair<string, string>> getQueries(dataLinkDataSet allData, dataLinkDataSet.DataSetRow dataSet, dataLinkDataSet.DataSourceRow dataSource) {
 			var queries = new List<KeyValuePair<string, string>>();
 			if (dataSource.softwareID == -1)
 				return queries;
@@ -168,24 +179,12 @@ namespace GalneVel {
 		}
 
 		/// <summary>
-		///     The file name format of the configuration's upload setting (the default one when it has none).
-		/// </summary>
-		private string getFileNameFormat() {
-			string format = Constants.FileNameFormatDefault;
-			foreach (DataRow row in allData.UploadSetting.Select("uploadSettingID=" + configuration.uploadSettingID)) {
-				if (!row.IsNull("fileNameFormat"))
-					format = ((dataLinkDataSet.UploadSettingRow) row).fileNameFormat;
-			}
-			return format;
-		}
-
-		/// <summary>
 		///     The export file of a query: the query's name by default; configuration, data set and query names
 		///     joined by the delimiter when delimited.
 		/// </summary>
 		private string outputFileName(string queryName, string format) {
 			if (format == Constants.FileNameFormatDelimited)
-				return string.Join(Constants.FileNameDelimiter, configuration.name, dataSet.name, queryName) + ".csv";
+				return string.Join(Constants.FileNameDelimiter, configurationName, dataSetName, queryName) + ".csv";
 			return queryName + ".csv";
 		}
 	}
