@@ -20,6 +20,7 @@ using Newtonsoft.Json;
 using Timer = System.Timers.Timer;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 using CERTENROLLLib;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -283,6 +284,7 @@ namespace GalneVel {
 			master.ipAddress = IP;
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)] // one check-in at a time: a check-in waiting for a long run is still going at the next tick
 		private void checkIn() {
 			//Get the IP as a parallel thread so that check-in function isn't hung up waiting for the public IP find to happen
 			var IPFindThread = new Thread(GetPublicIP);
