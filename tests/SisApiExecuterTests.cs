@@ -61,6 +61,20 @@ namespace DataLink.Tests
         }
 
         [Theory]
+        [InlineData("OneRoster", "There was an error recieving the access token")]
+        [InlineData("Learn", "Error: Didn't recieve token. Check client Id, client secret, and URL")]
+        public void TestConnection_LogsTheFailureTextWhenNothingAnswersTheTokenCall(string dbType, string failure)
+        {
+            // Nothing listens on port 1 of the loopback.
+            var options = new Dictionary<string, string> { { Constants.dbTypeLabels[dbType][0], "http://127.0.0.1:1" + apis[dbType][1] } };
+            var executer = QueryExecuter.getQueryExecuter(options, dbType + " District", dbType, false, false);
+            var logged = new List<string>();
+            executer.log.forwardEvent = line => logged.Add(line);
+            executer.testConnection();
+            Assert.Equal(new[] { failure }, logged);
+        }
+
+        [Theory]
         [InlineData("OneRoster", "Student", "")]
         [InlineData("OneRoster", "Course", "")]
         [InlineData("OneRoster", "Section", "")]

@@ -32,8 +32,10 @@ namespace DataLinkSharedClasses
             clientSecret = client_secret;
             string tokenString = OAuth.getOauth2Token(url+"/learn/api/public/v1/oauth2/token", client_id, client_secret, "grant_type=client_credentials");
             Dictionary<string, string> tokenJson;
-            tokenJson = JsonConvert.DeserializeObject<Dictionary<string, string>>(tokenString);
-            tokenJson.TryGetValue("access_token", out token);
+            tokenJson = deserializeJson<Dictionary<string, string>>(tokenString);
+            // Error text that is not JSON (no answer from the host) leaves token null too.
+            if (tokenJson != null)
+                tokenJson.TryGetValue("access_token", out token);
             newToken = token;
             // This sentinel text is compared literally in testConnection and
             // executeQueryAndCreateFile, so all three places must change together.

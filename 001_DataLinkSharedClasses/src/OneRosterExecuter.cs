@@ -36,8 +36,10 @@ namespace DataLinkSharedClasses
 
             string response = OAuth.getOauth2Token(host + "/token", client_id, client_secret, param);
 
-            Dictionary<string, string> jsonResponse = JsonConvert.DeserializeObject<Dictionary<string, string>>(response);
-            jsonResponse.TryGetValue("access_token", out token);
+            Dictionary<string, string> jsonResponse = deserializeJson<Dictionary<string, string>>(response);
+            // Error text that is not JSON (no answer from the host) leaves token null too.
+            if (jsonResponse != null)
+                jsonResponse.TryGetValue("access_token", out token);
             // A missing access_token is replaced by a fixed marker string. testConnection compares
             // against this exact text, so both places must change together.
             if (token == null)
