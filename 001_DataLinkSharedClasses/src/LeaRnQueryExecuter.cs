@@ -169,9 +169,8 @@ namespace DataLinkSharedClasses
                 try
                 {
                     response = (HttpWebResponse)request.GetResponse();
-                    // The body is decoded as ASCII, so any non-ASCII characters in names or text
-                    // become '?'.
-                    using (var readStream = new StreamReader(response.GetResponseStream(), Encoding.ASCII))
+                    // The body is decoded as UTF-8, as the server sends its JSON.
+                    using (var readStream = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         result = readStream.ReadToEnd();
                     }
@@ -188,7 +187,7 @@ namespace DataLinkSharedClasses
                         return;
                     }
                     else
-                        using (var readStream = new StreamReader(response.GetResponseStream(), Encoding.ASCII))
+                        using (var readStream = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                         {
                             result = " Error getting the JSON: Status:" + response.StatusCode + " Body:" + readStream.ReadToEnd();
                         }

@@ -384,9 +384,8 @@ namespace DataLinkSharedClasses
                 try
                 {
                     response = (HttpWebResponse)request.GetResponse();
-                    // The body is decoded as ASCII, so non-ASCII characters do not come through
-                    // intact.
-                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.ASCII))
+                    // The body is decoded as UTF-8, as the server sends its JSON.
+                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         result = reader.ReadToEnd();
                     }
@@ -405,7 +404,7 @@ namespace DataLinkSharedClasses
                         result = e.Message;
                         return;
                     }
-                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.ASCII))
+                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         result = "Error getting the JSON: " +
                        "Status:" + response.StatusCode +
