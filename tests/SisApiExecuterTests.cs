@@ -143,6 +143,20 @@ namespace DataLink.Tests
         }
 
         [Theory]
+        [InlineData("OneRoster", "Student")]
+        [InlineData("Learn", "Staff")]
+        public void Export_FailsWithTheServersAnswerWhenAPageFails(string dbType, string name)
+        {
+            // From an empty data folder the stand-in answers every collection 404 Not Found.
+            string folder = Path.Combine(Path.GetTempPath(), "sis-failing-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var executer = Executer(dbType, "s3cret", out HttpServer server, folder);
+            using (server)
+                Assert.Contains("Status:NotFound", Assert.Throws<WebException>(() => executer.executeQueryAndCreateFile(name, "", Path.Combine(folder, "out.csv"))).Message);
+            Directory.Delete(folder, true);
+        }
+
+        [Theory]
         [InlineData("OneRoster", "Student", "", 2500)]
         [InlineData("eSchoolData", "Organization", "/v1/schools", 1201)]
         public void Export_ReadsEveryPage(string dbType, string name, string value, int count)

@@ -418,10 +418,10 @@ namespace DataLinkSharedClasses
                 // matching property leaves every list null, so the page adds nothing.
                 resultWithClassType = request.result.Replace("{\"results\":[", "{\"" + classType.ToLower() + "\":["); //replace the object key with the class key name. 
                 RootObject root = deserializeJson<RootObject>(resultWithClassType);
-                // A body that does not parse ends paging early and returns the entries gathered so
-                // far, with no error signal to the caller.
+                // A body that does not parse (an HTTP error's status and body, or a network
+                // error's message) fails the request with that text.
                 if (root == null)
-                    return allEntries;
+                    throw new WebException(request.result);
                 // Exactly one list property is filled per page, so appending every non-null list
                 // adds only that page's entries. The "paging" property is skipped for entries and
                 // used only to decide whether another page follows.

@@ -422,6 +422,10 @@ namespace DataLinkSharedClasses
             {
                 List<object> objects = new List<object>();
                 OneRosterDataObjects.RootObject JSON = deserializeJson<OneRosterDataObjects.RootObject>(result);
+                // Error text (an HTTP error's status and body, or a network error's message) is
+                // not JSON: the request fails with that text.
+                if (JSON == null)
+                    throw new WebException(result);
                 
                 PropertyInfo[] properties = JSON.GetType().GetProperties();
                 foreach(PropertyInfo property in properties)
