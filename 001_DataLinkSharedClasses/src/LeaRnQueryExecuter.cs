@@ -650,16 +650,15 @@ namespace DataLinkSharedClasses
                 case ("Courses"):
                     {
                         List<FlexCourse> myCourse = new List<FlexCourse>();
-                        String organizationid = "";
                         log.writeLog("Found "+courses.Count().ToString()+ " courses");
                         foreach (CourseClass course in courses)
                         {
                             FlexCourse myStuff = new FlexCourse();
+                            String organizationid = "";
                             if (course.courseId.Contains('_'))
                             {
                                 // The organization id is the second '_' segment of courseId, e.g.
-                                // "X_12_A" gives "12". This variable is declared outside the loop,
-                                // so a course without '_' inherits the previous course's value.
+                                // "X_12_A" gives "12". A course without '_' has a blank one.
                                 organizationid = course.courseId.Split('_')[1];
                             }
                             myStuff.organizationid = organizationid;
