@@ -3,10 +3,10 @@ namespace DataLinkSharedClasses
     public class LiveAssignments
     {
         //task base api id this data is coming from
-        private string organizationID { get; set; }
+        public string organizationID { get; set; }
         //id of the assignment being recored
-        private string assignmentID { get; set; }
+        public string assignmentID { get; set; }
         //id of the section the assignment was assigned in
-        private string sectionID { get; set; }
+        public string sectionID { get; set; }
     }
 }
