@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
-# Makes the local test CA and the TLS certificate with which the stand-in token servers answer for
-# auth.progressbook.com and api.ed-fi.org on 127.0.0.1:443 (VendorLinkServer, EdFiServer), and makes the
-# system and Mono trust the CA. Nothing here is a real certificate of those hosts. Idempotent; run as root.
+# Makes the local test CA and the TLS certificate with which the stand-in servers answer for
+# auth.progressbook.com, api.ed-fi.org and dl.datalink-updates.example on 127.0.0.1:443 (VendorLinkServer,
+# EdFiServer, UpdateFeed), and makes the system and Mono trust the CA. Nothing here is a real certificate of
+# those hosts. Idempotent; run as root.
 set -euo pipefail
 
 dir=/etc/ssl/datalink-test-ca
@@ -19,9 +20,10 @@ if [ ! -f ca.key ] || ! openssl x509 -in ca.crt -noout -checkend 86400 >/dev/nul
 fi
 
 if [ ! -f server.crt ] || ! openssl verify -CAfile ca.crt server.crt >/dev/null 2>&1 \
-   || ! openssl x509 -in server.crt -noout -checkend 86400 >/dev/null 2>&1; then
+   || ! openssl x509 -in server.crt -noout -checkend 86400 >/dev/null 2>&1 \
+   || ! grep -q dl.datalink-updates.example server.ext 2>/dev/null; then
   openssl req -newkey rsa:2048 -nodes -subj "/CN=auth.progressbook.com" -keyout server.key -out server.csr 2>/dev/null
-  printf 'subjectAltName=DNS:auth.progressbook.com,DNS:api.ed-fi.org\nextendedKeyUsage=serverAuth\n' > server.ext
+  printf 'subjectAltName=DNS:auth.progressbook.com,DNS:api.ed-fi.org,DNS:dl.datalink-updates.example\nextendedKeyUsage=serverAuth\n' > server.ext
   openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 825 -extfile server.ext \
     -out server.crt 2>/dev/null
 fi

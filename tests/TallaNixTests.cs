@@ -154,11 +154,12 @@ namespace DataLink.Tests
         [Fact]
         public void UpdateCheck_IsTrueOnlyForANewerVersionInTheFeed()
         {
-            // dl.datalink-updates.example is pointed at 127.0.0.1 by /etc/hosts (.ci/run)
+            // dl.datalink-updates.example is pointed at 127.0.0.1 by /etc/hosts (.ci/run); the feed answers over TLS
+            // with the test CA's certificate (stubs/make-test-ca.sh)
             var feed = Path.Combine(dir, "DataLinkVersion.xml");
             Func<string, string> version = v => "<DataLink><version>" + v + "</version><url>http://dl.datalink-updates.example/DataLinkSetup.exe</url></DataLink>";
             File.WriteAllText(feed, version("2.1.0.0"));
-            using (UpdateFeed.Start(80, new[] { feed }))
+            using (UpdateFeed.Start(443, new[] { feed }))
             {
                 Assert.True(new UpdateChecker().CheckForNewVersion("2.0.5.0"));
                 File.WriteAllText(feed, version("1.9.0.0"));

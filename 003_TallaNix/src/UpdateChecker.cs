@@ -12,7 +12,7 @@ namespace TallaNix
         private XmlTextReader reader;
         public UpdateChecker()
         {
-            XMLurl = "http://dl.datalink-updates.example/DataLinkVersion.xml";
+            XMLurl = "https://dl.datalink-updates.example/DataLinkVersion.xml";
         }
         public bool CheckForNewVersion(string version)
         {
@@ -53,7 +53,11 @@ namespace TallaNix
             }
             catch (Exception)
             { 
-            };
+            }
+            finally
+            {
+                if (reader != null) reader.Close();
+            }
             
             if (currentVersion.CompareTo(newVersion) < 0)
                 return true;

@@ -1,7 +1,8 @@
-// Stands in for DataLink's update feed, http://dl.datalink-updates.example/DataLinkVersion.xml (TallaNix's
+// Stands in for DataLink's update feed, https://dl.datalink-updates.example/DataLinkVersion.xml (TallaNix's
 // UpdateChecker): it serves the <DataLink><version/><url/></DataLink> file it is given, read at each request.
-// The host name is pointed at 127.0.0.1 by an /etc/hosts entry; the checker asks port 80.
-// Start: mono StandIns.exe updates 80 <DataLinkVersion.xml>
+// The host name is pointed at 127.0.0.1 by an /etc/hosts entry; the checker asks port 443, over TLS with the
+// certificate of stubs/make-test-ca.sh.
+// Start: mono StandIns.exe updates 443 <DataLinkVersion.xml>
 using System.IO;
 using System.Net;
 
@@ -20,7 +21,7 @@ namespace StandIns
                     HttpServer.Reply(ctx, 200, File.ReadAllText(feedPath), "text/xml");
                 else
                     HttpServer.Reply(ctx, 404, "Not found", "text/plain");
-            }, "http", "http://" + Host + ":" + port + "/");
+            }, "https", "https://" + Host + ":" + port + "/");
         }
     }
 }
