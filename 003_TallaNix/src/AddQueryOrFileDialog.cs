@@ -473,7 +473,7 @@ namespace TallaNix
                     
                     dataLinkDataSet.CustomerQueryRow row;
                     // A selected row is edited in place. Since the bound list holds that same row,
-                    // no rebuild is needed.
+                    // no rebuild is needed; its item is reset below to show the new name.
                     if (customQueryListBox.SelectedItem != null)
                     {
                         row = (dataLinkDataSet.CustomerQueryRow)customQueryListBox.SelectedItem;
@@ -499,6 +499,8 @@ namespace TallaNix
                             customQueries.Add(custQuery);
                         }
                     }
+                    else
+                        customQueries.ResetItem(customQueries.IndexOf(row));
                     //reselect our added just to make sure it shows in the listbox
                     customQueryListBox.SelectedValue = row.customerQueryID;
                     customQueriesPanel.Enabled = true;
