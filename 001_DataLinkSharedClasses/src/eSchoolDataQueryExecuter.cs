@@ -2056,10 +2056,10 @@ namespace DataLinkSharedClasses
                 catch (WebException ex) {
                    response = (HttpWebResponse)ex.Response;
 
-                    // With no HTTP response, the result is only the exception message. It lacks
-                    // the "Error" marker unless the message itself contains it.
+                    // With no HTTP response (a timeout, a refused connection), the result is the
+                    // exception message behind the same "Error" marker.
                     if (response == null) {
-                        result = ex.Message;
+                        result = " Error getting the JSON: " + ex.Message;
                         return;
                     }
                     using (var streamReader = new StreamReader(
@@ -2164,10 +2164,9 @@ namespace DataLinkSharedClasses
 
                     foreach (APIRequest request in runningRequests) {
 
-                        // A response is accepted only when the body is longer than 100 characters
-                        // and the status text is exactly "OK". A successful but very short body is
-                        // never moved out of runningRequests, so the loop keeps waiting on it.
-                        if (request.result != "" && request.result.Length > 100 && request.statusCode == "OK") {
+                        // A response is accepted once sendRequest has set the status text, which it
+                        // does only on success and after the body, so a short body is accepted too.
+                        if (request.statusCode != null) {
                             responses.Add(new Tuple<string, string>(request.url, request.result));
                             wantRemove.Add(request);
                         }
