@@ -713,9 +713,9 @@ namespace DataLinkSharedClasses
                     foreach (Tuple<string, string> studentParentResult in allstudentparentsresults) {
                         RootObject studentparentResult = deserializeJson<RootObject>(studentParentResult.Item2);
 
+                        // A response without a contact list gives this student no contacts.
+                        allStudentContact = new List<StudentContact>();
                         if (studentparentResult.studentContacts != null) {
-                            // When this response has no contacts, the previous response's contact
-                            // list is still in allStudentContact and is processed again.
                             allStudentContact = studentparentResult.studentContacts;
                         }
                         foreach (StudentContact studentContact in allStudentContact) {
