@@ -1156,18 +1156,20 @@ namespace DataLinkSharedClasses
                         sectionObject.courseid = section.courseId.ToString();
                         
                         foreach(MeetingTime time in section.meetingTimes) {
+                            // Each meeting time is its own row, starting from the section's fields.
+                            sectionObject = new FlexObject.FlexSection { sectionid = sectionObject.sectionid, number = sectionObject.number, organizationid = sectionObject.organizationid, courseid = sectionObject.courseid, teacherinternalID = sectionObject.teacherinternalID };
                             // The key must be built exactly like the equivalency key above, as
                             // from-to-start-end. For example, "3-3-08:00-08:50" matches only when
                             // the times are identical strings.
                             string timeEquivKey = time.periodFrom.ToString() + "-" + time.periodTo.ToString() + "-" + time.startTime + "-" + time.endTime;
                             string  equivVal = null;
                             equivDictionary.TryGetValue(timeEquivKey, out equivVal);
-                            // The teacher is taken from the last meeting time that has one.
+                            // The teacher is this meeting time's, or an earlier one's when it has none.
                             if (time.teacher != null) { 
                                 sectionObject.teacherinternalID = time.teacher.personId.ToString();
                             }
 
-                            // The room is taken from the last meeting time processed.
+                            // The room is this meeting time's.
                             sectionObject.room = time.roomNumber;
 
                             //if there is an equivalency, why is time stated as well?
@@ -1181,7 +1183,7 @@ namespace DataLinkSharedClasses
                             else {
                                 sectionObject.period = time.periodTo.ToString() + ": " + time.bellScheduleDay.Replace(",", "");
                             }
-                            // The same section object is added once per meeting time.
+                            // One row is added per meeting time.
                             flexSections.Add(sectionObject);
                         }
                     }
