@@ -482,9 +482,10 @@ namespace DataLinkSharedClasses
                             endDate = parsedDate;
                     }
                 }
-                // A section with meeting times but no matching semester still gets an entry. Its
-                // null dates convert to DateTime.MinValue for both start and end.
-                sectionDates[section.id] = new Tuple<DateTime, DateTime>(Convert.ToDateTime(startDate), Convert.ToDateTime(endDate));
+                // A section with meeting times but no matching semester gets no entry either, so
+                // its enrollment dates are used.
+                if (startDate.HasValue)
+                    sectionDates[section.id] = new Tuple<DateTime, DateTime>(Convert.ToDateTime(startDate), Convert.ToDateTime(endDate));
             }
             return sectionDates;
         }
@@ -1292,7 +1293,7 @@ namespace DataLinkSharedClasses
 
                         // Section dates from getSectionDates take precedence. The enrollment's own
                         // dates are used only for sections that getSectionDates left out, which
-                        // are the sections with no meeting times.
+                        // are the sections with no meeting times or no matching semester.
                         if (thesedates != null) {
                             newSchedule.startDate = thesedates.Item1;
                         }
