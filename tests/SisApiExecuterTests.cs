@@ -120,7 +120,9 @@ namespace DataLink.Tests
         [InlineData("eSchoolData", "{\"studentid\":\"1001\",\"sectionid\":\"12\",\"type\":\"Assignments\"}",
             "[[[\"assignmentid\",\"description\",\"type\",\"sectionid\",\"assignedDate\",\"dueDate\",\"possible\",\"points\",\"studentinternalID\",\"grade\",\"weight\"]]," +
             "[[\"1201\",\"Fractions worksheet\",\"Homework\",\"12\",\"2024-09-03T00:00:00\",\"2024-09-10T00:00:00\",\"10\",\"8.5\",\"5\",\"B\",\"0.25\"]," +
-            "[\"1202\",\"Unit test\",\"Tests\",\"12\",\"2024-09-13T00:00:00\",\"2024-09-20T00:00:00\",\"50\",\"38\",\"5\",\"C\",\"0.75\"]]]")]
+            "[\"1202\",\"Unit test\",\"Tests\",\"12\",\"2024-09-13T00:00:00\",\"2024-09-20T00:00:00\",\"50\",\"38\",\"5\",\"C\",\"0.75\"]," +
+            "[\"1203\",\"Extra credit\",null,\"12\",\"2024-09-23T00:00:00\",\"2024-09-30T00:00:00\",\"5\",\"\",\"0\",null,null]]]")]
+        [InlineData("eSchoolData", "{\"studentid\":\"1009\",\"type\":\"Grades\"}", "[[[\"overallGrade\",\"percent\",\"sectionid\",\"termName\"]],[]]")]
         public void LiveQuery_AnswersTheHeaderListThenTheRows(string dbType, string query, string expected)
         {
             var executer = Executer(dbType, "s3cret", out HttpServer server);

@@ -168,10 +168,9 @@ namespace DataLinkSharedClasses
             Dictionary<string, Student> students = GetStudents();
             Student student = new Student();
             // The student is looked up by idNumber, the student number, not the internal id. An
-            // unknown number leaves student null, and the next line then throws
-            // NullReferenceException.
+            // unknown number leaves student null, and no grade row then matches.
             students.TryGetValue(studentid, out student);
-            string eSchoolId = student.id.ToString();
+            string eSchoolId = student?.id.ToString();
 
             List<object[]> results = new List<object[]>();
             // Any type other than "Grades" or "Assignments" returns an empty list, not even a
@@ -184,9 +183,9 @@ namespace DataLinkSharedClasses
                     List<MarkingPeriod> allMarkingPeriods = markingPeriods.Cast<MarkingPeriod>().ToList();
                     var semesters = requestAll(url + "/v1/semesters", 500000);
                     List<Semester> allSemesters = semesters.Cast<Semester>().ToList();
-                    // From here on, studentid holds the internal id, so the comparison below is
-                    // against mpm.studentId.
-                    studentid = student.id.ToString();
+                    // From here on, studentid holds the internal id (null for an unknown
+                    // student), so the comparison below is against mpm.studentId.
+                    studentid = student?.id.ToString();
                     // The first row is always the column header. Data rows follow in the same
                     // column order.
                     results.Add(new object[] { "overallGrade", "percent", "sectionid", "termName" });
