@@ -279,8 +279,9 @@ namespace DataLinkSharedClasses
                         AssignmentMark assignmentMarkScore = new AssignmentMark();
                         if (allMarksDictionary.ContainsKey(assignment.id.ToString()))
                             allMarksDictionary.TryGetValue(assignment.id.ToString(), out assignmentMarkScore);
-                        results.Add(new object[] { assignment.id.ToString(), assignment.name, assignCategory.name,
-                            sectionid, assignment.publishedDate, assignment.dueDate, assignment.maxPoints.ToString().ToString(), assignmentMarkScore.score.ToString(), assignmentMarkScore.studentId.ToString(), assignmentMarkScore.alpha, assignCategory.weight.ToString()});
+                        // An assignment in a category not in the list has no type and no weight.
+                        results.Add(new object[] { assignment.id.ToString(), assignment.name, assignCategory?.name,
+                            sectionid, assignment.publishedDate, assignment.dueDate, assignment.maxPoints.ToString().ToString(), assignmentMarkScore.score.ToString(), assignmentMarkScore.studentId.ToString(), assignmentMarkScore.alpha, assignCategory?.weight.ToString()});
                     }
                     
                     break;
@@ -369,10 +370,10 @@ namespace DataLinkSharedClasses
                     newFlexAssign.assignmentid = assign.id.ToString();
                     newFlexAssign.description = assign.name;
                     newFlexAssign.possible = assign.maxPoints.ToString();
-                    // An assignment whose category is unknown leaves category null and throws
-                    // here.
-                    newFlexAssign.weight = category.weight.ToString();
-                    newFlexAssign.type = category.name;
+                    // An assignment whose category is unknown leaves category null, and so no
+                    // weight and no type.
+                    newFlexAssign.weight = category?.weight.ToString();
+                    newFlexAssign.type = category?.name;
                     DateTime dueDate;
                     DateTime publishedDate;
                     // Unparsable dates stay DateTime.MinValue.
@@ -1860,8 +1861,8 @@ namespace DataLinkSharedClasses
                         }
                         //returns student id # for flex bus routes
                         newFlexBusRoute.studentid = stuB.student.idNumber;
-                        ////returns bus route for flex bus routes
-                        newFlexBusRoute.busid = newBusRoutes.route;
+                        ////returns bus route for flex bus routes (none when the route is not in the route list)
+                        newFlexBusRoute.busid = newBusRoutes?.route;
                         //gets stop type
                         newFlexBusRoute.routeDescription = stuB.busStop.name;
 
