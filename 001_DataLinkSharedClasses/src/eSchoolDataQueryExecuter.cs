@@ -1019,8 +1019,8 @@ namespace DataLinkSharedClasses
                             //building the staff object with IDs and encoded in personID fields
                             Address address = null;
                             string userWebLoginID = null;
-                            // The address is looked up by peopleId, not by a mailing-address id.
-                            addressMapping.TryGetValue(staff.peopleId, out address);
+                            // The address is looked up by the id of the person's mailing address, as the map is keyed.
+                            addressMapping.TryGetValue((staff.people.mailingAddress as Newtonsoft.Json.Linq.JObject)?.Value<int?>("id") ?? 0, out address);
                             staffUserMapping.TryGetValue(staff.peopleId, out userWebLoginID);
 
                             newStaff.organizationid = staff.schoolId.ToString();
@@ -1035,9 +1035,9 @@ namespace DataLinkSharedClasses
                             }
                             newStaff.teacherinternalID = staff.peopleId.ToString();
                             newStaff.extras["stateID"] = staff.stateId;
-                            // extras is replaced here, so the stateID set on the previous line is
-                            // not kept.
-                            newStaff.extras = new Dictionary<string, string>();
+                            // extras is replaced here by a copy, so the stateID set on the previous
+                            // line is kept.
+                            newStaff.extras = new Dictionary<string, string>(newStaff.extras);
                             newStaff.extras.Add("localID", staff.localId.ToString());
                             
                             //FLex Staff object init'd here with values from staff object
@@ -2046,11 +2046,10 @@ namespace DataLinkSharedClasses
                 try {
                     response = (HttpWebResponse)request.GetResponse();
 
-                    // The body is decoded as ASCII, so any non-ASCII character in names or
-                    // addresses comes out as '?'.
+                    // The body is decoded as UTF-8, as the API sends it.
                     using (var streamReader = new StreamReader(
                         response.GetResponseStream(),
-                        Encoding.ASCII))
+                        Encoding.UTF8))
                     {
                         result = streamReader.ReadToEnd();
                         statusCode = response.StatusDescription;
@@ -2067,7 +2066,7 @@ namespace DataLinkSharedClasses
                     }
                     using (var streamReader = new StreamReader(
                         response.GetResponseStream(),
-                        Encoding.ASCII))
+                        Encoding.UTF8))
                     {
                         // The "Error" prefix here is what ThreadedSender looks for to treat the
                         // request as failed.
