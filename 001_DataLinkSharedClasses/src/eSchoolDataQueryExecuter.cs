@@ -1156,7 +1156,8 @@ namespace DataLinkSharedClasses
                         sectionObject.organizationid = section.schoolId.ToString();
                         sectionObject.courseid = section.courseId.ToString();
                         
-                        foreach(MeetingTime time in section.meetingTimes) {
+                        // A section without meeting times has no row to write.
+                        foreach(MeetingTime time in section.meetingTimes ?? new List<MeetingTime>()) {
                             // Each meeting time is its own row, starting from the section's fields.
                             sectionObject = new FlexObject.FlexSection { sectionid = sectionObject.sectionid, number = sectionObject.number, organizationid = sectionObject.organizationid, courseid = sectionObject.courseid, teacherinternalID = sectionObject.teacherinternalID };
                             // The key must be built exactly like the equivalency key above, as
