@@ -168,10 +168,9 @@ namespace DataLinkSharedClasses
             Dictionary<string, Student> students = GetStudents();
             Student student = new Student();
             // The student is looked up by idNumber, the student number, not the internal id. An
-            // unknown number leaves student null, and the next line then throws
-            // NullReferenceException.
+            // unknown number leaves student null, and no grade row then matches.
             students.TryGetValue(studentid, out student);
-            string eSchoolId = student.id.ToString();
+            string eSchoolId = student?.id.ToString();
 
             List<object[]> results = new List<object[]>();
             // Any type other than "Grades" or "Assignments" returns an empty list, not even a
@@ -184,9 +183,9 @@ namespace DataLinkSharedClasses
                     List<MarkingPeriod> allMarkingPeriods = markingPeriods.Cast<MarkingPeriod>().ToList();
                     var semesters = requestAll(url + "/v1/semesters", 500000);
                     List<Semester> allSemesters = semesters.Cast<Semester>().ToList();
-                    // From here on, studentid holds the internal id, so the comparison below is
-                    // against mpm.studentId.
-                    studentid = student.id.ToString();
+                    // From here on, studentid holds the internal id (null for an unknown
+                    // student), so the comparison below is against mpm.studentId.
+                    studentid = student?.id.ToString();
                     // The first row is always the column header. Data rows follow in the same
                     // column order.
                     results.Add(new object[] { "overallGrade", "percent", "sectionid", "termName" });
@@ -280,8 +279,9 @@ namespace DataLinkSharedClasses
                         AssignmentMark assignmentMarkScore = new AssignmentMark();
                         if (allMarksDictionary.ContainsKey(assignment.id.ToString()))
                             allMarksDictionary.TryGetValue(assignment.id.ToString(), out assignmentMarkScore);
-                        results.Add(new object[] { assignment.id.ToString(), assignment.name, assignCategory.name,
-                            sectionid, assignment.publishedDate, assignment.dueDate, assignment.maxPoints.ToString().ToString(), assignmentMarkScore.score.ToString(), assignmentMarkScore.studentId.ToString(), assignmentMarkScore.alpha, assignCategory.weight.ToString()});
+                        // An assignment in a category not in the list has no type and no weight.
+                        results.Add(new object[] { assignment.id.ToString(), assignment.name, assignCategory?.name,
+                            sectionid, assignment.publishedDate, assignment.dueDate, assignment.maxPoints.ToString().ToString(), assignmentMarkScore.score.ToString(), assignmentMarkScore.studentId.ToString(), assignmentMarkScore.alpha, assignCategory?.weight.ToString()});
                     }
                     
                     break;
@@ -370,10 +370,10 @@ namespace DataLinkSharedClasses
                     newFlexAssign.assignmentid = assign.id.ToString();
                     newFlexAssign.description = assign.name;
                     newFlexAssign.possible = assign.maxPoints.ToString();
-                    // An assignment whose category is unknown leaves category null and throws
-                    // here.
-                    newFlexAssign.weight = category.weight.ToString();
-                    newFlexAssign.type = category.name;
+                    // An assignment whose category is unknown leaves category null, and so no
+                    // weight and no type.
+                    newFlexAssign.weight = category?.weight.ToString();
+                    newFlexAssign.type = category?.name;
                     DateTime dueDate;
                     DateTime publishedDate;
                     // Unparsable dates stay DateTime.MinValue.
@@ -482,9 +482,10 @@ namespace DataLinkSharedClasses
                             endDate = parsedDate;
                     }
                 }
-                // A section with meeting times but no matching semester still gets an entry. Its
-                // null dates convert to DateTime.MinValue for both start and end.
-                sectionDates[section.id] = new Tuple<DateTime, DateTime>(Convert.ToDateTime(startDate), Convert.ToDateTime(endDate));
+                // A section with meeting times but no matching semester gets no entry either, so
+                // its enrollment dates are used.
+                if (startDate.HasValue)
+                    sectionDates[section.id] = new Tuple<DateTime, DateTime>(Convert.ToDateTime(startDate), Convert.ToDateTime(endDate));
             }
             return sectionDates;
         }
@@ -713,9 +714,9 @@ namespace DataLinkSharedClasses
                     foreach (Tuple<string, string> studentParentResult in allstudentparentsresults) {
                         RootObject studentparentResult = deserializeJson<RootObject>(studentParentResult.Item2);
 
+                        // A response without a contact list gives this student no contacts.
+                        allStudentContact = new List<StudentContact>();
                         if (studentparentResult.studentContacts != null) {
-                            // When this response has no contacts, the previous response's contact
-                            // list is still in allStudentContact and is processed again.
                             allStudentContact = studentparentResult.studentContacts;
                         }
                         foreach (StudentContact studentContact in allStudentContact) {
@@ -1018,8 +1019,8 @@ namespace DataLinkSharedClasses
                             //building the staff object with IDs and encoded in personID fields
                             Address address = null;
                             string userWebLoginID = null;
-                            // The address is looked up by peopleId, not by a mailing-address id.
-                            addressMapping.TryGetValue(staff.peopleId, out address);
+                            // The address is looked up by the id of the person's mailing address, as the map is keyed.
+                            addressMapping.TryGetValue((staff.people.mailingAddress as Newtonsoft.Json.Linq.JObject)?.Value<int?>("id") ?? 0, out address);
                             staffUserMapping.TryGetValue(staff.peopleId, out userWebLoginID);
 
                             newStaff.organizationid = staff.schoolId.ToString();
@@ -1034,9 +1035,9 @@ namespace DataLinkSharedClasses
                             }
                             newStaff.teacherinternalID = staff.peopleId.ToString();
                             newStaff.extras["stateID"] = staff.stateId;
-                            // extras is replaced here, so the stateID set on the previous line is
-                            // not kept.
-                            newStaff.extras = new Dictionary<string, string>();
+                            // extras is replaced here by a copy, so the stateID set on the previous
+                            // line is kept.
+                            newStaff.extras = new Dictionary<string, string>(newStaff.extras);
                             newStaff.extras.Add("localID", staff.localId.ToString());
                             
                             //FLex Staff object init'd here with values from staff object
@@ -1155,19 +1156,22 @@ namespace DataLinkSharedClasses
                         sectionObject.organizationid = section.schoolId.ToString();
                         sectionObject.courseid = section.courseId.ToString();
                         
-                        foreach(MeetingTime time in section.meetingTimes) {
+                        // A section without meeting times has no row to write.
+                        foreach(MeetingTime time in section.meetingTimes ?? new List<MeetingTime>()) {
+                            // Each meeting time is its own row, starting from the section's fields.
+                            sectionObject = new FlexObject.FlexSection { sectionid = sectionObject.sectionid, number = sectionObject.number, organizationid = sectionObject.organizationid, courseid = sectionObject.courseid, teacherinternalID = sectionObject.teacherinternalID };
                             // The key must be built exactly like the equivalency key above, as
                             // from-to-start-end. For example, "3-3-08:00-08:50" matches only when
                             // the times are identical strings.
                             string timeEquivKey = time.periodFrom.ToString() + "-" + time.periodTo.ToString() + "-" + time.startTime + "-" + time.endTime;
                             string  equivVal = null;
                             equivDictionary.TryGetValue(timeEquivKey, out equivVal);
-                            // The teacher is taken from the last meeting time that has one.
+                            // The teacher is this meeting time's, or an earlier one's when it has none.
                             if (time.teacher != null) { 
                                 sectionObject.teacherinternalID = time.teacher.personId.ToString();
                             }
 
-                            // The room is taken from the last meeting time processed.
+                            // The room is this meeting time's.
                             sectionObject.room = time.roomNumber;
 
                             //if there is an equivalency, why is time stated as well?
@@ -1181,7 +1185,7 @@ namespace DataLinkSharedClasses
                             else {
                                 sectionObject.period = time.periodTo.ToString() + ": " + time.bellScheduleDay.Replace(",", "");
                             }
-                            // The same section object is added once per meeting time.
+                            // One row is added per meeting time.
                             flexSections.Add(sectionObject);
                         }
                     }
@@ -1290,7 +1294,7 @@ namespace DataLinkSharedClasses
 
                         // Section dates from getSectionDates take precedence. The enrollment's own
                         // dates are used only for sections that getSectionDates left out, which
-                        // are the sections with no meeting times.
+                        // are the sections with no meeting times or no matching semester.
                         if (thesedates != null) {
                             newSchedule.startDate = thesedates.Item1;
                         }
@@ -1858,8 +1862,8 @@ namespace DataLinkSharedClasses
                         }
                         //returns student id # for flex bus routes
                         newFlexBusRoute.studentid = stuB.student.idNumber;
-                        ////returns bus route for flex bus routes
-                        newFlexBusRoute.busid = newBusRoutes.route;
+                        ////returns bus route for flex bus routes (none when the route is not in the route list)
+                        newFlexBusRoute.busid = newBusRoutes?.route;
                         //gets stop type
                         newFlexBusRoute.routeDescription = stuB.busStop.name;
 
@@ -2043,11 +2047,10 @@ namespace DataLinkSharedClasses
                 try {
                     response = (HttpWebResponse)request.GetResponse();
 
-                    // The body is decoded as ASCII, so any non-ASCII character in names or
-                    // addresses comes out as '?'.
+                    // The body is decoded as UTF-8, as the API sends it.
                     using (var streamReader = new StreamReader(
                         response.GetResponseStream(),
-                        Encoding.ASCII))
+                        Encoding.UTF8))
                     {
                         result = streamReader.ReadToEnd();
                         statusCode = response.StatusDescription;
@@ -2056,15 +2059,15 @@ namespace DataLinkSharedClasses
                 catch (WebException ex) {
                    response = (HttpWebResponse)ex.Response;
 
-                    // With no HTTP response, the result is only the exception message. It lacks
-                    // the "Error" marker unless the message itself contains it.
+                    // With no HTTP response (a timeout, a refused connection), the result is the
+                    // exception message behind the same "Error" marker.
                     if (response == null) {
-                        result = ex.Message;
+                        result = " Error getting the JSON: " + ex.Message;
                         return;
                     }
                     using (var streamReader = new StreamReader(
                         response.GetResponseStream(),
-                        Encoding.ASCII))
+                        Encoding.UTF8))
                     {
                         // The "Error" prefix here is what ThreadedSender looks for to treat the
                         // request as failed.
@@ -2164,10 +2167,9 @@ namespace DataLinkSharedClasses
 
                     foreach (APIRequest request in runningRequests) {
 
-                        // A response is accepted only when the body is longer than 100 characters
-                        // and the status text is exactly "OK". A successful but very short body is
-                        // never moved out of runningRequests, so the loop keeps waiting on it.
-                        if (request.result != "" && request.result.Length > 100 && request.statusCode == "OK") {
+                        // A response is accepted once sendRequest has set the status text, which it
+                        // does only on success and after the body, so a short body is accepted too.
+                        if (request.statusCode != null) {
                             responses.Add(new Tuple<string, string>(request.url, request.result));
                             wantRemove.Add(request);
                         }
