@@ -75,10 +75,10 @@ namespace DataLink.Tests
             // keyword, data rows, header, first row
             var expected = new[]
             {
-                new object[] { "organization", 2, "organizationid,organizationinternalID,name,type,address1,address2,city,state,zip,phoneNumber",
+                new object[] { "organization", 3, "organizationid,organizationinternalID,name,type,address1,address2,city,state,zip,phoneNumber",
                     "011111,S1REF,Glenvale Elementary,ELEMENTARY,10 Oak St,,Glenvale,OH,43001," },
                 new object[] { "student", 1, "organizationid,organizationinternalID,studentid,studentinternalID,webLoginID,firstName,lastName,middleName,gender,birthDate,gradeLevel,gradYear,preferredLanguage1ID,address1,address2,city,state,zip,phoneNumbers,emailAddresses,extras",
-                    "011111,,100234,5a1c0b6e9d2f4c3b8a7e6d5c4b3a2910,,Ava,Lind,Q,F," + Convert.ToString(new DateTime(2015, 4, 9)) + ",03,2033,eng,12 Elm St,,Glenvale,OH,43001,"
+                    "011111,,100234,5a1c0b6e9d2f4c3b8a7e6d5c4b3a2910,,Ava,Lind,Inés,F," + Convert.ToString(new DateTime(2015, 4, 9)) + ",03,2033,eng,12 Elm St,,Glenvale,OH,43001,"
                     + "\"{\"\"mobile\"\":[\"\"555-0102\"\"],\"\"primary\"\":[\"\"555-0101\"\"],\"\"sms\"\":[\"\"555-0102\"\"]}\",\"{\"\"primary\"\":[\"\"ava@example.org\"\"]}\",\"{\"\"statusCode\"\":\"\"A\"\"}\"" },
                 new object[] { "parent", 1, "organizationid,studentid,parentid,lastName,firstName,preferredLanguage1ID,address1,city,state,zip,emailAddress,primaryphoneNumber,alternatephoneNumber,mobilephoneNumber,smsNumber,workphoneNumber",
                     "022222,5a1c0b6e9d2f4c3b8a7e6d5c4b3a2910,P1,Lind,Noah,eng,12 Elm St,Glenvale,OH,43001,noah@example.org,555-0201,,555-0202,," },
@@ -89,12 +89,12 @@ namespace DataLink.Tests
                 new object[] { "course", 2, "organizationid,organizationinternalID,courseid,name,description,credits,extras",
                     "011111,S1REF,MATH3,Math 3,Third grade math,1,{}" },
                 new object[] { "schedule", 1, "organizationid,organizationinternalID,studentinternalID,sectionid,sectioninternalID,startDate,endDate",
-                    "GES,A,5a1c0b6e9d2f4c3b8a7e6d5c4b3a2910,7001,,," },
-                new object[] { "attendancecodes", 2, "organizationid,category,description", "011111,AC1_UA,Unexcused absence" },
+                    "GES,1,5a1c0b6e9d2f4c3b8a7e6d5c4b3a2910,7001,,," },
+                new object[] { "attendancecodes", 3, "organizationid,category,description", "011111,AC1_UA,Unexcused absence" },
                 new object[] { "dailyattendance", 1, "organizationid,studentid,studentinternalID,sectionid,date,category,description,extras",
                     "011111,,5a1c0b6e9d2f4c3b8a7e6d5c4b3a2910,," + today + ",UA,Unexcused absence,\"{\"\"schoolYear\"\":\"\"" + SchoolYear + "\"\",\"\"ReasonID\"\":\"\"Illness\"\"}\"" },
-                new object[] { "periodattendance", 1, "organizationid,studentid,studentinternalID,sectionid,date,category,description,extras",
-                    "011111,,5a1c0b6e9d2f4c3b8a7e6d5c4b3a2910,," + today + ",T,Tardy,\"{\"\"schoolYear\"\":\"\"S1REF\"\",\"\"ReasonID\"\":\"\"Illness\"\"}\"" },
+                new object[] { "periodattendance", 2, "organizationid,studentid,studentinternalID,sectionid,date,category,description,extras",
+                    "011111,,5a1c0b6e9d2f4c3b8a7e6d5c4b3a2910,," + today + ",T,Tardy,\"{\"\"schoolYear\"\":\"\"" + SchoolYear + "\"\",\"\"ReasonID\"\":\"\"Illness\"\"}\"" },
             };
 
             // One executer runs all of a data set's queries, as the service does.

@@ -1648,9 +1648,11 @@ namespace DataLinkSharedClasses
                         result = this.requestAll(url + "/SisService/StudentPersonal?schoolInfoRefId=" + kvp.Key, 500000, false);
                         List<VendorLinkObjects.StudentPersonal> subStudents = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentPersonal>>(result).result;
 
-                        // Unlike the enrollment loop, a null result here is passed straight to
-                        // AddRange.
-                        fullStudents.AddRange(subStudents);
+                        // As in the enrollment loop, a school that returns no result list is skipped.
+                        if (subStudents != null)
+                        {
+                            fullStudents.AddRange(subStudents);
+                        }
                     }
 
                     Dictionary<string, string> langDict = new Dictionary<string, string>();

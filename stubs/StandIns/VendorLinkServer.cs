@@ -6,7 +6,8 @@
 // (header Ocp-Apim-Subscription-Key) and a bearer token from the token endpoint, and is answered as
 // {"count":n,"result":[...]} from the data folder: sisservice/<resource>.json and gbservice/<resource>.json
 // (names in lower case), each a JSON array of all records. Query parameters filter the records (below);
-// a record without the parameter's field is not filtered by it.
+// a record without the parameter's field is not filtered by it. A request that matches no record is answered
+// with no result list: {"count":0,"result":null}.
 // vendorlink and edfi share 127.0.0.1:443 when started in one process (as the tests do); as two processes,
 // only one of them can hold it.
 using System;
@@ -103,7 +104,7 @@ namespace StandIns
                     }).ToList();
                 }
                 var result = new JArray(records);
-                HttpServer.Reply(ctx, 200, new JObject { ["count"] = result.Count, ["result"] = result }.ToString(Formatting.None));
+                HttpServer.Reply(ctx, 200, new JObject { ["count"] = result.Count, ["result"] = result.Count == 0 ? JValue.CreateNull() : result }.ToString(Formatting.None));
             }, "http", "https://" + tokenHost + ":443/");
         }
 
