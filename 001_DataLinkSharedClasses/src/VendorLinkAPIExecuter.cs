@@ -1685,9 +1685,13 @@ namespace DataLinkSharedClasses
                             result = this.requestAll(url + "/SisService/StudentSnapshot_v2?studentId=" + student.RefId, 500000, false);
                         }
 
-                        List<VendorLinkObjects.Snapshot> stuSnaps = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Snapshot>>(result).result;
+                        // A failed request or one with no result list adds no snapshot for this student.
+                        List<VendorLinkObjects.Snapshot> stuSnaps = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Snapshot>>(result)?.result;
 
-                        snapList.AddRange(stuSnaps);
+                        if (stuSnaps != null)
+                        {
+                            snapList.AddRange(stuSnaps);
+                        }
 
                     }
 
