@@ -82,9 +82,8 @@ namespace DataLinkSharedClasses
                 try
                 {
                     response = (HttpWebResponse)this.request.GetResponse();
-                    // The body is decoded as ASCII, so any byte outside that range comes through
-                    // as a replacement character.
-                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.ASCII))
+                    // The body is UTF-8 JSON.
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         this.result = reader.ReadToEnd();
                     }
@@ -102,7 +101,7 @@ namespace DataLinkSharedClasses
                         return;
                     }
 
-                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.ASCII))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         this.result = " Error getting the JSON: Status:" + response.StatusCode + " Body:" + reader.ReadToEnd();
                     }
