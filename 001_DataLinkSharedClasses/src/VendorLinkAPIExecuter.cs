@@ -1983,6 +1983,11 @@ namespace DataLinkSharedClasses
                     {
                         result = this.requestAll(url + "/SisService/Staff?leaOrSchoolInfoRefId=" + kvp.Key, 500000, false);
                         List<VendorLinkObjects.Staff> staff = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Staff>>(result).result;
+                        if (staff == null)
+                        {
+                            continue;
+                        }
+
                         foreach (VendorLinkObjects.Staff st in staff)
                         {
                             staffDict[st.RefId] = new Tuple<VendorLinkObjects.Staff, string>(st, kvp.Key);
