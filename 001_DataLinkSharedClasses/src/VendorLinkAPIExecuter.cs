@@ -2203,7 +2203,7 @@ namespace DataLinkSharedClasses
                             flexSchedule.organizationid = currentSchool.SchoolShortName;
                             flexSchedule.sectionid = enroll.ClassID.ToString();
                             flexSchedule.studentinternalID = stuID;
-                            flexSchedule.organizationinternalID = stu.EnrollmentStatusCd;
+                            flexSchedule.organizationinternalID = enroll.SchoolID.ToString();
                             // Students with Active of 0 are built but not added.
                             if (stu.Active != 0)
                             {
