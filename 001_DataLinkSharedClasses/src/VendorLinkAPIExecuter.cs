@@ -2221,7 +2221,7 @@ namespace DataLinkSharedClasses
                     Dictionary<string, VendorLinkObjects.AttendanceCodes> absenceDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
 
                     foreach (string key in orgDict.Keys)
-                        this.sender.urlsToSend.Enqueue(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key + "&schoolYear=" + 2012);
+                        this.sender.urlsToSend.Enqueue(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key + "&schoolYear=" + targetYear);
 
                     foreach (VendorLinkObjects.AttendanceCodes ac in this.getResultsFromJson<VendorLinkObjects.AttendanceCodes>(this.sender.sendQueue()))
                     {
