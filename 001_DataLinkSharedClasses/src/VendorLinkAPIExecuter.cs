@@ -194,9 +194,7 @@ namespace DataLinkSharedClasses
 
                     foreach (VendorLinkAPIExecuter.APIRequest req in requestsToFinish)
                     {
-                        // A body containing "timeout" is not collected, so that request stays in
-                        // the in-flight list.
-                        if (req.result != string.Empty && !req.result.Contains("timeout"))
+                        if (req.result != string.Empty)
                         {
                             this.responses.Add(req.result);
                             removeRequests.Add(req);
