@@ -2440,7 +2440,7 @@ namespace DataLinkSharedClasses
                         string attReason = attend.AbsenceReasonRefId;
 
                         VendorLinkObjects.AttendanceReasons reason;
-                        if (reasonDict.ContainsKey(attend.AbsenceReasonRefId))
+                        if (attend.AbsenceReasonRefId != null && reasonDict.ContainsKey(attend.AbsenceReasonRefId))
                         {
                             reasonDict.TryGetValue(attend.AbsenceReasonRefId, out reason);
                             attReason = reason.Description;
