@@ -2424,7 +2424,7 @@ namespace DataLinkSharedClasses
                         DateTime dt;
                         DateTime.TryParse(attend.Date, out dt);
                         flexAttendance.date = dt;
-                        if (attend.AttendanceCode.ToString() == null)
+                        if (attend.AttendanceCode == null)
                         {
                             continue;
                         }
