@@ -2454,7 +2454,7 @@ namespace DataLinkSharedClasses
                         else
                             flexAttendance.category = attend.AttendanceCode.ToString();
                         flexAttendance.extras = new Dictionary<string, string>();
-                        flexAttendance.extras.Add("schoolYear", attend.SchoolInfoRefId);
+                        flexAttendance.extras.Add("schoolYear", targetYear.ToString());
                         flexAttendance.extras.Add("ReasonID", attReason);
                         flexAttendanceList.Add(flexAttendance);
                         code = null;
