@@ -1399,10 +1399,12 @@ namespace DataLinkSharedClasses
             this.districtId = district;
 
             string response = OAuth.getVendorLinkToken("https://auth.progressbook.com/auth/connect/token", client_id, client_secret, "grant_type=client_credentials&scope=vendorlink");
-            // Unlike GetNewToken, this path does not check for the error text before deserializing
-            // the token response.
-            Dictionary<string, string> values = JsonConvert.DeserializeObject<Dictionary<string, string>>(response);
-            values.TryGetValue("access_token", out this.token);
+            // As in GetNewToken, the error text is not deserialized and the token stays null.
+            if (response.ToLower() != "error getting the json")
+            {
+                Dictionary<string, string> values = JsonConvert.DeserializeObject<Dictionary<string, string>>(response);
+                values.TryGetValue("access_token", out this.token);
+            }
 
             // The sender and newToken receive the raw token before the null placeholder below is
             // applied, so they can hold null.
