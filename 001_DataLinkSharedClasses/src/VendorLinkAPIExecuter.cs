@@ -44,8 +44,8 @@ namespace DataLinkSharedClasses
         }
 
         /// <summary>
-        /// One GET request. An empty result means the request has not finished yet; any non-empty
-        /// result, including error text, means it has.
+        /// One GET request. A null result means the request has not finished yet; any result,
+        /// including an empty body or error text, means it has.
         /// </summary>
         private class APIRequest
         {
@@ -66,9 +66,9 @@ namespace DataLinkSharedClasses
                 this.request.Headers.Add("Ocp-Apim-Subscription-Key", "YOUR_SUBSCRIPTION_KEY");
                 // Each request opens its own connection instead of reusing a pooled one.
                 this.request.KeepAlive = false;
-                // The empty string is the "pending" marker that sendQueue polls for, so it must be
+                // Null is the "pending" marker that sendQueue polls for, so it must be
                 // set before the thread starts.
-                this.result = string.Empty;
+                this.result = null;
             }
 
             /// <summary>
@@ -92,7 +92,7 @@ namespace DataLinkSharedClasses
                 {
                     // With an HTTP status the server's body is kept in the error text. Without a
                     // response, such as a DNS or connect failure, only the exception message is
-                    // kept. Either way the result is non-empty, so the request counts as finished.
+                    // kept. Either way the result is set, so the request counts as finished.
                     response = (HttpWebResponse)ex.Response;
                     if (response == null)
                     {
@@ -194,7 +194,7 @@ namespace DataLinkSharedClasses
 
                     foreach (VendorLinkAPIExecuter.APIRequest req in requestsToFinish)
                     {
-                        if (req.result != string.Empty)
+                        if (req.result != null)
                         {
                             this.responses.Add(req.result);
                             removeRequests.Add(req);
