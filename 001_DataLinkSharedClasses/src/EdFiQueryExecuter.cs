@@ -31,7 +31,7 @@ namespace DataLinkSharedClasses
                 // Each request uses its own connection rather than reusing one across the many
                 // parallel threads.
                 request.KeepAlive = false;
-                result = "";
+                result = null;
             }
             public void sendRequest()
             {
@@ -40,9 +40,8 @@ namespace DataLinkSharedClasses
                 try
                 {
                     response = (HttpWebResponse)request.GetResponse();
-                    // The body is decoded as ASCII, so any non-ASCII characters in the JSON are
-                    // replaced.
-                    using (var reader = new StreamReader(response.GetResponseStream(), ASCIIEncoding.ASCII))
+                    // The body is UTF-8 JSON.
+                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         result = reader.ReadToEnd();
                     }
@@ -53,13 +52,13 @@ namespace DataLinkSharedClasses
                     if (response ==null)
                     {
                         // With no response at all, the exception message becomes the result, so
-                        // result is never left empty after sendRequest returns.
+                        // result is never left unset after sendRequest returns.
                         result = ex.Message;
                         return;
                     }
                     // On an HTTP error status the body is still read, and the status is folded
                     // into result so callers see it in the response text.
-                    using (var reader = new StreamReader(response.GetResponseStream(), ASCIIEncoding.ASCII))
+                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         result = " Error getting the JSON: Status:" + response.StatusCode + " Body:" + reader.ReadToEnd();
                     }
@@ -124,11 +123,11 @@ namespace DataLinkSharedClasses
                         t.Start();
                         currentRequests.Add(request);
                     }
-                    // A request counts as finished once result is non-empty; failures also set
-                    // result to a message, so they are returned as responses too.
+                    // A request counts as finished once result is set, even to an empty body;
+                    // failures also set result to a message, so they are returned as responses too.
                     foreach (APIRequest request in currentRequests)
                     {
-                        if (request.result != "")
+                        if (request.result != null)
                         {
                             responses.Add(new Tuple<string, string>(request.url, request.result));
                             finishedRequests.Add(request);
@@ -152,6 +151,7 @@ namespace DataLinkSharedClasses
         }
         public EdFiQueryExecuter(string host, string client_id, string client_secret)
         {
+            url = host;
             clientId = client_id;
             clientSecret = client_secret;
             // Sign-in has two steps: first an authorization code, then that code is exchanged for
