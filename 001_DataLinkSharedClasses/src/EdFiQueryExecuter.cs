@@ -157,13 +157,15 @@ namespace DataLinkSharedClasses
             // Sign-in has two steps: first an authorization code, then that code is exchanged for
             // the access token.
             var authCode = OAuth.getOauth2Token("https://api.ed-fi.org/api/oauth/authorize", clientId, clientSecret,"Response_type=code");
-            Auth code = Newtonsoft.Json.JsonConvert.DeserializeObject<Auth>(authCode);
+            // The error text of a failed call reads as no code and then no token, so testConnection
+            // reports the failed sign-in.
+            Auth code = deserializeJson<Auth>(authCode) ?? new Auth();
             authCode = code.code;
             log.writeLog("received authorization code", false);
             var result = OAuth.getOauth2TokenUsingAuthCode("https://api.ed-fi.org/api/oauth/token", client_id, client_secret, authCode, "grant_type=authorization_code");
             log.writeLog("received token response", false);
             Dictionary<string, string> tokenresponse =
-                            Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(result);
+                            deserializeJson<Dictionary<string, string>>(result) ?? new Dictionary<string, string>();
             // newToken keeps the raw value, which may be null, before the marker text replaces a
             // null token.
             tokenresponse.TryGetValue("access_token", out token);
