@@ -44,8 +44,8 @@ namespace DataLinkSharedClasses
         }
 
         /// <summary>
-        /// One GET request. An empty result means the request has not finished yet; any non-empty
-        /// result, including error text, means it has.
+        /// One GET request. A null result means the request has not finished yet; any result,
+        /// including an empty body or error text, means it has.
         /// </summary>
         private class APIRequest
         {
@@ -66,9 +66,9 @@ namespace DataLinkSharedClasses
                 this.request.Headers.Add("Ocp-Apim-Subscription-Key", "YOUR_SUBSCRIPTION_KEY");
                 // Each request opens its own connection instead of reusing a pooled one.
                 this.request.KeepAlive = false;
-                // The empty string is the "pending" marker that sendQueue polls for, so it must be
+                // Null is the "pending" marker that sendQueue polls for, so it must be
                 // set before the thread starts.
-                this.result = string.Empty;
+                this.result = null;
             }
 
             /// <summary>
@@ -82,9 +82,8 @@ namespace DataLinkSharedClasses
                 try
                 {
                     response = (HttpWebResponse)this.request.GetResponse();
-                    // The body is decoded as ASCII, so any byte outside that range comes through
-                    // as a replacement character.
-                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.ASCII))
+                    // The body is UTF-8 JSON.
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         this.result = reader.ReadToEnd();
                     }
@@ -93,7 +92,7 @@ namespace DataLinkSharedClasses
                 {
                     // With an HTTP status the server's body is kept in the error text. Without a
                     // response, such as a DNS or connect failure, only the exception message is
-                    // kept. Either way the result is non-empty, so the request counts as finished.
+                    // kept. Either way the result is set, so the request counts as finished.
                     response = (HttpWebResponse)ex.Response;
                     if (response == null)
                     {
@@ -102,7 +101,7 @@ namespace DataLinkSharedClasses
                         return;
                     }
 
-                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.ASCII))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         this.result = " Error getting the JSON: Status:" + response.StatusCode + " Body:" + reader.ReadToEnd();
                     }
@@ -195,9 +194,7 @@ namespace DataLinkSharedClasses
 
                     foreach (VendorLinkAPIExecuter.APIRequest req in requestsToFinish)
                     {
-                        // A body containing "timeout" is not collected, so that request stays in
-                        // the in-flight list.
-                        if (req.result != string.Empty && !req.result.Contains("timeout"))
+                        if (req.result != null)
                         {
                             this.responses.Add(req.result);
                             removeRequests.Add(req);
@@ -1402,10 +1399,12 @@ namespace DataLinkSharedClasses
             this.districtId = district;
 
             string response = OAuth.getVendorLinkToken("https://auth.progressbook.com/auth/connect/token", client_id, client_secret, "grant_type=client_credentials&scope=vendorlink");
-            // Unlike GetNewToken, this path does not check for the error text before deserializing
-            // the token response.
-            Dictionary<string, string> values = JsonConvert.DeserializeObject<Dictionary<string, string>>(response);
-            values.TryGetValue("access_token", out this.token);
+            // As in GetNewToken, the error text is not deserialized and the token stays null.
+            if (response.ToLower() != "error getting the json")
+            {
+                Dictionary<string, string> values = JsonConvert.DeserializeObject<Dictionary<string, string>>(response);
+                values.TryGetValue("access_token", out this.token);
+            }
 
             // The sender and newToken receive the raw token before the null placeholder below is
             // applied, so they can hold null.
@@ -1648,9 +1647,11 @@ namespace DataLinkSharedClasses
                         result = this.requestAll(url + "/SisService/StudentPersonal?schoolInfoRefId=" + kvp.Key, 500000, false);
                         List<VendorLinkObjects.StudentPersonal> subStudents = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentPersonal>>(result).result;
 
-                        // Unlike the enrollment loop, a null result here is passed straight to
-                        // AddRange.
-                        fullStudents.AddRange(subStudents);
+                        // As in the enrollment loop, a school that returns no result list is skipped.
+                        if (subStudents != null)
+                        {
+                            fullStudents.AddRange(subStudents);
+                        }
                     }
 
                     Dictionary<string, string> langDict = new Dictionary<string, string>();
@@ -1683,9 +1684,13 @@ namespace DataLinkSharedClasses
                             result = this.requestAll(url + "/SisService/StudentSnapshot_v2?studentId=" + student.RefId, 500000, false);
                         }
 
-                        List<VendorLinkObjects.Snapshot> stuSnaps = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Snapshot>>(result).result;
+                        // A failed request or one with no result list adds no snapshot for this student.
+                        List<VendorLinkObjects.Snapshot> stuSnaps = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Snapshot>>(result)?.result;
 
-                        snapList.AddRange(stuSnaps);
+                        if (stuSnaps != null)
+                        {
+                            snapList.AddRange(stuSnaps);
+                        }
 
                     }
 
@@ -1978,6 +1983,11 @@ namespace DataLinkSharedClasses
                     {
                         result = this.requestAll(url + "/SisService/Staff?leaOrSchoolInfoRefId=" + kvp.Key, 500000, false);
                         List<VendorLinkObjects.Staff> staff = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Staff>>(result).result;
+                        if (staff == null)
+                        {
+                            continue;
+                        }
+
                         foreach (VendorLinkObjects.Staff st in staff)
                         {
                             staffDict[st.RefId] = new Tuple<VendorLinkObjects.Staff, string>(st, kvp.Key);
@@ -2193,7 +2203,7 @@ namespace DataLinkSharedClasses
                             flexSchedule.organizationid = currentSchool.SchoolShortName;
                             flexSchedule.sectionid = enroll.ClassID.ToString();
                             flexSchedule.studentinternalID = stuID;
-                            flexSchedule.organizationinternalID = stu.EnrollmentStatusCd;
+                            flexSchedule.organizationinternalID = enroll.SchoolID.ToString();
                             // Students with Active of 0 are built but not added.
                             if (stu.Active != 0)
                             {
@@ -2211,7 +2221,7 @@ namespace DataLinkSharedClasses
                     Dictionary<string, VendorLinkObjects.AttendanceCodes> absenceDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
 
                     foreach (string key in orgDict.Keys)
-                        this.sender.urlsToSend.Enqueue(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key + "&schoolYear=" + 2012);
+                        this.sender.urlsToSend.Enqueue(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key + "&schoolYear=" + targetYear);
 
                     foreach (VendorLinkObjects.AttendanceCodes ac in this.getResultsFromJson<VendorLinkObjects.AttendanceCodes>(this.sender.sendQueue()))
                     {
@@ -2416,7 +2426,7 @@ namespace DataLinkSharedClasses
                         DateTime dt;
                         DateTime.TryParse(attend.Date, out dt);
                         flexAttendance.date = dt;
-                        if (attend.AttendanceCode.ToString() == null)
+                        if (attend.AttendanceCode == null)
                         {
                             continue;
                         }
@@ -2432,7 +2442,7 @@ namespace DataLinkSharedClasses
                         string attReason = attend.AbsenceReasonRefId;
 
                         VendorLinkObjects.AttendanceReasons reason;
-                        if (reasonDict.ContainsKey(attend.AbsenceReasonRefId))
+                        if (attend.AbsenceReasonRefId != null && reasonDict.ContainsKey(attend.AbsenceReasonRefId))
                         {
                             reasonDict.TryGetValue(attend.AbsenceReasonRefId, out reason);
                             attReason = reason.Description;
@@ -2446,7 +2456,7 @@ namespace DataLinkSharedClasses
                         else
                             flexAttendance.category = attend.AttendanceCode.ToString();
                         flexAttendance.extras = new Dictionary<string, string>();
-                        flexAttendance.extras.Add("schoolYear", attend.SchoolInfoRefId);
+                        flexAttendance.extras.Add("schoolYear", targetYear.ToString());
                         flexAttendance.extras.Add("ReasonID", attReason);
                         flexAttendanceList.Add(flexAttendance);
                         code = null;
