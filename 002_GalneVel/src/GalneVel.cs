@@ -379,11 +379,12 @@ namespace GalneVel {
 				binaryFormatter.Serialize(openFileStream, allDataLinkData);
 				openFileStream.Close();
 
-				//Give our service uninhibted access to the config file. It is more important for it to run than for regular non-service type access
-                //to be restricted to administrators for security purposes!
+				//Give our service uninhibted access to the config file. Only the service's own account: the service loads this file at startup,
+                //so no other user may write it!
 				try {
 				FileSecurity fileSecurity = File.GetAccessControl(Constants.configFilePath);
-				fileSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+				fileSecurity.PurgeAccessRules(new NTAccount("Everyone")); // the full control that earlier versions gave everyone
+				fileSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
 				File.SetAccessControl(Constants.configFilePath, fileSecurity);
 				} catch (PlatformNotSupportedException) { // no file ACLs under Mono
 				}
