@@ -192,6 +192,25 @@ namespace DataLink.Tests
         }
 
         [Fact]
+        public void CheckInWaitingForALongRun_WhileTheTimerStartsMoreRuns()
+        {
+            DataSet(130)["userqueries"] = new JArray(new JObject { ["id"] = 133, ["name"] = "slow", ["query"] = "SELECT pg_sleep(2)" });
+            Start();
+            Call("runDataSet", Data().DataSet.FindBydataSetID(130));
+            Exception failure = null;
+            var checkIn = new Thread(() => { try { Call("checkIn"); } catch (Exception e) { failure = e.InnerException; } });
+            checkIn.Start(); // the master's first answer waits for the run
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Constants.logFilePath).Contains("Delaying update"), 10000));
+
+            for (int i = 0; i < 20; i++)
+                Call("runDataSet", Data().DataSet.FindBydataSetID(320)); // as the timer starts the data sets due meanwhile
+            checkIn.Join();
+
+            Assert.Null(failure);
+            Assert.Contains("Finished applying updates.", File.ReadAllText(Constants.logFilePath));
+        }
+
+        [Fact]
         public void LiveRequest_AnswersTheLiveQuerysRowsAsJson_GetItsFixedText_UntilOnStop()
         {
             Start();

@@ -310,6 +310,7 @@ namespace GalneVel {
 				if (runningDataSets.Count != 0)
 				    log.writeLog("Delaying update until all data sets are done running", EventLogEntryType.Information, false);
 				while (!finished) {
+					lock (allDataLinkData) { // the timer thread adds runs to the list and reads the settings
 					if (runningDataSets.Count != 0) {
 						var finishedSets = new List<RunningDataSet>();
 						foreach (RunningDataSet rds in runningDataSets) {
@@ -326,6 +327,7 @@ namespace GalneVel {
 
 						log.writeLog("Finished applying updates.", EventLogEntryType.Information, false);
 						finished = true;
+					}
 					}
 				}
 
@@ -1202,6 +1204,7 @@ namespace GalneVel {
 				log.writeLog("Checking in...", false);
 
 				var setDict = new Dictionary<TimeSpan, HashSet<dataLinkDataSet.DataSetRow>>();
+				lock (allDataLinkData) { // a check-in thread may be merging its updates into the settings
 
 				//Look at each configuration, to see if it is time to run.
 				foreach (dataLinkDataSet.ConfigurationRow c in allDataLinkData.Configuration) {
@@ -1250,6 +1253,7 @@ namespace GalneVel {
 					foreach (var t in removeTimeSpans) setDict.Remove(t);
 					if (nextSets == "") log.writeLog("Nothing to execute", EventLogEntryType.Information, false);
 				} else log.writeLog("Nothing to execute", EventLogEntryType.Information, false);
+				}
 			} catch (Exception ex) {
 				log.writeLog(ex.Message, false);
 			}
@@ -1425,10 +1429,12 @@ namespace GalneVel {
 		/// <param name="dataSet">The dataset to run.</param>
 		private void runDataSet(dataLinkDataSet.DataSetRow dataSet) {
 			try {
+				lock (allDataLinkData) { // the check-in thread enumerates and replaces the list of runs and merges into the settings
 				var updatedSet = new RunningDataSet(dataSet, allDataLinkData, GalneVelEventLog, master, getDataSourceDict(dataSet.ConfigurationRow.dataSourceID));
 				var runSetThread = new Thread(updatedSet.runDataSet);
 				runSetThread.Start();
 				runningDataSets.Add(updatedSet);
+				}
 			} catch (Exception ex) {
 				log.writeLog("(" + dataSet.ConfigurationRow.name + ") (DS:" + dataSet.name + " Thread crashed with exception " + ex, EventLogEntryType.Error, false);
 			}
