@@ -497,7 +497,7 @@ namespace GalneVel {
 							}
 							var thisSection = (List<object>)enr.Current;
 							headers = (object[]) thisSection[0];
-							enr.MoveNext();
+							if (enr.MoveNext()) //only a header and no section of rows after it: nothing to send
 							do {
 
 								thisSection = (List<object>)enr.Current;
