@@ -1162,7 +1162,7 @@ namespace GalneVel {
 			int counter = 0;
 			while (!success) {
 				counter++;
-				if (counter > 10) { success = true; continue; } //stop after 10 failed attempts
+				if (counter > 10) { break; } //stop after 10 failed attempts
 
 				HttpWebResponse response = OAuth.uploadToUrl("POST", "HMAC-SHA1", url, OAuthKey, OAuthSecret, "", "", result);
 				if (response == null) { break; }
