@@ -310,6 +310,7 @@ namespace GalneVel {
 				if (runningDataSets.Count != 0)
 				    log.writeLog("Delaying update until all data sets are done running", EventLogEntryType.Information, false);
 				while (!finished) {
+					lock (allDataLinkData) { // the timer thread adds runs to the list and reads the settings
 					if (runningDataSets.Count != 0) {
 						var finishedSets = new List<RunningDataSet>();
 						foreach (RunningDataSet rds in runningDataSets) {
@@ -326,6 +327,7 @@ namespace GalneVel {
 
 						log.writeLog("Finished applying updates.", EventLogEntryType.Information, false);
 						finished = true;
+					}
 					}
 				}
 
@@ -379,11 +381,12 @@ namespace GalneVel {
 				binaryFormatter.Serialize(openFileStream, allDataLinkData);
 				openFileStream.Close();
 
-				//Give our service uninhibted access to the config file. It is more important for it to run than for regular non-service type access
-                //to be restricted to administrators for security purposes!
+				//Give our service uninhibted access to the config file. Only the service's own account: the service loads this file at startup,
+                //so no other user may write it!
 				try {
 				FileSecurity fileSecurity = File.GetAccessControl(Constants.configFilePath);
-				fileSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+				fileSecurity.PurgeAccessRules(new NTAccount("Everyone")); // the full control that earlier versions gave everyone
+				fileSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
 				File.SetAccessControl(Constants.configFilePath, fileSecurity);
 				} catch (PlatformNotSupportedException) { // no file ACLs under Mono
 				}
@@ -494,7 +497,7 @@ namespace GalneVel {
 							}
 							var thisSection = (List<object>)enr.Current;
 							headers = (object[]) thisSection[0];
-							enr.MoveNext();
+							if (enr.MoveNext()) //only a header and no section of rows after it: nothing to send
 							do {
 
 								thisSection = (List<object>)enr.Current;
@@ -1159,7 +1162,7 @@ namespace GalneVel {
 			int counter = 0;
 			while (!success) {
 				counter++;
-				if (counter > 10) { success = true; continue; } //stop after 10 failed attempts
+				if (counter > 10) { break; } //stop after 10 failed attempts
 
 				HttpWebResponse response = OAuth.uploadToUrl("POST", "HMAC-SHA1", url, OAuthKey, OAuthSecret, "", "", result);
 				if (response == null) { break; }
@@ -1201,6 +1204,7 @@ namespace GalneVel {
 				log.writeLog("Checking in...", false);
 
 				var setDict = new Dictionary<TimeSpan, HashSet<dataLinkDataSet.DataSetRow>>();
+				lock (allDataLinkData) { // a check-in thread may be merging its updates into the settings
 
 				//Look at each configuration, to see if it is time to run.
 				foreach (dataLinkDataSet.ConfigurationRow c in allDataLinkData.Configuration) {
@@ -1249,6 +1253,7 @@ namespace GalneVel {
 					foreach (var t in removeTimeSpans) setDict.Remove(t);
 					if (nextSets == "") log.writeLog("Nothing to execute", EventLogEntryType.Information, false);
 				} else log.writeLog("Nothing to execute", EventLogEntryType.Information, false);
+				}
 			} catch (Exception ex) {
 				log.writeLog(ex.Message, false);
 			}
@@ -1424,10 +1429,12 @@ namespace GalneVel {
 		/// <param name="dataSet">The dataset to run.</param>
 		private void runDataSet(dataLinkDataSet.DataSetRow dataSet) {
 			try {
+				lock (allDataLinkData) { // the check-in thread enumerates and replaces the list of runs and merges into the settings
 				var updatedSet = new RunningDataSet(dataSet, allDataLinkData, GalneVelEventLog, master, getDataSourceDict(dataSet.ConfigurationRow.dataSourceID));
 				var runSetThread = new Thread(updatedSet.runDataSet);
 				runSetThread.Start();
 				runningDataSets.Add(updatedSet);
+				}
 			} catch (Exception ex) {
 				log.writeLog("(" + dataSet.ConfigurationRow.name + ") (DS:" + dataSet.name + " Thread crashed with exception " + ex, EventLogEntryType.Error, false);
 			}
