@@ -198,7 +198,7 @@ namespace DataLink.Tests
             AssertExports("Illuminate", new Dictionary<string, string[]>
             {
                 { "Students", new[] { "organizationid,studentid,firstName,lastName,middleName,gradeLevel,preferredLanguage1ID,gender,birthDate,emailAddress,webLoginID,address1,address2,city,state,postalCode,phoneNumber,mobilephoneNumber,smsphoneNumber,language_fluency,correspondanceLanguage",
-                    "1,4013341,Ann,Lee,M,9,English,F,2011-05-01,ann@example.org,alee,12 Oak St,Apt 4,Town,VA,22000,555-1000,555-1001,555-1001,EO,English" } },
+                    "1,4013341,Ann,Peña,M,9,English,F,2011-05-01,ann@example.org,alee,12 Oak St,Apt 4,Town,VA,22000,555-1000,555-1001,555-1001,EO,English" } },
                 { "Organization", new[] { "sitecode,organizationparentID,stateid,organizationid,name,address1,address2,city,state,zip,type", "AES,0,VA-102,2,Adams Elementary,2 Elm St,,Town,VA,22001,Elementary" } },
                 { "Today's Attendance", new[] { "category,description,date,organizationid,studentid", "A,Absent," + Today + ",1,4013341" } },
                 { "Today's Period Attendance", new[] { "category,description,date,organizationid,studentid,sectioninternalID,timeblocks", "T,Tardy," + Today + ",2,5000002,S200,2" } },

@@ -1485,9 +1485,8 @@ namespace DataLinkSharedClasses
                 try
                 {
                     DateTime timeRequestStarted = DateTime.Now;
-                    // The body is decoded as ASCII, so any non-ASCII byte in the response comes
-                    // out as '?'.
-                    result = Encoding.ASCII.GetString((new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, consumerKey, consumerSecret, userKey, userSecret))).ToArray());
+                    // The body is UTF-8 JSON.
+                    result = Encoding.UTF8.GetString((new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, consumerKey, consumerSecret, userKey, userSecret))).ToArray());
                     DateTime timeRequestEnded = DateTime.Now;
                     this.requestTime = timeRequestEnded.Subtract(timeRequestStarted);
                 }
