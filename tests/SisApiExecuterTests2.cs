@@ -213,9 +213,9 @@ namespace DataLink.Tests
                     "1,21,E21,Jo,Q,Smith,555-5000,,jo@example.org,,jsmith,5 Pine St,Town,VA,22000,Teacher,Teacher,t,8…" } },
                 { "Section", new[] { "organizationid,sectionid,courseid,termID,teacherinternalID,sectioninternalID,period,room", "1,S100,C1,T1,21,S100,1,101" } },
                 { "Schedules", new[] { "organizationid,studentid,sectioninternalID,startDate,endDate", "1,4013341,S100,2026-09-14,2026-09-18" } },
-                // The export asks for the scores of student 4013341 only.
+                // Every student's scores, not only those of student 4013341.
                 { "Assignments", new[] { "organizationid,studentid,sectioninternalID,description,type,missing,,points,possible,percent,turnedInDate,grade,assignmentid",
-                    "1,4013341,S100,Essay 1,Homework,f,f,7,8,87.5,2026-09-20,B+,Essay 1_S100" } },
+                    "1,3000003,S100,Essay 1,Homework,f,f,6,8,75,2026-09-20,C,Essay 1_S100" } },
                 { "Attendance Codes", new[] { "category,,description,excused,extreme,present,reconciled,suspension,tardy,truancy,verified,precedence", "A,A,Absent,False,False,False,True,False,False,True,True,1" } },
                 { "Grades", new[] { "organizationid,studentid,overallGrade,percent,points,possible,sectioninternalID,termid", "1,4013341,A-,91,91,100,S100,T1" } },
             });

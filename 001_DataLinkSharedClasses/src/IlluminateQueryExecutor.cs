@@ -960,9 +960,6 @@ namespace DataLinkSharedClasses
                         "points", "possible", "percent", "turnedInDate", "grade","assignmentid" });
                     APIRequest scoresRequest = request.getCopy();
                     scoresRequest.setURL(url + "/Api/GradebookScoresWithSection");
-                    // The student id here is a fixed value, so this case asks for that one
-                    // student's scores only.
-                    scoresRequest.setStudentID("4013341");
                     requestsToSend = new Queue<APIRequest>();
                     requestsToSend.Enqueue(scoresRequest);
                     while (requestsToSend.Count > 0)
