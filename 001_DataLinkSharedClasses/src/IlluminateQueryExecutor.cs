@@ -111,8 +111,7 @@ namespace DataLinkSharedClasses
                     while (requestsToSend.Count > 0)
                     {
                         // getJsonResponses may return early with more requests queued; grades
-                        // keeps growing across passes, so on each pass the loop walks every grade
-                        // gathered so far and a grade can be added to results more than once.
+                        // is cleared after each pass, so each grade is walked once.
                         var response = getJsonResponses<Grades>(requestsToSend, true, 10000);
                         grades.AddRange(response.Item1);
                         requestsToSend = response.Item2;
@@ -141,6 +140,7 @@ namespace DataLinkSharedClasses
                                 }
                             }
                         }
+                        grades.Clear();
                     }
                     break;
                 // Only the header row is set up for this type; the request is queued but never
@@ -206,8 +206,8 @@ namespace DataLinkSharedClasses
                             var response = getJsonResponses<Attendance>(requestsToSend, false, 1000);
                             liveAttend.AddRange(response.Item1);
                             requestsToSend = response.Item2;
-                            // liveAttend is never cleared, so every pass goes back over all
-                            // earlier days and rows are added again.
+                            // liveAttend is cleared after each pass, so each batch's rows are
+                            // added once.
                             foreach (Attendance attendanceAndContact in liveAttend)
                             {
                                 DateTime result = DateTime.ParseExact(attendanceAndContact.date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -220,6 +220,7 @@ namespace DataLinkSharedClasses
                                         result, attendanceAndContact.flag_code, attendanceAndContact.flag_title});
                                 }
                             }
+                            liveAttend.Clear();
                         }
                         requestsToSend.Clear();
                     }
