@@ -239,12 +239,18 @@ namespace DataLink.Tests
         [Fact]
         public void IlluminateParameters_AskForTheDateEachCodeAndEachSite()
         {
-            // date, codes and bySite: one request per code and site, for 2026-09-15 rather than today.
+            // date, codes and bySite: one request per code and site, for 2026-09-15 rather than today. Requests that
+            // already name a site (the parents of each site, the terms of the student's site) are not split again.
             var executer = Executer("Illuminate", out HttpServer server, parameters: "date=2026-09-15;codes=A,T;bySite=y");
-            string output = Path.Combine(NewFolder(), "today.csv");
+            string output = Path.Combine(NewFolder(), "today.csv"), parents = Path.Combine(NewFolder(), "parents.csv");
             using (server)
+            {
                 executer.executeQueryAndCreateFile("Today's Attendance", "", output);
+                executer.executeQueryAndCreateFile("Parents", "", parents);
+                Assert.Equal(2, QueryLines(executer.executeQuery("{'type':'Grades','studentid':'4013341','organizationid':'1'}")).Length);
+            }
             Assert.Equal(new[] { "category,description,date,organizationid,studentid", "A,Absent,2026-09-15,1,4013341" }, FileLines(output));
+            Assert.Equal(2, FileLines(parents).Length);
         }
 
         [Fact]

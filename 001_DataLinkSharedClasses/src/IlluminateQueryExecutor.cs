@@ -714,12 +714,7 @@ namespace DataLinkSharedClasses
                         requestsToSend.Enqueue(holdRequests);
 
                     }
-                    // The contact requests already name a site, and bySite replaces that site with
-                    // every site, so each site's contacts are fetched once for every site.
-                    if (bySite)
-                    {
-                        requestsToSend = addSiteToRequests(requestsToSend);
-                    }
+                    // The contact requests already name a site, so bySite does not split them again.
                     while (requestsToSend.Count > 0)
                     {
                         var response = getJsonResponses<Parent>(requestsToSend, false, 1000);
@@ -1275,9 +1270,8 @@ namespace DataLinkSharedClasses
             return newRequests;
         }
         /// <summary>
-        /// Loads terms, limited to dateToRun when set and to one site when orgID is given. With
-        /// bySite, addSiteToRequests overwrites that site on every copy with each site in turn, so
-        /// orgID has no effect then.
+        /// Loads terms, limited to dateToRun when set and to one site when orgID is given; bySite
+        /// splits the request per site only when no orgID is given.
         /// </summary>
         private List<Term> getTerms(string orgID = null)
         {
@@ -1288,7 +1282,7 @@ namespace DataLinkSharedClasses
             if(dateToRun != new DateTime()) termRequests.setDate(dateToRun);
             if (orgID != null) termRequests.setSiteID(orgID);
             termRequest.Enqueue(termRequests);
-            if (bySite)
+            if (bySite && orgID == null)
             {
                 termRequest = addSiteToRequests(termRequest);
             }
