@@ -284,9 +284,6 @@ namespace DataLinkSharedClasses
                     }
                     log.writeLog("Reqesting Students complete. " + liveStudents.Count + " students found");
                     request.setURL(url + "/Api/GradeLevels");
-                    // This queued copy is the same shared object that is changed and queued again
-                    // just below, so the queue holds one object twice.
-                    requestsToSend.Enqueue(request);
                     // GradeLevels is read from one unpaged call; its body is a plain list and not
                     // a paging wrapper.
                     request.sendRequest();
@@ -301,8 +298,6 @@ namespace DataLinkSharedClasses
                     {
                         requestsToSend = addSiteToRequests(requestsToSend);
                     }
-                    // Because the same object is in the queue twice, today's daily attendance is
-                    // fetched twice and the two result sets are merged.
                     while (requestsToSend.Count > 0)
                     {
                         var response = getJsonResponses<Attendance>(requestsToSend, false, 1000);
