@@ -1106,9 +1106,10 @@ namespace DataLinkSharedClasses
                                     {
 
                                         // These lookups reuse the variables declared above and
-                                        // overwrite them for every grade.
-                                        alphaGrades.TryGetValue(grade.AlphaGradeId, out overallGrade);
-                                        gradedItems.TryGetValue(grade.GradedItemId, out gradedItem);
+                                        // overwrite them for every grade; an id that is not found
+                                        // (a numeric-only grade has no alpha grade) gives an empty record.
+                                        if (!alphaGrades.TryGetValue(grade.AlphaGradeId, out overallGrade)) overallGrade = new AlphaGrades();
+                                        if (!gradedItems.TryGetValue(grade.GradedItemId, out gradedItem)) gradedItem = new GradedItem();
                                         gradingPeriods.TryGetValue(gradedItem.GradingPeriodId, out gradingPeriod);
                                         // The last column is the graded item id, which lines up
                                         // with termid in the Terms output.
