@@ -2239,9 +2239,10 @@ namespace DataLinkSharedClasses
                         flexStu.organizationid = orgDict[tup.Item1];
 
                         flexStu.studentid = flexPerson.id;
-                        // StateIdNumber.ToString is called without a null check, unlike the
-                        // alternate number below.
-                        flexStu.extras.Add("otherID", s.StateIdNumber.ToString());
+                        if (s.StateIdNumber != null)
+                        {
+                            flexStu.extras.Add("otherID", s.StateIdNumber.ToString());
+                        }
                         if (s.AlternateStudentNumber != null)
                         {
                             flexStu.extras.Add("alternateStudentID", s.AlternateStudentNumber.ToString());
