@@ -289,7 +289,7 @@ namespace DataLink.Tests
                 { "Groups", new[] { "organizationid,studentid,groupid,groupname", "101,ST7,55,Robotics" } },
                 { "Terms", new[] { "organizationid,termid,name,startDate,endDate", "101,1100,Quarter 1,08/20/2026 00:00:00,10/30/2026 00:00:00" } },
                 { "Attendance History", new[] { "organizationid,studentinternalID,sectionid,date,category,description", "101,7,0,2026-09-15T00:00:00,UA,Unexcused Absence" } },
-                { "Assignments", new[] { "assignmentid,description", "1100,Q1" } },
+                { "Assignments", new[] { "assignmentid,description", "1099,P1" } },
                 { "Grades", new[] { "organizationid,studentid,sectionid,percent,overallGrade,termid", "101,1001,500,93.5,A,1100" } },
             }, "languages");
 

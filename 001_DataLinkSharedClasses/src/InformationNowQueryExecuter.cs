@@ -1047,7 +1047,8 @@ namespace DataLinkSharedClasses
                     orgDict = getOrgDict();
                     academicSessions = getCurrentAcademicSessions(targetYear);
                     var assignmentList = new List<GradedItem>();
-                    sender.requestUrlsToRun.Enqueue("/" + 18.ToString() + "/gradedItems");
+                    foreach (int acadSessionId in academicSessions.Keys)
+                        sender.requestUrlsToRun.Enqueue("/" + acadSessionId + "/gradedItems");
                     var assignmentDict = sender.sendRequests(false);
                     log.writeLog("Found " + assignmentDict.Count.ToString() + " Assignment records", false);
                     foreach (string r in assignmentDict.Values)
