@@ -320,9 +320,12 @@ namespace DataLink.Tests
                     sisCentral("staff").Cast<Person>().Select(p => p.sourcedId.sourcedId + " " + p.names["full"].first).OrderBy(s => s));
                 Assert.Equal(new[] { "101 500 English 9 101 2026-08-20", "102 501 Reading 3 B2 2026-08-21" },
                     sisCentral("courses").Cast<CourseSection>().Select(c => c.sourcedId.refAgentInstanceId + " " + c.sourcedId.sourcedId + " " + c.title + " " + c.location + " " + c.timeFrame[0].begin).OrderBy(s => s));
-                var learner = sisCentral("schedule").Cast<Membership>().Where(m => m.member.role[0].roleType == "learner").OrderBy(m => m.member.personSourcedId.sourcedId).First();
+                var schedule = sisCentral("schedule").Cast<Membership>().ToList();
+                var learner = schedule.Where(m => m.member.role[0].roleType == "learner").OrderBy(m => m.member.personSourcedId.sourcedId).First();
                 Assert.Equal("101 500 1001 2026-08-20", learner.collectionSourcedId.refAgentInstanceId + " " + learner.collectionSourcedId.sourcedId + " "
                     + learner.member.personSourcedId.sourcedId + " " + learner.member.role[0].timeFrame.begin);
+                // Instructors belong to the same sections (by section Id) as the learners.
+                Assert.Equal(new[] { "500", "501" }, schedule.Where(m => m.member.role[0].roleType == "instructor").Select(m => m.collectionSourcedId.sourcedId).OrderBy(s => s));
             }
         }
     }

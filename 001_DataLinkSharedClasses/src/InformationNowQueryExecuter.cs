@@ -831,7 +831,7 @@ namespace DataLinkSharedClasses
                                 member.member.personSourcedId.refAgentInstanceId = orgID;
                                 member.member.role[0].timeFrame.begin = academicSessions[Convert.ToInt32(academicSessionID)].StartDate;
                                 member.member.role[0].timeFrame.end = academicSessions[Convert.ToInt32(academicSessionID)].EndDate;
-                                member.collectionSourcedId.sourcedId = section.SectionNumber.ToString();
+                                member.collectionSourcedId.sourcedId = section.Id.ToString();
                                 member.collectionSourcedId.refAgentInstanceId = orgID;
                                 member.member.role[0].status = "Active";
                                 objects.Add(member);
