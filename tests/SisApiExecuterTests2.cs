@@ -280,6 +280,7 @@ namespace DataLink.Tests
                     "101,1001,7,30,…" } },
                 { "Contacts", new[] { "organizationid,studentid,studentinternalID,parentid,firstName,lastName,middleName,gender,birthDate,preferredLanguage1ID,address1,address2,city,state,zip,phoneNumbers,emailAddresses,extras",
                     "101,1001,7,31,Gus,Lee,,M,07/08/1950 00:00:00,6,9 Elm St,,Town,Virginia,22000,…" } },
+                // Staff 41, listed first, has no user account; staff 40 still gets its login.
                 { "Staff", new[] { "organizationid,organizationinternalID,teacherid,teacherinternalID,roleid,title,webLoginID,firstName,lastName,middleName,gender,birthDate,preferredLanguage1ID,address1,address2,city,state,zip,directoryPhoneNumber,directoryEmailAddress,phoneNumbers,emailAddresses,extras",
                     "101,,40,A40,8,Teacher,jsmith,Jo,Smith,,M,01/02/1975 00:00:00,,5 Pine St,,Town,Virginia,22000,,,…" } },
                 { "CourseSection", new[] { "organizationid,courseid,coursename,sectionid,period,number,teacherinternalID,room,termid", "101,600,English 9,500,1st,ENG9-1,40,101,900" } },

@@ -462,9 +462,8 @@ namespace DataLinkSharedClasses
                         // entries. Staff whose person import failed are dropped from the output.
                         finishedStaff[staffID].Add(r.Value ?? "");
                     }
-                    // After the first staff member with no user record, user lookups stop for all
-                    // later staff. Their usernames are taken from an empty Users object, which is
-                    // null.
+                    // A staff member with no user record gets an empty Users object, whose
+                    // username is null.
                     Boolean continueUsers = true;
                     foreach (Staff st in staff)
                     {
@@ -480,12 +479,6 @@ namespace DataLinkSharedClasses
                         if (continueUsers)
                         {
                             User = (Users)sender.sendRequest<Users>("/staff/" + st.Id + "/user");
-                            // A missing user shows up as a default Users object (Id 0, null
-                            // Username), because sendRequest replaces null with a new instance.
-                            if (User.Id == 0 && User.Username == null)
-                            {
-                                continueUsers = false;
-                            }
                         }
                         if (!userDict.ContainsKey(st.Id.ToString()))
                         {
