@@ -231,7 +231,7 @@ namespace DataLink.Tests
                     "overallGrade,percent,sectionid,termName", "A-,91,S100,Year");
                 // The days of the terms are asked one by one; the absence of 2026-09-15 comes once.
                 var attendance = QueryLines(executer.executeQuery("{'type':'Attendance','studentid':'4013341','organizationid':'1'}"));
-                AssertFirstLines("Attendance", attendance, "organizationid,studentid,date,category,description,sectionid", "1,4013341,09/15/2026 00:00:00,A,Absent…");
+                AssertFirstLines("Attendance", attendance, "organizationid,studentid,date,category,description,sectionid", "1,4013341,09/15/2026 00:00:00,A,Absent,");
                 Assert.Equal(2, attendance.Length);
             }
         }

@@ -212,12 +212,12 @@ namespace DataLinkSharedClasses
                             {
                                 DateTime result = DateTime.ParseExact(attendanceAndContact.date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                                 string formatted = result.ToString();
-                                // Rows flagged "+" are left out. These rows have five values,
-                                // while the header has six columns.
+                                // Rows flagged "+" are left out. Daily rows have no section, so
+                                // sectionid is empty.
                                 if (attendanceAndContact.flag_code != "+")
                                 {
                                     results.Add(new object[] { attendanceAndContact.site_id, attendanceAndContact.district_student_id, 
-                                        result, attendanceAndContact.flag_code, attendanceAndContact.flag_title});
+                                        result, attendanceAndContact.flag_code, attendanceAndContact.flag_title, ""});
                                 }
                             }
                             liveAttend.Clear();
