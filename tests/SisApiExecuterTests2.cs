@@ -198,7 +198,7 @@ namespace DataLink.Tests
             AssertExports("Illuminate", new Dictionary<string, string[]>
             {
                 { "Students", new[] { "organizationid,studentid,firstName,lastName,middleName,gradeLevel,preferredLanguage1ID,gender,birthDate,emailAddress,webLoginID,address1,address2,city,state,postalCode,phoneNumber,mobilephoneNumber,smsphoneNumber,language_fluency,correspondanceLanguage",
-                    "1,4013341,Ann,Lee,M,9,English,F,2011-05-01,ann@example.org,alee,12 Oak St,Apt 4,Town,VA,22000,555-1000,555-1001,555-1001,EO,English" } },
+                    "1,4013341,Ann,Peña,M,9,English,F,2011-05-01,ann@example.org,alee,12 Oak St,Apt 4,Town,VA,22000,555-1000,555-1001,555-1001,EO,English" } },
                 { "Organization", new[] { "sitecode,organizationparentID,stateid,organizationid,name,address1,address2,city,state,zip,type", "AES,0,VA-102,2,Adams Elementary,2 Elm St,,Town,VA,22001,Elementary" } },
                 { "Today's Attendance", new[] { "category,description,date,organizationid,studentid", "A,Absent," + Today + ",1,4013341" } },
                 { "Today's Period Attendance", new[] { "category,description,date,organizationid,studentid,sectioninternalID,timeblocks", "T,Tardy," + Today + ",2,5000002,S200,2" } },
@@ -213,9 +213,9 @@ namespace DataLink.Tests
                     "1,21,E21,Jo,Q,Smith,555-5000,,jo@example.org,,jsmith,5 Pine St,Town,VA,22000,Teacher,Teacher,t,8…" } },
                 { "Section", new[] { "organizationid,sectionid,courseid,termID,teacherinternalID,sectioninternalID,period,room", "1,S100,C1,T1,21,S100,1,101" } },
                 { "Schedules", new[] { "organizationid,studentid,sectioninternalID,startDate,endDate", "1,4013341,S100,2026-09-14,2026-09-18" } },
-                // The export asks for the scores of student 4013341 only.
+                // Every student's scores, not only those of student 4013341.
                 { "Assignments", new[] { "organizationid,studentid,sectioninternalID,description,type,missing,,points,possible,percent,turnedInDate,grade,assignmentid",
-                    "1,4013341,S100,Essay 1,Homework,f,f,7,8,87.5,2026-09-20,B+,Essay 1_S100" } },
+                    "1,3000003,S100,Essay 1,Homework,f,f,6,8,75,2026-09-20,C,Essay 1_S100" } },
                 { "Attendance Codes", new[] { "category,,description,excused,extreme,present,reconciled,suspension,tardy,truancy,verified,precedence", "A,A,Absent,False,False,False,True,False,False,True,True,1" } },
                 { "Grades", new[] { "organizationid,studentid,overallGrade,percent,points,possible,sectioninternalID,termid", "1,4013341,A-,91,91,100,S100,T1" } },
             });
@@ -229,20 +229,28 @@ namespace DataLink.Tests
             {
                 AssertFirstLines("Grades", QueryLines(executer.executeQuery("{'type':'Grades','studentid':'4013341','organizationid':'1'}")),
                     "overallGrade,percent,sectionid,termName", "A-,91,S100,Year");
-                AssertFirstLines("Attendance", QueryLines(executer.executeQuery("{'type':'Attendance','studentid':'4013341','organizationid':'1'}")),
-                    "organizationid,studentid,date,category,description,sectionid", "1,4013341,09/15/2026 00:00:00,A,Absent…");
+                // The days of the terms are asked one by one; the absence of 2026-09-15 comes once.
+                var attendance = QueryLines(executer.executeQuery("{'type':'Attendance','studentid':'4013341','organizationid':'1'}"));
+                AssertFirstLines("Attendance", attendance, "organizationid,studentid,date,category,description,sectionid", "1,4013341,09/15/2026 00:00:00,A,Absent,");
+                Assert.Equal(2, attendance.Length);
             }
         }
 
         [Fact]
         public void IlluminateParameters_AskForTheDateEachCodeAndEachSite()
         {
-            // date, codes and bySite: one request per code and site, for 2026-09-15 rather than today.
+            // date, codes and bySite: one request per code and site, for 2026-09-15 rather than today. Requests that
+            // already name a site (the parents of each site, the terms of the student's site) are not split again.
             var executer = Executer("Illuminate", out HttpServer server, parameters: "date=2026-09-15;codes=A,T;bySite=y");
-            string output = Path.Combine(NewFolder(), "today.csv");
+            string output = Path.Combine(NewFolder(), "today.csv"), parents = Path.Combine(NewFolder(), "parents.csv");
             using (server)
+            {
                 executer.executeQueryAndCreateFile("Today's Attendance", "", output);
+                executer.executeQueryAndCreateFile("Parents", "", parents);
+                Assert.Equal(2, QueryLines(executer.executeQuery("{'type':'Grades','studentid':'4013341','organizationid':'1'}")).Length);
+            }
             Assert.Equal(new[] { "category,description,date,organizationid,studentid", "A,Absent,2026-09-15,1,4013341" }, FileLines(output));
+            Assert.Equal(2, FileLines(parents).Length);
         }
 
         [Fact]
@@ -272,6 +280,7 @@ namespace DataLink.Tests
                     "101,1001,7,30,…" } },
                 { "Contacts", new[] { "organizationid,studentid,studentinternalID,parentid,firstName,lastName,middleName,gender,birthDate,preferredLanguage1ID,address1,address2,city,state,zip,phoneNumbers,emailAddresses,extras",
                     "101,1001,7,31,Gus,Lee,,M,07/08/1950 00:00:00,6,9 Elm St,,Town,Virginia,22000,…" } },
+                // Staff 41, listed first, has no user account; staff 40 still gets its login.
                 { "Staff", new[] { "organizationid,organizationinternalID,teacherid,teacherinternalID,roleid,title,webLoginID,firstName,lastName,middleName,gender,birthDate,preferredLanguage1ID,address1,address2,city,state,zip,directoryPhoneNumber,directoryEmailAddress,phoneNumbers,emailAddresses,extras",
                     "101,,40,A40,8,Teacher,jsmith,Jo,Smith,,M,01/02/1975 00:00:00,,5 Pine St,,Town,Virginia,22000,,,…" } },
                 { "CourseSection", new[] { "organizationid,courseid,coursename,sectionid,period,number,teacherinternalID,room,termid", "101,600,English 9,500,1st,ENG9-1,40,101,900" } },
@@ -281,7 +290,7 @@ namespace DataLink.Tests
                 { "Groups", new[] { "organizationid,studentid,groupid,groupname", "101,ST7,55,Robotics" } },
                 { "Terms", new[] { "organizationid,termid,name,startDate,endDate", "101,1100,Quarter 1,08/20/2026 00:00:00,10/30/2026 00:00:00" } },
                 { "Attendance History", new[] { "organizationid,studentinternalID,sectionid,date,category,description", "101,7,0,2026-09-15T00:00:00,UA,Unexcused Absence" } },
-                { "Assignments", new[] { "assignmentid,description", "1100,Q1" } },
+                { "Assignments", new[] { "assignmentid,description", "1099,P1" } },
                 { "Grades", new[] { "organizationid,studentid,sectionid,percent,overallGrade,termid", "101,1001,500,93.5,A,1100" } },
             }, "languages");
 
@@ -312,9 +321,12 @@ namespace DataLink.Tests
                     sisCentral("staff").Cast<Person>().Select(p => p.sourcedId.sourcedId + " " + p.names["full"].first).OrderBy(s => s));
                 Assert.Equal(new[] { "101 500 English 9 101 2026-08-20", "102 501 Reading 3 B2 2026-08-21" },
                     sisCentral("courses").Cast<CourseSection>().Select(c => c.sourcedId.refAgentInstanceId + " " + c.sourcedId.sourcedId + " " + c.title + " " + c.location + " " + c.timeFrame[0].begin).OrderBy(s => s));
-                var learner = sisCentral("schedule").Cast<Membership>().Where(m => m.member.role[0].roleType == "learner").OrderBy(m => m.member.personSourcedId.sourcedId).First();
+                var schedule = sisCentral("schedule").Cast<Membership>().ToList();
+                var learner = schedule.Where(m => m.member.role[0].roleType == "learner").OrderBy(m => m.member.personSourcedId.sourcedId).First();
                 Assert.Equal("101 500 1001 2026-08-20", learner.collectionSourcedId.refAgentInstanceId + " " + learner.collectionSourcedId.sourcedId + " "
                     + learner.member.personSourcedId.sourcedId + " " + learner.member.role[0].timeFrame.begin);
+                // Instructors belong to the same sections (by section Id) as the learners.
+                Assert.Equal(new[] { "500", "501" }, schedule.Where(m => m.member.role[0].roleType == "instructor").Select(m => m.collectionSourcedId.sourcedId).OrderBy(s => s));
             }
         }
     }

@@ -111,8 +111,7 @@ namespace DataLinkSharedClasses
                     while (requestsToSend.Count > 0)
                     {
                         // getJsonResponses may return early with more requests queued; grades
-                        // keeps growing across passes, so on each pass the loop walks every grade
-                        // gathered so far and a grade can be added to results more than once.
+                        // is cleared after each pass, so each grade is walked once.
                         var response = getJsonResponses<Grades>(requestsToSend, true, 10000);
                         grades.AddRange(response.Item1);
                         requestsToSend = response.Item2;
@@ -141,6 +140,7 @@ namespace DataLinkSharedClasses
                                 }
                             }
                         }
+                        grades.Clear();
                     }
                     break;
                 // Only the header row is set up for this type; the request is queued but never
@@ -206,20 +206,21 @@ namespace DataLinkSharedClasses
                             var response = getJsonResponses<Attendance>(requestsToSend, false, 1000);
                             liveAttend.AddRange(response.Item1);
                             requestsToSend = response.Item2;
-                            // liveAttend is never cleared, so every pass goes back over all
-                            // earlier days and rows are added again.
+                            // liveAttend is cleared after each pass, so each batch's rows are
+                            // added once.
                             foreach (Attendance attendanceAndContact in liveAttend)
                             {
                                 DateTime result = DateTime.ParseExact(attendanceAndContact.date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                                 string formatted = result.ToString();
-                                // Rows flagged "+" are left out. These rows have five values,
-                                // while the header has six columns.
+                                // Rows flagged "+" are left out. Daily rows have no section, so
+                                // sectionid is empty.
                                 if (attendanceAndContact.flag_code != "+")
                                 {
                                     results.Add(new object[] { attendanceAndContact.site_id, attendanceAndContact.district_student_id, 
-                                        result, attendanceAndContact.flag_code, attendanceAndContact.flag_title});
+                                        result, attendanceAndContact.flag_code, attendanceAndContact.flag_title, ""});
                                 }
                             }
+                            liveAttend.Clear();
                         }
                         requestsToSend.Clear();
                     }
@@ -283,9 +284,6 @@ namespace DataLinkSharedClasses
                     }
                     log.writeLog("Reqesting Students complete. " + liveStudents.Count + " students found");
                     request.setURL(url + "/Api/GradeLevels");
-                    // This queued copy is the same shared object that is changed and queued again
-                    // just below, so the queue holds one object twice.
-                    requestsToSend.Enqueue(request);
                     // GradeLevels is read from one unpaged call; its body is a plain list and not
                     // a paging wrapper.
                     request.sendRequest();
@@ -300,8 +298,6 @@ namespace DataLinkSharedClasses
                     {
                         requestsToSend = addSiteToRequests(requestsToSend);
                     }
-                    // Because the same object is in the queue twice, today's daily attendance is
-                    // fetched twice and the two result sets are merged.
                     while (requestsToSend.Count > 0)
                     {
                         var response = getJsonResponses<Attendance>(requestsToSend, false, 1000);
@@ -713,12 +709,7 @@ namespace DataLinkSharedClasses
                         requestsToSend.Enqueue(holdRequests);
 
                     }
-                    // The contact requests already name a site, and bySite replaces that site with
-                    // every site, so each site's contacts are fetched once for every site.
-                    if (bySite)
-                    {
-                        requestsToSend = addSiteToRequests(requestsToSend);
-                    }
+                    // The contact requests already name a site, so bySite does not split them again.
                     while (requestsToSend.Count > 0)
                     {
                         var response = getJsonResponses<Parent>(requestsToSend, false, 1000);
@@ -960,9 +951,6 @@ namespace DataLinkSharedClasses
                         "points", "possible", "percent", "turnedInDate", "grade","assignmentid" });
                     APIRequest scoresRequest = request.getCopy();
                     scoresRequest.setURL(url + "/Api/GradebookScoresWithSection");
-                    // The student id here is a fixed value, so this case asks for that one
-                    // student's scores only.
-                    scoresRequest.setStudentID("4013341");
                     requestsToSend = new Queue<APIRequest>();
                     requestsToSend.Enqueue(scoresRequest);
                     while (requestsToSend.Count > 0)
@@ -1277,9 +1265,8 @@ namespace DataLinkSharedClasses
             return newRequests;
         }
         /// <summary>
-        /// Loads terms, limited to dateToRun when set and to one site when orgID is given. With
-        /// bySite, addSiteToRequests overwrites that site on every copy with each site in turn, so
-        /// orgID has no effect then.
+        /// Loads terms, limited to dateToRun when set and to one site when orgID is given; bySite
+        /// splits the request per site only when no orgID is given.
         /// </summary>
         private List<Term> getTerms(string orgID = null)
         {
@@ -1290,7 +1277,7 @@ namespace DataLinkSharedClasses
             if(dateToRun != new DateTime()) termRequests.setDate(dateToRun);
             if (orgID != null) termRequests.setSiteID(orgID);
             termRequest.Enqueue(termRequests);
-            if (bySite)
+            if (bySite && orgID == null)
             {
                 termRequest = addSiteToRequests(termRequest);
             }
@@ -1485,9 +1472,8 @@ namespace DataLinkSharedClasses
                 try
                 {
                     DateTime timeRequestStarted = DateTime.Now;
-                    // The body is decoded as ASCII, so any non-ASCII byte in the response comes
-                    // out as '?'.
-                    result = Encoding.ASCII.GetString((new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, consumerKey, consumerSecret, userKey, userSecret))).ToArray());
+                    // The body is UTF-8 JSON.
+                    result = Encoding.UTF8.GetString((new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, consumerKey, consumerSecret, userKey, userSecret))).ToArray());
                     DateTime timeRequestEnded = DateTime.Now;
                     this.requestTime = timeRequestEnded.Subtract(timeRequestStarted);
                 }

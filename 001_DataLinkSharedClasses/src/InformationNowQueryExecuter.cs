@@ -462,9 +462,8 @@ namespace DataLinkSharedClasses
                         // entries. Staff whose person import failed are dropped from the output.
                         finishedStaff[staffID].Add(r.Value ?? "");
                     }
-                    // After the first staff member with no user record, user lookups stop for all
-                    // later staff. Their usernames are taken from an empty Users object, which is
-                    // null.
+                    // A staff member with no user record gets an empty Users object, whose
+                    // username is null.
                     Boolean continueUsers = true;
                     foreach (Staff st in staff)
                     {
@@ -480,12 +479,6 @@ namespace DataLinkSharedClasses
                         if (continueUsers)
                         {
                             User = (Users)sender.sendRequest<Users>("/staff/" + st.Id + "/user");
-                            // A missing user shows up as a default Users object (Id 0, null
-                            // Username), because sendRequest replaces null with a new instance.
-                            if (User.Id == 0 && User.Username == null)
-                            {
-                                continueUsers = false;
-                            }
                         }
                         if (!userDict.ContainsKey(st.Id.ToString()))
                         {
@@ -831,7 +824,7 @@ namespace DataLinkSharedClasses
                                 member.member.personSourcedId.refAgentInstanceId = orgID;
                                 member.member.role[0].timeFrame.begin = academicSessions[Convert.ToInt32(academicSessionID)].StartDate;
                                 member.member.role[0].timeFrame.end = academicSessions[Convert.ToInt32(academicSessionID)].EndDate;
-                                member.collectionSourcedId.sourcedId = section.SectionNumber.ToString();
+                                member.collectionSourcedId.sourcedId = section.Id.ToString();
                                 member.collectionSourcedId.refAgentInstanceId = orgID;
                                 member.member.role[0].status = "Active";
                                 objects.Add(member);
@@ -1047,7 +1040,8 @@ namespace DataLinkSharedClasses
                     orgDict = getOrgDict();
                     academicSessions = getCurrentAcademicSessions(targetYear);
                     var assignmentList = new List<GradedItem>();
-                    sender.requestUrlsToRun.Enqueue("/" + 18.ToString() + "/gradedItems");
+                    foreach (int acadSessionId in academicSessions.Keys)
+                        sender.requestUrlsToRun.Enqueue("/" + acadSessionId + "/gradedItems");
                     var assignmentDict = sender.sendRequests(false);
                     log.writeLog("Found " + assignmentDict.Count.ToString() + " Assignment records", false);
                     foreach (string r in assignmentDict.Values)
@@ -1106,9 +1100,10 @@ namespace DataLinkSharedClasses
                                     {
 
                                         // These lookups reuse the variables declared above and
-                                        // overwrite them for every grade.
-                                        alphaGrades.TryGetValue(grade.AlphaGradeId, out overallGrade);
-                                        gradedItems.TryGetValue(grade.GradedItemId, out gradedItem);
+                                        // overwrite them for every grade; an id that is not found
+                                        // (a numeric-only grade has no alpha grade) gives an empty record.
+                                        if (!alphaGrades.TryGetValue(grade.AlphaGradeId, out overallGrade)) overallGrade = new AlphaGrades();
+                                        if (!gradedItems.TryGetValue(grade.GradedItemId, out gradedItem)) gradedItem = new GradedItem();
                                         gradingPeriods.TryGetValue(gradedItem.GradingPeriodId, out gradingPeriod);
                                         // The last column is the graded item id, which lines up
                                         // with termid in the Terms output.
@@ -2238,9 +2233,10 @@ namespace DataLinkSharedClasses
                         flexStu.organizationid = orgDict[tup.Item1];
 
                         flexStu.studentid = flexPerson.id;
-                        // StateIdNumber.ToString is called without a null check, unlike the
-                        // alternate number below.
-                        flexStu.extras.Add("otherID", s.StateIdNumber.ToString());
+                        if (s.StateIdNumber != null)
+                        {
+                            flexStu.extras.Add("otherID", s.StateIdNumber.ToString());
+                        }
                         if (s.AlternateStudentNumber != null)
                         {
                             flexStu.extras.Add("alternateStudentID", s.AlternateStudentNumber.ToString());
