@@ -219,6 +219,10 @@ namespace DataLink.Tests
             {
                 Assert.Equal("[{\"id\":\"2\",\"first_name\":\"Alan\",\"last_name\":\"Turing\"}]",
                     client.UploadString(Live, "{\"dataSourceID\":100,\"liveDataType\":2,\"varmap\":{\"name\":\"Turing\"}}"));
+                // an unquoted placeholder's value is a parameter, not SQL
+                Assert.Equal("[{\"id\":\"3\",\"first_name\":\"Grace\"}]",
+                    client.UploadString(Live, "{\"dataSourceID\":100,\"liveDataType\":1,\"varmap\":{\"id\":\"3\"}}"));
+                Assert.DoesNotContain("Ada", client.UploadString(Live, "{\"dataSourceID\":100,\"liveDataType\":1,\"varmap\":{\"id\":\"3 OR id = 1\"}}"));
                 Assert.Equal("Yes, I saw what you did there", client.DownloadString(Live));
 
                 Call("OnStop");

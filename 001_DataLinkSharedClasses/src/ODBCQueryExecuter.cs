@@ -15,6 +15,8 @@ namespace DataLinkSharedClasses
         private OdbcConnection connection;
         private OdbcCommand command;
         private int timeout;
+        // Values for the query's ? markers, in their order.
+        public List<string> parameters = new List<string>();
         public ODBCQueryExecuter(string odbcName, string user, string pass, bool testmode, int to = 3000)
         {
             // The name is used as an ODBC data source name, so the driver and server come from
@@ -63,6 +65,8 @@ namespace DataLinkSharedClasses
             {
                 connection.Open();
                 command = new OdbcCommand(query, connection);
+                foreach (string value in parameters)
+                    command.Parameters.AddWithValue("", value);
                 // The timeout is in seconds, and the default is 3000.
                 command.CommandTimeout = timeout;
                 OdbcDataReader reader = command.ExecuteReader();

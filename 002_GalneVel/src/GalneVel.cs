@@ -1566,14 +1566,23 @@ namespace GalneVel {
 					if (finalQuery == "")
 						logWr.writeLog("Couldn't find a valid live query to fullfill request.", false);
 
-					//Now we have our query. we just need to replace the variables.
+					//Now we have our query. we just need to replace the variables. A database takes each value as a parameter where its
+					//placeholder stands alone or is the whole of a quoted string; elsewhere the value goes into the text.
+					var queryExecuter = QueryExecuter.getQueryExecuter(getDataSourceDict(thisDs.dataSourceID), thisDs.SoftwareRow.name, thisDs.SoftwareRow.dbType, false, thisDs.useODBC);
+					var odbcExecuter = queryExecuter as ODBCQueryExecuter;
+					if (odbcExecuter != null)
+						finalQuery = System.Text.RegularExpressions.Regex.Replace(finalQuery, @"'\{(\w+)\}'|'(?:[^']|'')*'|\{(\w+)\}", m => {
+							string name = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+							if (name == "" || !varmap.ContainsKey(name)) return m.Value;
+							odbcExecuter.parameters.Add(varmap[name] ?? "");
+							return "?";
+						});
 					foreach (KeyValuePair<string, string> v in varmap) {
 						string thisVar = "{" + v.Key + "}"; //Placeholders are always in brackets {}
 						finalQuery = finalQuery.Replace(thisVar, (v.Value ?? "").Replace("'", "''"));
 					}
 
 					//We will log the data and return what we get from the DB. If the query failed to execute the response will indicate that.
-					var queryExecuter = QueryExecuter.getQueryExecuter(getDataSourceDict(thisDs.dataSourceID), thisDs.SoftwareRow.name, thisDs.SoftwareRow.dbType, false, thisDs.useODBC);
 					var results = queryExecuter.executeQuery(finalQuery, false);
 					logWr.writeLog(finalQuery, false);
 					//Well... that was easy!
