@@ -51,7 +51,8 @@ namespace DataLink.Tests
             Assert.Equal("District SIS", data.DataSource.FindBydataSourceID(100).name);
             Assert.Equal(new[] { -1, 3 }, data.Software.Select(s => s.softwareID).OrderBy(id => id));
             Assert.Equal(2, data.DataSet.FindBydataSetID(120).queryClassID);
-            Assert.Equal(-1, data.DataSet.FindBydataSetID(130).queryClassID);
+            Assert.Equal(-1, data.DataSet.FindBydataSetID(130).queryClassID); // its group id null
+            Assert.Equal("Élèves de José Peña", data.DataSet.FindBydataSetID(130).name);
             Assert.Equal(10, data.DataSetQueryList.Single().queryID);
             Assert.Equal(new TimeSpan(2, 30, 0), data.Schedule.Single().timeToExecute);
             Assert.Equal("datalink", data.DataSourceOption.Single(o => o.name == "ODBC Name").value);
@@ -83,7 +84,7 @@ namespace DataLink.Tests
             var newSet = data.DataSet.NewDataSetRow();
             newSet.dataSetID = 0;
             newSet.configurationID = 110;
-            newSet.name = "Teachers";
+            newSet.name = "Enseñantes";
             newSet.queryClassID = 2;
             data.DataSet.AddDataSetRow(newSet);
             var deletions = NoDeletions();
@@ -92,7 +93,7 @@ namespace DataLink.Tests
             var saved = master.saveData(data, deletions);
 
             Assert.Equal(new[] { 200 }, saved.UploadSetting.Select(u => u.uploadSettingID));
-            var added = saved.DataSet.Single(s => s.name == "Teachers");
+            var added = saved.DataSet.Single(s => s.name == "Enseñantes");
             Assert.True(added.dataSetID > 201);
             Assert.Equal(110, added.configurationID);
             Assert.NotNull(master.reloadData().DataSet.FindBydataSetID(added.dataSetID));

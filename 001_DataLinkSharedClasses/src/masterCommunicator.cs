@@ -236,7 +236,7 @@ namespace DataLinkSharedClasses
                         dataRow.dataSetID = dataSet.id;
                         if (dataSet.runNow)
                             runNowList.Add(dataSet.id);
-                        if (dataSet.queryGroupid.ToString() != "")
+                        if (Convert.ToString(dataSet.queryGroupid) != "")
                             dataRow.queryClassID = (int)dataSet.queryGroupid;
                         else
                             dataRow.queryClassID = -1;
@@ -593,9 +593,9 @@ namespace DataLinkSharedClasses
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 client.timeout = timeout;
-                Byte[] jsonStringBytes = Encoding.Default.GetBytes(jsonString);
+                Byte[] jsonStringBytes = Encoding.UTF8.GetBytes(jsonString);
                 var returnData = client.UploadData(location, "POST", jsonStringBytes);
-                var output = Encoding.ASCII.GetString(returnData);
+                var output = Encoding.UTF8.GetString(returnData);
                 return output;
             }
             catch (Exception ex)

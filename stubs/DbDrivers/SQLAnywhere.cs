@@ -1,7 +1,7 @@
 // Stand-in for iAnywhere.Data.SQLAnywhere (SAP SQL Anywhere's .NET provider, not served here): only
 // the members SQLAnywhereQueryExecuter calls. The SQL goes to PostgreSQL through System.Data.Odbc,
-// with ServerName as the server, DatabaseName as the database and UserID and Password from the
-// connection string (no port in it: PostgreSQL's default port).
+// with Host (host:port) as the server and port, or else ServerName on SQL Anywhere's default port 2638,
+// DatabaseName as the database and UserID and Password from the connection string.
 using System;
 using System.Data.Common;
 using System.Data.Odbc;
@@ -21,6 +21,7 @@ namespace iAnywhere.Data.SQLAnywhere
         public string UserID { get { return get("UserID"); } set { this["UserID"] = value; } }
         public string Password { get { return get("Password"); } set { this["Password"] = value; } }
         public string ServerName { get { return get("ServerName"); } set { this["ServerName"] = value; } }
+        public string Host { get { return get("Host"); } set { this["Host"] = value; } }
         public string DatabaseName { get { return get("DatabaseName"); } set { this["DatabaseName"] = value; } }
         public int ConnectionTimeout { set { this["Connection Timeout"] = value; } }
     }
@@ -32,7 +33,8 @@ namespace iAnywhere.Data.SQLAnywhere
         public SAConnection(string connectionString)
         {
             var builder = new SAConnectionStringBuilder { ConnectionString = connectionString };
-            odbc = PostgresOdbc.Connect(builder.ServerName, "", builder.DatabaseName, builder.UserID, builder.Password);
+            string[] host = (builder.Host != "" ? builder.Host : builder.ServerName).Split(':');
+            odbc = PostgresOdbc.Connect(host[0], host.Length > 1 ? host[1] : "2638", builder.DatabaseName, builder.UserID, builder.Password);
         }
 
         public void Open() { odbc.Open(); }

@@ -29,7 +29,6 @@ namespace StandIns
         private static readonly JsonSerializerSettings settings = new JsonSerializerSettings
         {
             NullValueHandling = NullValueHandling.Ignore,
-            StringEscapeHandling = StringEscapeHandling.EscapeNonAscii, // the communicator reads answers as ASCII
         };
 
         private readonly string statePath;
@@ -303,8 +302,8 @@ namespace StandIns
             public List<DatasetFile> datasetfiles { get; set; } = new List<DatasetFile>();
             public string name { get; set; } = "";
             public List<DatasetCustomList> queryCustomList { get; set; } = new List<DatasetCustomList>();
-            /// <summary>A query group id, or "" for the data set's own query list.</summary>
-            public object queryGroupid { get; set; } = "";
+            /// <summary>A query group id, or null (left out) for the data set's own query list.</summary>
+            public object queryGroupid { get; set; }
             public List<Schedule> schedules { get; set; } = new List<Schedule>();
             public List<UserQuery> userqueries { get; set; } = new List<UserQuery>();
             public bool runNow { get; set; }
