@@ -591,7 +591,7 @@ namespace DataLinkSharedClasses
             
             try
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 client.timeout = timeout;
                 Byte[] jsonStringBytes = Encoding.UTF8.GetBytes(jsonString);
                 var returnData = client.UploadData(location, "POST", jsonStringBytes);
