@@ -9,7 +9,7 @@ namespace DataLink.Tests
 {
     /// <summary>The database executers through QueryExecuter.getQueryExecuter against PostgreSQL on 127.0.0.1:5432
     /// (database datalink_test, role datalink/datalink, unixODBC DSN datalink_test); Oracle and SQL Anywhere go
-    /// through their stand-ins in stubs/DbDrivers.</summary>
+    /// through their stand-ins in stubs/DbDrivers (for SQL Anywhere, 5432 is not its default port 2638).</summary>
     public class DbExecuterTests : IDisposable
     {
         private readonly string outputFile = Path.Combine(Path.GetTempPath(), "dbexec-" + Guid.NewGuid().ToString("N") + ".csv");

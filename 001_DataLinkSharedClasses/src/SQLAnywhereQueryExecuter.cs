@@ -31,6 +31,10 @@ namespace DataLinkSharedClasses
                 connectionString.Password = pass;
             }
             connectionString.ServerName = host;
+            // A port given goes with the host (host:port); without one the server is found on the
+            // default port.
+            if (port != "")
+                connectionString.Host = host + ":" + port;
             connectionString.DatabaseName = db;
             // Test mode uses a 5-second connect timeout so a connection check fails fast.
             // Otherwise the query timeout doubles as the connect timeout.
