@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using DataLinkSharedClasses;
 using IniParser;
 using Xunit;
@@ -61,8 +62,7 @@ namespace DataLink.Tests
         {
             string logFile = Constants.logFilePath.Replace(".txt", "") + "RollTest.txt";
             string zipPattern = Path.GetFileName(logFile.Replace(".txt", "")) + "*.zip";
-            foreach (var old in Directory.GetFiles(Path.GetDirectoryName(logFile), zipPattern)) File.Delete(old);
-            File.Delete(logFile);
+            foreach (var old in Directory.GetFiles(Path.GetDirectoryName(logFile), zipPattern.Replace(".zip", ""))) File.Delete(old);
             var log = new DataLinkLogger("RollTest");
 
             log.writeLog("first entry");
@@ -73,6 +73,13 @@ namespace DataLink.Tests
 
             Assert.Single(Directory.GetFiles(Path.GetDirectoryName(logFile), zipPattern));
             Assert.EndsWith(":(RollTest)after roll-over", File.ReadAllLines(logFile).Single());
+
+            // Held open by a reader at roll-over: the moved log can't be zipped; it is kept and the entry written.
+            File.AppendAllText(logFile, new string('x', 10485761));
+            using (new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.True(Task.Run(() => log.writeLog("held")).Wait(10000));
+            Assert.EndsWith(":(RollTest)held", File.ReadAllLines(logFile).Single());
+            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(logFile), zipPattern.Replace(".zip", "2*.txt")));
         }
     }
 }

@@ -84,10 +84,11 @@ namespace DataLinkSharedClasses
             DateTime dt = DateTime.Now;
 
             bool written = false;
+            int tries = 0;
             // Retries until the line is written: an IOException (file locked, or a roll-over in
-            // progress) loops again with no delay or limit; any other exception drops this entry
-            // silently.
-            while (!written)
+            // progress) loops again after 100 ms, up to 50 times, then drops this entry; any other
+            // exception drops this entry silently.
+            while (!written && tries++ < 50)
             {
                 try
                 {
@@ -140,6 +141,7 @@ namespace DataLinkSharedClasses
                 }
                 catch (IOException)
                 {
+                    Thread.Sleep(100);
                 }
                 catch
                 {   // Don't write to the log if the file can't be created
@@ -161,10 +163,11 @@ namespace DataLinkSharedClasses
             if (len > 10485760)
             { 
                 bool done = false;
+                int tries = 0;
 
-                // Loops on IOException with no limit; if the move succeeds but the zip save fails,
-                // the next pass tries to move a file that is no longer there.
-                while (!done)
+                // Loops on IOException, 100 ms apart, up to 10 times (the next entry tries again);
+                // if the move succeeds but the zip save fails, it stops: the moved log is kept.
+                while (!done && tries++ < 10 && File.Exists(logFileName))
                 {
                     try
                     {
@@ -196,7 +199,9 @@ namespace DataLinkSharedClasses
                         done = true;
                     }
                     catch (IOException)
-                    { }
+                    {
+                        Thread.Sleep(100);
+                    }
                 }
             }
         }
