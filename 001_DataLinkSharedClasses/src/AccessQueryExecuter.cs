@@ -64,9 +64,9 @@ namespace DataLinkSharedClasses
             List<object> results;
             string toReturn = "";
             string nameOfQuery = name;
-            // A fresh connection is built for each export and disposed on exit. This replaces the
-            // one from the constructor.
-            using (connection = new OleDbConnection(builder.ConnectionString))
+            // A fresh connection is built for each export and disposed on exit. The one from the
+            // constructor is kept for testConnection and openConnection.
+            using (OleDbConnection connection = new OleDbConnection(builder.ConnectionString))
             {
                 try
                 {
