@@ -81,7 +81,7 @@ namespace DataLinkSharedClasses
             List<object> results = new List<object>();
             string nameOfQuery = name;
             // Only opening the connection and starting the reader are guarded. Errors while
-            // reading rows or writing files propagate to the caller.
+            // reading rows or writing files propagate to the caller, after the connection is closed.
             try
             {
                 connection.Open();
@@ -96,6 +96,8 @@ namespace DataLinkSharedClasses
             }
 
             string returnMessage = "";
+            try
+            {
             bool appendedResult = false;
             int fieldCount = reader.FieldCount;
             object[] rowData = new Object[fieldCount];
@@ -123,7 +125,11 @@ namespace DataLinkSharedClasses
             // The last write happens even when it holds only the header or nothing, and its
             // message is returned.
             returnMessage = createFile(outputFileName, results, appendedResult);
+            }
+            finally
+            {
             connection.Close();
+            }
             return returnMessage;
         }
     }
