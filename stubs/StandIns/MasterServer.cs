@@ -173,7 +173,7 @@ namespace StandIns
 
         private State Read()
         {
-            return JsonConvert.DeserializeObject<State>(File.ReadAllText(statePath), settings) ?? new State();
+            return JsonConvert.DeserializeObject<State>(File.ReadAllText(statePath)) ?? new State(); // a null in the file stays null
         }
 
         private void Write(State state)
@@ -302,8 +302,9 @@ namespace StandIns
             public List<DatasetFile> datasetfiles { get; set; } = new List<DatasetFile>();
             public string name { get; set; } = "";
             public List<DatasetCustomList> queryCustomList { get; set; } = new List<DatasetCustomList>();
-            /// <summary>A query group id, or null (left out) for the data set's own query list.</summary>
-            public object queryGroupid { get; set; }
+            /// <summary>A query group id, or "" for the data set's own query list (null, as the master sends it, when
+            /// the state file says null).</summary>
+            public object queryGroupid { get; set; } = "";
             public List<Schedule> schedules { get; set; } = new List<Schedule>();
             public List<UserQuery> userqueries { get; set; } = new List<UserQuery>();
             public bool runNow { get; set; }
