@@ -31,6 +31,10 @@ namespace DataLinkSharedClasses
                 connectionString.Password = pass;
             }
             connectionString.ServerName = host;
+            // A port given goes with the host (host:port); without one the server is found on the
+            // default port.
+            if (port != "")
+                connectionString.Host = host + ":" + port;
             connectionString.DatabaseName = db;
             // Test mode uses a 5-second connect timeout so a connection check fails fast.
             // Otherwise the query timeout doubles as the connect timeout.
@@ -77,7 +81,7 @@ namespace DataLinkSharedClasses
             List<object> results = new List<object>();
             string nameOfQuery = name;
             // Only opening the connection and starting the reader are guarded. Errors while
-            // reading rows or writing files propagate to the caller.
+            // reading rows or writing files propagate to the caller, after the connection is closed.
             try
             {
                 connection.Open();
@@ -92,6 +96,8 @@ namespace DataLinkSharedClasses
             }
 
             string returnMessage = "";
+            try
+            {
             bool appendedResult = false;
             int fieldCount = reader.FieldCount;
             object[] rowData = new Object[fieldCount];
@@ -119,7 +125,11 @@ namespace DataLinkSharedClasses
             // The last write happens even when it holds only the header or nothing, and its
             // message is returned.
             returnMessage = createFile(outputFileName, results, appendedResult);
+            }
+            finally
+            {
             connection.Close();
+            }
             return returnMessage;
         }
     }
