@@ -1099,9 +1099,9 @@ namespace DataLinkSharedClasses
                 {
                     studentDictionary[stu.uniqueId] = stu;
                 }
-                // A null oneRosterUserId would throw from ContainsKey, because dictionary keys
-                // cannot be null.
-                if (!studentDictionary.ContainsKey(stu.oneRosterUserId))
+                // A student without a oneRosterUserId is stored under its uniqueId only, because
+                // dictionary keys cannot be null.
+                if (stu.oneRosterUserId != null && !studentDictionary.ContainsKey(stu.oneRosterUserId))
                 {
                     studentDictionary[stu.oneRosterUserId] = stu;
                 }
