@@ -162,7 +162,7 @@ namespace DataLink.Tests
                     "101,1001,U1,alee,Ann,Lee,M,09,F,EN,555-2000,ann@example.org,101,10" } },
                 { "Staff", new[] { "organizationid,teacherid,teacherinternalID,webLoginID,firstName,lastName,middleName,emailAddress,roleid", "101,501,T1,jsmith,Jo,Smith,Q,jo@example.org,8" } },
                 { "Parents", new[] { "organizationid,parentid,studentid,firstName,lastName,Relationship,webLoginID,primaryphoneNumber,homephoneNumber,workphoneNumber,workphoneNumber2,mobilephoneNumber,mobilephoneNumber2,mobilephoneNumber3,smsNumber,smsNumber2,smsNumber3,otherphoneNumber1,emailAddress,preferredLanguage1ID,address1,city,state,zip",
-                    "101,C1,1001,Mary,Lee,M,mlee,,555-1000,555-1002,,555-1001,,,555-1001,,,,mary@example.org,EN,12 N Oak St 4,Town,VA,22000" } },
+                    "101,C1,1001,María,Lee,M,mlee,,555-1000,555-1002,,555-1001,,,555-1001,,,,mary@example.org,EN,12 N Oak St 4,Town,VA,22000" } },
                 { "Contacts", new[] { "organizationid,parentid,studentid,firstName,lastName,webLoginID,primaryphoneNumber,homephoneNumber,workphoneNumber,mobilephoneNumber,mobilephoneNumber2,smsNumber,smsNumber2,emailAddress",
                     "101,C3,1001,Gus,Lee,,,,,,…" } },
                 { "Attendance", new[] { "organizationid,studentid,date,category,description,period", "101,1001,2026-09-14,ABS,Absent,1" } },

@@ -427,14 +427,13 @@ namespace DataLinkSharedClasses
                                     {
                                         workphone2 = phones.phone;
                                     }
-                                    // The else branch fires for any phone type once the first
-                                    // mobile is set, so a non-mobile number can fill mobilephone2.
-                                    // A later "C" phone overwrites that slot.
+                                    // The first mobile fills mobilephone and the second fills
+                                    // mobilephone2. A later "C" phone overwrites that slot.
                                     if (phones.phoneType.StartsWith("M") && mobilephone == "")
                                     {
                                         mobilephone = phones.phone;
                                     }
-                                    else if (mobilephone != "" && mobilephone2 == "")
+                                    else if (phones.phoneType.StartsWith("M") && mobilephone2 == "")
                                     {
                                         mobilephone2 = phones.phone;
                                     }
@@ -1157,7 +1156,7 @@ namespace DataLinkSharedClasses
                         DateTime before = DateTime.Now;
                         urlWithPage = SetURL(this.url, i);
 
-                        result = Encoding.ASCII.GetString(new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", "")).ToArray());
+                        result = Encoding.UTF8.GetString(new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", "")).ToArray());
                         DateTime time = DateTime.Now;
                         requestTime = time.Subtract(before);
 
