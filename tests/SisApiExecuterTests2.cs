@@ -164,7 +164,7 @@ namespace DataLink.Tests
                 { "Parents", new[] { "organizationid,parentid,studentid,firstName,lastName,Relationship,webLoginID,primaryphoneNumber,homephoneNumber,workphoneNumber,workphoneNumber2,mobilephoneNumber,mobilephoneNumber2,mobilephoneNumber3,smsNumber,smsNumber2,smsNumber3,otherphoneNumber1,emailAddress,preferredLanguage1ID,address1,city,state,zip",
                     "101,C1,1001,María,Lee,M,mlee,,555-1000,555-1002,,555-1001,,,555-1001,,,,mary@example.org,EN,12 N Oak St 4,Town,VA,22000" } },
                 { "Contacts", new[] { "organizationid,parentid,studentid,firstName,lastName,webLoginID,primaryphoneNumber,homephoneNumber,workphoneNumber,mobilephoneNumber,mobilephoneNumber2,smsNumber,smsNumber2,emailAddress",
-                    "101,C3,1001,Gus,Lee,,,,,,…" } },
+                    "101,C3,1001,Gus,Lee,,,,,,555-3000,,555-3000,gus@example.org" } },
                 { "Attendance", new[] { "organizationid,studentid,date,category,description,period", "101,1001,2026-09-14,ABS,Absent,1" } },
                 { "Terms", new[] { "organizationid,termid,name,startDate,endDate", "101,A1,Term 1,2026-08-20,2027-01-15" } },
                 { "Daily Attendance", new[] { "organizationid,studentid,date,category,description,period", "102,1002," + Today + ",TAR,Tardy,1" } },

@@ -549,9 +549,9 @@ namespace DataLinkSharedClasses
                                 }
 
 
-                                // The row has 15 values against a 14-column header. The mobile and
-                                // sms values repeat in the trailing columns.
-                                results.Add(new Object[] { org, cont.contactId, stu1.studentId, cont.firstName, cont.lastName, parentwebid, primaryphone, homephone, workphone, mobilephone, smsphone, mobilephone, smsphone, smsphone2, cont.email});
+                                // The mobile and sms values repeat in the sms columns, as in
+                                // the Parents export. The "P2" number has no column here.
+                                results.Add(new Object[] { org, cont.contactId, stu1.studentId, cont.firstName, cont.lastName, parentwebid, primaryphone, homephone, workphone, mobilephone, smsphone, mobilephone, smsphone, cont.email});
                             }
 
                         }
