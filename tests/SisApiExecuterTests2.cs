@@ -171,7 +171,7 @@ namespace DataLink.Tests
                 { "Courses", new[] { "organizationid,courseid,name", "101,ENG9,English 9" } },
                 { "Sections", new[] { "organizationid,sectionid,courseid,teacherinternalID,period,room", "101,CS1,ENG9,T1-1,1-2,R12" } },
                 { "Schedule", new[] { "organizationid,sectionid,studentid,startDate,endDate", "101,CS1,1001,2026-08-20,2027-06-10" } },
-                { "Bus Routes", new[] { "organizationid,studentid,busid,routeType,stopDescription,dropOffTime,pickUpTime", "101,1001,7,…" } },
+                { "Bus Routes", new[] { "organizationid,studentid,busid,routeType,stopDescription,dropOffTime,pickUpTime", ",,8,AM,Elm St,07:20," } },
                 { "Assignments", new[] { "organizationid,assignmentid,sectionid,type,description,dueDate,assignedDate,possible", "101,LI1,CL1,Homework,Essay 1,2026-09-20,2026-09-10,8" } },
                 { "Assignment Scores", new[] { "organizationid,assignmentid,sectionid,studentid,percent,grade,points", "101,LI1,CL1,1001,87.50,,7" } },
             });

@@ -855,9 +855,9 @@ namespace DataLinkSharedClasses
                                 studentDictionary.TryGetValue(transportList.uniqueStudentId, out student);
                             }
                             // org ends as the last known school among all of the student's
-                            // enrollments. An unknown student has null Enrollments and throws
-                            // here.
-                            foreach (Enrollment enroll in student.Enrollments)
+                            // enrollments. An unknown student has null Enrollments and keeps
+                            // an empty org.
+                            foreach (Enrollment enroll in student.Enrollments ?? new List<Enrollment>())
                             {
                                 if (orgDictionary.ContainsKey(enroll.uniqueSchoolId))
                                 {
@@ -869,14 +869,11 @@ namespace DataLinkSharedClasses
                             // order after routeType.
                             if (transportList.travelDirection == "toSchool")
                             {
-                                // The stop description is written in the routeType column and the
-                                // AM/PM marker in stopDescription, which does not match the header
-                                // order.
-                                results.Add(new Object[] { org, student.studentId, detail.busNumber, detail.busStopDescription, "AM", detail.busStopTime, "" });
+                                results.Add(new Object[] { org, student.studentId, detail.busNumber, "AM", detail.busStopDescription, detail.busStopTime, "" });
                             }
                             else
                             {
-                                results.Add(new Object[] { org, student.studentId, detail.busNumber, detail.busStopDescription, "PM", "", detail.busStopTime });
+                                results.Add(new Object[] { org, student.studentId, detail.busNumber, "PM", detail.busStopDescription, "", detail.busStopTime });
                             }
                         }
                     }
