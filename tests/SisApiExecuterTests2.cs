@@ -175,6 +175,11 @@ namespace DataLink.Tests
                 { "Assignments", new[] { "organizationid,assignmentid,sectionid,type,description,dueDate,assignedDate,possible", "101,LI1,CL1,Homework,Essay 1,2026-09-20,2026-09-10,8" } },
                 { "Assignment Scores", new[] { "organizationid,assignmentid,sectionid,studentid,percent,grade,points", "101,LI1,CL1,1001,87.50,,7" } },
             });
+            // Further rows, in the files written above (in the test's first folder): the district, a section with no
+            // teacher after one with, a known student's bus route, attendance of a student not in the student list.
+            foreach (var row in new Dictionary<string, string> { { "Organization", "9,D1,Test District,DISTRICT,,VA,555-0100" },
+                { "Sections", "101,CS2,ART9,,3,R20" }, { "Bus Routes", "101,1001,7,AM,Oak St,07:15," }, { "Attendance", "102,,2026-09-15,ABS,Absent,1" } })
+                Assert.Contains(row.Value, FileLines(Path.Combine(folders[0], row.Key + ".csv")));
         }
 
         [Fact]

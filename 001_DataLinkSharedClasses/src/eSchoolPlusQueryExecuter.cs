@@ -237,7 +237,7 @@ namespace DataLinkSharedClasses
 
                     foreach (District dist in district)
                     {
-                        results.Add(new Object[] { dist.districtId, dist.uniqueId, dist.districtName, "DISTRICT", dist.districtState, dist.phone });
+                        results.Add(new Object[] { dist.districtId, dist.uniqueId, dist.districtName, "DISTRICT", "", dist.districtState, dist.phone });
                     }
 
                     outFile = createFile(outputFileName, results, hasHeader);
@@ -584,9 +584,10 @@ namespace DataLinkSharedClasses
                     foreach (StudentAttendanceByPeriod summary in attendanceSummaries)
                     {
                         // The code persists across the values of one record, so a value with an
-                        // unknown code repeats the previous value's code. The student lookup is
-                        // not reset per record either.
+                        // unknown code repeats the previous value's code. The student is reset
+                        // per record.
                         AttendanceCode currentCode = new AttendanceCode();
+                        student = new Student();
                         foreach (AttendanceValue code in summary.AttendanceValues)
                         {
                             org = "";
@@ -603,8 +604,7 @@ namespace DataLinkSharedClasses
                                 studentDictionary.TryGetValue(summary.uniqueStudentId, out student);
                             }
 
-                            // When the student is not found, the previous row's student is
-                            // written. A fresh Student is used only until the first match.
+                            // When the student is not found, the studentid is left empty.
                             results.Add(new Object[] { org, student.studentId, summary.attendanceDate, currentCode.attendanceCode, currentCode.attendanceDescription, summary.attendancePeriod });
                         }
                     }
@@ -678,6 +678,7 @@ namespace DataLinkSharedClasses
                     foreach (StudentAttendanceByPeriod summary in dailyAttendanceSummaries)
                     {
                         AttendanceCode currentCode = new AttendanceCode();
+                        dailyStudent = new Student();
                         foreach (AttendanceValue code in summary.AttendanceValues)
                         {
                             org = "";
@@ -729,9 +730,8 @@ namespace DataLinkSharedClasses
                 case "Sections":
                     List<CourseSection> sections = new List<CourseSection>();
                     APIRequest sectionRequest = this.request.getCopy();
-                    // teacher is declared outside the loop, so a section with no qualifying staff
-                    // inherits the previous section's teacher. When several staff qualify, the
-                    // last one wins.
+                    // teacher is emptied for each section, so a section with no qualifying staff
+                    // has none. When several staff qualify, the last one wins.
                     string teacher = "";
 
                     sectionRequest.setURL(url + "/eSchoolPLUS/CourseSection");
@@ -756,6 +756,7 @@ namespace DataLinkSharedClasses
                             period = section.startPeriod + "-" + section.endPeriod;
                         }
 
+                        teacher = "";
                         foreach (Staff sectionStaff in section.Staffs)
                         {
                             // Staff ids are split on '-' and those whose second part is "0" are
