@@ -190,7 +190,7 @@ namespace DataLink.Tests
             {
                 // One row per attendance date: the student's two period absences of 2026-09-14 give one.
                 var attendance = QueryLines(executer.executeQuery("{'type':'Attendance','studentid':'1001','organizationid':'101'}"));
-                AssertFirstLines("Attendance", attendance, "organizationid,studentid,date,category,description", "101,1001,2026-09-14,…");
+                AssertFirstLines("Attendance", attendance, "organizationid,studentid,date,category,description", "101,1001,2026-09-14,ABS,Absent");
                 Assert.Equal(2, attendance.Length);
                 AssertFirstLines("Assignments", QueryLines(executer.executeQuery("{'type':'Assignments'}")),
                     "assignmentid,description,type,sectionid,assignedDate,dueDate,possible,points,studentinternalID,grade,weight", "LI1,…");

@@ -122,9 +122,7 @@ namespace DataLinkSharedClasses
                                     attendanceCodeDictionary.TryGetValue(cod.attendanceCodeUniqueId, out currentCode);
                                 }
 
-                                // The category is always the literal "TST", whatever the
-                                // attendance code.
-                                returnList.Add(new Object[] { orgid, studentNum, att.attendanceDate, "TST", currentCode.attendanceDescription });
+                                returnList.Add(new Object[] { orgid, studentNum, att.attendanceDate, currentCode.attendanceCode, currentCode.attendanceDescription });
                                 // When a record has more than one attendance value, only the first
                                 // becomes a row. A single value also yields exactly one row, so
                                 // each date produces at most one row.
