@@ -193,7 +193,7 @@ namespace DataLink.Tests
                 AssertFirstLines("Attendance", attendance, "organizationid,studentid,date,category,description", "101,1001,2026-09-14,ABS,Absent");
                 Assert.Equal(2, attendance.Length);
                 AssertFirstLines("Assignments", QueryLines(executer.executeQuery("{'type':'Assignments'}")),
-                    "assignmentid,description,type,sectionid,assignedDate,dueDate,possible,points,studentinternalID,grade,weight", "LI1,…");
+                    "assignmentid,description,type,sectionid,assignedDate,dueDate,possible,points,studentinternalID,grade,weight", "LI1,Essay 1,Homework,CL1,2026-09-10,2026-09-20,8,,,,");
             }
         }
 

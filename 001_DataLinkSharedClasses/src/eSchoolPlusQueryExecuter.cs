@@ -160,10 +160,9 @@ namespace DataLinkSharedClasses
                         {
                             categoryDictionary.TryGetValue(line.category.sourcedId, out currentCategory);
                         }
-                        // The row has seven values while the header above names eleven columns.
-                        // The values are also in a different order from the header (class id sits
-                        // in the description column).
-                        returnList.Add(new Object[] { line.sourcedId, line.@class.sourcedId, currentCategory.title, line.title, line.dueDate, line.assignDate, line.resultValue.max });
+                        // The values follow the header. A line item has no student, points,
+                        // grade or weight, so those columns are empty.
+                        returnList.Add(new Object[] { line.sourcedId, line.title, currentCategory.title, line.@class.sourcedId, line.assignDate, line.dueDate, line.resultValue.max, "", "", "", "" });
 
 
                     }
