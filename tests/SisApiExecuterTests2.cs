@@ -180,6 +180,12 @@ namespace DataLink.Tests
             foreach (var row in new Dictionary<string, string> { { "Organization", "9,D1,Test District,DISTRICT,,VA,555-0100" },
                 { "Sections", "101,CS2,ART9,,3,R20" }, { "Bus Routes", "101,1001,7,AM,Oak St,07:15," }, { "Attendance", "102,,2026-09-15,ABS,Absent,1" } })
                 Assert.Contains(row.Value, FileLines(Path.Combine(folders[0], row.Key + ".csv")));
+            // A page that does not parse (a course with a null date) fails the export instead of leaving its rows out.
+            string data = Data("eschoolplus");
+            File.WriteAllText(Path.Combine(data, "oneroster", "courses.json"), "{\"courses\":[{\"sourcedId\":\"C-ART9\",\"dateLastModified\":null,\"title\":\"Art 9\",\"courseCode\":\"ART9\",\"org\":{\"sourcedId\":\"S1\"}}]}");
+            var executer = Executer("eSchoolPlus-API", out HttpServer server, data: data);
+            using (server)
+                Assert.ThrowsAny<Exception>(() => executer.executeQueryAndCreateFile("Courses", "", Path.Combine(data, "Courses.csv")));
         }
 
         [Fact]

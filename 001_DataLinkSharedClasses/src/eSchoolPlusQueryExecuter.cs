@@ -1128,8 +1128,8 @@ namespace DataLinkSharedClasses
             }
 
             /// <summary>
-            /// Returns every item from every page as plain objects. Pages that fail are left out of
-            /// the result.
+            /// Returns every item from every page as plain objects. A page that fails throws, with
+            /// its URL in the message.
             /// </summary>
             public List<Object> sendRequest()
             {
@@ -1138,8 +1138,7 @@ namespace DataLinkSharedClasses
                 attempts++;
 
                 result = "No Response";
-                // If the count request throws, nothing is caught at this level, unlike the
-                // per-page errors inside the loop.
+                // If the count request throws, nothing is caught at this level.
                 decimal numOfPages = GetNumOfPages();
                 List<Object> listOfObjects = new List<Object>();
                 int i = 0;
@@ -1160,7 +1159,7 @@ namespace DataLinkSharedClasses
                         // Index 6 is the path segment right after "/eSchoolPLUS" or "/OneRoster"
                         // when the base URL itself has three path segments, so this depends on the
                         // shape of the configured base URL. A URL with fewer segments throws here,
-                        // and the catch below then skips that page.
+                        // and the catch below passes that on.
                         if (urlSections[6] == "OneRoster")
                         {
                             result = "[\r\n  " + result + " \r\n]";
@@ -1192,6 +1191,7 @@ namespace DataLinkSharedClasses
                     catch (Exception ex)
                     {
                         result = ex.Message + "url:" + urlWithPage;
+                        throw new Exception(result, ex);
                     }
                     numOfPages = numOfPages - 1;
                     i = i + 1;
