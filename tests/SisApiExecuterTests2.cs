@@ -159,7 +159,7 @@ namespace DataLink.Tests
             {
                 { "Organization", new[] { "organizationid,organizationinternalID,name,type,address,state,phoneNumber", "101,S1,Lincoln High,HIGH,123 sample road,VA,555-0101" } },
                 { "Students", new[] { "organizationid,studentid,studentinternalID,webLoginID,firstName,lastName,middleName,gradeLevel,gender,preferredLanguage1ID,primaryphoneNumber1,emailAddress,nextYearOrg,nextYearGradeLevel",
-                    "101,1001,U1,alee,Ann,Lee,M,09,F,EN,555-2000,ann@example.org,101,10" } },
+                    ",1003,U3,,Cy,Diaz,,05,,,,,," } },
                 { "Staff", new[] { "organizationid,teacherid,teacherinternalID,webLoginID,firstName,lastName,middleName,emailAddress,roleid", "101,501,T1,jsmith,Jo,Smith,Q,jo@example.org,8" } },
                 { "Parents", new[] { "organizationid,parentid,studentid,firstName,lastName,Relationship,webLoginID,primaryphoneNumber,homephoneNumber,workphoneNumber,workphoneNumber2,mobilephoneNumber,mobilephoneNumber2,mobilephoneNumber3,smsNumber,smsNumber2,smsNumber3,otherphoneNumber1,emailAddress,preferredLanguage1ID,address1,city,state,zip",
                     "101,C1,1001,María,Lee,M,mlee,,555-1000,555-1002,,555-1001,,,555-1001,,,,mary@example.org,EN,12 N Oak St 4,Town,VA,22000" } },
@@ -170,14 +170,16 @@ namespace DataLink.Tests
                 { "Daily Attendance", new[] { "organizationid,studentid,date,category,description,period", "102,1002," + Today + ",TAR,Tardy,1" } },
                 { "Courses", new[] { "organizationid,courseid,name", "101,ENG9,English 9" } },
                 { "Sections", new[] { "organizationid,sectionid,courseid,teacherinternalID,period,room", "101,CS1,ENG9,T1-1,1-2,R12" } },
-                { "Schedule", new[] { "organizationid,sectionid,studentid,startDate,endDate", "101,CS1,1001,2026-08-20,2027-06-10" } },
+                { "Schedule", new[] { "organizationid,sectionid,studentid,startDate,endDate", ",CS1,1001,2026-09-01," } },
                 { "Bus Routes", new[] { "organizationid,studentid,busid,routeType,stopDescription,dropOffTime,pickUpTime", ",,8,AM,Elm St,07:20," } },
                 { "Assignments", new[] { "organizationid,assignmentid,sectionid,type,description,dueDate,assignedDate,possible", "101,LI1,CL1,Homework,Essay 1,2026-09-20,2026-09-10,8" } },
                 { "Assignment Scores", new[] { "organizationid,assignmentid,sectionid,studentid,percent,grade,points", "101,LI1,CL1,1001,87.50,,7" } },
             });
             // Further rows, in the files written above (in the test's first folder): the district, a section with no
-            // teacher after one with, a known student's bus route, attendance of a student not in the student list.
+            // teacher after one with, a known student's bus route, attendance of a student not in the student list,
+            // students and a schedule at a known school.
             foreach (var row in new Dictionary<string, string> { { "Organization", "9,D1,Test District,DISTRICT,,VA,555-0100" },
+                { "Students", "101,1001,U1,alee,Ann,Lee,M,09,F,EN,555-2000,ann@example.org,101,10" }, { "Schedule", "101,CS1,1001,2026-08-20,2027-06-10" },
                 { "Sections", "101,CS2,ART9,,3,R20" }, { "Bus Routes", "101,1001,7,AM,Oak St,07:15," }, { "Attendance", "102,,2026-09-15,ABS,Absent,1" } })
                 Assert.Contains(row.Value, FileLines(Path.Combine(folders[0], row.Key + ".csv")));
             // A page that does not parse (a course with a null date) fails the export instead of leaving its rows out.

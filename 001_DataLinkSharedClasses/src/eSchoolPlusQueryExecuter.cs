@@ -294,6 +294,7 @@ namespace DataLinkSharedClasses
                         }
                         foreach (Enrollment enroll in stu.Enrollments)
                         {
+                            org = "";
                             if (orgDictionary.ContainsKey(enroll.uniqueSchoolId))
                             {
                                 orgDictionary.TryGetValue(enroll.uniqueSchoolId, out org);
@@ -303,9 +304,7 @@ namespace DataLinkSharedClasses
                             // string throws here.
                             DateTime curEnrollmentExitDate = Convert.ToDateTime(enroll.exitDate);
                             // One row is written per current enrollment, so a student enrolled in
-                            // two schools appears twice. org carries over from the previous match
-                            // when the school is unknown, because it is not reset inside this
-                            // loop.
+                            // two schools appears twice. org is empty when the school is unknown.
                             if (DateTime.Today < curEnrollmentExitDate || enroll.exitDate == null)
                             {
                                 if (stu.recordStatus.ToLower() == "active")
@@ -804,6 +803,8 @@ namespace DataLinkSharedClasses
                                 // end date of the last calendar whose school matches.
                                 if(enroll.recordStatus.ToLower() == "active")
                                 {
+                                    org = "";
+                                    enddate = "";
                                     if (orgDictionary.ContainsKey(enroll.uniqueSchoolId))
                                     {
                                         orgDictionary.TryGetValue(enroll.uniqueSchoolId, out org);
