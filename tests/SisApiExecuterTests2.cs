@@ -104,7 +104,7 @@ namespace DataLink.Tests
             return Sorted(File.ReadAllText(file).Replace("\r\n", "\n").TrimEnd('\n').Split('\n'));
         }
 
-        /// <summary>executeQuery's answer as lines: eSchoolPLUS yields the rows, the others one list of them.</summary>
+        /// <summary>executeQuery's answer as lines: its pages (lists of rows), or the rows themselves.</summary>
         private static string[] QueryLines(IEnumerable<object> answer)
         {
             var rows = answer.SelectMany(item => item is object[] ? new[] { item } : ((IEnumerable)item).Cast<object>());
@@ -200,6 +200,8 @@ namespace DataLink.Tests
                 var attendance = QueryLines(executer.executeQuery("{'type':'Attendance','studentid':'1001','organizationid':'101'}"));
                 AssertFirstLines("Attendance", attendance, "organizationid,studentid,date,category,description", "101,1001,2026-09-14,ABS,Absent");
                 Assert.Equal(2, attendance.Length);
+                // A page of rows, as the service's live handler reads it.
+                Assert.IsType<List<object>>(executer.executeQuery("{'type':'Attendance','studentid':'1001'}").Single());
                 AssertFirstLines("Assignments", QueryLines(executer.executeQuery("{'type':'Assignments'}")),
                     "assignmentid,description,type,sectionid,assignedDate,dueDate,possible,points,studentinternalID,grade,weight", "LI1,Essay 1,Homework,CL1,2026-09-10,2026-09-20,8,,,,");
             }

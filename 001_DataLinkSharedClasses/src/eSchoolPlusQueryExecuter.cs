@@ -50,7 +50,8 @@ namespace DataLinkSharedClasses
         }
         /// <summary>
         /// The query is a JSON object whose "type" key selects "Attendance" or "Assignments". A
-        /// missing key throws, and any other type returns an empty list.
+        /// missing key throws, and any other type returns no rows. The rows, header first,
+        /// come back as one page (a list of rows), as the service's live handler reads them.
         /// </summary>
         public override IEnumerable<dynamic> executeQuery(string query, bool sisCentral = false)
         {
@@ -169,7 +170,7 @@ namespace DataLinkSharedClasses
                     break;
             }
 
-            return returnList;
+            return new List<dynamic> { returnList };
         }
 
         /// <summary>
