@@ -50,7 +50,8 @@ namespace DataLinkSharedClasses
         }
         /// <summary>
         /// The query is a JSON object whose "type" key selects "Attendance" or "Assignments". A
-        /// missing key throws, and any other type returns an empty list.
+        /// missing key throws, and any other type returns no rows. The rows, header first,
+        /// come back as one page (a list of rows), as the service's live handler reads them.
         /// </summary>
         public override IEnumerable<dynamic> executeQuery(string query, bool sisCentral = false)
         {
@@ -122,9 +123,7 @@ namespace DataLinkSharedClasses
                                     attendanceCodeDictionary.TryGetValue(cod.attendanceCodeUniqueId, out currentCode);
                                 }
 
-                                // The category is always the literal "TST", whatever the
-                                // attendance code.
-                                returnList.Add(new Object[] { orgid, studentNum, att.attendanceDate, "TST", currentCode.attendanceDescription });
+                                returnList.Add(new Object[] { orgid, studentNum, att.attendanceDate, currentCode.attendanceCode, currentCode.attendanceDescription });
                                 // When a record has more than one attendance value, only the first
                                 // becomes a row. A single value also yields exactly one row, so
                                 // each date produces at most one row.
@@ -162,17 +161,16 @@ namespace DataLinkSharedClasses
                         {
                             categoryDictionary.TryGetValue(line.category.sourcedId, out currentCategory);
                         }
-                        // The row has seven values while the header above names eleven columns.
-                        // The values are also in a different order from the header (class id sits
-                        // in the description column).
-                        returnList.Add(new Object[] { line.sourcedId, line.@class.sourcedId, currentCategory.title, line.title, line.dueDate, line.assignDate, line.resultValue.max });
+                        // The values follow the header. A line item has no student, points,
+                        // grade or weight, so those columns are empty.
+                        returnList.Add(new Object[] { line.sourcedId, line.title, currentCategory.title, line.@class.sourcedId, line.assignDate, line.dueDate, line.resultValue.max, "", "", "", "" });
 
 
                     }
                     break;
             }
 
-            return returnList;
+            return new List<dynamic> { returnList };
         }
 
         /// <summary>
@@ -237,7 +235,7 @@ namespace DataLinkSharedClasses
 
                     foreach (District dist in district)
                     {
-                        results.Add(new Object[] { dist.districtId, dist.uniqueId, dist.districtName, "DISTRICT", dist.districtState, dist.phone });
+                        results.Add(new Object[] { dist.districtId, dist.uniqueId, dist.districtName, "DISTRICT", "", dist.districtState, dist.phone });
                     }
 
                     outFile = createFile(outputFileName, results, hasHeader);
@@ -297,6 +295,7 @@ namespace DataLinkSharedClasses
                         }
                         foreach (Enrollment enroll in stu.Enrollments)
                         {
+                            org = "";
                             if (orgDictionary.ContainsKey(enroll.uniqueSchoolId))
                             {
                                 orgDictionary.TryGetValue(enroll.uniqueSchoolId, out org);
@@ -306,9 +305,7 @@ namespace DataLinkSharedClasses
                             // string throws here.
                             DateTime curEnrollmentExitDate = Convert.ToDateTime(enroll.exitDate);
                             // One row is written per current enrollment, so a student enrolled in
-                            // two schools appears twice. org carries over from the previous match
-                            // when the school is unknown, because it is not reset inside this
-                            // loop.
+                            // two schools appears twice. org is empty when the school is unknown.
                             if (DateTime.Today < curEnrollmentExitDate || enroll.exitDate == null)
                             {
                                 if (stu.recordStatus.ToLower() == "active")
@@ -427,14 +424,13 @@ namespace DataLinkSharedClasses
                                     {
                                         workphone2 = phones.phone;
                                     }
-                                    // The else branch fires for any phone type once the first
-                                    // mobile is set, so a non-mobile number can fill mobilephone2.
-                                    // A later "C" phone overwrites that slot.
+                                    // The first mobile fills mobilephone and the second fills
+                                    // mobilephone2. A later "C" phone overwrites that slot.
                                     if (phones.phoneType.StartsWith("M") && mobilephone == "")
                                     {
                                         mobilephone = phones.phone;
                                     }
-                                    else if (mobilephone != "" && mobilephone2 == "")
+                                    else if (phones.phoneType.StartsWith("M") && mobilephone2 == "")
                                     {
                                         mobilephone2 = phones.phone;
                                     }
@@ -550,9 +546,9 @@ namespace DataLinkSharedClasses
                                 }
 
 
-                                // The row has 15 values against a 14-column header. The mobile and
-                                // sms values repeat in the trailing columns.
-                                results.Add(new Object[] { org, cont.contactId, stu1.studentId, cont.firstName, cont.lastName, parentwebid, primaryphone, homephone, workphone, mobilephone, smsphone, mobilephone, smsphone, smsphone2, cont.email});
+                                // The mobile and sms values repeat in the sms columns, as in
+                                // the Parents export. The "P2" number has no column here.
+                                results.Add(new Object[] { org, cont.contactId, stu1.studentId, cont.firstName, cont.lastName, parentwebid, primaryphone, homephone, workphone, mobilephone, smsphone, mobilephone, smsphone, cont.email});
                             }
 
                         }
@@ -585,9 +581,10 @@ namespace DataLinkSharedClasses
                     foreach (StudentAttendanceByPeriod summary in attendanceSummaries)
                     {
                         // The code persists across the values of one record, so a value with an
-                        // unknown code repeats the previous value's code. The student lookup is
-                        // not reset per record either.
+                        // unknown code repeats the previous value's code. The student is reset
+                        // per record.
                         AttendanceCode currentCode = new AttendanceCode();
+                        student = new Student();
                         foreach (AttendanceValue code in summary.AttendanceValues)
                         {
                             org = "";
@@ -604,8 +601,7 @@ namespace DataLinkSharedClasses
                                 studentDictionary.TryGetValue(summary.uniqueStudentId, out student);
                             }
 
-                            // When the student is not found, the previous row's student is
-                            // written. A fresh Student is used only until the first match.
+                            // When the student is not found, the studentid is left empty.
                             results.Add(new Object[] { org, student.studentId, summary.attendanceDate, currentCode.attendanceCode, currentCode.attendanceDescription, summary.attendancePeriod });
                         }
                     }
@@ -679,6 +675,7 @@ namespace DataLinkSharedClasses
                     foreach (StudentAttendanceByPeriod summary in dailyAttendanceSummaries)
                     {
                         AttendanceCode currentCode = new AttendanceCode();
+                        dailyStudent = new Student();
                         foreach (AttendanceValue code in summary.AttendanceValues)
                         {
                             org = "";
@@ -730,9 +727,8 @@ namespace DataLinkSharedClasses
                 case "Sections":
                     List<CourseSection> sections = new List<CourseSection>();
                     APIRequest sectionRequest = this.request.getCopy();
-                    // teacher is declared outside the loop, so a section with no qualifying staff
-                    // inherits the previous section's teacher. When several staff qualify, the
-                    // last one wins.
+                    // teacher is emptied for each section, so a section with no qualifying staff
+                    // has none. When several staff qualify, the last one wins.
                     string teacher = "";
 
                     sectionRequest.setURL(url + "/eSchoolPLUS/CourseSection");
@@ -757,6 +753,7 @@ namespace DataLinkSharedClasses
                             period = section.startPeriod + "-" + section.endPeriod;
                         }
 
+                        teacher = "";
                         foreach (Staff sectionStaff in section.Staffs)
                         {
                             // Staff ids are split on '-' and those whose second part is "0" are
@@ -807,6 +804,8 @@ namespace DataLinkSharedClasses
                                 // end date of the last calendar whose school matches.
                                 if(enroll.recordStatus.ToLower() == "active")
                                 {
+                                    org = "";
+                                    enddate = "";
                                     if (orgDictionary.ContainsKey(enroll.uniqueSchoolId))
                                     {
                                         orgDictionary.TryGetValue(enroll.uniqueSchoolId, out org);
@@ -856,9 +855,9 @@ namespace DataLinkSharedClasses
                                 studentDictionary.TryGetValue(transportList.uniqueStudentId, out student);
                             }
                             // org ends as the last known school among all of the student's
-                            // enrollments. An unknown student has null Enrollments and throws
-                            // here.
-                            foreach (Enrollment enroll in student.Enrollments)
+                            // enrollments. An unknown student has null Enrollments and keeps
+                            // an empty org.
+                            foreach (Enrollment enroll in student.Enrollments ?? new List<Enrollment>())
                             {
                                 if (orgDictionary.ContainsKey(enroll.uniqueSchoolId))
                                 {
@@ -870,14 +869,11 @@ namespace DataLinkSharedClasses
                             // order after routeType.
                             if (transportList.travelDirection == "toSchool")
                             {
-                                // The stop description is written in the routeType column and the
-                                // AM/PM marker in stopDescription, which does not match the header
-                                // order.
-                                results.Add(new Object[] { org, student.studentId, detail.busNumber, detail.busStopDescription, "AM", detail.busStopTime, "" });
+                                results.Add(new Object[] { org, student.studentId, detail.busNumber, "AM", detail.busStopDescription, detail.busStopTime, "" });
                             }
                             else
                             {
-                                results.Add(new Object[] { org, student.studentId, detail.busNumber, detail.busStopDescription, "PM", "", detail.busStopTime });
+                                results.Add(new Object[] { org, student.studentId, detail.busNumber, "PM", detail.busStopDescription, "", detail.busStopTime });
                             }
                         }
                     }
@@ -1099,9 +1095,9 @@ namespace DataLinkSharedClasses
                 {
                     studentDictionary[stu.uniqueId] = stu;
                 }
-                // A null oneRosterUserId would throw from ContainsKey, because dictionary keys
-                // cannot be null.
-                if (!studentDictionary.ContainsKey(stu.oneRosterUserId))
+                // A student without a oneRosterUserId is stored under its uniqueId only, because
+                // dictionary keys cannot be null.
+                if (stu.oneRosterUserId != null && !studentDictionary.ContainsKey(stu.oneRosterUserId))
                 {
                     studentDictionary[stu.oneRosterUserId] = stu;
                 }
@@ -1134,8 +1130,8 @@ namespace DataLinkSharedClasses
             }
 
             /// <summary>
-            /// Returns every item from every page as plain objects. Pages that fail are left out of
-            /// the result.
+            /// Returns every item from every page as plain objects. A page that fails throws, with
+            /// its URL in the message.
             /// </summary>
             public List<Object> sendRequest()
             {
@@ -1144,8 +1140,7 @@ namespace DataLinkSharedClasses
                 attempts++;
 
                 result = "No Response";
-                // If the count request throws, nothing is caught at this level, unlike the
-                // per-page errors inside the loop.
+                // If the count request throws, nothing is caught at this level.
                 decimal numOfPages = GetNumOfPages();
                 List<Object> listOfObjects = new List<Object>();
                 int i = 0;
@@ -1157,7 +1152,7 @@ namespace DataLinkSharedClasses
                         DateTime before = DateTime.Now;
                         urlWithPage = SetURL(this.url, i);
 
-                        result = Encoding.ASCII.GetString(new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", "")).ToArray());
+                        result = Encoding.UTF8.GetString(new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", "")).ToArray());
                         DateTime time = DateTime.Now;
                         requestTime = time.Subtract(before);
 
@@ -1166,7 +1161,7 @@ namespace DataLinkSharedClasses
                         // Index 6 is the path segment right after "/eSchoolPLUS" or "/OneRoster"
                         // when the base URL itself has three path segments, so this depends on the
                         // shape of the configured base URL. A URL with fewer segments throws here,
-                        // and the catch below then skips that page.
+                        // and the catch below passes that on.
                         if (urlSections[6] == "OneRoster")
                         {
                             result = "[\r\n  " + result + " \r\n]";
@@ -1198,6 +1193,7 @@ namespace DataLinkSharedClasses
                     catch (Exception ex)
                     {
                         result = ex.Message + "url:" + urlWithPage;
+                        throw new Exception(result, ex);
                     }
                     numOfPages = numOfPages - 1;
                     i = i + 1;
