@@ -147,6 +147,7 @@ namespace DataLink.Tests
         [Theory]
         [InlineData("OneRoster", "Student")]
         [InlineData("Learn", "Staff")]
+        [InlineData("eSchoolData", "Organization")]
         public void Export_FailsWithTheServersAnswerWhenAPageFails(string dbType, string name)
         {
             // From an empty data folder the stand-in answers every collection 404 Not Found.
@@ -174,8 +175,11 @@ namespace DataLink.Tests
                     "{\"sourcedId\":\"" + id + "\",\"status\":\"active\",\"userId\":\"" + id + "\",\"orgs\":[{\"sourcedId\":\"org-1\"}]}")) + "]}");
             }
             else
+            {
                 File.WriteAllText(Path.Combine(folder, "schools.json"), "{\"schools\":[" + string.Join(",", ids.Select(id =>
                     "{\"id\":" + id + ",\"name\":\"School " + id + "\",\"address\":{\"city\":{\"name\":\"Springfield\"},\"state\":{\"name\":\"IL\"}}}")) + "]}");
+                File.Copy(Path.Combine(dataFolder, "eschooldata", "schoolyears.json"), Path.Combine(folder, "schoolyears.json"));
+            }
             string output = Path.Combine(folder, "out.csv");
             var executer = Executer(dbType, "s3cret", out HttpServer server, folder);
             using (server)

@@ -97,10 +97,10 @@ namespace DataLinkSharedClasses
                 RootObject myDeserializedClass = new RootObject();
 
                 myDeserializedClass = deserializeJson<RootObject>(request.result);
-                // An unparsable page ends paging, and the records collected so far are returned
-                // without an error.
+                // A page that does not parse (an HTTP error's status and body, or a network
+                // error's message) fails the request with that text.
                 if (myDeserializedClass == null)
-                    return longList;
+                    throw new WebException(request.result);
                 PropertyInfo[] myPropertyInfo;
 
               
