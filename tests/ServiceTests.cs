@@ -224,6 +224,9 @@ namespace DataLink.Tests
                     client.UploadString(Live, "{\"dataSourceID\":100,\"liveDataType\":1,\"varmap\":{\"id\":\"3\"}}"));
                 Assert.DoesNotContain("Ada", client.UploadString(Live, "{\"dataSourceID\":100,\"liveDataType\":1,\"varmap\":{\"id\":\"3 OR id = 1\"}}"));
                 Assert.Equal("Yes, I saw what you did there", client.DownloadString(Live));
+                // a web API's rows may hold nulls (eSchoolData's percent of a pass/fail grade): answered as ""
+                Assert.Equal(new Dictionary<string, string> { { "grade", "P" }, { "percent", "" } },
+                    ((List<object>)Call("resultsToObjects", new List<object> { new object[] { "grade", "percent" }, new object[] { "P", null } }))[0]);
 
                 Call("OnStop");
                 service = null;

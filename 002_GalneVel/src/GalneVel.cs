@@ -1646,7 +1646,7 @@ namespace GalneVel {
 				var rowDict = new Dictionary<string, string>();
 				foreach (var o in headers) {
 					var location = Array.IndexOf(headers, o);
-					rowDict[o.ToString()] = ((object[])row)[location].ToString();
+					rowDict[o.ToString()] = Convert.ToString(((object[])row)[location]); //a null value (from a web API) is ""
 				}
 				resultObjects.Add(rowDict);
 			}
