@@ -28,7 +28,7 @@ namespace DataLink.Tests
             setting.setFiles(new List<string> { "students", "staff" });
             setting.setAdditionalFiles(new List<string> { "/data/a,1.csv", "/data/b.csv" });
             setting.setTransferTimes(new List<string> { "8:00 AM", "5:30 PM" });
-            setting.setCustomQueries(new Dictionary<string, string> { { "roster", "SELECT 1" } });
+            setting.setCustomQueries(new Dictionary<string, string> { { "roster", "SELECT 1" }, { "Grades 9/10", "SELECT 2" } });
 
             IntegrationSettingsList.saveIntegrationSettingsList(new List<IntegrationSetting> { setting }, "3.1");
             var read = IntegrationSettingsList.getIntegrationSettingsList(new string[0]).Single(s => s.getName() == "DistrictOne");
@@ -42,6 +42,7 @@ namespace DataLink.Tests
             Assert.Equal(new[] { "/data/a,1.csv", "/data/b.csv" }, read.getAdditionalFiles());
             Assert.Equal(new[] { "8:00 AM", "5:30 PM" }, read.getTransferTimes());
             Assert.Equal("SELECT 1", read.getCustomQueries()["roster"]);
+            Assert.Equal("SELECT 2", read.getCustomQueries()["Grades 9~10~"]); // a name that can't be a file name is saved under the retry name
         }
 
         [Fact]
