@@ -464,7 +464,6 @@ namespace DataLinkSharedClasses
                     }
                     // A staff member with no user record gets an empty Users object, whose
                     // username is null.
-                    Boolean continueUsers = true;
                     foreach (Staff st in staff)
                     {
                         List<StaffSchoolClassification> ssc = (List<StaffSchoolClassification>)sender.sendRequest<List<StaffSchoolClassification>>("/staff/" + st.Id + "/classifications");
@@ -475,11 +474,7 @@ namespace DataLinkSharedClasses
                             schoolClassDict[st.Id.ToString()] = ssc;
                         }
 
-                        Users User = new Users();
-                        if (continueUsers)
-                        {
-                            User = (Users)sender.sendRequest<Users>("/staff/" + st.Id + "/user");
-                        }
+                        Users User = (Users)sender.sendRequest<Users>("/staff/" + st.Id + "/user");
                         if (!userDict.ContainsKey(st.Id.ToString()))
                         {
                             userDict[st.Id.ToString()] = User.Username;
