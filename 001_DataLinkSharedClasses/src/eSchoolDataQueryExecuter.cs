@@ -230,15 +230,15 @@ namespace DataLinkSharedClasses
                             "sectionid", "assignedDate", "dueDate", "possible", "points", "studentinternalID", "grade","weight" });
                     var assignments = requestAll(url + "/v1/sections/" + sectionid + "/assignments", 500000);
                     List<Assignment> allAssignments = assignments.Cast<Assignment>().ToList();
-                    var markingPeri = requestAll(url + "/v1/markingperiods", 500000);
-                    List<MarkingPeriod> allmarkingPeri = markingPeri.Cast<MarkingPeriod>().ToList();
+                    var markingPeriodResults = requestAll(url + "/v1/markingperiods", 500000);
+                    List<MarkingPeriod> markingPeriodList = markingPeriodResults.Cast<MarkingPeriod>().ToList();
                     List<AssignmentMark> allAssignmentMarks = new List<AssignmentMark>();
                    
 
                     // One request is made per marking period, because assignment marks are fetched
                     // for a single marking period at a time.
-                    foreach (MarkingPeriod markingPer in allmarkingPeri) {
-                        allAssignmentMarks.AddRange(requestAll(url + "/v1/sections/" + sectionid + "/assignmentMarks?markingPeriodId=" + markingPer.id, 500000).Cast<AssignmentMark>().ToList());
+                    foreach (MarkingPeriod markingPeriod in markingPeriodList) {
+                        allAssignmentMarks.AddRange(requestAll(url + "/v1/sections/" + sectionid + "/assignmentMarks?markingPeriodId=" + markingPeriod.id, 500000).Cast<AssignmentMark>().ToList());
                     }
 
                     var allStudents = requestAll(url + "/v1/students/LocalId/" + studentid, 500000);
@@ -1047,13 +1047,13 @@ namespace DataLinkSharedClasses
                             
                            
 
-                            List<PeoplePhone> peoppleopleop = staff.people.peoplePhone;
+                            List<PeoplePhone> peoplePhones = staff.people.peoplePhone;
                             List<string> staffhomephones = new List<string>();
                             List<string> staffworkphones = new List<string>();
                             List<string> staffmobilephones = new List<string>();
 
                             //loops through and puts all phones to their type OR name in the Flex staff object
-                            foreach (PeoplePhone phone in peoppleopleop) {
+                            foreach (PeoplePhone phone in peoplePhones) {
                                 if (phone.phone.phoneType.code == "W") {
                                     staffworkphones.Add(phone.phone.number);
                                     // The last work number becomes the directory phone.
@@ -1197,9 +1197,9 @@ namespace DataLinkSharedClasses
                 case "Term":
                     
                     // The APIUrl for Term is expected to return marking periods.
-                    var marketPeriodResults = requestAll(APIUrl, 500000);
+                    var markingPeriodResults = requestAll(APIUrl, 500000);
                     //write the marking period objects from the API json wrapper
-                    List<MarkingPeriod> allMarkingPeriods = marketPeriodResults.Cast<MarkingPeriod>().ToList();
+                    List<MarkingPeriod> allMarkingPeriods = markingPeriodResults.Cast<MarkingPeriod>().ToList();
 
                     var semesterResults = requestAll(url + "/v1/semesters", 500000);
                     List<Semester> allSemesters = semesterResults.Cast<Semester>().ToList();
@@ -1416,14 +1416,14 @@ namespace DataLinkSharedClasses
                 //AS Assessments map to DL assignments, AS assessments grades are like DL assignment scores
                 case "Assessments":
                     List<FlexObject.FlexAssignment> flexAssessments = new List<FlexObject.FlexAssignment>();
-                    var asssessments = requestAll(APIUrl, 500000);
-                    List<Assessment> allAssessments = asssessments.Cast<Assessment>().ToList();
-                    foreach (Assessment Assessment in allAssessments) {
+                    var assessments = requestAll(APIUrl, 500000);
+                    List<Assessment> allAssessments = assessments.Cast<Assessment>().ToList();
+                    foreach (Assessment assessment in allAssessments) {
                         FlexObject.FlexAssignment newFlexAssessment = new FlexObject.FlexAssignment();
                         // Assessments are written as assignments with no section or organization.
-                        newFlexAssessment.assignmentid = Assessment.id.ToString();
-                        newFlexAssessment.description = Assessment.name;
-                        newFlexAssessment.possible = Assessment.maximumPoints.ToString();
+                        newFlexAssessment.assignmentid = assessment.id.ToString();
+                        newFlexAssessment.description = assessment.name;
+                        newFlexAssessment.possible = assessment.maximumPoints.ToString();
                         flexAssessments.Add(newFlexAssessment);
                     }
                     longList = FlexObject.getFlexFile(flexAssessments);
@@ -1514,9 +1514,9 @@ namespace DataLinkSharedClasses
                             }
                         }
                         else {
-                            List<PeriodAttendanceList> peroidAttendance = resultsTemp.periodAttendanceList;
+                            List<PeriodAttendanceList> periodAttendance = resultsTemp.periodAttendanceList;
                             
-                            foreach (PeriodAttendanceList da in peroidAttendance) {
+                            foreach (PeriodAttendanceList da in periodAttendance) {
                                 if (keySplitHash.ContainsKey(da.studentId)) {
                                     keySplitHash.TryGetValue(da.studentId, out IDSPLIT);
                                 }
@@ -1582,11 +1582,11 @@ namespace DataLinkSharedClasses
                     //returns page x of 1000 records by sorted by date starting from most recent
                     //for the entire student population over 5K+
                     var dailyAttendancesResult = requestAll(url + "/v1/dailyAttendance?sortField=date&sortDirection=Descending", 10000);
-                    var periodAttendancessResult = requestAll(url + "/v1/periodAttendance?sortField=date&sortDirection=Descending", 10000);
+                    var periodAttendancesResult = requestAll(url + "/v1/periodAttendance?sortField=date&sortDirection=Descending", 10000);
 
                     //converts logic
                     List<DailyAttendance> dailyAttendances = dailyAttendancesResult.Cast<DailyAttendance>().ToList();
-                    List<PeriodAttendanceList> periodAttendances = periodAttendancessResult.Cast<PeriodAttendanceList>().ToList();
+                    List<PeriodAttendanceList> periodAttendances = periodAttendancesResult.Cast<PeriodAttendanceList>().ToList();
 
                     DateTime today = DateTime.Today;
                     //dictionary of hashes, keysplitname stuff, should be refactored maybe
@@ -1717,13 +1717,13 @@ namespace DataLinkSharedClasses
                     List<Student> trueAllStudents = allStudentsOnly.Cast<Student>().ToList();
                     List<FlexObject.FlexGroups> groups = new List<FlexObject.FlexGroups>();
 
-                    ThreadedSender sendersre = new ThreadedSender(token);
+                    ThreadedSender programSender = new ThreadedSender(token);
                     foreach (Student student in trueAllStudents) {
                         string thisUrl = $"{url}/v1/students/" + student.id.ToString() + "/programinfo";
-                        sendersre.urlsToSend.Enqueue(thisUrl);
+                        programSender.urlsToSend.Enqueue(thisUrl);
                     }
 
-                    List<Tuple<string, string>> allResponsesProgram = sendersre.sendQueue();
+                    List<Tuple<string, string>> allResponsesProgram = programSender.sendQueue();
 
                     foreach (Tuple<string, string> outcome in allResponsesProgram) {
                         // Index 6 of a ".../v1/students/{id}/programinfo" URL is the student id,
