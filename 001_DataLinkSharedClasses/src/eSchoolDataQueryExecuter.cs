@@ -347,11 +347,11 @@ namespace DataLinkSharedClasses
 
             //the section id is read back from the url each response came from
             foreach (Tuple<string, string> outcome in allResponses) {
-                string section = outcome.Item1.Split('/')[6];
+                string sectionId = outcome.Item1.Split('/')[6];
                 var myDeserializedClass = deserializeJson<RootObject>(outcome.Item2);
                 //add the assignments to matching sectionID
                 if (myDeserializedClass.assignments != null)
-                    allAssignments[Convert.ToInt32(section)] = myDeserializedClass.assignments;
+                    allAssignments[Convert.ToInt32(sectionId)] = myDeserializedClass.assignments;
             }
             //create assignment objects
             List<FlexObject.FlexAssignment> assignments = new List<FlexObject.FlexAssignment>();
@@ -424,14 +424,14 @@ namespace DataLinkSharedClasses
             var allAdvisors = requestAll(url + "/v1/advisors", 500000);
             List<Advisor> allAdvisorsList = allAdvisors.Cast<Advisor>().ToList();
 
-            foreach (Advisor counselor in allAdvisorsList) {
-                var theseStudents = requestAll(url + "/v1/advisors/" + counselor.id + "/students", 500000);
+            foreach (Advisor advisor in allAdvisorsList) {
+                var theseStudents = requestAll(url + "/v1/advisors/" + advisor.id + "/students", 500000);
                 List<Student> students = theseStudents.Cast<Student>().ToList();
 
                 foreach (Student student in students) {
                     // A student with several advisors keeps the last one returned, which is the
                     // opposite of the counselor rule above.
-                    returnAdvisorStudents[student.idNumber] = counselor.lastName + ", " + counselor.firstName;
+                    returnAdvisorStudents[student.idNumber] = advisor.lastName + ", " + advisor.firstName;
                 }
             }
             return returnAdvisorStudents;
@@ -692,7 +692,7 @@ namespace DataLinkSharedClasses
                     log.writeLog("Requesting Parent Records", false);
 
                     List<StudentContact> allStudentContact = new List<StudentContact>();
-                    int addresscount = 0;
+                    int contactCount = 0;
                     ThreadedSender sender = new ThreadedSender(token);
                     Dictionary<int, Student> studentDictionary = new Dictionary<int, Student>();
 
@@ -712,12 +712,12 @@ namespace DataLinkSharedClasses
 
                     //makes the object once the API responses come back. The urls are attached to the result so that we can get the parent's student's eSchoolIDs when needed.
                     foreach (Tuple<string, string> studentParentResult in allstudentparentsresults) {
-                        RootObject studentparentResult = deserializeJson<RootObject>(studentParentResult.Item2);
+                        RootObject contactsResult = deserializeJson<RootObject>(studentParentResult.Item2);
 
                         // A response without a contact list gives this student no contacts.
                         allStudentContact = new List<StudentContact>();
-                        if (studentparentResult.studentContacts != null) {
-                            allStudentContact = studentparentResult.studentContacts;
+                        if (contactsResult.studentContacts != null) {
+                            allStudentContact = contactsResult.studentContacts;
                         }
                         foreach (StudentContact studentContact in allStudentContact) {
                             Student student = new Student();
@@ -855,9 +855,9 @@ namespace DataLinkSharedClasses
                             }
                             // The counter counts contact records processed, not students, despite
                             // the log wording. It logs every 500 records.
-                            addresscount++;
-                            if (addresscount % 500 == 0) {
-                                log.writeLog("Finished processing parent records for " + addresscount.ToString() + " Students", false);
+                            contactCount++;
+                            if (contactCount % 500 == 0) {
+                                log.writeLog("Finished processing parent records for " + contactCount.ToString() + " Students", false);
                             }
                         }
                     }
@@ -879,13 +879,13 @@ namespace DataLinkSharedClasses
                     var adresultsTemps = requestAll(url + "/v1/addresses", 500000);
                     List<Address> alladdresses = adresultsTemps.Cast<Address>().ToList();
                     Dictionary<int, string> staffUserHash = new Dictionary<int, string>();
-                    Dictionary<int, Address> tempHash = new Dictionary<int, Address>();
+                    Dictionary<int, Address> addressHash = new Dictionary<int, Address>();
 
                     foreach (StaffUsers staffUser in allStaffUsers) {
                         staffUserHash[staffUser.personId] = staffUser.userId;
                     }
                     foreach (Address ad in alladdresses) {
-                        tempHash[ad.id] = ad;
+                        addressHash[ad.id] = ad;
                     }
 
                     List<FlexObject.FlexStaff> allStaffBulk = new List<FlexObject.FlexStaff>();
@@ -898,7 +898,7 @@ namespace DataLinkSharedClasses
                         Address thisaddress = null;
                         string thisUserId = null;
                         //this is built above as a hash
-                        tempHash.TryGetValue(staff.mailingAddressId, out thisaddress);
+                        addressHash.TryGetValue(staff.mailingAddressId, out thisaddress);
                         staffUserHash.TryGetValue(staff.personId, out thisUserId);
                         FlexObject.FlexStaff newStaff = new FlexObject.FlexStaff();
                         // Teacher ids from this endpoint carry a "T" prefix.
@@ -1355,7 +1355,7 @@ namespace DataLinkSharedClasses
                     List<FlexObject.FlexAssignment> allSectionAssignments = getAssignments();
                     List<FlexObject.FlexAssignmentScore> assignmentScores = new List<FlexObject.FlexAssignmentScore>();
                     ThreadedSender markSender = new ThreadedSender(token);
-                    Dictionary<int, FlexObject.FlexAssignment> tempOnly = new Dictionary<int, FlexObject.FlexAssignment>();
+                    Dictionary<int, FlexObject.FlexAssignment> assignmentsById = new Dictionary<int, FlexObject.FlexAssignment>();
                     //loading each individual assignments scores as one per call, this is the only way
                     //but it's fine, they just differ in the ID passed in the URL to target the specific assignmentID
                     foreach (FlexObject.FlexAssignment assignment in allSectionAssignments) {
@@ -1363,47 +1363,47 @@ namespace DataLinkSharedClasses
                         markSender.urlsToSend.Enqueue(thisUrl);
                         // Assignment ids must be numeric here. Convert.ToInt32 throws on anything
                         // else, and a repeated id keeps the last assignment.
-                        tempOnly[Convert.ToInt32(assignment.assignmentid)] = assignment;
+                        assignmentsById[Convert.ToInt32(assignment.assignmentid)] = assignment;
                     }
                     //get the responses back with a target URL now
                     List<Tuple<string, string>> allResponsesMarks = markSender.sendQueue();
-                    foreach (Tuple<string, string> markResults in allResponsesMarks) {
-                        string assignmentId = markResults.Item1.Split('/')[6];
-                        var markResult = deserializeJson<RootObject>(markResults.Item2);
-                        List<AssignmentMark> markStudents = new List<AssignmentMark>();
+                    foreach (Tuple<string, string> markResponse in allResponsesMarks) {
+                        string assignmentId = markResponse.Item1.Split('/')[6];
+                        var markResult = deserializeJson<RootObject>(markResponse.Item2);
+                        List<AssignmentMark> marks = new List<AssignmentMark>();
                         if (markResult.assignmentMarks != null) {
-                            markStudents = markResult.assignmentMarks;
+                            marks = markResult.assignmentMarks;
                         }
                         else {
                             // When the batched response held no marks, the same URL is fetched
                             // again with paging. requestAll never returns null, so the null check
                             // below never logs.
-                            markStudents = requestAll(markResults.Item1).Cast<AssignmentMark>().ToList();
-                            if (markStudents == null) {
-                                log.writeLog("failed to pull assignments from " + markResults.Item1 + "\r\nresults: " + markResults.Item2, false);
+                            marks = requestAll(markResponse.Item1).Cast<AssignmentMark>().ToList();
+                            if (marks == null) {
+                                log.writeLog("failed to pull assignments from " + markResponse.Item1 + "\r\nresults: " + markResponse.Item2, false);
                             }
                         }
                         //create FlexAssignment scores (student assignment combo)
-                        foreach (AssignmentMark student in markStudents) {
-                            // A score whose assignment id is missing from tempOnly hits a null
+                        foreach (AssignmentMark mark in marks) {
+                            // A score whose assignment id is missing from assignmentsById hits a null
                             // assignment. It is logged and skipped rather than stopping the
                             // export.
                             try {
                                 FlexObject.FlexAssignmentScore newScore = new FlexObject.FlexAssignmentScore();
                                 FlexObject.FlexAssignment assignment;
-                                tempOnly.TryGetValue(Convert.ToInt32(assignmentId), out assignment);
+                                assignmentsById.TryGetValue(Convert.ToInt32(assignmentId), out assignment);
                                 newScore.organizationid = assignment.organizationid;
-                                newScore.assignmentid = student.assignmentId.ToString();
-                                newScore.studentinternalID = student.studentId.ToString();
+                                newScore.assignmentid = mark.assignmentId.ToString();
+                                newScore.studentinternalID = mark.studentId.ToString();
                                 newScore.sectionid = assignment.sectionid;
-                                newScore.grade = student.alpha;
-                                newScore.points = student.score.ToString();
+                                newScore.grade = mark.alpha;
+                                newScore.points = mark.score.ToString();
 
                                 assignmentScores.Add(newScore);
                             }
                             catch (Exception ex) {
-                                log.writeLog("failed to pull from " + markResults.Item1 + "\r\nError: " + ex.Message, false);
-                                log.writeLog(markResults.Item2, false);
+                                log.writeLog("failed to pull from " + markResponse.Item1 + "\r\nError: " + ex.Message, false);
+                                log.writeLog(markResponse.Item2, false);
                             }
                         }
                     }
@@ -1729,7 +1729,7 @@ namespace DataLinkSharedClasses
                         // Index 6 of a ".../v1/students/{id}/programinfo" URL is the student id,
                         // so accounttype is filled with the internal student id and not with a
                         // type name.
-                        string accountType = outcome.Item1.Split('/')[6];
+                        string studentInternalId = outcome.Item1.Split('/')[6];
                         var resultsTemp = deserializeJson<Student>(outcome.Item2);
                         DateTime END_OF_DAY_CUTOFF = DateTime.Today;
 
@@ -1744,7 +1744,7 @@ namespace DataLinkSharedClasses
                                 newFlexGroups.organizationid = resultsTemp.schoolId.ToString();
                                 newFlexGroups.accountid = resultsTemp.idNumber;
                                 newFlexGroups.groupdefinitionid = sms.mealStatus.description;
-                                newFlexGroups.accounttype = accountType;
+                                newFlexGroups.accounttype = studentInternalId;
                                 groups.Add(newFlexGroups);
                             }
                         }
@@ -1756,7 +1756,7 @@ namespace DataLinkSharedClasses
                                 newFlexGroups.organizationid = resultsTemp.schoolId.ToString();
                                 newFlexGroups.accountid = resultsTemp.idNumber;
                                 newFlexGroups.groupdefinitionid = sdc.disabilityCode.description;
-                                newFlexGroups.accounttype = accountType;
+                                newFlexGroups.accounttype = studentInternalId;
                                 groups.Add(newFlexGroups);
                             }
                         }
@@ -1766,7 +1766,7 @@ namespace DataLinkSharedClasses
                                 FlexObject.FlexGroups newFlexGroups = new FlexObject.FlexGroups();
                                 newFlexGroups.organizationid = resultsTemp.schoolId.ToString();
                                 newFlexGroups.accountid = resultsTemp.idNumber;
-                                newFlexGroups.accounttype = accountType;
+                                newFlexGroups.accounttype = studentInternalId;
                                 newFlexGroups.groupdefinitionid = ss.status.description;
                                 groups.Add(newFlexGroups);
                             }
@@ -1832,14 +1832,14 @@ namespace DataLinkSharedClasses
                     {
                         Tuple<int, string> IDSPLIT = new Tuple<int, string>(0, "");
                         //temp variables as null
-                        BusRoute newBusRoutes = null;
+                        BusRoute busRoute = null;
 
                         
                         // When the student id is absent, TryGetValue sets IDSPLIT to null. Reading
                         // Item1 below then throws, and the catch logs the student and skips the
                         // record.
                         keySplitHash2.TryGetValue(stuB.studentId, out IDSPLIT);
-                        busroutedict.TryGetValue(stuB.busRouteId, out newBusRoutes);
+                        busroutedict.TryGetValue(stuB.busRouteId, out busRoute);
 
                         // Stops whose name contains this phrase are excluded from the bus file.
                         if (stuB.busStop.name.Contains("NOT ELIGIBLE FOR TRANSPORTATION"))
@@ -1863,7 +1863,7 @@ namespace DataLinkSharedClasses
                         //returns student id # for flex bus routes
                         newFlexBusRoute.studentid = stuB.student.idNumber;
                         ////returns bus route for flex bus routes (none when the route is not in the route list)
-                        newFlexBusRoute.busid = newBusRoutes?.route;
+                        newFlexBusRoute.busid = busRoute?.route;
                         //gets stop type
                         newFlexBusRoute.routeDescription = stuB.busStop.name;
 
