@@ -1588,7 +1588,6 @@ namespace DataLinkSharedClasses
                     List<DailyAttendance> dailyAttendances = dailyAttendancesResult.Cast<DailyAttendance>().ToList();
                     List<PeriodAttendanceList> periodAttendances = periodAttendancesResult.Cast<PeriodAttendanceList>().ToList();
 
-                    DateTime today = DateTime.Today;
                     //dictionary of hashes, keysplitname stuff, should be refactored maybe
                     Dictionary<int, Tuple<int, string>> studentSpecifierHash = new Dictionary<int, Tuple<int, string>>();
 
@@ -1731,15 +1730,14 @@ namespace DataLinkSharedClasses
                         // type name.
                         string studentInternalId = outcome.Item1.Split('/')[6];
                         var resultsTemp = deserializeJson<Student>(outcome.Item2);
-                        DateTime END_OF_DAY_CUTOFF = DateTime.Today;
+                        DateTime today = DateTime.Today;
 
                         // Meal statuses and student statuses are kept only when their end date is
                         // after today. Their endDate is non-nullable, so a missing date
                         // deserializes as DateTime.MinValue and the status is dropped.
                         foreach(StudentMealStatus sms in resultsTemp.studentMealStatuses) {
-                            // The cast is to the same non-nullable type and has no effect.
-                            DateTime endDateSMS = (DateTime)sms.endDate;
-                            if (endDateSMS > END_OF_DAY_CUTOFF) {
+                            DateTime endDate = sms.endDate;
+                            if (endDate > today) {
                                 FlexObject.FlexGroups newFlexGroups = new FlexObject.FlexGroups();
                                 newFlexGroups.organizationid = resultsTemp.schoolId.ToString();
                                 newFlexGroups.accountid = resultsTemp.idNumber;
@@ -1749,9 +1747,9 @@ namespace DataLinkSharedClasses
                             }
                         }
                         foreach (StudentDisabilityCode sdc in resultsTemp.studentDisabilityCodes) {
-                            DateTime? endDateSMS = sdc.endDate;
+                            DateTime? endDate = sdc.endDate;
                             // A disability with no end date counts as ongoing and is kept.
-                            if (endDateSMS == null || endDateSMS > END_OF_DAY_CUTOFF) {
+                            if (endDate == null || endDate > today) {
                                 FlexObject.FlexGroups newFlexGroups = new FlexObject.FlexGroups();
                                 newFlexGroups.organizationid = resultsTemp.schoolId.ToString();
                                 newFlexGroups.accountid = resultsTemp.idNumber;
@@ -1761,8 +1759,8 @@ namespace DataLinkSharedClasses
                             }
                         }
                         foreach (StudentStatus ss in resultsTemp.studentStatuses) {
-                            DateTime endDateSMS = (DateTime)ss.endDate;
-                            if (endDateSMS > END_OF_DAY_CUTOFF) {
+                            DateTime endDate = ss.endDate;
+                            if (endDate > today) {
                                 FlexObject.FlexGroups newFlexGroups = new FlexObject.FlexGroups();
                                 newFlexGroups.organizationid = resultsTemp.schoolId.ToString();
                                 newFlexGroups.accountid = resultsTemp.idNumber;
