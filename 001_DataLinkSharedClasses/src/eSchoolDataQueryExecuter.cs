@@ -94,9 +94,8 @@ namespace DataLinkSharedClasses
                 // never refreshes it.
                 request = new APIRequest(fullUrl, token);
                 request.sendRequest();
-                RootObject myDeserializedClass = new RootObject();
 
-                myDeserializedClass = deserializeJson<RootObject>(request.result);
+                RootObject myDeserializedClass = deserializeJson<RootObject>(request.result);
                 // A page that does not parse (an HTTP error's status and body, or a network
                 // error's message) fails the request with that text.
                 if (myDeserializedClass == null)
@@ -166,7 +165,7 @@ namespace DataLinkSharedClasses
 
             //This method creates a hash of students along with thier databased ID to use in the returning of the results
             Dictionary<string, Student> students = GetStudents();
-            Student student = new Student();
+            Student student;
             // The student is looked up by idNumber, the student number, not the internal id. An
             // unknown number leaves student null, and no grade row then matches.
             students.TryGetValue(studentid, out student);
@@ -281,7 +280,7 @@ namespace DataLinkSharedClasses
                             allMarksDictionary.TryGetValue(assignment.id.ToString(), out assignmentMarkScore);
                         // An assignment in a category not in the list has no type and no weight.
                         results.Add(new object[] { assignment.id.ToString(), assignment.name, assignCategory?.name,
-                            sectionid, assignment.publishedDate, assignment.dueDate, assignment.maxPoints.ToString().ToString(), assignmentMarkScore.score.ToString(), assignmentMarkScore.studentId.ToString(), assignmentMarkScore.alpha, assignCategory?.weight.ToString()});
+                            sectionid, assignment.publishedDate, assignment.dueDate, assignment.maxPoints.ToString(), assignmentMarkScore.score.ToString(), assignmentMarkScore.studentId.ToString(), assignmentMarkScore.alpha, assignCategory?.weight.ToString()});
                     }
                     
                     break;
@@ -657,8 +656,6 @@ namespace DataLinkSharedClasses
                     //in eschool this is caused because these parents are contact1(s) and contact2(s) (that's why there are two objects in the studentObject)
                     //and they typically are the same parent to the same students. We must keep both property numbers in contact(s) fields to the parent id.
                     HashSet<FlexObject.FlexParent> flexParents = new HashSet<FlexObject.FlexParent>();
-                    Dictionary<int, StudentContact> studentContactHash = new Dictionary<int, StudentContact>();
-                    List<StudentContact> allStudentContactResults = new List<StudentContact>();
                     Dictionary<int, Address> addresses = new Dictionary<int, Address>();
 
                     log.writeLog("Requesting Parent UserNames", false);
@@ -1577,7 +1574,6 @@ namespace DataLinkSharedClasses
                     //get all students because they hold the orgids for some reason, we don't really know, because it just is...
                     List<Student> dailyAllStudents = StudentsAll.Cast<Student>().ToList();
                     List<FlexObject.FlexAttendance> flexAttendances = new List<FlexObject.FlexAttendance>();
-                    ThreadedSender senderer = new ThreadedSender(token);
 
                     //returns page x of 1000 records by sorted by date starting from most recent
                     //for the entire student population over 5K+
