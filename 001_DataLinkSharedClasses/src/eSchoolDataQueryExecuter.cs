@@ -72,7 +72,7 @@ namespace DataLinkSharedClasses
         {
             APIRequest request;
             List<object> longList = new List<object>();
-            string[] splitFullUrl = new string[2];
+            string[] splitFullUrl;
 
             // pageSize is always placed first in the query string. "x/v1/a?b=1" becomes
             // "x/v1/a?pageSize=500000&b=1", and "x/v1/a" becomes "x/v1/a?pageSize=500000". A URL
@@ -961,9 +961,9 @@ namespace DataLinkSharedClasses
                         allStaffBulk.Add(newStaff);
                     }
                     //gets the Staff. this is a newer API method added levaraging StaffContainerID
-                    var staffTemp3 = requestAll(url + "/v1/Staff", 2000);
+                    var staffResults = requestAll(url + "/v1/Staff", 2000);
                     //loops through staff records, parses them into new Flexstaff objs, then adds to a list given as an arg with the teachers
-                    List<Staff> allActualStaff = staffTemp3.Cast<Staff>().ToList();
+                    List<Staff> allActualStaff = staffResults.Cast<Staff>().ToList();
                     log.writeLog("Found " + allActualStaff.Count().ToString() + " Staff", false);
                     var staffUsersResult = requestAll(url + "/v1/staffUsers", 500000);
                     List<StaffUsers> updatedStaffUsers = staffUsersResult.Cast<StaffUsers>().ToList();
