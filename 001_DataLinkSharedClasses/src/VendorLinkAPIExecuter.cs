@@ -1464,18 +1464,15 @@ namespace DataLinkSharedClasses
         /// </summary>
         private Dictionary<string, string> createOrgDict()
         {
-            string response;
-            response = this.requestAll(url + "/SisService/District", pageSize: 500000, refreshToken: false);
-            List<VendorLinkObjects.Organization> districts = new List<VendorLinkObjects.Organization>();
-            districts = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Organization>>(response).result;
+            string response = this.requestAll(url + "/SisService/District", pageSize: 500000, refreshToken: false);
+            List<VendorLinkObjects.Organization> districts = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Organization>>(response).result;
 
             // Only the first district is used, and an empty district list throws here.
             VendorLinkObjects.Organization district = districts.First();
             string districtRefId = district.RefId;
 
-            List<VendorLinkObjects.SchoolInfo> schools = new List<VendorLinkObjects.SchoolInfo>();
             response = this.requestAll(url + "/SisService/SchoolInfo?leaOrSchoolInfoRefId=" + districtRefId, pageSize: 500000, refreshToken: false);
-            schools = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.SchoolInfo>>(response).result;
+            List<VendorLinkObjects.SchoolInfo> schools = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.SchoolInfo>>(response).result;
 
             Dictionary<string, string> schoolInfoIdDict = new Dictionary<string, string>();
 
@@ -1559,16 +1556,14 @@ namespace DataLinkSharedClasses
                 case "organization":
                     var result = this.requestAll(url + "/SisService/District", 500000, false);
                     log.writeLog(url + "/SisService/District");
-                    List<VendorLinkObjects.Organization> districts = new List<VendorLinkObjects.Organization>();
 
-                    districts = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Organization>>(result).result;
+                    List<VendorLinkObjects.Organization> districts = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Organization>>(result).result;
 
                     VendorLinkObjects.Organization district = districts.First();
                     string districtRefId = district.RefId;
 
-                    List<VendorLinkObjects.SchoolInfo> schools = new List<VendorLinkObjects.SchoolInfo>();
                     result = this.requestAll(url + "/SisService/SchoolInfo?leaOrSchoolInfoRefId=" + districtRefId, 500000, false);
-                    schools = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.SchoolInfo>>(result).result;
+                    List<VendorLinkObjects.SchoolInfo> schools = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.SchoolInfo>>(result).result;
                     // With sisCentral the data is fetched but no rows are built, so the yielded
                     // list is empty.
                     if (sisCentral)
@@ -2118,7 +2113,7 @@ namespace DataLinkSharedClasses
                                     flexSection.sectionid = c.ClassID.ToString();
                                     if (c.DistrictCourseID != null)
                                     {
-                                        flexSection.courseid = c.DistrictCourseID.ToString();
+                                        flexSection.courseid = c.DistrictCourseID;
                                     }
 
                                     flexSection.period = classPeriod;
@@ -2531,8 +2526,7 @@ namespace DataLinkSharedClasses
 
             // Keys are ordered alphabetically: alternate, mobile, primary, sms, work.
             var phoneOrder = phone.OrderBy(key => key.Key);
-            Dictionary<string, List<string>> toReturn = phoneOrder.ToDictionary(keyItem => keyItem.Key, valueItem => valueItem.Value);
-            return toReturn;
+            return phoneOrder.ToDictionary(keyItem => keyItem.Key, valueItem => valueItem.Value);
         }
 
         /// <summary>
