@@ -1543,7 +1543,6 @@ namespace DataLinkSharedClasses
             // SchoolInfo calls first.
             Dictionary<string, string> orgDict = createOrgDict();
 
-            List<string> activeStudentCodes = new List<string>();
             int targetYear;
             // School-year label is the ending calendar year. July through December points at the
             // next year: in October 2023 the target is 2024, and in March 2024 it is also 2024.
@@ -1599,12 +1598,8 @@ namespace DataLinkSharedClasses
                     values = FlexObject.getFlexFile(flexOrgs);
                     break;
                 case "student":
-                    List<VendorLinkObjects.StudentPersonal> students = new List<VendorLinkObjects.StudentPersonal>();
-                    List<VendorLinkObjects.StudentStatusCodes> statusCodes = new List<VendorLinkObjects.StudentStatusCodes>();
-                    List<string> snapshotList = new List<string>();
                     DateTime today = DateTime.Today;
                     Dictionary<string, string> activeStudents = new Dictionary<string, string>();
-                    Dictionary<string, string> leaToSchoolInfoID = new Dictionary<string, string>();
 
                     List<VendorLinkObjects.StudentSchoolEnrollment> stuEnrollments = new List<VendorLinkObjects.StudentSchoolEnrollment>();
 
@@ -1820,8 +1815,6 @@ namespace DataLinkSharedClasses
                     // more requests.
                     orgDict = this.createOrgDict();
 
-                    students = new List<VendorLinkObjects.StudentPersonal>();
-                    List<VendorLinkObjects.StudentContact> parents = new List<VendorLinkObjects.StudentContact>();
                     stuEnrollments = new List<VendorLinkObjects.StudentSchoolEnrollment>();
 
                     foreach (KeyValuePair<string, string> kvp in orgDict)
@@ -1968,8 +1961,6 @@ namespace DataLinkSharedClasses
 
                     orgDict = this.createOrgDict();
 
-                    List<VendorLinkObjects.Teacher> teacherList = new List<VendorLinkObjects.Teacher>();
-
                     // Went with the sisservice endpoint because I'm not 100% sure the gradebook endpoint actually provides all staff
                     Dictionary<string, Tuple<VendorLinkObjects.Staff, string>> staffDict = new Dictionary<string, Tuple<VendorLinkObjects.Staff, string>>(); // refId mapping to object, schoolInfoId
                     // Staff are keyed by RefId, so a person listed under several schools keeps
@@ -2055,8 +2046,6 @@ namespace DataLinkSharedClasses
                     // Sections come from the gradebook service, so schools are matched by
                     // gradebook SchoolID, not SIS RefId.
                     Dictionary<string, VendorLinkObjects.GradebookSchool> gbSchoolDict = this.createGBOrgDict();
-
-                    List<VendorLinkObjects.Teacher> teacherList2 = new List<VendorLinkObjects.Teacher>();
 
                     result = this.requestAll(url + "/GBService/" + this.districtId + "/teacher", 500000, false);
                     targetYear = DateTime.Today.Year;
