@@ -2202,7 +2202,7 @@ namespace DataLinkSharedClasses
                     break;
                 case "attendancecodes":
                     orgDict = this.createOrgDict();
-                    Dictionary<string, VendorLinkObjects.AttendanceCodes> absenceDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
+                    Dictionary<string, VendorLinkObjects.AttendanceCodes> attendanceCodeDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
 
                     foreach (string key in orgDict.Keys)
                         this.sender.urlsToSend.Enqueue(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key + "&schoolYear=" + targetYear);
@@ -2210,11 +2210,11 @@ namespace DataLinkSharedClasses
                     foreach (VendorLinkObjects.AttendanceCodes ac in this.getResultsFromJson<VendorLinkObjects.AttendanceCodes>(this.sender.sendQueue()))
                     {
                         // Codes are deduplicated by RefId, with the last copy winning.
-                        absenceDict[ac.RefId] = ac;
+                        attendanceCodeDict[ac.RefId] = ac;
                     }
 
                     List<FlexObject.FlexAttendanceCode> attendanceCodesList = new List<FlexObject.FlexAttendanceCode>();
-                    foreach (VendorLinkObjects.AttendanceCodes ac in absenceDict.Values)
+                    foreach (VendorLinkObjects.AttendanceCodes ac in attendanceCodeDict.Values)
                     {
                         FlexObject.FlexAttendanceCode attendanceCode = new FlexObject.FlexAttendanceCode();
                         string org;
@@ -2235,7 +2235,7 @@ namespace DataLinkSharedClasses
                     break;
                 case "dailyattendance":
                     orgDict = this.createOrgDict();
-                    absenceDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
+                    attendanceCodeDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
                     Dictionary<string, VendorLinkObjects.AttendanceReasons> reasonDict = new Dictionary<string, VendorLinkObjects.AttendanceReasons>();
                     // Only today's attendance is requested, using the local clock's date in
                     // yyyy-MM-dd form.
@@ -2246,7 +2246,7 @@ namespace DataLinkSharedClasses
 
                     string coderesult = "";
                     string reasonresult = "";
-                    string dailyresult = "";
+                    string attendanceresult = "";
 
                     foreach (string key in orgDict.Keys)
                     {
@@ -2254,10 +2254,10 @@ namespace DataLinkSharedClasses
                         // skipped.
                         coderesult = this.requestAll(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key, 500000, false);
                         reasonresult = this.requestAll(url + "/SisService/AbsenceReasonCode?leaOrSchoolInfoRefId=" + key, 500000, false);
-                        dailyresult = this.requestAll(url + "/SisService/StudentDailyAttendance_v2?schoolId=" + key + "&date=" + todaysDate, 500000, false);
+                        attendanceresult = this.requestAll(url + "/SisService/StudentDailyAttendance_v2?schoolId=" + key + "&date=" + todaysDate, 500000, false);
                         List<VendorLinkObjects.AttendanceCodes> attresult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.AttendanceCodes>>(coderesult).result;
                         List<VendorLinkObjects.AttendanceReasons> rcoderesult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.AttendanceReasons>>(reasonresult).result;
-                        List<VendorLinkObjects.StudentDailyAttendance> dailyattResult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentDailyAttendance>>(dailyresult).result;
+                        List<VendorLinkObjects.StudentDailyAttendance> dailyattResult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentDailyAttendance>>(attendanceresult).result;
                         if (attresult != null)
                         {
                             attCodes.AddRange(attresult);
@@ -2276,7 +2276,7 @@ namespace DataLinkSharedClasses
 
                     foreach (VendorLinkObjects.AttendanceCodes ac in attCodes)
                     {
-                        absenceDict[ac.RefId] = ac;
+                        attendanceCodeDict[ac.RefId] = ac;
                     }
 
                     foreach (VendorLinkObjects.AttendanceReasons ar in reasonCodes)
@@ -2308,13 +2308,13 @@ namespace DataLinkSharedClasses
                             continue;
                         }
 
-                        if (!absenceDict.ContainsKey(attend.AttendanceCodeId))
+                        if (!attendanceCodeDict.ContainsKey(attend.AttendanceCodeId))
                         {
                             continue;
                         }
 
                         VendorLinkObjects.AttendanceCodes code;
-                        absenceDict.TryGetValue(attend.AttendanceCodeId, out code);
+                        attendanceCodeDict.TryGetValue(attend.AttendanceCodeId, out code);
 
                         // The reason is the reason's description when its id is known. Otherwise
                         // it is the raw id, which may be null.
@@ -2329,8 +2329,8 @@ namespace DataLinkSharedClasses
 
                         if (code != null)
                         {
-                            flexAttendance.category = absenceDict[attend.AttendanceCodeId].AttendanceCode;
-                            flexAttendance.description = absenceDict[attend.AttendanceCodeId].Description;
+                            flexAttendance.category = attendanceCodeDict[attend.AttendanceCodeId].AttendanceCode;
+                            flexAttendance.description = attendanceCodeDict[attend.AttendanceCodeId].Description;
                         }
                         else
                             flexAttendance.category = attend.AttendanceCodeId;
@@ -2347,7 +2347,7 @@ namespace DataLinkSharedClasses
                     break;
                 case "periodattendance":
                     orgDict = this.createOrgDict();
-                    absenceDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
+                    attendanceCodeDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
                     reasonDict = new Dictionary<string, VendorLinkObjects.AttendanceReasons>();
                     todaysDate = DateTime.Now.ToString("yyyy-MM-dd");
                     attCodes = new List<VendorLinkObjects.AttendanceCodes>();
@@ -2356,16 +2356,16 @@ namespace DataLinkSharedClasses
 
                     coderesult = "";
                     reasonresult = "";
-                    dailyresult = "";
+                    attendanceresult = "";
 
                     foreach (string key in orgDict.Keys)
                     {
                         coderesult = this.requestAll(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key, 500000, false);
                         reasonresult = this.requestAll(url + "/SisService/AbsenceReasonCode?leaOrSchoolInfoRefId=" + key, 500000, false);
-                        dailyresult = this.requestAll(url + "/SisService/StudentPeriodAttendance?schoolId=" + key + "&date=" + todaysDate, 500000, false);
+                        attendanceresult = this.requestAll(url + "/SisService/StudentPeriodAttendance?schoolId=" + key + "&date=" + todaysDate, 500000, false);
                         List<VendorLinkObjects.AttendanceCodes> attresult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.AttendanceCodes>>(coderesult).result;
                         List<VendorLinkObjects.AttendanceReasons> rcoderesult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.AttendanceReasons>>(reasonresult).result;
-                        List<VendorLinkObjects.StudentPeriodAttendance> dailyattResult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentPeriodAttendance>>(dailyresult).result;
+                        List<VendorLinkObjects.StudentPeriodAttendance> periodattResult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentPeriodAttendance>>(attendanceresult).result;
                         if (attresult != null)
                         {
                             attCodes.AddRange(attresult);
@@ -2376,15 +2376,15 @@ namespace DataLinkSharedClasses
                             reasonCodes.AddRange(rcoderesult);
                         }
 
-                        if (dailyattResult != null)
+                        if (periodattResult != null)
                         {
-                            periodAtt.AddRange(dailyattResult);
+                            periodAtt.AddRange(periodattResult);
                         }
                     }
 
                     foreach (VendorLinkObjects.AttendanceCodes ac in attCodes)
                     {
-                        absenceDict[ac.RefId] = ac;
+                        attendanceCodeDict[ac.RefId] = ac;
                     }
 
                     foreach (VendorLinkObjects.AttendanceReasons ar in reasonCodes)
@@ -2415,13 +2415,13 @@ namespace DataLinkSharedClasses
                             continue;
                         }
 
-                        if (!absenceDict.ContainsKey(attend.AttendanceCode.ToString()))
+                        if (!attendanceCodeDict.ContainsKey(attend.AttendanceCode.ToString()))
                         {
                             continue;
                         }
 
                         VendorLinkObjects.AttendanceCodes code;
-                        absenceDict.TryGetValue(attend.AttendanceCode.ToString(), out code);
+                        attendanceCodeDict.TryGetValue(attend.AttendanceCode.ToString(), out code);
 
                         string attReason = attend.AbsenceReasonRefId;
 
@@ -2434,8 +2434,8 @@ namespace DataLinkSharedClasses
 
                         if (code != null)
                         {
-                            flexAttendance.category = absenceDict[attend.AttendanceCode.ToString()].AttendanceCode;
-                            flexAttendance.description = absenceDict[attend.AttendanceCode.ToString()].Description;
+                            flexAttendance.category = attendanceCodeDict[attend.AttendanceCode.ToString()].AttendanceCode;
+                            flexAttendance.description = attendanceCodeDict[attend.AttendanceCode.ToString()].Description;
                         }
                         else
                             flexAttendance.category = attend.AttendanceCode.ToString();
