@@ -2462,14 +2462,14 @@ namespace DataLinkSharedClasses
         {
             List<T> massList = new List<T>();
 
-            foreach (string results in resultsList)
+            foreach (string response in resultsList)
             {
-                VendorLinkObjects.RootObject<T> stuff = QueryExecuter.deserializeJson<VendorLinkObjects.RootObject<T>>(results);
-                if (stuff != null)
+                VendorLinkObjects.RootObject<T> root = QueryExecuter.deserializeJson<VendorLinkObjects.RootObject<T>>(response);
+                if (root != null)
                 {
-                    if (stuff.result != null)
+                    if (root.result != null)
                     {
-                        massList.AddRange(stuff.result);
+                        massList.AddRange(root.result);
                     }
                 }
             }
@@ -2530,52 +2530,52 @@ namespace DataLinkSharedClasses
             {
                 case "organization":
                     // executeQuery yields one list, and the loop keeps the last list it yields.
-                    foreach (var tideFile in this.executeQuery(query: "organization"))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "organization"))
+                        flexFile = (List<object>)rows;
                     break;
                 case "student":
-                    foreach (var tideFile in this.executeQuery(query: "student", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "student", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "parent":
-                    foreach (var tideFile in this.executeQuery(query: "parent", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "parent", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "staff":
-                    foreach (var tideFile in this.executeQuery(query: "staff", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "staff", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "course":
-                    foreach (var tideFile in this.executeQuery(query: "course", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "course", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "section":
-                    foreach (var tideFile in this.executeQuery(query: "section", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "section", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "schedule":
-                    foreach (var tideFile in this.executeQuery(query: "schedule", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "schedule", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "assignment":
-                    foreach (var tideFile in this.executeQuery(query: "assignment", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "assignment", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "assignmentScore":
-                    foreach (var tideFile in this.executeQuery(query: "assignmentScore", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "assignmentScore", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;       
                 case "attendancecodes":
-                    foreach (var tideFile in this.executeQuery(query: "attendancecodes", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "attendancecodes", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "dailyattendance":
-                    foreach (var tideFile in this.executeQuery(query: "dailyattendance", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "dailyattendance", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "periodattendance":
-                    foreach (var tideFile in this.executeQuery(query: "periodattendance", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "periodattendance", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
             }
 
