@@ -1830,8 +1830,8 @@ namespace DataLinkSharedClasses
                     enrollmentDict = new Dictionary<string, VendorLinkObjects.StudentSchoolEnrollment>();
                     foreach (var sse in stuEnrollments)
                     {
-                        // Unlike the student export, concurrent and already-exited enrollments are
-                        // kept here. The last enrollment per student still wins.
+                        // Unlike the student export, concurrent enrollments are kept here. The last
+                        // enrollment per student still wins.
                         if (sse.TimeFrame == "Current" || sse.TimeFrame == "Historical" || sse.TimeFrame == "Future")
                             enrollmentDict[sse.StudentPersonalRefId] = sse;
                     }
