@@ -1464,18 +1464,15 @@ namespace DataLinkSharedClasses
         /// </summary>
         private Dictionary<string, string> createOrgDict()
         {
-            string response;
-            response = this.requestAll(url + "/SisService/District", pageSize: 500000, refreshToken: false);
-            List<VendorLinkObjects.Organization> districts = new List<VendorLinkObjects.Organization>();
-            districts = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Organization>>(response).result;
+            string response = this.requestAll(url + "/SisService/District", pageSize: 500000, refreshToken: false);
+            List<VendorLinkObjects.Organization> districts = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Organization>>(response).result;
 
             // Only the first district is used, and an empty district list throws here.
             VendorLinkObjects.Organization district = districts.First();
             string districtRefId = district.RefId;
 
-            List<VendorLinkObjects.SchoolInfo> schools = new List<VendorLinkObjects.SchoolInfo>();
             response = this.requestAll(url + "/SisService/SchoolInfo?leaOrSchoolInfoRefId=" + districtRefId, pageSize: 500000, refreshToken: false);
-            schools = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.SchoolInfo>>(response).result;
+            List<VendorLinkObjects.SchoolInfo> schools = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.SchoolInfo>>(response).result;
 
             Dictionary<string, string> schoolInfoIdDict = new Dictionary<string, string>();
 
@@ -1546,7 +1543,6 @@ namespace DataLinkSharedClasses
             // SchoolInfo calls first.
             Dictionary<string, string> orgDict = createOrgDict();
 
-            List<string> activeStudentCodes = new List<string>();
             int targetYear;
             // School-year label is the ending calendar year. July through December points at the
             // next year: in October 2023 the target is 2024, and in March 2024 it is also 2024.
@@ -1559,16 +1555,14 @@ namespace DataLinkSharedClasses
                 case "organization":
                     var result = this.requestAll(url + "/SisService/District", 500000, false);
                     log.writeLog(url + "/SisService/District");
-                    List<VendorLinkObjects.Organization> districts = new List<VendorLinkObjects.Organization>();
 
-                    districts = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Organization>>(result).result;
+                    List<VendorLinkObjects.Organization> districts = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Organization>>(result).result;
 
                     VendorLinkObjects.Organization district = districts.First();
                     string districtRefId = district.RefId;
 
-                    List<VendorLinkObjects.SchoolInfo> schools = new List<VendorLinkObjects.SchoolInfo>();
                     result = this.requestAll(url + "/SisService/SchoolInfo?leaOrSchoolInfoRefId=" + districtRefId, 500000, false);
-                    schools = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.SchoolInfo>>(result).result;
+                    List<VendorLinkObjects.SchoolInfo> schools = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.SchoolInfo>>(result).result;
                     // With sisCentral the data is fetched but no rows are built, so the yielded
                     // list is empty.
                     if (sisCentral)
@@ -1604,12 +1598,8 @@ namespace DataLinkSharedClasses
                     values = FlexObject.getFlexFile(flexOrgs);
                     break;
                 case "student":
-                    List<VendorLinkObjects.StudentPersonal> students = new List<VendorLinkObjects.StudentPersonal>();
-                    List<VendorLinkObjects.StudentStatusCodes> statusCodes = new List<VendorLinkObjects.StudentStatusCodes>();
-                    List<string> snapshotList = new List<string>();
                     DateTime today = DateTime.Today;
                     Dictionary<string, string> activeStudents = new Dictionary<string, string>();
-                    Dictionary<string, string> leaToSchoolInfoID = new Dictionary<string, string>();
 
                     List<VendorLinkObjects.StudentSchoolEnrollment> stuEnrollments = new List<VendorLinkObjects.StudentSchoolEnrollment>();
 
@@ -1825,8 +1815,6 @@ namespace DataLinkSharedClasses
                     // more requests.
                     orgDict = this.createOrgDict();
 
-                    students = new List<VendorLinkObjects.StudentPersonal>();
-                    List<VendorLinkObjects.StudentContact> parents = new List<VendorLinkObjects.StudentContact>();
                     stuEnrollments = new List<VendorLinkObjects.StudentSchoolEnrollment>();
 
                     foreach (KeyValuePair<string, string> kvp in orgDict)
@@ -1842,8 +1830,8 @@ namespace DataLinkSharedClasses
                     enrollmentDict = new Dictionary<string, VendorLinkObjects.StudentSchoolEnrollment>();
                     foreach (var sse in stuEnrollments)
                     {
-                        // Unlike the student export, concurrent and already-exited enrollments are
-                        // kept here. The last enrollment per student still wins.
+                        // Unlike the student export, concurrent enrollments are kept here. The last
+                        // enrollment per student still wins.
                         if (sse.TimeFrame == "Current" || sse.TimeFrame == "Historical" || sse.TimeFrame == "Future")
                             enrollmentDict[sse.StudentPersonalRefId] = sse;
                     }
@@ -1973,8 +1961,6 @@ namespace DataLinkSharedClasses
 
                     orgDict = this.createOrgDict();
 
-                    List<VendorLinkObjects.Teacher> teacherList = new List<VendorLinkObjects.Teacher>();
-
                     // Went with the sisservice endpoint because I'm not 100% sure the gradebook endpoint actually provides all staff
                     Dictionary<string, Tuple<VendorLinkObjects.Staff, string>> staffDict = new Dictionary<string, Tuple<VendorLinkObjects.Staff, string>>(); // refId mapping to object, schoolInfoId
                     // Staff are keyed by RefId, so a person listed under several schools keeps
@@ -2061,8 +2047,6 @@ namespace DataLinkSharedClasses
                     // gradebook SchoolID, not SIS RefId.
                     Dictionary<string, VendorLinkObjects.GradebookSchool> gbSchoolDict = this.createGBOrgDict();
 
-                    List<VendorLinkObjects.Teacher> teacherList2 = new List<VendorLinkObjects.Teacher>();
-
                     result = this.requestAll(url + "/GBService/" + this.districtId + "/teacher", 500000, false);
                     targetYear = DateTime.Today.Year;
                     List<VendorLinkObjects.Teacher> teachers = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.Teacher>>(result).result;
@@ -2118,7 +2102,7 @@ namespace DataLinkSharedClasses
                                     flexSection.sectionid = c.ClassID.ToString();
                                     if (c.DistrictCourseID != null)
                                     {
-                                        flexSection.courseid = c.DistrictCourseID.ToString();
+                                        flexSection.courseid = c.DistrictCourseID;
                                     }
 
                                     flexSection.period = classPeriod;
@@ -2218,7 +2202,7 @@ namespace DataLinkSharedClasses
                     break;
                 case "attendancecodes":
                     orgDict = this.createOrgDict();
-                    Dictionary<string, VendorLinkObjects.AttendanceCodes> absenceDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
+                    Dictionary<string, VendorLinkObjects.AttendanceCodes> attendanceCodeDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
 
                     foreach (string key in orgDict.Keys)
                         this.sender.urlsToSend.Enqueue(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key + "&schoolYear=" + targetYear);
@@ -2226,11 +2210,11 @@ namespace DataLinkSharedClasses
                     foreach (VendorLinkObjects.AttendanceCodes ac in this.getResultsFromJson<VendorLinkObjects.AttendanceCodes>(this.sender.sendQueue()))
                     {
                         // Codes are deduplicated by RefId, with the last copy winning.
-                        absenceDict[ac.RefId] = ac;
+                        attendanceCodeDict[ac.RefId] = ac;
                     }
 
                     List<FlexObject.FlexAttendanceCode> attendanceCodesList = new List<FlexObject.FlexAttendanceCode>();
-                    foreach (VendorLinkObjects.AttendanceCodes ac in absenceDict.Values)
+                    foreach (VendorLinkObjects.AttendanceCodes ac in attendanceCodeDict.Values)
                     {
                         FlexObject.FlexAttendanceCode attendanceCode = new FlexObject.FlexAttendanceCode();
                         string org;
@@ -2251,7 +2235,7 @@ namespace DataLinkSharedClasses
                     break;
                 case "dailyattendance":
                     orgDict = this.createOrgDict();
-                    absenceDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
+                    attendanceCodeDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
                     Dictionary<string, VendorLinkObjects.AttendanceReasons> reasonDict = new Dictionary<string, VendorLinkObjects.AttendanceReasons>();
                     // Only today's attendance is requested, using the local clock's date in
                     // yyyy-MM-dd form.
@@ -2262,7 +2246,7 @@ namespace DataLinkSharedClasses
 
                     string coderesult = "";
                     string reasonresult = "";
-                    string dailyresult = "";
+                    string attendanceresult = "";
 
                     foreach (string key in orgDict.Keys)
                     {
@@ -2270,10 +2254,10 @@ namespace DataLinkSharedClasses
                         // skipped.
                         coderesult = this.requestAll(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key, 500000, false);
                         reasonresult = this.requestAll(url + "/SisService/AbsenceReasonCode?leaOrSchoolInfoRefId=" + key, 500000, false);
-                        dailyresult = this.requestAll(url + "/SisService/StudentDailyAttendance_v2?schoolId=" + key + "&date=" + todaysDate, 500000, false);
+                        attendanceresult = this.requestAll(url + "/SisService/StudentDailyAttendance_v2?schoolId=" + key + "&date=" + todaysDate, 500000, false);
                         List<VendorLinkObjects.AttendanceCodes> attresult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.AttendanceCodes>>(coderesult).result;
                         List<VendorLinkObjects.AttendanceReasons> rcoderesult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.AttendanceReasons>>(reasonresult).result;
-                        List<VendorLinkObjects.StudentDailyAttendance> dailyattResult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentDailyAttendance>>(dailyresult).result;
+                        List<VendorLinkObjects.StudentDailyAttendance> dailyattResult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentDailyAttendance>>(attendanceresult).result;
                         if (attresult != null)
                         {
                             attCodes.AddRange(attresult);
@@ -2292,7 +2276,7 @@ namespace DataLinkSharedClasses
 
                     foreach (VendorLinkObjects.AttendanceCodes ac in attCodes)
                     {
-                        absenceDict[ac.RefId] = ac;
+                        attendanceCodeDict[ac.RefId] = ac;
                     }
 
                     foreach (VendorLinkObjects.AttendanceReasons ar in reasonCodes)
@@ -2324,13 +2308,13 @@ namespace DataLinkSharedClasses
                             continue;
                         }
 
-                        if (!absenceDict.ContainsKey(attend.AttendanceCodeId))
+                        if (!attendanceCodeDict.ContainsKey(attend.AttendanceCodeId))
                         {
                             continue;
                         }
 
                         VendorLinkObjects.AttendanceCodes code;
-                        absenceDict.TryGetValue(attend.AttendanceCodeId, out code);
+                        attendanceCodeDict.TryGetValue(attend.AttendanceCodeId, out code);
 
                         // The reason is the reason's description when its id is known. Otherwise
                         // it is the raw id, which may be null.
@@ -2345,8 +2329,8 @@ namespace DataLinkSharedClasses
 
                         if (code != null)
                         {
-                            flexAttendance.category = absenceDict[attend.AttendanceCodeId].AttendanceCode;
-                            flexAttendance.description = absenceDict[attend.AttendanceCodeId].Description;
+                            flexAttendance.category = attendanceCodeDict[attend.AttendanceCodeId].AttendanceCode;
+                            flexAttendance.description = attendanceCodeDict[attend.AttendanceCodeId].Description;
                         }
                         else
                             flexAttendance.category = attend.AttendanceCodeId;
@@ -2363,7 +2347,7 @@ namespace DataLinkSharedClasses
                     break;
                 case "periodattendance":
                     orgDict = this.createOrgDict();
-                    absenceDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
+                    attendanceCodeDict = new Dictionary<string, VendorLinkObjects.AttendanceCodes>();
                     reasonDict = new Dictionary<string, VendorLinkObjects.AttendanceReasons>();
                     todaysDate = DateTime.Now.ToString("yyyy-MM-dd");
                     attCodes = new List<VendorLinkObjects.AttendanceCodes>();
@@ -2372,16 +2356,16 @@ namespace DataLinkSharedClasses
 
                     coderesult = "";
                     reasonresult = "";
-                    dailyresult = "";
+                    attendanceresult = "";
 
                     foreach (string key in orgDict.Keys)
                     {
                         coderesult = this.requestAll(url + "/SisService/AttendanceCode?leaOrSchoolInfoRefId=" + key, 500000, false);
                         reasonresult = this.requestAll(url + "/SisService/AbsenceReasonCode?leaOrSchoolInfoRefId=" + key, 500000, false);
-                        dailyresult = this.requestAll(url + "/SisService/StudentPeriodAttendance?schoolId=" + key + "&date=" + todaysDate, 500000, false);
+                        attendanceresult = this.requestAll(url + "/SisService/StudentPeriodAttendance?schoolId=" + key + "&date=" + todaysDate, 500000, false);
                         List<VendorLinkObjects.AttendanceCodes> attresult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.AttendanceCodes>>(coderesult).result;
                         List<VendorLinkObjects.AttendanceReasons> rcoderesult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.AttendanceReasons>>(reasonresult).result;
-                        List<VendorLinkObjects.StudentPeriodAttendance> dailyattResult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentPeriodAttendance>>(dailyresult).result;
+                        List<VendorLinkObjects.StudentPeriodAttendance> periodattResult = deserializeJson<VendorLinkObjects.RootObject<VendorLinkObjects.StudentPeriodAttendance>>(attendanceresult).result;
                         if (attresult != null)
                         {
                             attCodes.AddRange(attresult);
@@ -2392,15 +2376,15 @@ namespace DataLinkSharedClasses
                             reasonCodes.AddRange(rcoderesult);
                         }
 
-                        if (dailyattResult != null)
+                        if (periodattResult != null)
                         {
-                            periodAtt.AddRange(dailyattResult);
+                            periodAtt.AddRange(periodattResult);
                         }
                     }
 
                     foreach (VendorLinkObjects.AttendanceCodes ac in attCodes)
                     {
-                        absenceDict[ac.RefId] = ac;
+                        attendanceCodeDict[ac.RefId] = ac;
                     }
 
                     foreach (VendorLinkObjects.AttendanceReasons ar in reasonCodes)
@@ -2431,13 +2415,13 @@ namespace DataLinkSharedClasses
                             continue;
                         }
 
-                        if (!absenceDict.ContainsKey(attend.AttendanceCode.ToString()))
+                        if (!attendanceCodeDict.ContainsKey(attend.AttendanceCode.ToString()))
                         {
                             continue;
                         }
 
                         VendorLinkObjects.AttendanceCodes code;
-                        absenceDict.TryGetValue(attend.AttendanceCode.ToString(), out code);
+                        attendanceCodeDict.TryGetValue(attend.AttendanceCode.ToString(), out code);
 
                         string attReason = attend.AbsenceReasonRefId;
 
@@ -2450,8 +2434,8 @@ namespace DataLinkSharedClasses
 
                         if (code != null)
                         {
-                            flexAttendance.category = absenceDict[attend.AttendanceCode.ToString()].AttendanceCode;
-                            flexAttendance.description = absenceDict[attend.AttendanceCode.ToString()].Description;
+                            flexAttendance.category = attendanceCodeDict[attend.AttendanceCode.ToString()].AttendanceCode;
+                            flexAttendance.description = attendanceCodeDict[attend.AttendanceCode.ToString()].Description;
                         }
                         else
                             flexAttendance.category = attend.AttendanceCode.ToString();
@@ -2478,14 +2462,14 @@ namespace DataLinkSharedClasses
         {
             List<T> massList = new List<T>();
 
-            foreach (string results in resultsList)
+            foreach (string response in resultsList)
             {
-                VendorLinkObjects.RootObject<T> stuff = QueryExecuter.deserializeJson<VendorLinkObjects.RootObject<T>>(results);
-                if (stuff != null)
+                VendorLinkObjects.RootObject<T> root = QueryExecuter.deserializeJson<VendorLinkObjects.RootObject<T>>(response);
+                if (root != null)
                 {
-                    if (stuff.result != null)
+                    if (root.result != null)
                     {
-                        massList.AddRange(stuff.result);
+                        massList.AddRange(root.result);
                     }
                 }
             }
@@ -2531,8 +2515,7 @@ namespace DataLinkSharedClasses
 
             // Keys are ordered alphabetically: alternate, mobile, primary, sms, work.
             var phoneOrder = phone.OrderBy(key => key.Key);
-            Dictionary<string, List<string>> toReturn = phoneOrder.ToDictionary(keyItem => keyItem.Key, valueItem => valueItem.Value);
-            return toReturn;
+            return phoneOrder.ToDictionary(keyItem => keyItem.Key, valueItem => valueItem.Value);
         }
 
         /// <summary>
@@ -2547,52 +2530,52 @@ namespace DataLinkSharedClasses
             {
                 case "organization":
                     // executeQuery yields one list, and the loop keeps the last list it yields.
-                    foreach (var tideFile in this.executeQuery(query: "organization"))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "organization"))
+                        flexFile = (List<object>)rows;
                     break;
                 case "student":
-                    foreach (var tideFile in this.executeQuery(query: "student", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "student", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "parent":
-                    foreach (var tideFile in this.executeQuery(query: "parent", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "parent", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "staff":
-                    foreach (var tideFile in this.executeQuery(query: "staff", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "staff", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "course":
-                    foreach (var tideFile in this.executeQuery(query: "course", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "course", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "section":
-                    foreach (var tideFile in this.executeQuery(query: "section", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "section", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "schedule":
-                    foreach (var tideFile in this.executeQuery(query: "schedule", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "schedule", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "assignment":
-                    foreach (var tideFile in this.executeQuery(query: "assignment", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "assignment", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "assignmentScore":
-                    foreach (var tideFile in this.executeQuery(query: "assignmentScore", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "assignmentScore", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;       
                 case "attendancecodes":
-                    foreach (var tideFile in this.executeQuery(query: "attendancecodes", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "attendancecodes", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "dailyattendance":
-                    foreach (var tideFile in this.executeQuery(query: "dailyattendance", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "dailyattendance", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
                 case "periodattendance":
-                    foreach (var tideFile in this.executeQuery(query: "periodattendance", sisCentral: false))
-                        flexFile = (List<object>)tideFile;
+                    foreach (var rows in this.executeQuery(query: "periodattendance", sisCentral: false))
+                        flexFile = (List<object>)rows;
                     break;
             }
 
