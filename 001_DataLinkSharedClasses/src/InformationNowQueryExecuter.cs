@@ -189,16 +189,16 @@ namespace DataLinkSharedClasses
                     var orgs = new List<FlexObject.FlexOrganizaiton>();
                     foreach (School s in schools)
                     {
-                        FlexObject.FlexOrganizaiton organizaiton = new FlexObject.FlexOrganizaiton();
+                        FlexObject.FlexOrganizaiton organization = new FlexObject.FlexOrganizaiton();
                         // Inactive schools are left out of the file, although an organization
                         // object is still created for them.
                         if (s.IsActive)
                         {
-                            organizaiton.organizationid = s.SchoolNumber;
-                            organizaiton.organizationinternalID = s.Id.ToString();
-                            organizaiton.name = s.Name;
-                            organizaiton.setOrganizationType(s.Name);
-                            orgs.Add(organizaiton);
+                            organization.organizationid = s.SchoolNumber;
+                            organization.organizationinternalID = s.Id.ToString();
+                            organization.name = s.Name;
+                            organization.setOrganizationType(s.Name);
+                            orgs.Add(organization);
                         }
 
                         // objects is rebuilt from orgs on every pass through the loop. The rebuild
@@ -1077,11 +1077,11 @@ namespace DataLinkSharedClasses
 
                     foreach (Student s in curStudents)
                     {
-                        foreach (int acamdemicSessionID in academicSessions.Keys)
+                        foreach (int acadSessionId in academicSessions.Keys)
                         {
                             // Grades are fetched one student and session at a time as single-URL
                             // batches. The request count is students × current sessions.
-                            sender.requestUrlsToRun.Enqueue("/"+ acamdemicSessionID.ToString() + "/students/" + s.Id + "/grades");
+                            sender.requestUrlsToRun.Enqueue("/"+ acadSessionId.ToString() + "/students/" + s.Id + "/grades");
 
                             results = sender.sendRequests(false);
 
