@@ -1228,11 +1228,11 @@ namespace DataLinkSharedClasses
         private static DataLinkSharedClasses.Person INowPersonToSisCentralPerson(Person p, string role, string org, string id, Dictionary<int, string> genderDict, Dictionary<int, string> statesDict, string extra = null)
         {
             DataLinkSharedClasses.Person sisCPerson = new DataLinkSharedClasses.Person();
-            Role isctRole = new Role();
-            InstitutionRole isctInstitutionRole = new InstitutionRole();
-            isctInstitutionRole.primaryRoleType = true;
-            isctRole.institutionRole[role] = isctInstitutionRole;
-            sisCPerson.roles.Add("institutionRole", isctRole);
+            Role sisCRole = new Role();
+            InstitutionRole sisCInstitutionRole = new InstitutionRole();
+            sisCInstitutionRole.primaryRoleType = true;
+            sisCRole.institutionRole[role] = sisCInstitutionRole;
+            sisCPerson.roles.Add("institutionRole", sisCRole);
             sisCPerson.sourcedId.refAgentInstanceId = org;
             sisCPerson.sourcedId.sourcedId = id;
             sisCPerson.names["full"].last = p.LastName;
@@ -1241,7 +1241,7 @@ namespace DataLinkSharedClasses
             if (role == "student")
                 sisCPerson.demographics["primary"]._grade = extra;
             if (role == "staff")
-                isctRole.enrollment.academicTitle = extra;
+                sisCRole.enrollment.academicTitle = extra;
             try
             {
                 // The gender Name is compared with "M" and "F". A GenderId missing from genderDict
