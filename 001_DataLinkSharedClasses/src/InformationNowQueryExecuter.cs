@@ -2100,8 +2100,8 @@ namespace DataLinkSharedClasses
 
                 public void GetNewToken()
                 {
-                    string[] splotIt = url.Split('/');
-                    string tokenUrl = splotIt[0] + "/" + splotIt[1] + "/" + splotIt[2] + "/" + splotIt[3];
+                    string[] urlParts = url.Split('/');
+                    string tokenUrl = urlParts[0] + "/" + urlParts[1] + "/" + urlParts[2] + "/" + urlParts[3];
                     string tokenString = OAuth.getOauth2Token(tokenUrl + "/token", InformationNowQueryExecuter.userName, InformationNowQueryExecuter.passWord, "ApplicationKey=YOUR_APPLICATION_KEY");
                     // The refresh is only applied when getOauth2Token did not return its error
                     // text. Otherwise the old token stays.
