@@ -328,9 +328,6 @@ namespace DataLinkSharedClasses
                 case "parent":
                     curStudents = (List<Student>)sender.sendRequest<List<Student>>("/students");
                     statesDict = getStatesDict();
-                    // This empty dictionary is replaced two lines down. Only the value from
-                    // getCurrentAcademicSessions is used.
-                    academicSessions = new Dictionary<int, AcademicSession>();
                     orgDict = getOrgDict();
                     academicSessions = getCurrentAcademicSessions(targetYear);
                     genderDict = getGenderDict();
@@ -381,7 +378,6 @@ namespace DataLinkSharedClasses
                 case "contact":
                     curStudents = (List<Student>)sender.sendRequest<List<Student>>("/students");
                     statesDict = getStatesDict();
-                    academicSessions = new Dictionary<int, AcademicSession>();
                     orgDict = getOrgDict();
                     academicSessions = getCurrentAcademicSessions(targetYear);
                     genderDict = getGenderDict();
@@ -426,7 +422,6 @@ namespace DataLinkSharedClasses
                     objects = FlexObject.getFlexFile(flexContacts);
                     break;
                 case "staff":
-                    genderDict = new Dictionary<int, string>();
                     var staff = (List<Staff>)sender.sendRequest<List<Staff>>("/staff");
                     log.writeLog("Found " + staff.Count().ToString() + " Staff members", false);
                     var classificationDict = new Dictionary<int, StaffClassification>();
@@ -2200,8 +2195,7 @@ namespace DataLinkSharedClasses
                     }
                 }
 
-                Person p = null;
-                p = (Person)sender.sendRequest<Person>("/import/persons/" + s.Id);
+                Person p = (Person)sender.sendRequest<Person>("/import/persons/" + s.Id);
                 return p;
             }
 
