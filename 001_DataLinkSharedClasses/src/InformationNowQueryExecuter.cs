@@ -451,7 +451,7 @@ namespace DataLinkSharedClasses
                     foreach (KeyValuePair<string, string> r in results)
                     {
                         // Keys are full URLs ending in the staff id, so Last() gives the same
-                        // string used as the finishedStaff key at 398.
+                        // string used as the finishedStaff key above.
                         string staffID = r.Key.Split('/').Last();
                         // A null response is stored as "", and the conversion loop below skips ""
                         // entries. Staff whose person import failed are dropped from the output.
@@ -560,7 +560,7 @@ namespace DataLinkSharedClasses
                                     if (s.PrimaryClassificationId != 0)
                                     {
                                         // The indexer throws if PrimaryClassificationId is not
-                                        // among the classifications fetched at 387. Zero is
+                                        // among the classifications fetched above. Zero is
                                         // treated as no classification.
                                         var sc = classificationDict[s.PrimaryClassificationId];
                                         teacher.title = sc.Name;
@@ -986,7 +986,7 @@ namespace DataLinkSharedClasses
                         {
                             // Start, end and school number are packed as "start#end#org". An
                             // example is "8/1/2023 12:00:00 AM#10/31/2023 12:00:00 AM#012". The
-                            // split at 888 relies on none of the parts containing '#'. The dates
+                            // split below relies on none of the parts containing '#'. The dates
                             // use the current culture's DateTime.ToString format.
                             startEndDict[gp.Id.ToString()] = gp.StartDate.ToString()+"#"+gp.EndDate.ToString() + "#" + orgID;
                         }
