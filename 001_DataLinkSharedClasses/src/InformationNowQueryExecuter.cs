@@ -892,10 +892,10 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    foreach(int a in academicSessions.Keys)
+                    foreach(int acadSessionId in academicSessions.Keys)
                     {
                         // Each session is requested and processed as its own one-URL batch.
-                        sender.requestUrlsToRun.Enqueue("/" + a.ToString() + "/Students/userfields/");
+                        sender.requestUrlsToRun.Enqueue("/" + acadSessionId.ToString() + "/Students/userfields/");
                         results = sender.sendRequests(false);
                         foreach (KeyValuePair<string, string> kvp in results)
                         {
@@ -1006,7 +1006,7 @@ namespace DataLinkSharedClasses
 
                     foreach (GradedItem gi in giList)
                     {
-                        string newDate = "";
+                        string startEndOrg = "";
                         string newStart = "";
                         string newEnd = "";
                         string orgID = "";
@@ -1014,10 +1014,10 @@ namespace DataLinkSharedClasses
                         // its Name is not "YR".
                         if (startEndDict.ContainsKey(gi.GradingPeriodId.ToString()) && gi.Name!="YR")
                         {
-                            startEndDict.TryGetValue(gi.GradingPeriodId.ToString(), out newDate);
-                            newStart = newDate.Split('#')[0];
-                            newEnd = newDate.Split('#')[1];
-                            orgID = newDate.Split('#')[2];
+                            startEndDict.TryGetValue(gi.GradingPeriodId.ToString(), out startEndOrg);
+                            newStart = startEndOrg.Split('#')[0];
+                            newEnd = startEndOrg.Split('#')[1];
+                            orgID = startEndOrg.Split('#')[2];
                             // An empty description is replaced with the item name so the name
                             // column is never blank.
                             if (gi.Description == "")
