@@ -1484,8 +1484,8 @@ namespace DataLinkSharedClasses
                     // example, "C:\out\photos.csv" becomes "C:\out\Photos".
                     var filesList = outputFileName.Split(Path.DirectorySeparatorChar).ToList<string>();
                     filesList.RemoveAt(filesList.Count - 1);
-                    var outputFile = string.Join(Path.DirectorySeparatorChar.ToString(), filesList) + Path.DirectorySeparatorChar + "Photos";
-                    sender.downloadLocation = outputFile;
+                    var photosFolder = string.Join(Path.DirectorySeparatorChar.ToString(), filesList) + Path.DirectorySeparatorChar + "Photos";
+                    sender.downloadLocation = photosFolder;
                     foreach (Student s in students)
                     {
                         sender.requestUrlsToRun.Enqueue(string.Format("/persons/{0}/photo", s.Id));
@@ -2041,10 +2041,10 @@ namespace DataLinkSharedClasses
 
             }
 
-            public Object sendRequest<T>(string what)
+            public Object sendRequest<T>(string path)
             {
                 var request = new APIRequest(InformationNowQueryExecuter.newToken);
-                request.url = baseURL + what;
+                request.url = baseURL + path;
                 request.runRequest();
                 // If deserialization returns null, a new T is returned instead. Callers therefore
                 // get an empty list or default object rather than null, and can enumerate the
