@@ -1064,7 +1064,6 @@ namespace DataLinkSharedClasses
                     var gradedItems = getGradedItems(academicSessions);
                     var gradingPeriods = getGradingPeriods(academicSessions);
                     objects.Add(new object[] { "organizationid", "studentid", "sectionid", "percent", "overallGrade", "termid" });
-                    var gradesList = new List<Grades>();
 
                     var overallGrade = new AlphaGrades();
                     var gradedItem = new GradedItem();
