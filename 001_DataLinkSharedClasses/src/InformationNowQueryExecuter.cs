@@ -189,16 +189,16 @@ namespace DataLinkSharedClasses
                     var orgs = new List<FlexObject.FlexOrganizaiton>();
                     foreach (School s in schools)
                     {
-                        FlexObject.FlexOrganizaiton organizaiton = new FlexObject.FlexOrganizaiton();
+                        FlexObject.FlexOrganizaiton organization = new FlexObject.FlexOrganizaiton();
                         // Inactive schools are left out of the file, although an organization
                         // object is still created for them.
                         if (s.IsActive)
                         {
-                            organizaiton.organizationid = s.SchoolNumber;
-                            organizaiton.organizationinternalID = s.Id.ToString();
-                            organizaiton.name = s.Name;
-                            organizaiton.setOrganizationType(s.Name);
-                            orgs.Add(organizaiton);
+                            organization.organizationid = s.SchoolNumber;
+                            organization.organizationinternalID = s.Id.ToString();
+                            organization.name = s.Name;
+                            organization.setOrganizationType(s.Name);
+                            orgs.Add(organization);
                         }
 
                         // objects is rebuilt from orgs on every pass through the loop. The rebuild
@@ -328,9 +328,6 @@ namespace DataLinkSharedClasses
                 case "parent":
                     curStudents = (List<Student>)sender.sendRequest<List<Student>>("/students");
                     statesDict = getStatesDict();
-                    // This empty dictionary is replaced two lines down. Only the value from
-                    // getCurrentAcademicSessions is used.
-                    academicSessions = new Dictionary<int, AcademicSession>();
                     orgDict = getOrgDict();
                     academicSessions = getCurrentAcademicSessions(targetYear);
                     genderDict = getGenderDict();
@@ -381,7 +378,6 @@ namespace DataLinkSharedClasses
                 case "contact":
                     curStudents = (List<Student>)sender.sendRequest<List<Student>>("/students");
                     statesDict = getStatesDict();
-                    academicSessions = new Dictionary<int, AcademicSession>();
                     orgDict = getOrgDict();
                     academicSessions = getCurrentAcademicSessions(targetYear);
                     genderDict = getGenderDict();
@@ -426,7 +422,6 @@ namespace DataLinkSharedClasses
                     objects = FlexObject.getFlexFile(flexContacts);
                     break;
                 case "staff":
-                    genderDict = new Dictionary<int, string>();
                     var staff = (List<Staff>)sender.sendRequest<List<Staff>>("/staff");
                     log.writeLog("Found " + staff.Count().ToString() + " Staff members", false);
                     var classificationDict = new Dictionary<int, StaffClassification>();
@@ -456,7 +451,7 @@ namespace DataLinkSharedClasses
                     foreach (KeyValuePair<string, string> r in results)
                     {
                         // Keys are full URLs ending in the staff id, so Last() gives the same
-                        // string used as the finishedStaff key at 398.
+                        // string used as the finishedStaff key above.
                         string staffID = r.Key.Split('/').Last();
                         // A null response is stored as "", and the conversion loop below skips ""
                         // entries. Staff whose person import failed are dropped from the output.
@@ -565,7 +560,7 @@ namespace DataLinkSharedClasses
                                     if (s.PrimaryClassificationId != 0)
                                     {
                                         // The indexer throws if PrimaryClassificationId is not
-                                        // among the classifications fetched at 387. Zero is
+                                        // among the classifications fetched above. Zero is
                                         // treated as no classification.
                                         var sc = classificationDict[s.PrimaryClassificationId];
                                         teacher.title = sc.Name;
@@ -897,10 +892,10 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    foreach(int a in academicSessions.Keys)
+                    foreach(int acadSessionId in academicSessions.Keys)
                     {
                         // Each session is requested and processed as its own one-URL batch.
-                        sender.requestUrlsToRun.Enqueue("/" + a.ToString() + "/Students/userfields/");
+                        sender.requestUrlsToRun.Enqueue("/" + acadSessionId.ToString() + "/Students/userfields/");
                         results = sender.sendRequests(false);
                         foreach (KeyValuePair<string, string> kvp in results)
                         {
@@ -991,7 +986,7 @@ namespace DataLinkSharedClasses
                         {
                             // Start, end and school number are packed as "start#end#org". An
                             // example is "8/1/2023 12:00:00 AM#10/31/2023 12:00:00 AM#012". The
-                            // split at 888 relies on none of the parts containing '#'. The dates
+                            // split below relies on none of the parts containing '#'. The dates
                             // use the current culture's DateTime.ToString format.
                             startEndDict[gp.Id.ToString()] = gp.StartDate.ToString()+"#"+gp.EndDate.ToString() + "#" + orgID;
                         }
@@ -1011,7 +1006,7 @@ namespace DataLinkSharedClasses
 
                     foreach (GradedItem gi in giList)
                     {
-                        string newDate = "";
+                        string startEndOrg = "";
                         string newStart = "";
                         string newEnd = "";
                         string orgID = "";
@@ -1019,10 +1014,10 @@ namespace DataLinkSharedClasses
                         // its Name is not "YR".
                         if (startEndDict.ContainsKey(gi.GradingPeriodId.ToString()) && gi.Name!="YR")
                         {
-                            startEndDict.TryGetValue(gi.GradingPeriodId.ToString(), out newDate);
-                            newStart = newDate.Split('#')[0];
-                            newEnd = newDate.Split('#')[1];
-                            orgID = newDate.Split('#')[2];
+                            startEndDict.TryGetValue(gi.GradingPeriodId.ToString(), out startEndOrg);
+                            newStart = startEndOrg.Split('#')[0];
+                            newEnd = startEndOrg.Split('#')[1];
+                            orgID = startEndOrg.Split('#')[2];
                             // An empty description is replaced with the item name so the name
                             // column is never blank.
                             if (gi.Description == "")
@@ -1069,7 +1064,6 @@ namespace DataLinkSharedClasses
                     var gradedItems = getGradedItems(academicSessions);
                     var gradingPeriods = getGradingPeriods(academicSessions);
                     objects.Add(new object[] { "organizationid", "studentid", "sectionid", "percent", "overallGrade", "termid" });
-                    var gradesList = new List<Grades>();
 
                     var overallGrade = new AlphaGrades();
                     var gradedItem = new GradedItem();
@@ -1077,11 +1071,11 @@ namespace DataLinkSharedClasses
 
                     foreach (Student s in curStudents)
                     {
-                        foreach (int acamdemicSessionID in academicSessions.Keys)
+                        foreach (int acadSessionId in academicSessions.Keys)
                         {
                             // Grades are fetched one student and session at a time as single-URL
                             // batches. The request count is students × current sessions.
-                            sender.requestUrlsToRun.Enqueue("/"+ acamdemicSessionID.ToString() + "/students/" + s.Id + "/grades");
+                            sender.requestUrlsToRun.Enqueue("/"+ acadSessionId.ToString() + "/students/" + s.Id + "/grades");
 
                             results = sender.sendRequests(false);
 
@@ -1228,11 +1222,11 @@ namespace DataLinkSharedClasses
         private static DataLinkSharedClasses.Person INowPersonToSisCentralPerson(Person p, string role, string org, string id, Dictionary<int, string> genderDict, Dictionary<int, string> statesDict, string extra = null)
         {
             DataLinkSharedClasses.Person sisCPerson = new DataLinkSharedClasses.Person();
-            Role isctRole = new Role();
-            InstitutionRole isctInstitutionRole = new InstitutionRole();
-            isctInstitutionRole.primaryRoleType = true;
-            isctRole.institutionRole[role] = isctInstitutionRole;
-            sisCPerson.roles.Add("institutionRole", isctRole);
+            Role sisCRole = new Role();
+            InstitutionRole sisCInstitutionRole = new InstitutionRole();
+            sisCInstitutionRole.primaryRoleType = true;
+            sisCRole.institutionRole[role] = sisCInstitutionRole;
+            sisCPerson.roles.Add("institutionRole", sisCRole);
             sisCPerson.sourcedId.refAgentInstanceId = org;
             sisCPerson.sourcedId.sourcedId = id;
             sisCPerson.names["full"].last = p.LastName;
@@ -1241,7 +1235,7 @@ namespace DataLinkSharedClasses
             if (role == "student")
                 sisCPerson.demographics["primary"]._grade = extra;
             if (role == "staff")
-                isctRole.enrollment.academicTitle = extra;
+                sisCRole.enrollment.academicTitle = extra;
             try
             {
                 // The gender Name is compared with "M" and "F". A GenderId missing from genderDict
@@ -1489,8 +1483,8 @@ namespace DataLinkSharedClasses
                     // example, "C:\out\photos.csv" becomes "C:\out\Photos".
                     var filesList = outputFileName.Split(Path.DirectorySeparatorChar).ToList<string>();
                     filesList.RemoveAt(filesList.Count - 1);
-                    var outputFile = string.Join(Path.DirectorySeparatorChar.ToString(), filesList) + Path.DirectorySeparatorChar + "Photos";
-                    sender.downloadLocation = outputFile;
+                    var photosFolder = string.Join(Path.DirectorySeparatorChar.ToString(), filesList) + Path.DirectorySeparatorChar + "Photos";
+                    sender.downloadLocation = photosFolder;
                     foreach (Student s in students)
                     {
                         sender.requestUrlsToRun.Enqueue(string.Format("/persons/{0}/photo", s.Id));
@@ -2046,10 +2040,10 @@ namespace DataLinkSharedClasses
 
             }
 
-            public Object sendRequest<T>(string what)
+            public Object sendRequest<T>(string path)
             {
                 var request = new APIRequest(InformationNowQueryExecuter.newToken);
-                request.url = baseURL + what;
+                request.url = baseURL + path;
                 request.runRequest();
                 // If deserialization returns null, a new T is returned instead. Callers therefore
                 // get an empty list or default object rather than null, and can enumerate the
@@ -2100,8 +2094,8 @@ namespace DataLinkSharedClasses
 
                 public void GetNewToken()
                 {
-                    string[] splotIt = url.Split('/');
-                    string tokenUrl = splotIt[0] + "/" + splotIt[1] + "/" + splotIt[2] + "/" + splotIt[3];
+                    string[] urlParts = url.Split('/');
+                    string tokenUrl = urlParts[0] + "/" + urlParts[1] + "/" + urlParts[2] + "/" + urlParts[3];
                     string tokenString = OAuth.getOauth2Token(tokenUrl + "/token", InformationNowQueryExecuter.userName, InformationNowQueryExecuter.passWord, "ApplicationKey=YOUR_APPLICATION_KEY");
                     // The refresh is only applied when getOauth2Token did not return its error
                     // text. Otherwise the old token stays.
@@ -2200,8 +2194,7 @@ namespace DataLinkSharedClasses
                     }
                 }
 
-                Person p = null;
-                p = (Person)sender.sendRequest<Person>("/import/persons/" + s.Id);
+                Person p = (Person)sender.sendRequest<Person>("/import/persons/" + s.Id);
                 return p;
             }
 
