@@ -1270,22 +1270,22 @@ namespace DataLinkSharedClasses
         /// </summary>
         private List<Term> getTerms(string orgID = null)
         {
-            Queue<APIRequest> termRequest = new Queue<APIRequest>();
+            Queue<APIRequest> termRequests = new Queue<APIRequest>();
             List<Term> results = new List<Term>();
-            APIRequest termRequests = request.getCopy();
-            termRequests.setURL(url + "/Api/Terms");
-            if(dateToRun != new DateTime()) termRequests.setDate(dateToRun);
-            if (orgID != null) termRequests.setSiteID(orgID);
-            termRequest.Enqueue(termRequests);
+            APIRequest termRequest = request.getCopy();
+            termRequest.setURL(url + "/Api/Terms");
+            if(dateToRun != new DateTime()) termRequest.setDate(dateToRun);
+            if (orgID != null) termRequest.setSiteID(orgID);
+            termRequests.Enqueue(termRequest);
             if (bySite && orgID == null)
             {
-                termRequest = addSiteToRequests(termRequest);
+                termRequests = addSiteToRequests(termRequests);
             }
-            while (termRequest.Count > 0)
+            while (termRequests.Count > 0)
             {
-                var response = getJsonResponses<Term>(termRequest, false, 1000);
+                var response = getJsonResponses<Term>(termRequests, false, 1000);
                 results.AddRange(response.Item1);
-                termRequest = response.Item2;
+                termRequests = response.Item2;
             }
             return results;
         }
@@ -1322,33 +1322,33 @@ namespace DataLinkSharedClasses
         private List<Roster> getSchedules(Term t = null)
         {
             List<Roster> results = new List<Roster>();
-            Queue<APIRequest> rosterRequest = new Queue<APIRequest>();
+            Queue<APIRequest> rosterRequests = new Queue<APIRequest>();
             List<string> addedSchedules = new List<string>();
             JavaScriptSerializer ser = new JavaScriptSerializer();
-            APIRequest rosterRequests = request.getCopy();
-            rosterRequests.setURL(url + "/Api/Roster");
+            APIRequest rosterRequest = request.getCopy();
+            rosterRequest.setURL(url + "/Api/Roster");
             if (t == null)
             {
-                if (dateToRun != new DateTime()) rosterRequests.setDate(dateToRun);
-                rosterRequest.Enqueue(rosterRequests);
-                log.writeLog("Requsting all current Schedules:" + rosterRequests.getURL());
+                if (dateToRun != new DateTime()) rosterRequest.setDate(dateToRun);
+                rosterRequests.Enqueue(rosterRequest);
+                log.writeLog("Requsting all current Schedules:" + rosterRequest.getURL());
             } else
             {
                 log.writeLog(String.Format("Requesting Schedules for site {0}, between {1} and {2}", t.site_id, t.start_date, t.end_date));
-                APIRequest holdRequest = rosterRequests.getCopy();
+                APIRequest holdRequest = rosterRequest.getCopy();
                 holdRequest.setStartDate(t.start_date);
                 holdRequest.setEndDate(t.end_date);
-                rosterRequest.Enqueue(holdRequest);
+                rosterRequests.Enqueue(holdRequest);
             }  
             if (bySite)
             {
-                rosterRequest = addSiteToRequests(rosterRequest);
+                rosterRequests = addSiteToRequests(rosterRequests);
             }
-            while (rosterRequest.Count > 0)
+            while (rosterRequests.Count > 0)
             {
-                var response = getJsonResponses<Roster>(rosterRequest, false, 1000);
+                var response = getJsonResponses<Roster>(rosterRequests, false, 1000);
                 results.AddRange(response.Item1);
-                rosterRequest = response.Item2;
+                rosterRequests = response.Item2;
                 GC.Collect();
             }
             return results;
@@ -1361,32 +1361,32 @@ namespace DataLinkSharedClasses
         private List<MasterSchedule> getSections(List<Term> terms = null)
         {
             List<MasterSchedule> results = new List<MasterSchedule>();
-            Queue<APIRequest> scheduleRequets = new Queue<APIRequest>();
+            Queue<APIRequest> scheduleRequests = new Queue<APIRequest>();
             List<string> addedSchedules = new List<string>();
             terms = getTerms();
             APIRequest scheduleRequest = request.getCopy();
             scheduleRequest.setURL(url + "/Api/MasterSchedule");
             // terms has just been set by getTerms, which returns a list and not null, so this
             // enqueue does not run.
-            if(terms == null) scheduleRequets.Enqueue(scheduleRequest);
+            if(terms == null) scheduleRequests.Enqueue(scheduleRequest);
             foreach (Term t in terms)
             {
                 if (t.term_type != "Full Year") continue;
                 APIRequest tempRequest = scheduleRequest.getCopy();
                 tempRequest.setStartDate(t.start_date);
                 tempRequest.setEndDate(t.end_date);
-                scheduleRequets.Enqueue(tempRequest);
+                scheduleRequests.Enqueue(tempRequest);
                 break;
             }
             if (bySite)
             {
-                scheduleRequets = addSiteToRequests(scheduleRequets);
+                scheduleRequests = addSiteToRequests(scheduleRequests);
             }
-            while (scheduleRequets.Count > 0)
+            while (scheduleRequests.Count > 0)
             {
-                var response = getJsonResponses<MasterSchedule>(scheduleRequets, false, 1000);
+                var response = getJsonResponses<MasterSchedule>(scheduleRequests, false, 1000);
                 results.AddRange(response.Item1);
-                scheduleRequets = response.Item2;
+                scheduleRequests = response.Item2;
             }
             return results;
         }
@@ -1396,18 +1396,18 @@ namespace DataLinkSharedClasses
         /// </summary>
         private List<Enrollment> getEnrollment()
         {
-            Queue<APIRequest> enrollRequest = new Queue<APIRequest>();
+            Queue<APIRequest> enrollRequests = new Queue<APIRequest>();
             List<Enrollment> results = new List<Enrollment>();
-            APIRequest enrollRequests = request.getCopy();
-            enrollRequests.setURL(url + "/Api/Enrollment");
-            if (dateToRun != new DateTime()) enrollRequests.setDate(dateToRun);
-            enrollRequest.Enqueue(enrollRequests);
-            if (bySite) enrollRequest = addSiteToRequests(enrollRequest);
-            while (enrollRequest.Count != 0)
+            APIRequest enrollRequest = request.getCopy();
+            enrollRequest.setURL(url + "/Api/Enrollment");
+            if (dateToRun != new DateTime()) enrollRequest.setDate(dateToRun);
+            enrollRequests.Enqueue(enrollRequest);
+            if (bySite) enrollRequests = addSiteToRequests(enrollRequests);
+            while (enrollRequests.Count != 0)
             {
-                Tuple<List<Enrollment>, Queue<APIRequest>> response = getJsonResponses<Enrollment>(enrollRequest, false, 1000);
+                Tuple<List<Enrollment>, Queue<APIRequest>> response = getJsonResponses<Enrollment>(enrollRequests, false, 1000);
                 results.AddRange(response.Item1);
-                enrollRequest = response.Item2;
+                enrollRequests = response.Item2;
             }
             return results;
         }
