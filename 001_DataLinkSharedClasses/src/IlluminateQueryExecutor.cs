@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using System.Web.Script.Serialization;
 using System.Threading;
 using System.Security;
 using System.Globalization;
@@ -211,7 +210,6 @@ namespace DataLinkSharedClasses
                             foreach (Attendance attendanceAndContact in liveAttend)
                             {
                                 DateTime result = DateTime.ParseExact(attendanceAndContact.date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                                string formatted = result.ToString();
                                 // Rows flagged "+" are left out. Daily rows have no section, so
                                 // sectionid is empty.
                                 if (attendanceAndContact.flag_code != "+")
@@ -251,7 +249,6 @@ namespace DataLinkSharedClasses
             // their first write.
             Boolean firstCompleted = false;
             List<object> header = new List<object>();
-            JavaScriptSerializer ser = new JavaScriptSerializer();
             switch(fileName)
             {
                 case "Students":
@@ -259,7 +256,6 @@ namespace DataLinkSharedClasses
                     List<GradeLevel> liveGrades = new List<GradeLevel>();
                     List<Enrollment> liveEnrol = new List<Enrollment>();
                     List<Attendance> liveAttend = new List<Attendance>();
-                    List<string> contactTypes = new List<string>();
                     Queue<APIRequest> requestsToSend = new Queue<APIRequest>();
                     List<Site> allOrg = new List<Site>();
                     APIRequest orgRequest = request.getCopy();
@@ -535,7 +531,6 @@ namespace DataLinkSharedClasses
                         if (endTerm < lastDay) endTerm = lastDay;
                     }
                     requestsToSend = new Queue<APIRequest>();
-                    List<String> outputStrings = new List<String>();
                     if (DateTime.Today < endTerm) endTerm = DateTime.Today;
                     // Walks each weekday from the earliest term start to the latest term end,
                     // stopping at today, with one request per usable flag each day.
@@ -621,7 +616,6 @@ namespace DataLinkSharedClasses
                         if (endTerm < lastDay) endTerm = lastDay;
                     }
                     requestsToSend = new Queue<APIRequest>();
-                    outputStrings = new List<String>();
                     orgRequest = request.getCopy();
                     orgRequest.setURL(url + "/Api/Sites");
                     orgRequest.sendRequest();
@@ -1296,7 +1290,6 @@ namespace DataLinkSharedClasses
         private List<Student> getStudents()
         {
             List<Student> results = new List<Student>();
-            List<string> local_ids = new List<string>();
             Queue<APIRequest> studentRequests = new Queue<APIRequest>();
 
             APIRequest studentRequest = request.getCopy();
@@ -1323,8 +1316,6 @@ namespace DataLinkSharedClasses
         {
             List<Roster> results = new List<Roster>();
             Queue<APIRequest> rosterRequests = new Queue<APIRequest>();
-            List<string> addedSchedules = new List<string>();
-            JavaScriptSerializer ser = new JavaScriptSerializer();
             APIRequest rosterRequest = request.getCopy();
             rosterRequest.setURL(url + "/Api/Roster");
             if (t == null)
@@ -1362,7 +1353,6 @@ namespace DataLinkSharedClasses
         {
             List<MasterSchedule> results = new List<MasterSchedule>();
             Queue<APIRequest> scheduleRequests = new Queue<APIRequest>();
-            List<string> addedSchedules = new List<string>();
             terms = getTerms();
             APIRequest scheduleRequest = request.getCopy();
             scheduleRequest.setURL(url + "/Api/MasterSchedule");
