@@ -237,7 +237,6 @@ namespace DataLinkSharedClasses
         /// </summary>
         public override string executeQueryAndCreateFile(string name, string value, string outputFileName)
         {
-            string fileName = name;
             string stagingFileName = "";
             string schoolYear = "";
             // The school year is named by the calendar year it ends in: January to June use the
@@ -249,7 +248,7 @@ namespace DataLinkSharedClasses
             // their first write.
             Boolean firstCompleted = false;
             List<object> header = new List<object>();
-            switch(fileName)
+            switch(name)
             {
                 case "Students":
                     List<Student> liveStudents = new List<Student>();
@@ -331,7 +330,7 @@ namespace DataLinkSharedClasses
                         // KeyNotFoundException and is skipped quietly by the catch below.
                         try
                         {
-                            List<Enrollment> fullEnroll = new List<Enrollment>();
+                            List<Enrollment> fullEnroll;
                             if (studentRefEnrollment.ContainsKey(s.student_id)) fullEnroll = studentRefEnrollment[s.student_id];
                             else fullEnroll = new List<Enrollment>();
                             if (studentRefAttend.ContainsKey(s.district_student_id))
@@ -788,9 +787,8 @@ namespace DataLinkSharedClasses
                     break;
                 case "Terms":
                     requestsToSend = new Queue<APIRequest>();
-                    List<Term> termResults = new List<Term>();
                     log.writeLog("Requesting Terms");
-                    termResults = getTerms();
+                    List<Term> termResults = getTerms();
                     header.Add(new object[]{"organizationid", "termid", "number", "name", "startDate", "endDate"});
                     foreach (Term t in termResults)
                     {
@@ -972,10 +970,9 @@ namespace DataLinkSharedClasses
                     }
                     break;
                 case "Attendance Codes":
-                    List<AttendanceFlag> flags = new List<AttendanceFlag>();
                     request.setURL(url + "/Api/Attendance/Flags");
                     request.sendRequest();
-                    flags = deserializeJson<List<AttendanceFlag>>(request.result);
+                    List<AttendanceFlag> flags = deserializeJson<List<AttendanceFlag>>(request.result);
                     header.Add(new object[] { "category","", "description","excused","extreme","present","reconciled","suspension","tardy","truancy","verified","precedence" });
                     foreach (AttendanceFlag flag in flags)
                     {
@@ -1001,8 +998,7 @@ namespace DataLinkSharedClasses
                     var studentResponse = getJsonResponses<Student>(requestsToSend, false, 100000);
                     gradeStudents.AddRange(studentResponse.Item1);
                     log.writeLog("Found " + gradeStudents.Count() + " Students");
-                    List<Enrollment> enrollments = new List<Enrollment>();
-                    enrollments = getEnrollment();
+                    List<Enrollment> enrollments = getEnrollment();
                     Dictionary<string, string> studentRef = new Dictionary<string, string>();
                     foreach (Enrollment enroll in enrollments)
                     {
@@ -1020,7 +1016,6 @@ namespace DataLinkSharedClasses
                         requestsToSend.Enqueue(gradeRequest);
                     }
                     log.writeLog("Sending " + requestsToSend.Count() + " Student Grade Requests");
-                    List<object> finalHeader = new List<object>();
                     header.Add(new object[] { "organizationid", "studentid", "overallGrade", "percent", "points", "possible", "sectioninternalID", "termid" });
                     firstCompleted = false;
                     while (requestsToSend.Count > 0)
@@ -1058,7 +1053,7 @@ namespace DataLinkSharedClasses
                         }
                         // Distinct works by reference on arrays, so it removes nothing and rows
                         // are written as they are.
-                        finalHeader = header.Distinct().ToList();
+                        List<object> finalHeader = header.Distinct().ToList();
                         stagingFileName = createFile(outputFileName, finalHeader, firstCompleted);
                         grades.Clear();
                         header.Clear();
@@ -1085,13 +1080,12 @@ namespace DataLinkSharedClasses
             List<APIRequest> pending = new List<APIRequest>();
             Boolean done = false;
             int requestThrottle = 5;
-            int totalRequests = 0;
+            int totalRequests = requests.Count;
             int totalRequestsCompleted = 0;
-            totalRequests = requests.Count;
             while (true)
             {
                 List<APIRequest> finishedRequests = new List<APIRequest>();
-                RootObject<T> responseHolder = new RootObject<T>();
+                RootObject<T> responseHolder;
                 if (pending.Count != 0)
                 {
                     foreach (APIRequest sentRequest in pending)
@@ -1463,7 +1457,7 @@ namespace DataLinkSharedClasses
                 {
                     DateTime timeRequestStarted = DateTime.Now;
                     // The body is UTF-8 JSON.
-                    result = Encoding.UTF8.GetString((new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, consumerKey, consumerSecret, userKey, userSecret))).ToArray());
+                    result = Encoding.UTF8.GetString(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, consumerKey, consumerSecret, userKey, userSecret));
                     DateTime timeRequestEnded = DateTime.Now;
                     this.requestTime = timeRequestEnded.Subtract(timeRequestStarted);
                 }
