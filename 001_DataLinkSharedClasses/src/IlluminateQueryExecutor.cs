@@ -209,13 +209,13 @@ namespace DataLinkSharedClasses
                             // added once.
                             foreach (Attendance attendanceAndContact in liveAttend)
                             {
-                                DateTime result = DateTime.ParseExact(attendanceAndContact.date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                                DateTime attendanceDate = DateTime.ParseExact(attendanceAndContact.date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                                 // Rows flagged "+" are left out. Daily rows have no section, so
                                 // sectionid is empty.
                                 if (attendanceAndContact.flag_code != "+")
                                 {
                                     results.Add(new object[] { attendanceAndContact.site_id, attendanceAndContact.district_student_id, 
-                                        result, attendanceAndContact.flag_code, attendanceAndContact.flag_title, ""});
+                                        attendanceDate, attendanceAndContact.flag_code, attendanceAndContact.flag_title, ""});
                                 }
                             }
                             liveAttend.Clear();
@@ -541,15 +541,15 @@ namespace DataLinkSharedClasses
                             continue;
                         }
                         liveAttend = new List<Attendance>();
-                        foreach (AttendanceFlag att in usableUniqueFlags)
+                        foreach (AttendanceFlag flag in usableUniqueFlags)
                         {
                             // Always true, since the loop walks the same list.
-                            if (usableUniqueFlags.Contains(att))
+                            if (usableUniqueFlags.Contains(flag))
                             {
                                 APIRequest tempRequest = request.getCopy();
                                 tempRequest.setURL(url + "/Api/Attendance/Daily");
                                 tempRequest.setDate(startTerm);
-                                tempRequest.setFlag(att.flag_code);
+                                tempRequest.setFlag(flag.flag_code);
                                 tempRequest.setPageNum(1);
                                 requestsToSend.Enqueue(tempRequest);
                             }
@@ -696,10 +696,10 @@ namespace DataLinkSharedClasses
                     log.writeLog("Requesting Parents");
                     foreach (Site site in allOrg)
                     {
-                        APIRequest holdRequests = request.getCopy();
-                        holdRequests.setURL(url + "/Api/StudentContacts");
-                        holdRequests.setSiteID(site.site_id);
-                        requestsToSend.Enqueue(holdRequests);
+                        APIRequest contactsRequest = request.getCopy();
+                        contactsRequest.setURL(url + "/Api/StudentContacts");
+                        contactsRequest.setSiteID(site.site_id);
+                        requestsToSend.Enqueue(contactsRequest);
 
                     }
                     // The contact requests already name a site, so bySite does not split them again.
@@ -779,8 +779,8 @@ namespace DataLinkSharedClasses
                     {
                         // A course listed for several sites is written once for each
                         // comma-separated site id; a null site_ids throws.
-                        foreach (string sites in course.site_ids.Split(','))
-                            header.Add(new object[] { sites, course.course_id, course.short_name, course.long_name, course.description, course.is_active,
+                        foreach (string siteID in course.site_ids.Split(','))
+                            header.Add(new object[] { siteID, course.course_id, course.short_name, course.long_name, course.description, course.is_active,
                             course.credits,course.school_course_id, course.is_specialed});
                     }
                     stagingFileName = createFile(outputFileName, header, firstCompleted);
@@ -903,16 +903,16 @@ namespace DataLinkSharedClasses
                             // Roster dates must be yyyy-MM-dd; a null or blank leave_date throws
                             // FormatException here.
                             DateTime currentEntryDate = DateTime.ParseExact(currentRoster.entry_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                            DateTime coachEntryDate = DateTime.ParseExact(r.entry_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                            DateTime rowEntryDate = DateTime.ParseExact(r.entry_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                             // Merged rows keep the earliest entry date and the latest leave date
                             // across all rows of the same student and section.
-                            if (coachEntryDate < currentEntryDate)
+                            if (rowEntryDate < currentEntryDate)
                             {
                                 currentRoster.entry_date = r.entry_date;
                             }
                             DateTime currentLeaveDate = DateTime.ParseExact(currentRoster.leave_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                            DateTime coachLeaveDate = DateTime.ParseExact(r.leave_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                            if(coachLeaveDate > currentLeaveDate)
+                            DateTime rowLeaveDate = DateTime.ParseExact(r.leave_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                            if(rowLeaveDate > currentLeaveDate)
                             {
                                 currentRoster.leave_date = r.leave_date;
                             }
@@ -1235,13 +1235,10 @@ namespace DataLinkSharedClasses
             orgRequest.setURL(url + "/Api/Sites");
             orgRequest.sendRequest();
             List<Site> allOrg = deserializeJson<List<Site>>(orgRequest.result);
-            // holdOrigs is the same queue object as incoming, not a copy, so dequeuing here
-            // empties the caller's queue.
-            Queue<APIRequest> holdOrigs = incoming;
             Queue<APIRequest> newRequests = new Queue<APIRequest>();
-            while (holdOrigs.Count > 0)
+            while (incoming.Count > 0)
             {
-                APIRequest orig = holdOrigs.Dequeue();
+                APIRequest orig = incoming.Dequeue();
                 foreach (Site site in allOrg)
                 {
                     log.writeLog("Site for request: " + site.site_id.ToString() + ":" + site.site_name);
