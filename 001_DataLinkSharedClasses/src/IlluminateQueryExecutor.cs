@@ -247,7 +247,7 @@ namespace DataLinkSharedClasses
             // false tells createFile this is the first write; chunked cases set it to true after
             // their first write.
             Boolean firstCompleted = false;
-            List<object> header = new List<object>();
+            List<object> rows = new List<object>();
             switch(name)
             {
                 case "Students":
@@ -322,7 +322,7 @@ namespace DataLinkSharedClasses
                         studentRefAttend[attend.district_student_id] = attend;
                     }
                     log.writeLog("Processing results to create student file");
-                    header.Add(new object[] { "organizationid", "studentid", "firstName", "lastName", "middleName", "gradeLevel", "preferredLanguage1ID", "gender", "birthDate", "emailAddress",
+                    rows.Add(new object[] { "organizationid", "studentid", "firstName", "lastName", "middleName", "gradeLevel", "preferredLanguage1ID", "gender", "birthDate", "emailAddress",
                         "webLoginID", "address1", "address2", "city", "state", "postalCode", "phoneNumber", "mobilephoneNumber", "smsphoneNumber", "language_fluency", "correspondanceLanguage" });
                     foreach (Student s in liveStudents)
                     {
@@ -340,7 +340,7 @@ namespace DataLinkSharedClasses
                                 // organization "None" and blank grade and birth date.
                                 if (fullEnroll.Count == 0)
                                 {
-                                    header.Add(new object[] {"None", s.district_student_id, s.first_name, s.last_name, s.middle_name, "",
+                                    rows.Add(new object[] {"None", s.district_student_id, s.first_name, s.last_name, s.middle_name, "",
                                                                 s.primary_language, s.gender, "", s.email, 
                                                                 s.username, a.address, a.address_2, a.city, 
                                                                 a.state, a.zip, a.contact_phone,s.cellphone, s.cellphone, s.language_fluency, s.correspondence_language });
@@ -348,7 +348,7 @@ namespace DataLinkSharedClasses
                                 }
                                 // One row per enrollment, so a student at two sites gets two rows.
                                 foreach (Enrollment e in fullEnroll)
-                                    header.Add(new object[] {e.site_id, s.district_student_id, s.first_name, s.last_name, s.middle_name, gradeIDandShortNames[e.grade_level_id],
+                                    rows.Add(new object[] {e.site_id, s.district_student_id, s.first_name, s.last_name, s.middle_name, gradeIDandShortNames[e.grade_level_id],
                                                                 s.primary_language, s.gender, e.birth_date, s.email,
                                                                 s.username, a.address, a.address_2, a.city,
                                                                 a.state, a.zip, a.contact_phone,s.cellphone, s.cellphone, s.language_fluency, s.correspondence_language });
@@ -359,13 +359,13 @@ namespace DataLinkSharedClasses
                                 // does nothing.
                                 if (fullEnroll.Count == 0)
                                 {
-                                    header.Add(new object[] {"None", s.district_student_id, s.first_name, s.last_name, s.middle_name, "",
+                                    rows.Add(new object[] {"None", s.district_student_id, s.first_name, s.last_name, s.middle_name, "",
                                                                 s.primary_language, s.gender, "", s.email,
                                                                 s.username, "", "", "",
                                                                 "", "","", s.cellphone, s.cellphone, s.language_fluency, s.correspondence_language});
                                 }
                                 foreach (Enrollment e in fullEnroll)
-                                    header.Add(new object[] {e.site_id, s.district_student_id, s.first_name, s.last_name, s.middle_name, gradeIDandShortNames[e.grade_level_id],
+                                    rows.Add(new object[] {e.site_id, s.district_student_id, s.first_name, s.last_name, s.middle_name, gradeIDandShortNames[e.grade_level_id],
                                                                 s.primary_language, s.gender, e.birth_date, s.email,
                                                                 s.username, "", "", "",
                                                                 "","","", s.cellphone, s.cellphone, s.language_fluency, s.correspondence_language});
@@ -376,7 +376,7 @@ namespace DataLinkSharedClasses
                             continue;
                         }
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Organization":
                     log.writeLog("Requesting Organizations");
@@ -384,14 +384,14 @@ namespace DataLinkSharedClasses
                     orgRequest.setURL(url + "/Api/Sites");
                     orgRequest.sendRequest();
                     allOrg = deserializeJson<List<Site>>(orgRequest.result);
-                    header.Add(new object[] { "sitecode", "organizationparentID", "stateid", "organizationid", "name", "address1", "address2", "city", "state", "zip", "type" });
+                    rows.Add(new object[] { "sitecode", "organizationparentID", "stateid", "organizationid", "name", "address1", "address2", "city", "state", "zip", "type" });
                     foreach (Site site in allOrg)
                     {
-                        header.Add(new object[] { site.local_site_code, site.parent_site_id, site.state_school_id, site.site_id, site.site_name,
+                        rows.Add(new object[] { site.local_site_code, site.parent_site_id, site.state_school_id, site.site_id, site.site_name,
                             site.address, site.address2, site.city, site.state, site.zip, site.site_type_name.Split(' ')[0]});
                     }
                     log.writeLog("Organizations complete");
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Today's Attendance":
                     liveAttend = new List<Attendance>();
@@ -428,12 +428,12 @@ namespace DataLinkSharedClasses
                         requestsToSend = response.Item2;
                     }
                     log.writeLog("Requesting Attendance complete.");
-                    header.Add(new object[] { "category", "description", "date", "organizationid", "studentid" });
+                    rows.Add(new object[] { "category", "description", "date", "organizationid", "studentid" });
                     foreach (Attendance att in liveAttend)
                     {
-                        header.Add(new object[] { att.flag_code, att.flag_title, att.date,att.site_id, att.district_student_id });
+                        rows.Add(new object[] { att.flag_code, att.flag_title, att.date,att.site_id, att.district_student_id });
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Today's Period Attendance":
                     liveAttend = new List<Attendance>();
@@ -490,13 +490,13 @@ namespace DataLinkSharedClasses
                         requestsToSend = response.Item2;
                     }
                     log.writeLog("Requesting Attendance complete.");
-                    header.Add(new object[] { "category", "description", "date", "organizationid", "studentid", "sectioninternalID", "timeblocks" });
+                    rows.Add(new object[] { "category", "description", "date", "organizationid", "studentid", "sectioninternalID", "timeblocks" });
                     foreach (Attendance att in liveAttend)
                     {
-                        header.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id,
+                        rows.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id,
                                                     att.section_id, att.timeblocks});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Full Attendance":
                     liveAttend = new List<Attendance>();
@@ -518,7 +518,7 @@ namespace DataLinkSharedClasses
                         }
                     }
                     firstCompleted = false;
-                    header.Add(new object[] {"category", "description", "date", "organizationid", "studentid", "sectionid" });
+                    rows.Add(new object[] {"category", "description", "date", "organizationid", "studentid", "sectionid" });
                     foreach(Term term in liveTerms)
                     {
                         string[] splitStartDate = term.start_date.Split('-');
@@ -568,27 +568,27 @@ namespace DataLinkSharedClasses
                             requestsToSend = response.Item2;
                             foreach (Attendance att in liveAttend)
                             {
-                                header.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id});
+                                rows.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id});
                             }
                             // After the first write, firstCompleted is true, so createFile appends
                             // and does not rewrite the file.
-                            stagingFileName = createFile(outputFileName, header, firstCompleted);
+                            stagingFileName = createFile(outputFileName, rows, firstCompleted);
                             if (!firstCompleted) firstCompleted = true;
-                            header.Clear();
+                            rows.Clear();
                             liveAttend.Clear();
                         }
                         requestsToSend.Clear();
                     }
                     log.writeLog("Finished creating requests. There are " + requestsToSend.Count + " total");
                     // liveAttend was cleared after the last batch, so this writes only what is
-                    // left in header.
+                    // left in rows.
                     foreach (Attendance att in liveAttend)
                     {
-                        header.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id});
+                        rows.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     if (!firstCompleted) firstCompleted = true;
-                    header.Clear();
+                    rows.Clear();
                     liveAttend.Clear();
                     log.writeLog("Requesting Attendance complete.");
                     break;
@@ -603,7 +603,7 @@ namespace DataLinkSharedClasses
                     request.sendRequest();
                     uniqueFlags = deserializeJson<List<AttendanceFlag>>(request.result);
                     firstCompleted = false;
-                    header.Add(new object[] {"category", "description", "date", "organizationid", "studentid", "sectioninternalID"});
+                    rows.Add(new object[] {"category", "description", "date", "organizationid", "studentid", "sectioninternalID"});
                     foreach (Term term in liveTerms)
                     {
                         string[] splitStartDate = term.start_date.Split('-');
@@ -665,12 +665,12 @@ namespace DataLinkSharedClasses
                                 // Rows titled "Present" are left out of the file.
                                 if (att.flag_title != "Present")
                                 {
-                                    header.Add(new object[] {att.flag_code,att.flag_title,att.date,att.site_id,att.district_student_id,att.section_id});
+                                    rows.Add(new object[] {att.flag_code,att.flag_title,att.date,att.site_id,att.district_student_id,att.section_id});
                                 }
                             }
-                            stagingFileName = createFile(outputFileName, header, firstCompleted);
+                            stagingFileName = createFile(outputFileName, rows, firstCompleted);
                             if (!firstCompleted) firstCompleted = true;
-                            header.Clear();
+                            rows.Clear();
                             liveAttend.Clear();
                         }
                         requestsToSend.Clear();
@@ -678,11 +678,11 @@ namespace DataLinkSharedClasses
                     log.writeLog("Finished creating requests. There are " + requestsToSend.Count + " total");
                     foreach (Attendance att in liveAttend)
                     {
-                        header.Add(new object[] {att.flag_code,att.flag_title,att.date,att.site_id,att.district_student_id});
+                        rows.Add(new object[] {att.flag_code,att.flag_title,att.date,att.site_id,att.district_student_id});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     if (!firstCompleted) firstCompleted = true;
-                    header.Clear();
+                    rows.Clear();
                     liveAttend.Clear();
                     log.writeLog("Requesting Attendance complete.");
                     break;
@@ -711,17 +711,17 @@ namespace DataLinkSharedClasses
                     }
                     requestsToSend.Clear();
                     log.writeLog("Requesting Parents complete.");
-                    header.Add(new object[] { "organizationid", "parentid", "studentid", "firstName", "middleName", "lastName", "preferredLanguage1ID", "emailAddress", "phoneNumber1", "phoneNumber2",
+                    rows.Add(new object[] { "organizationid", "parentid", "studentid", "firstName", "middleName", "lastName", "preferredLanguage1ID", "emailAddress", "phoneNumber1", "phoneNumber2",
                         "phoneNumber3", "mobilephoneNumber1", "moblephoneNumber2", "workphoneNumber1", "workphoneNumber2", "address1", "address2", "city" ,"state", "zip","residesWith"
                         , "legal_guardian", "emergency_contact", "primary", "smsNumber", "smsNumber2"});
                     foreach (Parent parent in parentList)
                     {
-                        header.Add(new object[] { parent.site_id, parent.contact_id, parent.district_student_id, parent.contact_first_name, parent.contact_middle_name, parent.contact_last_name,
+                        rows.Add(new object[] { parent.site_id, parent.contact_id, parent.district_student_id, parent.contact_first_name, parent.contact_middle_name, parent.contact_last_name,
                             parent.correspondence_language_code, parent.contact_email_address, parent.primary_phone, parent.home_phone_1, parent.home_phone_2, parent.mobile_phone_1,
                             parent.mobile_phone_2, parent.work_phone_1, parent.work_phone_2, parent.address, parent.address_2, parent.city, parent.state, parent.zip, parent.resides_with, parent.legal_guardian
                             , parent.emergency_contact, parent.is_primary, parent.mobile_phone_1, parent.mobile_phone_2});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "ParentLogins":
                     List<StudentParents> students = new List<StudentParents>();
@@ -737,12 +737,12 @@ namespace DataLinkSharedClasses
                         students.AddRange(response.Item1);
                         requestsToSend = response.Item2;
                     }
-                    header.Add(new object[] { "parentid", "login" });
+                    rows.Add(new object[] { "parentid", "login" });
                     foreach (StudentParents student in students)
                     {
-                        header.Add(new object[] { student.contact_id, student.portal_username });
+                        rows.Add(new object[] { student.contact_id, student.portal_username });
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Courses":
                     List<Course> courses = new List<Course>();
@@ -774,27 +774,27 @@ namespace DataLinkSharedClasses
                     }
                     requestsToSend.Clear();
                     log.writeLog("Requesting Courses complete.");
-                    header.Add(new object[] { "organizationid", "courseid", "name", "longname", "description", "active", "credits", "courseinternalID", "special_ed" });
+                    rows.Add(new object[] { "organizationid", "courseid", "name", "longname", "description", "active", "credits", "courseinternalID", "special_ed" });
                     foreach (Course course in courses)
                     {
                         // A course listed for several sites is written once for each
                         // comma-separated site id; a null site_ids throws.
                         foreach (string siteID in course.site_ids.Split(','))
-                            header.Add(new object[] { siteID, course.course_id, course.short_name, course.long_name, course.description, course.is_active,
+                            rows.Add(new object[] { siteID, course.course_id, course.short_name, course.long_name, course.description, course.is_active,
                             course.credits,course.school_course_id, course.is_specialed});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Terms":
                     requestsToSend = new Queue<APIRequest>();
                     log.writeLog("Requesting Terms");
                     List<Term> termResults = getTerms();
-                    header.Add(new object[]{"organizationid", "termid", "number", "name", "startDate", "endDate"});
+                    rows.Add(new object[]{"organizationid", "termid", "number", "name", "startDate", "endDate"});
                     foreach (Term t in termResults)
                     {
-                        header.Add(new object[] {t.site_id, t.term_id, t.term_num, t.term_name, t.start_date, t.end_date});
+                        rows.Add(new object[] {t.site_id, t.term_id, t.term_num, t.term_name, t.start_date, t.end_date});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Staff":
                     List<Users> results = new List<Users>();
@@ -839,7 +839,7 @@ namespace DataLinkSharedClasses
                         }
                         userRoles[role.user_id.ToString()].Add(role);
                     }
-                    header.Add(new object[] { "organizationid", "teacherinternalID", "teacherid", "firstName", "middleName", "lastName", "phoneNumber", "phoneNumber2", "emailAddress",
+                    rows.Add(new object[] { "organizationid", "teacherinternalID", "teacherid", "firstName", "middleName", "lastName", "phoneNumber", "phoneNumber2", "emailAddress",
                                                 "emailAddress2", "webLoginID", "address1", "city", "state", "postalCode", "jobTitle", "roleName", "active","roleid" });
                     foreach (Users teacher in results)
                     {
@@ -858,33 +858,33 @@ namespace DataLinkSharedClasses
                                 if (role.role_name == null) roleIDString = "10";
                                 else if (role.role_name.ToLower().Contains("teacher")) roleIDString = "8";
                                 else if (role.role_name.ToLower().Contains("principal")) roleIDString = "6";
-                                header.Add(new object[] { role.site_id, teacher.user_id, teacher.district_user_id, teacher.first_name, teacher.middle_name, teacher.last_name, teacher.phone1,
+                                rows.Add(new object[] { role.site_id, teacher.user_id, teacher.district_user_id, teacher.first_name, teacher.middle_name, teacher.last_name, teacher.phone1,
                                     teacher.phone2, teacher.email1, teacher.email2, teacher.username, teacher.address, teacher.city, teacher.state, teacher.zip, teacher.job_title,
                                     role.role_name, teacher.active,roleIDString,role.academic_year});
                             }
                         }
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Section":
                     List<MasterSchedule> liveSections = new List<MasterSchedule>();
                     log.writeLog("Requesting all sections");
                     liveSections.AddRange(getSections());
-                    header.Add(new object[] { "organizationid", "sectionid", "courseid", "termID", "teacherinternalID", "sectioninternalID","period","room"});
+                    rows.Add(new object[] { "organizationid", "sectionid", "courseid", "termID", "teacherinternalID", "sectioninternalID","period","room"});
                     foreach (MasterSchedule section in liveSections)
                     {
                         // Only the primary-teacher row of each section is written, so a section
                         // with no such row is left out.
                         if (section.primary_teacher == "t")
-                            header.Add(new object[] { section.site_id, section.section_id, section.course_id, section.term_id,
+                            rows.Add(new object[] { section.site_id, section.section_id, section.course_id, section.term_id,
                                 section.user_id, section.section_id,section.period, section.room_number});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Schedules":
                     List<Roster> liveSchedules = new List<Roster>();
                     log.writeLog("Requesting all schedules...");
-                    header.Add(new object[] { "organizationid", "studentid", "sectioninternalID", "startDate", "endDate" });
+                    rows.Add(new object[] { "organizationid", "studentid", "sectioninternalID", "startDate", "endDate" });
                     Dictionary<string, Roster> orderedResponses = new Dictionary<string, Roster>();
                     liveSchedules.AddRange(getSchedules());
                     foreach (Roster r in liveSchedules)
@@ -921,10 +921,10 @@ namespace DataLinkSharedClasses
                     }
                     foreach (Roster r in orderedResponses.Values)
                     {
-                        header.Add(new object[] { r.site_id, r.district_student_id, r.section_id,
+                        rows.Add(new object[] { r.site_id, r.district_student_id, r.section_id,
                             r.entry_date, r.leave_date });
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     orderedResponses.Clear();
                     liveSchedules.Clear();
                     GC.Collect();
@@ -939,7 +939,7 @@ namespace DataLinkSharedClasses
                         if(!sectionOrg.ContainsKey(Convert.ToString(section.section_id))) sectionOrg.Add(Convert.ToString(section.section_id), section.site_id);
                     }
                     log.writeLog("Requesting all Assignments...");
-                    header.Add(new object[] { "organizationid", "studentid", "sectioninternalID", "description", "type", "missing", "",
+                    rows.Add(new object[] { "organizationid", "studentid", "sectioninternalID", "description", "type", "missing", "",
                         "points", "possible", "percent", "turnedInDate", "grade","assignmentid" });
                     APIRequest scoresRequest = request.getCopy();
                     scoresRequest.setURL(url + "/Api/GradebookScoresWithSection");
@@ -958,12 +958,12 @@ namespace DataLinkSharedClasses
                             // still written with an empty organization.
                             sectionOrg.TryGetValue(response_result.section_id, out orgID);
                             if (orgID != "")
-                                header.Add(new object[] { orgID, response_result.local_student_id, response_result.section_id, response_result.assignment_name, response_result.category_name,
+                                rows.Add(new object[] { orgID, response_result.local_student_id, response_result.section_id, response_result.assignment_name, response_result.category_name,
                                response_result.is_missing, response_result.is_excused, response_result.points, response_result.score, response_result.percentage,
                                response_result.last_updated, response_result.mark, response_result.assignment_name + "_" + response_result.section_id});
                         }
-                        stagingFileName = createFile(outputFileName, header, firstCompleted);
-                        header.Clear();
+                        stagingFileName = createFile(outputFileName, rows, firstCompleted);
+                        rows.Clear();
                         responses.Clear();
                         if (!firstCompleted) firstCompleted = true;
                         GC.Collect();
@@ -973,19 +973,19 @@ namespace DataLinkSharedClasses
                     request.setURL(url + "/Api/Attendance/Flags");
                     request.sendRequest();
                     List<AttendanceFlag> flags = deserializeJson<List<AttendanceFlag>>(request.result);
-                    header.Add(new object[] { "category","", "description","excused","extreme","present","reconciled","suspension","tardy","truancy","verified","precedence" });
+                    rows.Add(new object[] { "category","", "description","excused","extreme","present","reconciled","suspension","tardy","truancy","verified","precedence" });
                     foreach (AttendanceFlag flag in flags)
                     {
-                        header.Add(new object[] { flag.char_code, flag.flag_code, flag.flag_title, flag.is_excused, flag.is_extreme, flag.is_present,
+                        rows.Add(new object[] { flag.char_code, flag.flag_code, flag.flag_title, flag.is_excused, flag.is_extreme, flag.is_present,
                                                                     flag.is_reconciled, flag.is_suspension, flag.is_tardy, flag.is_truancy, flag.is_verified, flag.precedence});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Grades":
                     List<Grades> grades = new List<Grades>();
                     List<Student> gradeStudents = new List<Student>();
                     requestsToSend = new Queue<APIRequest>();
-                    header = new List<object>();
+                    rows = new List<object>();
 
                     log.writeLog("Requesting all Terms");
                     List<Term> terms = getTerms();
@@ -1016,7 +1016,7 @@ namespace DataLinkSharedClasses
                         requestsToSend.Enqueue(gradeRequest);
                     }
                     log.writeLog("Sending " + requestsToSend.Count() + " Student Grade Requests");
-                    header.Add(new object[] { "organizationid", "studentid", "overallGrade", "percent", "points", "possible", "sectioninternalID", "termid" });
+                    rows.Add(new object[] { "organizationid", "studentid", "overallGrade", "percent", "points", "possible", "sectioninternalID", "termid" });
                     firstCompleted = false;
                     while (requestsToSend.Count > 0)
                     {
@@ -1047,16 +1047,16 @@ namespace DataLinkSharedClasses
                                 if (termEndDate == gradeEndDate && termStartDate == gradeStartDate)
                                 {
                                     termID = t.term_id;
-                                    header.Add(new object[] { orgID, grade.local_student_id, grade.mark, grade.percentage, grade.points_earned, grade.possible_points, grade.section_id, termID });
+                                    rows.Add(new object[] { orgID, grade.local_student_id, grade.mark, grade.percentage, grade.points_earned, grade.possible_points, grade.section_id, termID });
                                 }
                             }
                         }
                         // Distinct works by reference on arrays, so it removes nothing and rows
                         // are written as they are.
-                        List<object> finalHeader = header.Distinct().ToList();
-                        stagingFileName = createFile(outputFileName, finalHeader, firstCompleted);
+                        List<object> distinctRows = rows.Distinct().ToList();
+                        stagingFileName = createFile(outputFileName, distinctRows, firstCompleted);
                         grades.Clear();
-                        header.Clear();
+                        rows.Clear();
                         if (!firstCompleted) firstCompleted = true;
                         GC.Collect();
                     }
