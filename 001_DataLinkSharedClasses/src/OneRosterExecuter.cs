@@ -421,22 +421,20 @@ namespace DataLinkSharedClasses
             public List<object> getResponses()
             {
                 List<object> objects = new List<object>();
-                OneRosterDataObjects.RootObject JSON = deserializeJson<OneRosterDataObjects.RootObject>(result);
+                OneRosterDataObjects.RootObject page = deserializeJson<OneRosterDataObjects.RootObject>(result);
                 // Error text (an HTTP error's status and body, or a network error's message) is
                 // not JSON: the request fails with that text.
-                if (JSON == null)
+                if (page == null)
                     throw new WebException(result);
                 
-                PropertyInfo[] properties = JSON.GetType().GetProperties();
+                PropertyInfo[] properties = page.GetType().GetProperties();
                 foreach(PropertyInfo property in properties)
                 {
                     if (property.Name != "pagingInfo")
                     {
-                        if (property.GetValue(JSON) != null)
+                        if (property.GetValue(page) != null)
                         {
-                            object propertyElement = property.GetValue(JSON);
-                            IEnumerable<object> element = (IEnumerable<object>)propertyElement;
-                            objects.AddRange(element);
+                            objects.AddRange((IEnumerable<object>)property.GetValue(page));
                         }
                     }
                 }
