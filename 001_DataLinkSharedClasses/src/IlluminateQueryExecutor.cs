@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using System.Web.Script.Serialization;
 using System.Threading;
 using System.Security;
 using System.Globalization;
@@ -210,14 +209,13 @@ namespace DataLinkSharedClasses
                             // added once.
                             foreach (Attendance attendanceAndContact in liveAttend)
                             {
-                                DateTime result = DateTime.ParseExact(attendanceAndContact.date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                                string formatted = result.ToString();
+                                DateTime attendanceDate = DateTime.ParseExact(attendanceAndContact.date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                                 // Rows flagged "+" are left out. Daily rows have no section, so
                                 // sectionid is empty.
                                 if (attendanceAndContact.flag_code != "+")
                                 {
                                     results.Add(new object[] { attendanceAndContact.site_id, attendanceAndContact.district_student_id, 
-                                        result, attendanceAndContact.flag_code, attendanceAndContact.flag_title, ""});
+                                        attendanceDate, attendanceAndContact.flag_code, attendanceAndContact.flag_title, ""});
                                 }
                             }
                             liveAttend.Clear();
@@ -239,7 +237,6 @@ namespace DataLinkSharedClasses
         /// </summary>
         public override string executeQueryAndCreateFile(string name, string value, string outputFileName)
         {
-            string fileName = name;
             string stagingFileName = "";
             string schoolYear = "";
             // The school year is named by the calendar year it ends in: January to June use the
@@ -250,16 +247,14 @@ namespace DataLinkSharedClasses
             // false tells createFile this is the first write; chunked cases set it to true after
             // their first write.
             Boolean firstCompleted = false;
-            List<object> header = new List<object>();
-            JavaScriptSerializer ser = new JavaScriptSerializer();
-            switch(fileName)
+            List<object> rows = new List<object>();
+            switch(name)
             {
                 case "Students":
                     List<Student> liveStudents = new List<Student>();
                     List<GradeLevel> liveGrades = new List<GradeLevel>();
                     List<Enrollment> liveEnrol = new List<Enrollment>();
                     List<Attendance> liveAttend = new List<Attendance>();
-                    List<string> contactTypes = new List<string>();
                     Queue<APIRequest> requestsToSend = new Queue<APIRequest>();
                     List<Site> allOrg = new List<Site>();
                     APIRequest orgRequest = request.getCopy();
@@ -327,7 +322,7 @@ namespace DataLinkSharedClasses
                         studentRefAttend[attend.district_student_id] = attend;
                     }
                     log.writeLog("Processing results to create student file");
-                    header.Add(new object[] { "organizationid", "studentid", "firstName", "lastName", "middleName", "gradeLevel", "preferredLanguage1ID", "gender", "birthDate", "emailAddress",
+                    rows.Add(new object[] { "organizationid", "studentid", "firstName", "lastName", "middleName", "gradeLevel", "preferredLanguage1ID", "gender", "birthDate", "emailAddress",
                         "webLoginID", "address1", "address2", "city", "state", "postalCode", "phoneNumber", "mobilephoneNumber", "smsphoneNumber", "language_fluency", "correspondanceLanguage" });
                     foreach (Student s in liveStudents)
                     {
@@ -335,7 +330,7 @@ namespace DataLinkSharedClasses
                         // KeyNotFoundException and is skipped quietly by the catch below.
                         try
                         {
-                            List<Enrollment> fullEnroll = new List<Enrollment>();
+                            List<Enrollment> fullEnroll;
                             if (studentRefEnrollment.ContainsKey(s.student_id)) fullEnroll = studentRefEnrollment[s.student_id];
                             else fullEnroll = new List<Enrollment>();
                             if (studentRefAttend.ContainsKey(s.district_student_id))
@@ -345,7 +340,7 @@ namespace DataLinkSharedClasses
                                 // organization "None" and blank grade and birth date.
                                 if (fullEnroll.Count == 0)
                                 {
-                                    header.Add(new object[] {"None", s.district_student_id, s.first_name, s.last_name, s.middle_name, "",
+                                    rows.Add(new object[] {"None", s.district_student_id, s.first_name, s.last_name, s.middle_name, "",
                                                                 s.primary_language, s.gender, "", s.email, 
                                                                 s.username, a.address, a.address_2, a.city, 
                                                                 a.state, a.zip, a.contact_phone,s.cellphone, s.cellphone, s.language_fluency, s.correspondence_language });
@@ -353,7 +348,7 @@ namespace DataLinkSharedClasses
                                 }
                                 // One row per enrollment, so a student at two sites gets two rows.
                                 foreach (Enrollment e in fullEnroll)
-                                    header.Add(new object[] {e.site_id, s.district_student_id, s.first_name, s.last_name, s.middle_name, gradeIDandShortNames[e.grade_level_id],
+                                    rows.Add(new object[] {e.site_id, s.district_student_id, s.first_name, s.last_name, s.middle_name, gradeIDandShortNames[e.grade_level_id],
                                                                 s.primary_language, s.gender, e.birth_date, s.email,
                                                                 s.username, a.address, a.address_2, a.city,
                                                                 a.state, a.zip, a.contact_phone,s.cellphone, s.cellphone, s.language_fluency, s.correspondence_language });
@@ -364,13 +359,13 @@ namespace DataLinkSharedClasses
                                 // does nothing.
                                 if (fullEnroll.Count == 0)
                                 {
-                                    header.Add(new object[] {"None", s.district_student_id, s.first_name, s.last_name, s.middle_name, "",
+                                    rows.Add(new object[] {"None", s.district_student_id, s.first_name, s.last_name, s.middle_name, "",
                                                                 s.primary_language, s.gender, "", s.email,
                                                                 s.username, "", "", "",
                                                                 "", "","", s.cellphone, s.cellphone, s.language_fluency, s.correspondence_language});
                                 }
                                 foreach (Enrollment e in fullEnroll)
-                                    header.Add(new object[] {e.site_id, s.district_student_id, s.first_name, s.last_name, s.middle_name, gradeIDandShortNames[e.grade_level_id],
+                                    rows.Add(new object[] {e.site_id, s.district_student_id, s.first_name, s.last_name, s.middle_name, gradeIDandShortNames[e.grade_level_id],
                                                                 s.primary_language, s.gender, e.birth_date, s.email,
                                                                 s.username, "", "", "",
                                                                 "","","", s.cellphone, s.cellphone, s.language_fluency, s.correspondence_language});
@@ -381,7 +376,7 @@ namespace DataLinkSharedClasses
                             continue;
                         }
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Organization":
                     log.writeLog("Requesting Organizations");
@@ -389,14 +384,14 @@ namespace DataLinkSharedClasses
                     orgRequest.setURL(url + "/Api/Sites");
                     orgRequest.sendRequest();
                     allOrg = deserializeJson<List<Site>>(orgRequest.result);
-                    header.Add(new object[] { "sitecode", "organizationparentID", "stateid", "organizationid", "name", "address1", "address2", "city", "state", "zip", "type" });
+                    rows.Add(new object[] { "sitecode", "organizationparentID", "stateid", "organizationid", "name", "address1", "address2", "city", "state", "zip", "type" });
                     foreach (Site site in allOrg)
                     {
-                        header.Add(new object[] { site.local_site_code, site.parent_site_id, site.state_school_id, site.site_id, site.site_name,
+                        rows.Add(new object[] { site.local_site_code, site.parent_site_id, site.state_school_id, site.site_id, site.site_name,
                             site.address, site.address2, site.city, site.state, site.zip, site.site_type_name.Split(' ')[0]});
                     }
                     log.writeLog("Organizations complete");
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Today's Attendance":
                     liveAttend = new List<Attendance>();
@@ -433,12 +428,12 @@ namespace DataLinkSharedClasses
                         requestsToSend = response.Item2;
                     }
                     log.writeLog("Requesting Attendance complete.");
-                    header.Add(new object[] { "category", "description", "date", "organizationid", "studentid" });
+                    rows.Add(new object[] { "category", "description", "date", "organizationid", "studentid" });
                     foreach (Attendance att in liveAttend)
                     {
-                        header.Add(new object[] { att.flag_code, att.flag_title, att.date,att.site_id, att.district_student_id });
+                        rows.Add(new object[] { att.flag_code, att.flag_title, att.date,att.site_id, att.district_student_id });
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Today's Period Attendance":
                     liveAttend = new List<Attendance>();
@@ -495,13 +490,13 @@ namespace DataLinkSharedClasses
                         requestsToSend = response.Item2;
                     }
                     log.writeLog("Requesting Attendance complete.");
-                    header.Add(new object[] { "category", "description", "date", "organizationid", "studentid", "sectioninternalID", "timeblocks" });
+                    rows.Add(new object[] { "category", "description", "date", "organizationid", "studentid", "sectioninternalID", "timeblocks" });
                     foreach (Attendance att in liveAttend)
                     {
-                        header.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id,
+                        rows.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id,
                                                     att.section_id, att.timeblocks});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Full Attendance":
                     liveAttend = new List<Attendance>();
@@ -523,7 +518,7 @@ namespace DataLinkSharedClasses
                         }
                     }
                     firstCompleted = false;
-                    header.Add(new object[] {"category", "description", "date", "organizationid", "studentid", "sectionid" });
+                    rows.Add(new object[] {"category", "description", "date", "organizationid", "studentid", "sectionid" });
                     foreach(Term term in liveTerms)
                     {
                         string[] splitStartDate = term.start_date.Split('-');
@@ -535,7 +530,6 @@ namespace DataLinkSharedClasses
                         if (endTerm < lastDay) endTerm = lastDay;
                     }
                     requestsToSend = new Queue<APIRequest>();
-                    List<String> outputStrings = new List<String>();
                     if (DateTime.Today < endTerm) endTerm = DateTime.Today;
                     // Walks each weekday from the earliest term start to the latest term end,
                     // stopping at today, with one request per usable flag each day.
@@ -547,15 +541,15 @@ namespace DataLinkSharedClasses
                             continue;
                         }
                         liveAttend = new List<Attendance>();
-                        foreach (AttendanceFlag att in usableUniqueFlags)
+                        foreach (AttendanceFlag flag in usableUniqueFlags)
                         {
                             // Always true, since the loop walks the same list.
-                            if (usableUniqueFlags.Contains(att))
+                            if (usableUniqueFlags.Contains(flag))
                             {
                                 APIRequest tempRequest = request.getCopy();
                                 tempRequest.setURL(url + "/Api/Attendance/Daily");
                                 tempRequest.setDate(startTerm);
-                                tempRequest.setFlag(att.flag_code);
+                                tempRequest.setFlag(flag.flag_code);
                                 tempRequest.setPageNum(1);
                                 requestsToSend.Enqueue(tempRequest);
                             }
@@ -574,27 +568,27 @@ namespace DataLinkSharedClasses
                             requestsToSend = response.Item2;
                             foreach (Attendance att in liveAttend)
                             {
-                                header.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id});
+                                rows.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id});
                             }
                             // After the first write, firstCompleted is true, so createFile appends
                             // and does not rewrite the file.
-                            stagingFileName = createFile(outputFileName, header, firstCompleted);
+                            stagingFileName = createFile(outputFileName, rows, firstCompleted);
                             if (!firstCompleted) firstCompleted = true;
-                            header.Clear();
+                            rows.Clear();
                             liveAttend.Clear();
                         }
                         requestsToSend.Clear();
                     }
                     log.writeLog("Finished creating requests. There are " + requestsToSend.Count + " total");
                     // liveAttend was cleared after the last batch, so this writes only what is
-                    // left in header.
+                    // left in rows.
                     foreach (Attendance att in liveAttend)
                     {
-                        header.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id});
+                        rows.Add(new object[] { att.flag_code, att.flag_title, att.date, att.site_id, att.district_student_id});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     if (!firstCompleted) firstCompleted = true;
-                    header.Clear();
+                    rows.Clear();
                     liveAttend.Clear();
                     log.writeLog("Requesting Attendance complete.");
                     break;
@@ -609,7 +603,7 @@ namespace DataLinkSharedClasses
                     request.sendRequest();
                     uniqueFlags = deserializeJson<List<AttendanceFlag>>(request.result);
                     firstCompleted = false;
-                    header.Add(new object[] {"category", "description", "date", "organizationid", "studentid", "sectioninternalID"});
+                    rows.Add(new object[] {"category", "description", "date", "organizationid", "studentid", "sectioninternalID"});
                     foreach (Term term in liveTerms)
                     {
                         string[] splitStartDate = term.start_date.Split('-');
@@ -621,7 +615,6 @@ namespace DataLinkSharedClasses
                         if (endTerm < lastDay) endTerm = lastDay;
                     }
                     requestsToSend = new Queue<APIRequest>();
-                    outputStrings = new List<String>();
                     orgRequest = request.getCopy();
                     orgRequest.setURL(url + "/Api/Sites");
                     orgRequest.sendRequest();
@@ -672,12 +665,12 @@ namespace DataLinkSharedClasses
                                 // Rows titled "Present" are left out of the file.
                                 if (att.flag_title != "Present")
                                 {
-                                    header.Add(new object[] {att.flag_code,att.flag_title,att.date,att.site_id,att.district_student_id,att.section_id});
+                                    rows.Add(new object[] {att.flag_code,att.flag_title,att.date,att.site_id,att.district_student_id,att.section_id});
                                 }
                             }
-                            stagingFileName = createFile(outputFileName, header, firstCompleted);
+                            stagingFileName = createFile(outputFileName, rows, firstCompleted);
                             if (!firstCompleted) firstCompleted = true;
-                            header.Clear();
+                            rows.Clear();
                             liveAttend.Clear();
                         }
                         requestsToSend.Clear();
@@ -685,11 +678,11 @@ namespace DataLinkSharedClasses
                     log.writeLog("Finished creating requests. There are " + requestsToSend.Count + " total");
                     foreach (Attendance att in liveAttend)
                     {
-                        header.Add(new object[] {att.flag_code,att.flag_title,att.date,att.site_id,att.district_student_id});
+                        rows.Add(new object[] {att.flag_code,att.flag_title,att.date,att.site_id,att.district_student_id});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     if (!firstCompleted) firstCompleted = true;
-                    header.Clear();
+                    rows.Clear();
                     liveAttend.Clear();
                     log.writeLog("Requesting Attendance complete.");
                     break;
@@ -703,10 +696,10 @@ namespace DataLinkSharedClasses
                     log.writeLog("Requesting Parents");
                     foreach (Site site in allOrg)
                     {
-                        APIRequest holdRequests = request.getCopy();
-                        holdRequests.setURL(url + "/Api/StudentContacts");
-                        holdRequests.setSiteID(site.site_id);
-                        requestsToSend.Enqueue(holdRequests);
+                        APIRequest contactsRequest = request.getCopy();
+                        contactsRequest.setURL(url + "/Api/StudentContacts");
+                        contactsRequest.setSiteID(site.site_id);
+                        requestsToSend.Enqueue(contactsRequest);
 
                     }
                     // The contact requests already name a site, so bySite does not split them again.
@@ -718,17 +711,17 @@ namespace DataLinkSharedClasses
                     }
                     requestsToSend.Clear();
                     log.writeLog("Requesting Parents complete.");
-                    header.Add(new object[] { "organizationid", "parentid", "studentid", "firstName", "middleName", "lastName", "preferredLanguage1ID", "emailAddress", "phoneNumber1", "phoneNumber2",
+                    rows.Add(new object[] { "organizationid", "parentid", "studentid", "firstName", "middleName", "lastName", "preferredLanguage1ID", "emailAddress", "phoneNumber1", "phoneNumber2",
                         "phoneNumber3", "mobilephoneNumber1", "moblephoneNumber2", "workphoneNumber1", "workphoneNumber2", "address1", "address2", "city" ,"state", "zip","residesWith"
                         , "legal_guardian", "emergency_contact", "primary", "smsNumber", "smsNumber2"});
                     foreach (Parent parent in parentList)
                     {
-                        header.Add(new object[] { parent.site_id, parent.contact_id, parent.district_student_id, parent.contact_first_name, parent.contact_middle_name, parent.contact_last_name,
+                        rows.Add(new object[] { parent.site_id, parent.contact_id, parent.district_student_id, parent.contact_first_name, parent.contact_middle_name, parent.contact_last_name,
                             parent.correspondence_language_code, parent.contact_email_address, parent.primary_phone, parent.home_phone_1, parent.home_phone_2, parent.mobile_phone_1,
                             parent.mobile_phone_2, parent.work_phone_1, parent.work_phone_2, parent.address, parent.address_2, parent.city, parent.state, parent.zip, parent.resides_with, parent.legal_guardian
                             , parent.emergency_contact, parent.is_primary, parent.mobile_phone_1, parent.mobile_phone_2});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "ParentLogins":
                     List<StudentParents> students = new List<StudentParents>();
@@ -744,12 +737,12 @@ namespace DataLinkSharedClasses
                         students.AddRange(response.Item1);
                         requestsToSend = response.Item2;
                     }
-                    header.Add(new object[] { "parentid", "login" });
+                    rows.Add(new object[] { "parentid", "login" });
                     foreach (StudentParents student in students)
                     {
-                        header.Add(new object[] { student.contact_id, student.portal_username });
+                        rows.Add(new object[] { student.contact_id, student.portal_username });
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Courses":
                     List<Course> courses = new List<Course>();
@@ -781,28 +774,27 @@ namespace DataLinkSharedClasses
                     }
                     requestsToSend.Clear();
                     log.writeLog("Requesting Courses complete.");
-                    header.Add(new object[] { "organizationid", "courseid", "name", "longname", "description", "active", "credits", "courseinternalID", "special_ed" });
+                    rows.Add(new object[] { "organizationid", "courseid", "name", "longname", "description", "active", "credits", "courseinternalID", "special_ed" });
                     foreach (Course course in courses)
                     {
                         // A course listed for several sites is written once for each
                         // comma-separated site id; a null site_ids throws.
-                        foreach (string sites in course.site_ids.Split(','))
-                            header.Add(new object[] { sites, course.course_id, course.short_name, course.long_name, course.description, course.is_active,
+                        foreach (string siteID in course.site_ids.Split(','))
+                            rows.Add(new object[] { siteID, course.course_id, course.short_name, course.long_name, course.description, course.is_active,
                             course.credits,course.school_course_id, course.is_specialed});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Terms":
                     requestsToSend = new Queue<APIRequest>();
-                    List<Term> termResults = new List<Term>();
                     log.writeLog("Requesting Terms");
-                    termResults = getTerms();
-                    header.Add(new object[]{"organizationid", "termid", "number", "name", "startDate", "endDate"});
+                    List<Term> termResults = getTerms();
+                    rows.Add(new object[]{"organizationid", "termid", "number", "name", "startDate", "endDate"});
                     foreach (Term t in termResults)
                     {
-                        header.Add(new object[] {t.site_id, t.term_id, t.term_num, t.term_name, t.start_date, t.end_date});
+                        rows.Add(new object[] {t.site_id, t.term_id, t.term_num, t.term_name, t.start_date, t.end_date});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Staff":
                     List<Users> results = new List<Users>();
@@ -847,7 +839,7 @@ namespace DataLinkSharedClasses
                         }
                         userRoles[role.user_id.ToString()].Add(role);
                     }
-                    header.Add(new object[] { "organizationid", "teacherinternalID", "teacherid", "firstName", "middleName", "lastName", "phoneNumber", "phoneNumber2", "emailAddress",
+                    rows.Add(new object[] { "organizationid", "teacherinternalID", "teacherid", "firstName", "middleName", "lastName", "phoneNumber", "phoneNumber2", "emailAddress",
                                                 "emailAddress2", "webLoginID", "address1", "city", "state", "postalCode", "jobTitle", "roleName", "active","roleid" });
                     foreach (Users teacher in results)
                     {
@@ -866,33 +858,33 @@ namespace DataLinkSharedClasses
                                 if (role.role_name == null) roleIDString = "10";
                                 else if (role.role_name.ToLower().Contains("teacher")) roleIDString = "8";
                                 else if (role.role_name.ToLower().Contains("principal")) roleIDString = "6";
-                                header.Add(new object[] { role.site_id, teacher.user_id, teacher.district_user_id, teacher.first_name, teacher.middle_name, teacher.last_name, teacher.phone1,
+                                rows.Add(new object[] { role.site_id, teacher.user_id, teacher.district_user_id, teacher.first_name, teacher.middle_name, teacher.last_name, teacher.phone1,
                                     teacher.phone2, teacher.email1, teacher.email2, teacher.username, teacher.address, teacher.city, teacher.state, teacher.zip, teacher.job_title,
                                     role.role_name, teacher.active,roleIDString,role.academic_year});
                             }
                         }
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Section":
                     List<MasterSchedule> liveSections = new List<MasterSchedule>();
                     log.writeLog("Requesting all sections");
                     liveSections.AddRange(getSections());
-                    header.Add(new object[] { "organizationid", "sectionid", "courseid", "termID", "teacherinternalID", "sectioninternalID","period","room"});
+                    rows.Add(new object[] { "organizationid", "sectionid", "courseid", "termID", "teacherinternalID", "sectioninternalID","period","room"});
                     foreach (MasterSchedule section in liveSections)
                     {
                         // Only the primary-teacher row of each section is written, so a section
                         // with no such row is left out.
                         if (section.primary_teacher == "t")
-                            header.Add(new object[] { section.site_id, section.section_id, section.course_id, section.term_id,
+                            rows.Add(new object[] { section.site_id, section.section_id, section.course_id, section.term_id,
                                 section.user_id, section.section_id,section.period, section.room_number});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Schedules":
                     List<Roster> liveSchedules = new List<Roster>();
                     log.writeLog("Requesting all schedules...");
-                    header.Add(new object[] { "organizationid", "studentid", "sectioninternalID", "startDate", "endDate" });
+                    rows.Add(new object[] { "organizationid", "studentid", "sectioninternalID", "startDate", "endDate" });
                     Dictionary<string, Roster> orderedResponses = new Dictionary<string, Roster>();
                     liveSchedules.AddRange(getSchedules());
                     foreach (Roster r in liveSchedules)
@@ -911,16 +903,16 @@ namespace DataLinkSharedClasses
                             // Roster dates must be yyyy-MM-dd; a null or blank leave_date throws
                             // FormatException here.
                             DateTime currentEntryDate = DateTime.ParseExact(currentRoster.entry_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                            DateTime coachEntryDate = DateTime.ParseExact(r.entry_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                            DateTime rowEntryDate = DateTime.ParseExact(r.entry_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                             // Merged rows keep the earliest entry date and the latest leave date
                             // across all rows of the same student and section.
-                            if (coachEntryDate < currentEntryDate)
+                            if (rowEntryDate < currentEntryDate)
                             {
                                 currentRoster.entry_date = r.entry_date;
                             }
                             DateTime currentLeaveDate = DateTime.ParseExact(currentRoster.leave_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                            DateTime coachLeaveDate = DateTime.ParseExact(r.leave_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                            if(coachLeaveDate > currentLeaveDate)
+                            DateTime rowLeaveDate = DateTime.ParseExact(r.leave_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                            if(rowLeaveDate > currentLeaveDate)
                             {
                                 currentRoster.leave_date = r.leave_date;
                             }
@@ -929,10 +921,10 @@ namespace DataLinkSharedClasses
                     }
                     foreach (Roster r in orderedResponses.Values)
                     {
-                        header.Add(new object[] { r.site_id, r.district_student_id, r.section_id,
+                        rows.Add(new object[] { r.site_id, r.district_student_id, r.section_id,
                             r.entry_date, r.leave_date });
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     orderedResponses.Clear();
                     liveSchedules.Clear();
                     GC.Collect();
@@ -947,7 +939,7 @@ namespace DataLinkSharedClasses
                         if(!sectionOrg.ContainsKey(Convert.ToString(section.section_id))) sectionOrg.Add(Convert.ToString(section.section_id), section.site_id);
                     }
                     log.writeLog("Requesting all Assignments...");
-                    header.Add(new object[] { "organizationid", "studentid", "sectioninternalID", "description", "type", "missing", "",
+                    rows.Add(new object[] { "organizationid", "studentid", "sectioninternalID", "description", "type", "missing", "",
                         "points", "possible", "percent", "turnedInDate", "grade","assignmentid" });
                     APIRequest scoresRequest = request.getCopy();
                     scoresRequest.setURL(url + "/Api/GradebookScoresWithSection");
@@ -966,35 +958,34 @@ namespace DataLinkSharedClasses
                             // still written with an empty organization.
                             sectionOrg.TryGetValue(response_result.section_id, out orgID);
                             if (orgID != "")
-                                header.Add(new object[] { orgID, response_result.local_student_id, response_result.section_id, response_result.assignment_name, response_result.category_name,
+                                rows.Add(new object[] { orgID, response_result.local_student_id, response_result.section_id, response_result.assignment_name, response_result.category_name,
                                response_result.is_missing, response_result.is_excused, response_result.points, response_result.score, response_result.percentage,
                                response_result.last_updated, response_result.mark, response_result.assignment_name + "_" + response_result.section_id});
                         }
-                        stagingFileName = createFile(outputFileName, header, firstCompleted);
-                        header.Clear();
+                        stagingFileName = createFile(outputFileName, rows, firstCompleted);
+                        rows.Clear();
                         responses.Clear();
                         if (!firstCompleted) firstCompleted = true;
                         GC.Collect();
                     }
                     break;
                 case "Attendance Codes":
-                    List<AttendanceFlag> flags = new List<AttendanceFlag>();
                     request.setURL(url + "/Api/Attendance/Flags");
                     request.sendRequest();
-                    flags = deserializeJson<List<AttendanceFlag>>(request.result);
-                    header.Add(new object[] { "category","", "description","excused","extreme","present","reconciled","suspension","tardy","truancy","verified","precedence" });
+                    List<AttendanceFlag> flags = deserializeJson<List<AttendanceFlag>>(request.result);
+                    rows.Add(new object[] { "category","", "description","excused","extreme","present","reconciled","suspension","tardy","truancy","verified","precedence" });
                     foreach (AttendanceFlag flag in flags)
                     {
-                        header.Add(new object[] { flag.char_code, flag.flag_code, flag.flag_title, flag.is_excused, flag.is_extreme, flag.is_present,
+                        rows.Add(new object[] { flag.char_code, flag.flag_code, flag.flag_title, flag.is_excused, flag.is_extreme, flag.is_present,
                                                                     flag.is_reconciled, flag.is_suspension, flag.is_tardy, flag.is_truancy, flag.is_verified, flag.precedence});
                     }
-                    stagingFileName = createFile(outputFileName, header, firstCompleted);
+                    stagingFileName = createFile(outputFileName, rows, firstCompleted);
                     break;
                 case "Grades":
                     List<Grades> grades = new List<Grades>();
                     List<Student> gradeStudents = new List<Student>();
                     requestsToSend = new Queue<APIRequest>();
-                    header = new List<object>();
+                    rows = new List<object>();
 
                     log.writeLog("Requesting all Terms");
                     List<Term> terms = getTerms();
@@ -1007,8 +998,7 @@ namespace DataLinkSharedClasses
                     var studentResponse = getJsonResponses<Student>(requestsToSend, false, 100000);
                     gradeStudents.AddRange(studentResponse.Item1);
                     log.writeLog("Found " + gradeStudents.Count() + " Students");
-                    List<Enrollment> enrollments = new List<Enrollment>();
-                    enrollments = getEnrollment();
+                    List<Enrollment> enrollments = getEnrollment();
                     Dictionary<string, string> studentRef = new Dictionary<string, string>();
                     foreach (Enrollment enroll in enrollments)
                     {
@@ -1026,8 +1016,7 @@ namespace DataLinkSharedClasses
                         requestsToSend.Enqueue(gradeRequest);
                     }
                     log.writeLog("Sending " + requestsToSend.Count() + " Student Grade Requests");
-                    List<object> finalHeader = new List<object>();
-                    header.Add(new object[] { "organizationid", "studentid", "overallGrade", "percent", "points", "possible", "sectioninternalID", "termid" });
+                    rows.Add(new object[] { "organizationid", "studentid", "overallGrade", "percent", "points", "possible", "sectioninternalID", "termid" });
                     firstCompleted = false;
                     while (requestsToSend.Count > 0)
                     {
@@ -1058,16 +1047,16 @@ namespace DataLinkSharedClasses
                                 if (termEndDate == gradeEndDate && termStartDate == gradeStartDate)
                                 {
                                     termID = t.term_id;
-                                    header.Add(new object[] { orgID, grade.local_student_id, grade.mark, grade.percentage, grade.points_earned, grade.possible_points, grade.section_id, termID });
+                                    rows.Add(new object[] { orgID, grade.local_student_id, grade.mark, grade.percentage, grade.points_earned, grade.possible_points, grade.section_id, termID });
                                 }
                             }
                         }
                         // Distinct works by reference on arrays, so it removes nothing and rows
                         // are written as they are.
-                        finalHeader = header.Distinct().ToList();
-                        stagingFileName = createFile(outputFileName, finalHeader, firstCompleted);
+                        List<object> distinctRows = rows.Distinct().ToList();
+                        stagingFileName = createFile(outputFileName, distinctRows, firstCompleted);
                         grades.Clear();
-                        header.Clear();
+                        rows.Clear();
                         if (!firstCompleted) firstCompleted = true;
                         GC.Collect();
                     }
@@ -1091,13 +1080,12 @@ namespace DataLinkSharedClasses
             List<APIRequest> pending = new List<APIRequest>();
             Boolean done = false;
             int requestThrottle = 5;
-            int totalRequests = 0;
+            int totalRequests = requests.Count;
             int totalRequestsCompleted = 0;
-            totalRequests = requests.Count;
             while (true)
             {
                 List<APIRequest> finishedRequests = new List<APIRequest>();
-                RootObject<T> responseHolder = new RootObject<T>();
+                RootObject<T> responseHolder;
                 if (pending.Count != 0)
                 {
                     foreach (APIRequest sentRequest in pending)
@@ -1247,13 +1235,10 @@ namespace DataLinkSharedClasses
             orgRequest.setURL(url + "/Api/Sites");
             orgRequest.sendRequest();
             List<Site> allOrg = deserializeJson<List<Site>>(orgRequest.result);
-            // holdOrigs is the same queue object as incoming, not a copy, so dequeuing here
-            // empties the caller's queue.
-            Queue<APIRequest> holdOrigs = incoming;
             Queue<APIRequest> newRequests = new Queue<APIRequest>();
-            while (holdOrigs.Count > 0)
+            while (incoming.Count > 0)
             {
-                APIRequest orig = holdOrigs.Dequeue();
+                APIRequest orig = incoming.Dequeue();
                 foreach (Site site in allOrg)
                 {
                     log.writeLog("Site for request: " + site.site_id.ToString() + ":" + site.site_name);
@@ -1270,22 +1255,22 @@ namespace DataLinkSharedClasses
         /// </summary>
         private List<Term> getTerms(string orgID = null)
         {
-            Queue<APIRequest> termRequest = new Queue<APIRequest>();
+            Queue<APIRequest> termRequests = new Queue<APIRequest>();
             List<Term> results = new List<Term>();
-            APIRequest termRequests = request.getCopy();
-            termRequests.setURL(url + "/Api/Terms");
-            if(dateToRun != new DateTime()) termRequests.setDate(dateToRun);
-            if (orgID != null) termRequests.setSiteID(orgID);
-            termRequest.Enqueue(termRequests);
+            APIRequest termRequest = request.getCopy();
+            termRequest.setURL(url + "/Api/Terms");
+            if(dateToRun != new DateTime()) termRequest.setDate(dateToRun);
+            if (orgID != null) termRequest.setSiteID(orgID);
+            termRequests.Enqueue(termRequest);
             if (bySite && orgID == null)
             {
-                termRequest = addSiteToRequests(termRequest);
+                termRequests = addSiteToRequests(termRequests);
             }
-            while (termRequest.Count > 0)
+            while (termRequests.Count > 0)
             {
-                var response = getJsonResponses<Term>(termRequest, false, 1000);
+                var response = getJsonResponses<Term>(termRequests, false, 1000);
                 results.AddRange(response.Item1);
-                termRequest = response.Item2;
+                termRequests = response.Item2;
             }
             return results;
         }
@@ -1296,7 +1281,6 @@ namespace DataLinkSharedClasses
         private List<Student> getStudents()
         {
             List<Student> results = new List<Student>();
-            List<string> local_ids = new List<string>();
             Queue<APIRequest> studentRequests = new Queue<APIRequest>();
 
             APIRequest studentRequest = request.getCopy();
@@ -1322,33 +1306,31 @@ namespace DataLinkSharedClasses
         private List<Roster> getSchedules(Term t = null)
         {
             List<Roster> results = new List<Roster>();
-            Queue<APIRequest> rosterRequest = new Queue<APIRequest>();
-            List<string> addedSchedules = new List<string>();
-            JavaScriptSerializer ser = new JavaScriptSerializer();
-            APIRequest rosterRequests = request.getCopy();
-            rosterRequests.setURL(url + "/Api/Roster");
+            Queue<APIRequest> rosterRequests = new Queue<APIRequest>();
+            APIRequest rosterRequest = request.getCopy();
+            rosterRequest.setURL(url + "/Api/Roster");
             if (t == null)
             {
-                if (dateToRun != new DateTime()) rosterRequests.setDate(dateToRun);
-                rosterRequest.Enqueue(rosterRequests);
-                log.writeLog("Requsting all current Schedules:" + rosterRequests.getURL());
+                if (dateToRun != new DateTime()) rosterRequest.setDate(dateToRun);
+                rosterRequests.Enqueue(rosterRequest);
+                log.writeLog("Requsting all current Schedules:" + rosterRequest.getURL());
             } else
             {
                 log.writeLog(String.Format("Requesting Schedules for site {0}, between {1} and {2}", t.site_id, t.start_date, t.end_date));
-                APIRequest holdRequest = rosterRequests.getCopy();
+                APIRequest holdRequest = rosterRequest.getCopy();
                 holdRequest.setStartDate(t.start_date);
                 holdRequest.setEndDate(t.end_date);
-                rosterRequest.Enqueue(holdRequest);
+                rosterRequests.Enqueue(holdRequest);
             }  
             if (bySite)
             {
-                rosterRequest = addSiteToRequests(rosterRequest);
+                rosterRequests = addSiteToRequests(rosterRequests);
             }
-            while (rosterRequest.Count > 0)
+            while (rosterRequests.Count > 0)
             {
-                var response = getJsonResponses<Roster>(rosterRequest, false, 1000);
+                var response = getJsonResponses<Roster>(rosterRequests, false, 1000);
                 results.AddRange(response.Item1);
-                rosterRequest = response.Item2;
+                rosterRequests = response.Item2;
                 GC.Collect();
             }
             return results;
@@ -1361,32 +1343,31 @@ namespace DataLinkSharedClasses
         private List<MasterSchedule> getSections(List<Term> terms = null)
         {
             List<MasterSchedule> results = new List<MasterSchedule>();
-            Queue<APIRequest> scheduleRequets = new Queue<APIRequest>();
-            List<string> addedSchedules = new List<string>();
+            Queue<APIRequest> scheduleRequests = new Queue<APIRequest>();
             terms = getTerms();
             APIRequest scheduleRequest = request.getCopy();
             scheduleRequest.setURL(url + "/Api/MasterSchedule");
             // terms has just been set by getTerms, which returns a list and not null, so this
             // enqueue does not run.
-            if(terms == null) scheduleRequets.Enqueue(scheduleRequest);
+            if(terms == null) scheduleRequests.Enqueue(scheduleRequest);
             foreach (Term t in terms)
             {
                 if (t.term_type != "Full Year") continue;
                 APIRequest tempRequest = scheduleRequest.getCopy();
                 tempRequest.setStartDate(t.start_date);
                 tempRequest.setEndDate(t.end_date);
-                scheduleRequets.Enqueue(tempRequest);
+                scheduleRequests.Enqueue(tempRequest);
                 break;
             }
             if (bySite)
             {
-                scheduleRequets = addSiteToRequests(scheduleRequets);
+                scheduleRequests = addSiteToRequests(scheduleRequests);
             }
-            while (scheduleRequets.Count > 0)
+            while (scheduleRequests.Count > 0)
             {
-                var response = getJsonResponses<MasterSchedule>(scheduleRequets, false, 1000);
+                var response = getJsonResponses<MasterSchedule>(scheduleRequests, false, 1000);
                 results.AddRange(response.Item1);
-                scheduleRequets = response.Item2;
+                scheduleRequests = response.Item2;
             }
             return results;
         }
@@ -1396,18 +1377,18 @@ namespace DataLinkSharedClasses
         /// </summary>
         private List<Enrollment> getEnrollment()
         {
-            Queue<APIRequest> enrollRequest = new Queue<APIRequest>();
+            Queue<APIRequest> enrollRequests = new Queue<APIRequest>();
             List<Enrollment> results = new List<Enrollment>();
-            APIRequest enrollRequests = request.getCopy();
-            enrollRequests.setURL(url + "/Api/Enrollment");
-            if (dateToRun != new DateTime()) enrollRequests.setDate(dateToRun);
-            enrollRequest.Enqueue(enrollRequests);
-            if (bySite) enrollRequest = addSiteToRequests(enrollRequest);
-            while (enrollRequest.Count != 0)
+            APIRequest enrollRequest = request.getCopy();
+            enrollRequest.setURL(url + "/Api/Enrollment");
+            if (dateToRun != new DateTime()) enrollRequest.setDate(dateToRun);
+            enrollRequests.Enqueue(enrollRequest);
+            if (bySite) enrollRequests = addSiteToRequests(enrollRequests);
+            while (enrollRequests.Count != 0)
             {
-                Tuple<List<Enrollment>, Queue<APIRequest>> response = getJsonResponses<Enrollment>(enrollRequest, false, 1000);
+                Tuple<List<Enrollment>, Queue<APIRequest>> response = getJsonResponses<Enrollment>(enrollRequests, false, 1000);
                 results.AddRange(response.Item1);
-                enrollRequest = response.Item2;
+                enrollRequests = response.Item2;
             }
             return results;
         }
@@ -1473,7 +1454,7 @@ namespace DataLinkSharedClasses
                 {
                     DateTime timeRequestStarted = DateTime.Now;
                     // The body is UTF-8 JSON.
-                    result = Encoding.UTF8.GetString((new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, consumerKey, consumerSecret, userKey, userSecret))).ToArray());
+                    result = Encoding.UTF8.GetString(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, consumerKey, consumerSecret, userKey, userSecret));
                     DateTime timeRequestEnded = DateTime.Now;
                     this.requestTime = timeRequestEnded.Subtract(timeRequestStarted);
                 }
