@@ -190,7 +190,7 @@ namespace DataLinkSharedClasses
             // costs the extra School, District and Student requests up front.
             Dictionary<string, string> orgDictionary = GetOrgDict();
             Dictionary<string, eSchoolPlusQueryExecuter.Student> studentDictionary = GetStudentInfo();
-            bool hasHeader = false;
+            bool append = false;
             var sw = new Stopwatch();
             sw.Start();
             switch (name)
@@ -238,7 +238,7 @@ namespace DataLinkSharedClasses
                         results.Add(new Object[] { dist.districtId, dist.uniqueId, dist.districtName, "DISTRICT", "", dist.districtState, dist.phone });
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Students":
@@ -316,7 +316,7 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
                 case "Staff":
                     List<Staff> staff = new List<Staff>();
@@ -355,7 +355,7 @@ namespace DataLinkSharedClasses
                             }
                         }
                     }
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
                 case "Parents":
                     List<StudentSummary> studentsParents = new List<StudentSummary>();
@@ -467,7 +467,7 @@ namespace DataLinkSharedClasses
                     }
 
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
                 case "Contacts":
                     List<StudentSummary> studentsContact = new List<StudentSummary>();
@@ -554,7 +554,7 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
                 case "Attendance":
                     List<AttendanceCode> attendanceCodes = new List<AttendanceCode>();
@@ -606,7 +606,7 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Terms":
@@ -646,7 +646,7 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Daily Attendance":
@@ -696,7 +696,7 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Courses":
@@ -720,7 +720,7 @@ namespace DataLinkSharedClasses
                         results.Add(new Object[] { org, cor.courseCode, cor.title });
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
 
@@ -766,7 +766,7 @@ namespace DataLinkSharedClasses
                         results.Add(new Object[] { org, section.uniqueId, section.courseId, teacher, period, section.roomId });
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
 
@@ -832,7 +832,7 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Bus Routes":
@@ -878,7 +878,7 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
 
@@ -939,7 +939,7 @@ namespace DataLinkSharedClasses
 
 
                     }
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Assignment Scores":
@@ -1025,7 +1025,7 @@ namespace DataLinkSharedClasses
                         results.Add(new Object[] { temporgid, res.lineitem.sourcedId, line.@class.sourcedId, student.studentId, per, "", res.score });
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
             }
             sw.Stop();
@@ -1122,10 +1122,10 @@ namespace DataLinkSharedClasses
             public string consumerSecret { get; set; }
             public int attempts { get; set; }
 
-            public APIRequest(string k, string s)
+            public APIRequest(string consumerKey, string consumerSecret)
             {
-                this.consumerKey = k;
-                this.consumerSecret = s;
+                this.consumerKey = consumerKey;
+                this.consumerSecret = consumerSecret;
                 result = "";
             }
 
@@ -1150,7 +1150,7 @@ namespace DataLinkSharedClasses
                     try
                     {
                         DateTime before = DateTime.Now;
-                        urlWithPage = SetURL(this.url, i);
+                        urlWithPage = GetPageURL(this.url, i);
 
                         result = Encoding.UTF8.GetString(new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", "")).ToArray());
                         DateTime time = DateTime.Now;
@@ -1203,16 +1203,16 @@ namespace DataLinkSharedClasses
             }
 
             /// <summary>
-            /// The parameter is a zero-based page index, despite its name.
+            /// Returns url with the limit and offset that ask for the zero-based page pageIndex.
             /// </summary>
-            public string SetURL(string url, decimal numOfPages)
+            public string GetPageURL(string url, decimal pageIndex)
             {
                 string urlWithPage = "";
                 // The offset is the page index times 3000 plus one, so page 1 asks for offset 3001
                 // and page 2 for 6001. Page 0 sends no offset at all.
-                decimal offset = ((numOfPages * 3000) + 1);
+                decimal offset = ((pageIndex * 3000) + 1);
 
-                if (numOfPages == 0)
+                if (pageIndex == 0)
                 {
                     urlWithPage = url + "?limit=3000";
                 }
@@ -1238,7 +1238,7 @@ namespace DataLinkSharedClasses
                 HttpWebRequest request = OAuth.buildRequest("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", "", "");
 
                 string sCount = "";
-                decimal numOfPages;
+                decimal totalCount;
 
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -1249,12 +1249,12 @@ namespace DataLinkSharedClasses
                     }
                 }
 
-                numOfPages = Convert.ToDecimal(sCount);
+                totalCount = Convert.ToDecimal(sCount);
                 // The page count is the total from the X-Total-Count header divided by the page
                 // size and rounded up. For example, 7,500 records give 2.5, which rounds to 3
                 // pages, and 0 records give 0 pages, so the loop never runs. A missing header
                 // converts to 0 in the same way.
-                numOfPage = Math.Ceiling(numOfPages / 3000);
+                numOfPage = Math.Ceiling(totalCount / 3000);
 
                 return numOfPage;
             }
