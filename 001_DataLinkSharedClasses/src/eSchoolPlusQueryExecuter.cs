@@ -113,14 +113,14 @@ namespace DataLinkSharedClasses
                         if (dateCheck == att.attendanceDate) { } else
                         {
                             dateCheck = att.attendanceDate;
-                            foreach (var cod in att.AttendanceValues)
+                            foreach (var attendanceValue in att.AttendanceValues)
                             {
                                 // An unknown code leaves an empty AttendanceCode in place, so the
                                 // description is null rather than the lookup throwing.
                                 AttendanceCode currentCode = new AttendanceCode();
-                                if (attendanceCodeDictionary.ContainsKey(cod.attendanceCodeUniqueId))
+                                if (attendanceCodeDictionary.ContainsKey(attendanceValue.attendanceCodeUniqueId))
                                 {
-                                    attendanceCodeDictionary.TryGetValue(cod.attendanceCodeUniqueId, out currentCode);
+                                    attendanceCodeDictionary.TryGetValue(attendanceValue.attendanceCodeUniqueId, out currentCode);
                                 }
 
                                 returnList.Add(new Object[] { orgid, studentNum, att.attendanceDate, currentCode.attendanceCode, currentCode.attendanceDescription });
@@ -367,10 +367,10 @@ namespace DataLinkSharedClasses
 
                     results.Add(new Object[] { "organizationid", "parentid", "studentid", "firstName", "lastName", "Relationship", "webLoginID", "primaryphoneNumber", "homephoneNumber", "workphoneNumber","workphoneNumber2", "mobilephoneNumber", "mobilephoneNumber2", "mobilephoneNumber3", "smsNumber", "smsNumber2", "smsNumber3", "otherphoneNumber1", "emailAddress", "preferredLanguage1ID", "address1", "city", "state", "zip" });
 
-                    foreach (StudentSummary stu1 in studentsParents)
+                    foreach (StudentSummary stu in studentsParents)
                     {
 
-                        foreach (StudentContact cont in stu1.StudentContacts)
+                        foreach (StudentContact cont in stu.StudentContacts)
                         {
 
                             // Only contacts of type "G" become parent rows. The "Contacts" export
@@ -391,7 +391,7 @@ namespace DataLinkSharedClasses
                                 string mobilephone4 = "";
                                 org = "";
 
-                                foreach (Enrollment enroll in stu1.Enrollments)
+                                foreach (Enrollment enroll in stu.Enrollments)
                                 {
                                     // The org comes from the last enrollment without an exit date.
                                     // A contact whose student has none is skipped by the empty-org
@@ -459,7 +459,7 @@ namespace DataLinkSharedClasses
                                 // The sms columns reuse the mobile values shifted by one: sms1 is
                                 // mobile, sms2 is mobile2 and sms3 is mobile3. otherphone takes
                                 // the "P2" number.
-                                results.Add(new Object[] {  org, cont.contactId, stu1.studentId, cont.firstName, cont.lastName, cont.relationCode, parentwebid, primaryphone, homephone, workphone, workphone2, mobilephone, mobilephone2, mobilephone3, mobilephone,
+                                results.Add(new Object[] {  org, cont.contactId, stu.studentId, cont.firstName, cont.lastName, cont.relationCode, parentwebid, primaryphone, homephone, workphone, workphone2, mobilephone, mobilephone2, mobilephone3, mobilephone,
                                     mobilephone2, mobilephone3, mobilephone4, cont.email, cont.languageCode, cont.streetNumber+" "+ cont.streetPrefix+" "+cont.streetName+" "+cont.streetType+" "+cont.apartment, cont.city, cont.state, cont.zipcode});
                             }
 
@@ -478,10 +478,10 @@ namespace DataLinkSharedClasses
 
                     results.Add(new Object[] { "organizationid", "parentid", "studentid", "firstName", "lastName", "webLoginID", "primaryphoneNumber", "homephoneNumber", "workphoneNumber", "mobilephoneNumber", "mobilephoneNumber2" , "smsNumber", "smsNumber2", "emailAddress"});
 
-                    foreach (StudentSummary stu1 in studentsContact)
+                    foreach (StudentSummary stu in studentsContact)
                     {
 
-                        foreach (StudentContact cont in stu1.StudentContacts)
+                        foreach (StudentContact cont in stu.StudentContacts)
                         {
 
                             if (cont.livingWith.ToLower() != "yes" || cont.contactType != "O")
@@ -498,7 +498,7 @@ namespace DataLinkSharedClasses
 
                                 org = "";
 
-                                foreach (Enrollment enroll in stu1.Enrollments)
+                                foreach (Enrollment enroll in stu.Enrollments)
                                 {
                                     if (enroll.exitDate == null)
                                     {
@@ -548,7 +548,7 @@ namespace DataLinkSharedClasses
 
                                 // The mobile and sms values repeat in the sms columns, as in
                                 // the Parents export. The "P2" number has no column here.
-                                results.Add(new Object[] { org, cont.contactId, stu1.studentId, cont.firstName, cont.lastName, parentwebid, primaryphone, homephone, workphone, mobilephone, smsphone, mobilephone, smsphone, cont.email});
+                                results.Add(new Object[] { org, cont.contactId, stu.studentId, cont.firstName, cont.lastName, parentwebid, primaryphone, homephone, workphone, mobilephone, smsphone, mobilephone, smsphone, cont.email});
                             }
 
                         }
@@ -585,16 +585,16 @@ namespace DataLinkSharedClasses
                         // per record.
                         AttendanceCode currentCode = new AttendanceCode();
                         student = new Student();
-                        foreach (AttendanceValue code in summary.AttendanceValues)
+                        foreach (AttendanceValue attendanceValue in summary.AttendanceValues)
                         {
                             org = "";
                             if (orgDictionary.ContainsKey(summary.uniqueSchoolId))
                             {
                                 orgDictionary.TryGetValue(summary.uniqueSchoolId, out org);
                             }
-                            if (attendanceCodeDictionary.ContainsKey(code.attendanceCodeUniqueId))
+                            if (attendanceCodeDictionary.ContainsKey(attendanceValue.attendanceCodeUniqueId))
                             {
-                                attendanceCodeDictionary.TryGetValue(code.attendanceCodeUniqueId, out currentCode);
+                                attendanceCodeDictionary.TryGetValue(attendanceValue.attendanceCodeUniqueId, out currentCode);
                             }
                             if (studentDictionary.ContainsKey(summary.uniqueStudentId))
                             {
@@ -676,16 +676,16 @@ namespace DataLinkSharedClasses
                     {
                         AttendanceCode currentCode = new AttendanceCode();
                         dailyStudent = new Student();
-                        foreach (AttendanceValue code in summary.AttendanceValues)
+                        foreach (AttendanceValue attendanceValue in summary.AttendanceValues)
                         {
                             org = "";
                             if (orgDictionary.ContainsKey(summary.uniqueSchoolId))
                             {
                                 orgDictionary.TryGetValue(summary.uniqueSchoolId, out org);
                             }
-                            if (dailyAttendanceCodeDictionary.ContainsKey(code.attendanceCodeUniqueId))
+                            if (dailyAttendanceCodeDictionary.ContainsKey(attendanceValue.attendanceCodeUniqueId))
                             {
-                                dailyAttendanceCodeDictionary.TryGetValue(code.attendanceCodeUniqueId, out currentCode);
+                                dailyAttendanceCodeDictionary.TryGetValue(attendanceValue.attendanceCodeUniqueId, out currentCode);
                             }
                             if (studentDictionary.ContainsKey(summary.uniqueStudentId))
                             {
@@ -844,15 +844,15 @@ namespace DataLinkSharedClasses
 
                     results.Add(new Object[] { "organizationid", "studentid", "busid", "routeType", "stopDescription", "dropOffTime", "pickUpTime" });
 
-                    foreach (StudentTransportation transportList in transportationList)
+                    foreach (StudentTransportation transport in transportationList)
                     {
-                        foreach (TravelDetail detail in transportList.TravelDetails)
+                        foreach (TravelDetail detail in transport.TravelDetails)
                         {
                             student = new Student();
                             org = "";
-                            if (studentDictionary.ContainsKey(transportList.uniqueStudentId))
+                            if (studentDictionary.ContainsKey(transport.uniqueStudentId))
                             {
-                                studentDictionary.TryGetValue(transportList.uniqueStudentId, out student);
+                                studentDictionary.TryGetValue(transport.uniqueStudentId, out student);
                             }
                             // org ends as the last known school among all of the student's
                             // enrollments. An unknown student has null Enrollments and keeps
@@ -867,7 +867,7 @@ namespace DataLinkSharedClasses
                             // Any direction other than "toSchool" is treated as PM. The time goes
                             // to dropOff for AM and to pickUp for PM, in line with the header
                             // order after routeType.
-                            if (transportList.travelDirection == "toSchool")
+                            if (transport.travelDirection == "toSchool")
                             {
                                 results.Add(new Object[] { org, student.studentId, detail.busNumber, "AM", detail.busStopDescription, detail.busStopTime, "" });
                             }
@@ -957,7 +957,7 @@ namespace DataLinkSharedClasses
                     assignmentScoreRequests.setURL(url + "/OneRoster/classes");
                     classesList = assignmentScoreRequests.sendRequest().Cast<Class>().ToList();
 
-                    Dictionary<string, string> assignmentSectionDictionary = new Dictionary<string, string>();
+                    Dictionary<string, string> assignmentOrgDictionary = new Dictionary<string, string>();
 
                     orgClassDictionary = new Dictionary<string, string>();
                     foreach (var cl in classesList)
@@ -969,29 +969,29 @@ namespace DataLinkSharedClasses
                     }
                     foreach (var lineItem in lineitems)
                     {
-                        string temp = "";
+                        string orgid = "";
                         if (!lineItemDictionary.ContainsKey(lineItem.sourcedId))
                         {
                             lineItemDictionary[lineItem.sourcedId] = lineItem;
                         }
                         if (orgClassDictionary.ContainsKey(lineItem.@class.sourcedId))
                         {
-                            orgClassDictionary.TryGetValue(lineItem.@class.sourcedId, out temp);
+                            orgClassDictionary.TryGetValue(lineItem.@class.sourcedId, out orgid);
                         }
-                        if (orgDictionary.ContainsKey(temp))
+                        if (orgDictionary.ContainsKey(orgid))
                         {
-                            orgDictionary.TryGetValue(temp, out temp);
+                            orgDictionary.TryGetValue(orgid, out orgid);
                         }
-                        if (!assignmentSectionDictionary.ContainsKey(lineItem.sourcedId))
+                        if (!assignmentOrgDictionary.ContainsKey(lineItem.sourcedId))
                         {
-                            assignmentSectionDictionary[lineItem.sourcedId] = temp;
+                            assignmentOrgDictionary[lineItem.sourcedId] = orgid;
                         }
                     }
 
                     results.Add(new Object[] { "organizationid", "assignmentid", "sectionid", "studentid", "percent", "grade", "points" });
                     foreach (Result res in resultsList)
                     {
-                        string temporgid = "";
+                        string orgid = "";
                         LineItem line = new LineItem();
                         student = new Student();
                         if (lineItemDictionary.ContainsKey(res.lineitem.sourcedId))
@@ -1004,9 +1004,9 @@ namespace DataLinkSharedClasses
                             studentDictionary.TryGetValue(res.student.sourcedId, out student);
                         }
 
-                        if (assignmentSectionDictionary.ContainsKey(res.lineitem.sourcedId))
+                        if (assignmentOrgDictionary.ContainsKey(res.lineitem.sourcedId))
                         {
-                            assignmentSectionDictionary.TryGetValue(res.lineitem.sourcedId, out temporgid);
+                            assignmentOrgDictionary.TryGetValue(res.lineitem.sourcedId, out orgid);
                         }
 
                         // The percentage is score over max times 100, rounded to 2 places. For
@@ -1015,14 +1015,14 @@ namespace DataLinkSharedClasses
                         // has a null resultValue and throws.
                         decimal score = Convert.ToDecimal(res.score);
                         decimal max = Convert.ToDecimal(line.resultValue.max);
-                        string per = "0";
+                        string percent = "0";
                         if (max != 0)
                         {
-                            per = decimal.Round((score / max) * 100, 2) + "";
+                            percent = decimal.Round((score / max) * 100, 2) + "";
                         }
 
                         // The sectionid column holds the class sourcedId taken from the line item.
-                        results.Add(new Object[] { temporgid, res.lineitem.sourcedId, line.@class.sourcedId, student.studentId, per, "", res.score });
+                        results.Add(new Object[] { orgid, res.lineitem.sourcedId, line.@class.sourcedId, student.studentId, percent, "", res.score });
                     }
 
                     outFile = createFile(outputFileName, results, append);
@@ -1181,9 +1181,9 @@ namespace DataLinkSharedClasses
                             {
                                 if (info.GetValue(output) != null)
                                 {
-                                    object change = info.GetValue(output);
-                                    IEnumerable<Object> convert = (IEnumerable<Object>)change;
-                                    listOfObjects.AddRange(convert);
+                                    object value = info.GetValue(output);
+                                    IEnumerable<Object> items = (IEnumerable<Object>)value;
+                                    listOfObjects.AddRange(items);
 
                                 }
                             }
