@@ -26,8 +26,8 @@ namespace DataLinkSharedClasses
 
         public LearnQueryExecuter(string host, string client_id, string client_secret)
         {
-            string[] u = host.Split('/');
-            url = u[0]+"/"+u[1]+"/"+u[2];
+            string[] hostParts = host.Split('/');
+            url = hostParts[0]+"/"+hostParts[1]+"/"+hostParts[2];
             clientId = client_id;
             clientSecret = client_secret;
             string tokenString = OAuth.getOauth2Token(url+"/learn/api/public/v1/oauth2/token", client_id, client_secret, "grant_type=client_credentials");
@@ -69,9 +69,9 @@ namespace DataLinkSharedClasses
             public Queue<string> urlsToSend { get; set; }
             public List<Tuple<string,string>> responses { get; set; }
             public bool done;
-            public ThreadedSender(String t)
+            public ThreadedSender(String token)
             {
-                token = t;
+                this.token = token;
                 urlsToSend = new Queue<string>();
                 done = false;
                 responses = new List<Tuple<string, string>>();
@@ -92,7 +92,7 @@ namespace DataLinkSharedClasses
             {
                 DataLinkLogger logger = new DataLinkLogger();
                 List<APIRequest> senders = new List<APIRequest>();
-                List<APIRequest> compleetedThreads = new List<APIRequest>();
+                List<APIRequest> completedThreads = new List<APIRequest>();
                 Boolean doMoreUrls = true;
                 while (doMoreUrls)
                 {
@@ -122,7 +122,7 @@ namespace DataLinkSharedClasses
                         if (s.result != "") //check to see if request is done
                         {
                             responses.Add(new Tuple<string, string>(s.url, s.result));
-                            compleetedThreads.Add(s);
+                            completedThreads.Add(s);
                         }
                         else
                         {
@@ -131,8 +131,8 @@ namespace DataLinkSharedClasses
                     }
                     // Completed senders are removed only after the foreach, because changing the
                     // list while enumerating it would throw.
-                    senders = senders.Except(compleetedThreads).ToList();//clear out the entries that are done from the sending thread pool
-                    compleetedThreads.Clear();//clear compeleted thread
+                    senders = senders.Except(completedThreads).ToList();//clear out the entries that are done from the sending thread pool
+                    completedThreads.Clear();//clear completed thread
                     // The loop ends only when nothing is queued and nothing is in flight, so every
                     // dequeued URL yields exactly one response tuple.
                     if (senders.Count == 0 && urlsToSend.Count == 0)//a final check before exiting
@@ -150,9 +150,9 @@ namespace DataLinkSharedClasses
             public string result { get; set; }
             public string url { get; set; }
 
-            public APIRequest(string u, string token)
+            public APIRequest(string requestUrl, string token)
             {
-                url = u;
+                url = requestUrl;
                 request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
                 request.Headers.Add("Authorization", "Bearer " + token);
@@ -380,8 +380,8 @@ namespace DataLinkSharedClasses
         /// To add another object type:
         /// 1.) Build new Class that corresponds exactly to the object type, see above examples. 
         /// 2.) Create a list of those objects here.
-        /// 3.) Create a request in either requestCourseObject(), requestUserObject(), requestGradeColumnObject(),or create a request alike
-        /// 4.) Handle the object in queryExecuterSQLAnywhere.cs. This object is currently stored in an Enumerable list. 
+        /// 3.) Create a request in either requestCourseObject(), requestUserObject(), requestColumnObject(),or create a request alike
+        /// 4.) Handle the object in executeQuery(). This object is currently stored in an Enumerable list. 
         ///     An example of the handle case is in "case "Grades":". This is where you want to call requestAll();
         /// </summary>
         public class RootObject
@@ -460,50 +460,50 @@ namespace DataLinkSharedClasses
         public GradeColumnsClass requestColumnObject(string fullUrl)//for getting column objects because the api returns one column, not in a list. 
         {
             APIRequest request;
-            GradeColumnsClass allEntries = new GradeColumnsClass();
+            GradeColumnsClass emptyColumn = new GradeColumnsClass();
             request = new APIRequest(fullUrl, token);
             request.sendRequest();
             // A failed call leaves error text in result, which fails to deserialize. The caller
             // then gets an empty object with null fields instead of an exception.
             GradeColumnsClass result = deserializeJson<GradeColumnsClass>(request.result);
             if (result == null)
-                return allEntries;
+                return emptyColumn;
             else
                 return result;
         }
         public UserClass requestUserObject(string fullUrl)//for getting single User object
         {
             APIRequest request;
-            UserClass allEntries = new UserClass();
+            UserClass emptyUser = new UserClass();
             request = new APIRequest(fullUrl, token);
             request.sendRequest();
             UserClass result = deserializeJson<UserClass>(request.result);
             if (result == null)
-                return allEntries;
+                return emptyUser;
             else
                 return result;
         }
         public CourseClass requestCourseObject(string fullUrl)
         {
             APIRequest request;
-            CourseClass allEntries = new CourseClass();
+            CourseClass emptyCourse = new CourseClass();
             request = new APIRequest(fullUrl, token);
             request.sendRequest();
             CourseClass result = deserializeJson<CourseClass>(request.result);
             if (result == null)
-                return allEntries;
+                return emptyCourse;
             else
                 return result;
         }
         public TermClass requestTermObject(string fullUrl)
         {
             APIRequest request;
-            TermClass allEntries = new TermClass();
+            TermClass emptyTerm = new TermClass();
             request = new APIRequest(fullUrl, token);
             request.sendRequest();
             TermClass result = deserializeJson<TermClass>(request.result);
             if (result == null)
-                return allEntries;
+                return emptyTerm;
             else
                 return result;
         }
@@ -535,13 +535,13 @@ namespace DataLinkSharedClasses
                     log.writeLog("Student : " + studentid);
                     var allUserCourses = requestAll(url + "/learn/api/public/v1/users/" + studentid + "/courses", "UserMembershipClass").Cast<LearnQueryExecuter.UserMembershipClass>().ToList();
                     log.writeLog("found " +allUserCourses.Count().ToString()+ " student memberships");
-                    foreach (UserMembershipClass course in allUserCourses)
+                    foreach (UserMembershipClass membership in allUserCourses)
                      {
-                        log.writeLog("requesting for course: " + course.courseId);
-                        CourseClass courseToHandle = requestCourseObject(url + "/learn/api/public/v1/courses/" + course.courseId);
+                        log.writeLog("requesting for course: " + membership.courseId);
+                        CourseClass courseToHandle = requestCourseObject(url + "/learn/api/public/v1/courses/" + membership.courseId);
                         string term = courseToHandle.termId;
                         string courseExternalId = courseToHandle.externalId;
-                        sectionid = course.courseId;
+                        sectionid = membership.courseId;
                         var allEntries = requestAll(url + "/learn/api/public/v1/courses/" + sectionid + "/gradebook/users/" + studentid, "GradebookAssignmentsClass").Cast<LearnQueryExecuter.GradebookAssignmentsClass> ().ToList();
                         log.writeLog("found " + allEntries.Count().ToString() + " student grades");
                         TermClass termToHandle = requestTermObject(url + "/learn/api/public/v1/terms/" + term);
@@ -618,7 +618,7 @@ namespace DataLinkSharedClasses
              if (token == "No token recieved" )
                 return "Error: Didn't recieve token. Check client Id, client secret, and URL";
             String createdFile = "";
-            Boolean myBoolean = false;
+            Boolean append = false;
             List<object> myList = new List<object>();
 
             // Both complete lists are fetched for every export type, even types that use only one
@@ -644,7 +644,7 @@ namespace DataLinkSharedClasses
                             myStaff.Add(myStuff);
                         } 
                         myList = FlexObject.getFlexFile(myStaff);
-                        createdFile = createFile(outputFileName, myList, myBoolean);
+                        createdFile = createFile(outputFileName, myList, append);
                         break;
                     }
                 case ("Courses"):
@@ -673,7 +673,7 @@ namespace DataLinkSharedClasses
                             }
                         }
                         myList = FlexObject.getFlexFile(myCourse);
-                        createdFile = createFile(outputFileName, myList, myBoolean);
+                        createdFile = createFile(outputFileName, myList, append);
                         break;
                     }
                 case ("Assignments"):
@@ -706,7 +706,7 @@ namespace DataLinkSharedClasses
                             }
                         }
                         myList = FlexObject.getFlexFile(myAssignments);
-                        createdFile = createFile(outputFileName, myList, myBoolean);
+                        createdFile = createFile(outputFileName, myList, append);
                         break;
                     }
                 case ("Assignment Scores"):
@@ -720,27 +720,27 @@ namespace DataLinkSharedClasses
                             if (user.studentId != null)
                             {
                                 var userMembership = requestAll(url + "/learn/api/public/v1/users/" + user.id + "/courses", "UserMembershipClass").Cast<LearnQueryExecuter.UserMembershipClass>().ToList();
-                                foreach (UserMembershipClass user2 in userMembership)
+                                foreach (UserMembershipClass membership in userMembership)
                                 {
                                     String organizationid = "";
                                     // This splits on '-', unlike the '_' used for courses, so
                                     // "A-7-B" gives "7". Without a '-' the organization id is
                                     // blank.
-                                    if (user2.courseId.Contains("-"))
+                                    if (membership.courseId.Contains("-"))
                                     {
-                                        organizationid = user2.courseId.Split('-')[1];
+                                        organizationid = membership.courseId.Split('-')[1];
                                     }
-                                    var allEntries = requestAll(url + "/learn/api/public/v1/courses/" + user2.courseId + "/gradebook/users/" + user.id, "GradebookAssignmentsClass").Cast<LearnQueryExecuter.GradebookAssignmentsClass>().ToList();
+                                    var allEntries = requestAll(url + "/learn/api/public/v1/courses/" + membership.courseId + "/gradebook/users/" + user.id, "GradebookAssignmentsClass").Cast<LearnQueryExecuter.GradebookAssignmentsClass>().ToList();
                                     foreach (GradebookAssignmentsClass a in allEntries)
                                     {
                                         FlexAssignmentScore myFlexEntry = new FlexAssignmentScore();
                                         myFlexEntry.organizationid = organizationid;
                                         myFlexEntry.assignmentid = a.columnId;
-                                        myFlexEntry.sectionid = user2.courseId;
-                                        myFlexEntry.studentid = user2.userId;
+                                        myFlexEntry.sectionid = membership.courseId;
+                                        myFlexEntry.studentid = membership.userId;
                                         // Points are rounded to two decimal places, e.g. 87.456
                                         // becomes "87.46".
-                                        myFlexEntry.points = Math.Round(a.score, 2).ToString(); ;
+                                        myFlexEntry.points = Math.Round(a.score, 2).ToString();
                                         myFlexEntry.grade = a.text;
                                         myAssignmentsScores.Add(myFlexEntry);
                                     }
@@ -748,7 +748,7 @@ namespace DataLinkSharedClasses
                             }
                         }
                         myList = FlexObject.getFlexFile(myAssignmentsScores);
-                        createdFile = createFile(outputFileName, myList, myBoolean);
+                        createdFile = createFile(outputFileName, myList, append);
                         break;
                     }
                 default:
