@@ -22,9 +22,9 @@ namespace DataLinkSharedClasses
             private HttpWebRequest request;
             public string result { get; set; }
             public string url { get; set; }
-            public APIRequest(string u,string token)
+            public APIRequest(string requestUrl,string token)
             {
-                url = u;
+                url = requestUrl;
                 request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
                 request.Headers.Add("Authorization", "Bearer " + token);
@@ -35,7 +35,6 @@ namespace DataLinkSharedClasses
             }
             public void sendRequest()
             {
-                DataLinkLogger log = new DataLinkLogger();
                 HttpWebResponse response;
                 try
                 {
@@ -75,9 +74,9 @@ namespace DataLinkSharedClasses
             public bool done;
             private string token;
 
-            public ThreadedSender(string t)
+            public ThreadedSender(string token)
             {
-                token = t;
+                this.token = token;
                 urlsToSend = new Queue<string>();
                 done = false;
                 responses = new List<Tuple<string, string>>();
@@ -214,11 +213,10 @@ namespace DataLinkSharedClasses
 
             APIRequest request = new APIRequest(fullUrl,token);
             request.sendRequest();
-            RootObject teachers;
             // A null result, for example when an error message cannot be read as JSON, gives an
             // empty list.
-            teachers = deserializeJson<RootObject>(request.result);
-            if (teachers==null)
+            RootObject root = deserializeJson<RootObject>(request.result);
+            if (root==null)
             {
                 return results;
             }
@@ -226,13 +224,13 @@ namespace DataLinkSharedClasses
 
              
                 //add the main container items to the list of results
-                foreach(var prop in teachers.GetType().GetProperties())
+                foreach(var prop in root.GetType().GetProperties())
                 {
                     if (prop.Name != "pagingInfo")
                     {
-                        if (prop.GetValue(teachers) != null)
+                        if (prop.GetValue(root) != null)
                         {
-                            var main = prop.GetValue(teachers);
+                            var main = prop.GetValue(root);
                             IEnumerable<object> mainList = (IEnumerable<object>)main;
                             results.AddRange(mainList);
                         }
@@ -278,12 +276,7 @@ namespace DataLinkSharedClasses
                 return "Error: Didn't recieve token. Check client Id, client secret, and URL";
             }
             string endpoint = "";
-            bool mainApi = false;
-            string fullUrl = url + value;
-            List<object> results = new List<object>();
             
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
             return endpoint;
         }
     }
