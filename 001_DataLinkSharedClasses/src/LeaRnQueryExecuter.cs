@@ -164,7 +164,6 @@ namespace DataLinkSharedClasses
             
             public void sendRequest()
             {
-                DataLinkLogger error = new DataLinkLogger();
                 HttpWebResponse response;
                 try
                 {
@@ -409,14 +408,13 @@ namespace DataLinkSharedClasses
             List<object> allEntries = new List<object>();
             do// each result return's the next results with the current results. 
             {
-                string resultWithClassType = "";
                 request = new APIRequest(fullUrl, token);
                 request.sendRequest();//request the first 100 objects
                 // The API wraps every list under a "results" key; renaming that key to the
                 // lowercased class type makes Json.NET fill the matching RootObject list (e.g.
                 // "UserMembershipClass" becomes "usermembershipclass"). A classType with no
                 // matching property leaves every list null, so the page adds nothing.
-                resultWithClassType = request.result.Replace("{\"results\":[", "{\"" + classType.ToLower() + "\":["); //replace the object key with the class key name. 
+                string resultWithClassType = request.result.Replace("{\"results\":[", "{\"" + classType.ToLower() + "\":["); //replace the object key with the class key name. 
                 RootObject root = deserializeJson<RootObject>(resultWithClassType);
                 // A body that does not parse (an HTTP error's status and body, or a network
                 // error's message) fails the request with that text.

@@ -63,8 +63,6 @@ namespace DataLinkSharedClasses
             values.TryGetValue("organizationid", out orgid);
             string sectionid = "";
             values.TryGetValue("sectionid", out sectionid);
-            string type = "";
-            values.TryGetValue("type", out type);
             List<dynamic> returnList = new List<dynamic>();
 
             APIRequest studentRequest = this.request.getCopy();
@@ -181,10 +179,6 @@ namespace DataLinkSharedClasses
         {
             List<Object> results = new List<dynamic>();
             string outFile = "";
-            // This string is built but never read in this method.
-            string extended = "{'type':'" + name + "', 'extension':'" + value + "'}";
-
-            List<string> filterDates = new List<string>();
 
             // These lookups are loaded on every call, whatever the query type, so each export
             // costs the extra School, District and Student requests up front.
@@ -772,7 +766,6 @@ namespace DataLinkSharedClasses
 
                 case "Schedule":
                     List<CourseSectionRoster> schedules = new List<CourseSectionRoster>();
-                    List<StudentSummary> studentList = new List<StudentSummary>();
                     APIRequest scheduleRequest = this.request.getCopy();
 
                     scheduleRequest.setURL(url + "/eSchoolPLUS/CourseSectionRoster");
@@ -1144,7 +1137,6 @@ namespace DataLinkSharedClasses
                 decimal numOfPages = GetNumOfPages();
                 List<Object> listOfObjects = new List<Object>();
                 int i = 0;
-                var logger = new DataLinkLogger();
                 while (numOfPages > 0)
                 {
                     try
@@ -1152,7 +1144,7 @@ namespace DataLinkSharedClasses
                         DateTime before = DateTime.Now;
                         urlWithPage = GetPageURL(this.url, i);
 
-                        result = Encoding.UTF8.GetString(new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", "")).ToArray());
+                        result = Encoding.UTF8.GetString(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", ""));
                         DateTime time = DateTime.Now;
                         requestTime = time.Subtract(before);
 
