@@ -192,12 +192,10 @@ namespace DataLinkSharedClasses
                 //core tables
 
                 case "Organization":
-                    List<School> school = new List<School>();
-                    List<District> district = new List<District>();
                     APIRequest schoolRequest = this.request.getCopy();
 
                     schoolRequest.setURL(url + "/eSchoolPLUS/School");
-                    school = schoolRequest.sendRequest().Cast<School>().ToList();
+                    List<School> school = schoolRequest.sendRequest().Cast<School>().ToList();
 
                     results.Add(new Object[] { "organizationid", "organizationinternalID", "name", "type", "address", "state", "phoneNumber" });
                     foreach (School sch in school)
@@ -225,7 +223,7 @@ namespace DataLinkSharedClasses
                     APIRequest districtRequest = this.request.getCopy();
 
                     districtRequest.setURL(url + "/eSchoolPlus/District");
-                    district = districtRequest.sendRequest().Cast<District>().ToList();
+                    List<District> district = districtRequest.sendRequest().Cast<District>().ToList();
 
                     foreach (District dist in district)
                     {
@@ -236,12 +234,11 @@ namespace DataLinkSharedClasses
                     break;
 
                 case "Students":
-                    List<StudentSummary> students = new List<StudentSummary>();
                     APIRequest studentRequest = this.request.getCopy();
 
 
                     studentRequest.setURL(url + "/eSchoolPLUS/StudentSummary");
-                    students = studentRequest.sendRequest().Cast<StudentSummary>().ToList();
+                    List<StudentSummary> students = studentRequest.sendRequest().Cast<StudentSummary>().ToList();
 
                     string org = "";
                     Dictionary<string, StudentNextYear> nextYearDictionary = new Dictionary<string, StudentNextYear>();
@@ -313,12 +310,11 @@ namespace DataLinkSharedClasses
                     outFile = createFile(outputFileName, results, append);
                     break;
                 case "Staff":
-                    List<Staff> staff = new List<Staff>();
                     APIRequest staffRequest = this.request.getCopy();
 
 
                     staffRequest.setURL(url + "/eSchoolPLUS/Staff");
-                    staff = staffRequest.sendRequest().Cast<Staff>().ToList();
+                    List<Staff> staff = staffRequest.sendRequest().Cast<Staff>().ToList();
 
                     results.Add(new Object[] { "organizationid", "teacherid", "teacherinternalID", "webLoginID", "firstName", "lastName", "middleName", "emailAddress", "roleid" });
 
@@ -352,12 +348,11 @@ namespace DataLinkSharedClasses
                     outFile = createFile(outputFileName, results, append);
                     break;
                 case "Parents":
-                    List<StudentSummary> studentsParents = new List<StudentSummary>();
                     APIRequest studentParentsRequest = this.request.getCopy();
                     List<string> parentsList = new List<string>();
 
                     studentParentsRequest.setURL(url + "/eSchoolPLUS/StudentSummary");
-                    studentsParents = studentParentsRequest.sendRequest().Cast<StudentSummary>().ToList();
+                    List<StudentSummary> studentsParents = studentParentsRequest.sendRequest().Cast<StudentSummary>().ToList();
 
                     results.Add(new Object[] { "organizationid", "parentid", "studentid", "firstName", "lastName", "Relationship", "webLoginID", "primaryphoneNumber", "homephoneNumber", "workphoneNumber","workphoneNumber2", "mobilephoneNumber", "mobilephoneNumber2", "mobilephoneNumber3", "smsNumber", "smsNumber2", "smsNumber3", "otherphoneNumber1", "emailAddress", "preferredLanguage1ID", "address1", "city", "state", "zip" });
 
@@ -464,11 +459,10 @@ namespace DataLinkSharedClasses
                     outFile = createFile(outputFileName, results, append);
                     break;
                 case "Contacts":
-                    List<StudentSummary> studentsContact = new List<StudentSummary>();
                     APIRequest studentContactRequest = this.request.getCopy();
 
                     studentContactRequest.setURL(url + "/eSchoolPLUS/StudentSummary");
-                    studentsContact = studentContactRequest.sendRequest().Cast<StudentSummary>().ToList();
+                    List<StudentSummary> studentsContact = studentContactRequest.sendRequest().Cast<StudentSummary>().ToList();
 
                     results.Add(new Object[] { "organizationid", "parentid", "studentid", "firstName", "lastName", "webLoginID", "primaryphoneNumber", "homephoneNumber", "workphoneNumber", "mobilephoneNumber", "mobilephoneNumber2" , "smsNumber", "smsNumber2", "emailAddress"});
 
@@ -551,13 +545,12 @@ namespace DataLinkSharedClasses
                     outFile = createFile(outputFileName, results, append);
                     break;
                 case "Attendance":
-                    List<AttendanceCode> attendanceCodes = new List<AttendanceCode>();
                     Dictionary<string, AttendanceCode> attendanceCodeDictionary = new Dictionary<string, AttendanceCode>();
                     Student student = new Student();
                     APIRequest attendanceRequest = this.request.getCopy();
 
                     attendanceRequest.setURL(url + "/eSchoolPLUS/AttendanceCode");
-                    attendanceCodes = attendanceRequest.sendRequest().Cast<AttendanceCode>().ToList();
+                    List<AttendanceCode> attendanceCodes = attendanceRequest.sendRequest().Cast<AttendanceCode>().ToList();
                     foreach (AttendanceCode code in attendanceCodes)
                     {
                         if (!attendanceCodeDictionary.ContainsKey(code.uniqueId))
@@ -567,9 +560,8 @@ namespace DataLinkSharedClasses
                     }
 
 
-                    List<StudentAttendanceByPeriod> attendanceSummaries = new List<StudentAttendanceByPeriod>();
                     attendanceRequest.setURL(url + "/eSchoolPLUS/StudentAttendanceByPeriod");
-                    attendanceSummaries = attendanceRequest.sendRequest().Cast<StudentAttendanceByPeriod>().ToList();
+                    List<StudentAttendanceByPeriod> attendanceSummaries = attendanceRequest.sendRequest().Cast<StudentAttendanceByPeriod>().ToList();
 
                     results.Add(new Object[] { "organizationid", "studentid", "date", "category", "description", "period" });
                     foreach (StudentAttendanceByPeriod summary in attendanceSummaries)
@@ -604,11 +596,10 @@ namespace DataLinkSharedClasses
                     break;
 
                 case "Terms":
-                    List<Calendar> calendar = new List<Calendar>();
                     APIRequest calendarRequest = this.request.getCopy();
 
                     calendarRequest.setURL(url + "/eSchoolPLUS/Calendar");
-                    calendar = calendarRequest.sendRequest().Cast<Calendar>().ToList();
+                    List<Calendar> calendar = calendarRequest.sendRequest().Cast<Calendar>().ToList();
 
                     results.Add(new Object[] { "organizationid", "termid", "name", "startDate", "endDate" });
                     foreach (Calendar cal in calendar)
@@ -644,13 +635,12 @@ namespace DataLinkSharedClasses
                     break;
 
                 case "Daily Attendance":
-                    List<AttendanceCode> dailyAttendanceCodes = new List<AttendanceCode>();
                     Dictionary<string, AttendanceCode> dailyAttendanceCodeDictionary = new Dictionary<string, AttendanceCode>();
                     Student dailyStudent = new Student();
                     APIRequest dailyAttendanceRequest = this.request.getCopy();
 
                     dailyAttendanceRequest.setURL(url + "/eSchoolPLUS/AttendanceCode");
-                    dailyAttendanceCodes = dailyAttendanceRequest.sendRequest().Cast<AttendanceCode>().ToList();
+                    List<AttendanceCode> dailyAttendanceCodes = dailyAttendanceRequest.sendRequest().Cast<AttendanceCode>().ToList();
                     foreach (AttendanceCode code in dailyAttendanceCodes)
                     {
                         if (!dailyAttendanceCodeDictionary.ContainsKey(code.uniqueId))
@@ -660,10 +650,9 @@ namespace DataLinkSharedClasses
                     }
 
 
-                    List<StudentAttendanceByPeriod> dailyAttendanceSummaries = new List<StudentAttendanceByPeriod>();
                     // Only today's attendance, with the date in yyyy-MM-dd form.
                     dailyAttendanceRequest.setURL(url + "/eSchoolPLUS/StudentAttendanceByPeriod/filter/attendanceDate/" + DateTime.Today.ToString("yyyy-MM-dd"));
-                    dailyAttendanceSummaries = dailyAttendanceRequest.sendRequest().Cast<StudentAttendanceByPeriod>().ToList();
+                    List<StudentAttendanceByPeriod> dailyAttendanceSummaries = dailyAttendanceRequest.sendRequest().Cast<StudentAttendanceByPeriod>().ToList();
 
                     results.Add(new Object[] { "organizationid", "studentid", "date", "category", "description", "period" });
                     foreach (StudentAttendanceByPeriod summary in dailyAttendanceSummaries)
@@ -694,11 +683,10 @@ namespace DataLinkSharedClasses
                     break;
 
                 case "Courses":
-                    List<Course> course = new List<Course>();
                     APIRequest courseRequest = this.request.getCopy();
 
                     courseRequest.setURL(url + "/OneRoster/Courses");
-                    course = courseRequest.sendRequest().Cast<Course>().ToList();
+                    List<Course> course = courseRequest.sendRequest().Cast<Course>().ToList();
 
                     results.Add(new Object[] { "organizationid", "courseid", "name" });
 
@@ -719,14 +707,13 @@ namespace DataLinkSharedClasses
 
 
                 case "Sections":
-                    List<CourseSection> sections = new List<CourseSection>();
                     APIRequest sectionRequest = this.request.getCopy();
                     // teacher is emptied for each section, so a section with no qualifying staff
                     // has none. When several staff qualify, the last one wins.
                     string teacher = "";
 
                     sectionRequest.setURL(url + "/eSchoolPLUS/CourseSection");
-                    sections = sectionRequest.sendRequest().Cast<CourseSection>().ToList();
+                    List<CourseSection> sections = sectionRequest.sendRequest().Cast<CourseSection>().ToList();
 
                     results.Add(new Object[] { "organizationid", "sectionid", "courseid", "teacherinternalID", "period", "room" });
 
@@ -765,11 +752,10 @@ namespace DataLinkSharedClasses
 
 
                 case "Schedule":
-                    List<CourseSectionRoster> schedules = new List<CourseSectionRoster>();
                     APIRequest scheduleRequest = this.request.getCopy();
 
                     scheduleRequest.setURL(url + "/eSchoolPLUS/CourseSectionRoster");
-                    schedules = scheduleRequest.sendRequest().Cast<CourseSectionRoster>().ToList();
+                    List<CourseSectionRoster> schedules = scheduleRequest.sendRequest().Cast<CourseSectionRoster>().ToList();
 
                     results.Add(new Object[] { "organizationid", "sectionid", "studentid", "startDate", "endDate" });
 
@@ -829,11 +815,10 @@ namespace DataLinkSharedClasses
                     break;
 
                 case "Bus Routes":
-                    List<StudentTransportation> transportationList = new List<StudentTransportation>();
                     APIRequest transportationRequest = this.request.getCopy();
 
                     transportationRequest.setURL(url + "/eSchoolPLUS/StudentTransportation");
-                    transportationList = transportationRequest.sendRequest().Cast<StudentTransportation>().ToList();
+                    List<StudentTransportation> transportationList = transportationRequest.sendRequest().Cast<StudentTransportation>().ToList();
 
                     results.Add(new Object[] { "organizationid", "studentid", "busid", "routeType", "stopDescription", "dropOffTime", "pickUpTime" });
 
@@ -876,11 +861,10 @@ namespace DataLinkSharedClasses
 
 
                 case "Assignments":
-                    List<LineItem> lineitems = new List<LineItem>();
                     APIRequest assignmentRequest = this.request.getCopy();
 
                     assignmentRequest.setURL(url + "/OneRoster/LineItems");
-                    lineitems = assignmentRequest.sendRequest().Cast<LineItem>().ToList();
+                    List<LineItem> lineitems = assignmentRequest.sendRequest().Cast<LineItem>().ToList();
                     this.log.writeLog("Found " + lineitems.Count() + " Assignments", false);
 
                     assignmentRequest.setURL(url + "/OneRoster/categories");
@@ -938,11 +922,10 @@ namespace DataLinkSharedClasses
                 case "Assignment Scores":
                     Dictionary<string, LineItem> lineItemDictionary = new Dictionary<string, LineItem>();
 
-                    List<Result> resultsList = new List<Result>();
                     APIRequest assignmentScoreRequests = this.request.getCopy();
 
                     assignmentScoreRequests.setURL(url + "/OneRoster/results");
-                    resultsList = assignmentScoreRequests.sendRequest().Cast<Result>().ToList();
+                    List<Result> resultsList = assignmentScoreRequests.sendRequest().Cast<Result>().ToList();
 
                     assignmentScoreRequests.setURL(url + "/OneRoster/lineitems");
                     lineitems = assignmentScoreRequests.sendRequest().Cast<LineItem>().ToList();
@@ -1037,12 +1020,10 @@ namespace DataLinkSharedClasses
         public Dictionary<string, string> GetOrgDict()
         {
             Dictionary<string, string> orgDictionary = new Dictionary<string, string>();
-            List<School> school = new List<School>();
-            List<District> district = new List<District>();
 
             APIRequest schoolRequest = this.request.getCopy();
             schoolRequest.setURL(url + "/eSchoolPLUS/School");
-            school = schoolRequest.sendRequest().Cast<School>().ToList();
+            List<School> school = schoolRequest.sendRequest().Cast<School>().ToList();
 
             foreach (School sch in school)
             {
@@ -1055,7 +1036,7 @@ namespace DataLinkSharedClasses
             APIRequest districtRequest = this.request.getCopy();
 
             districtRequest.setURL(url + "/eSchoolPlus/District");
-            district = districtRequest.sendRequest().Cast<District>().ToList();
+            List<District> district = districtRequest.sendRequest().Cast<District>().ToList();
 
             foreach (District dist in district)
             {
@@ -1076,11 +1057,10 @@ namespace DataLinkSharedClasses
         {
             Dictionary<string, eSchoolPlusQueryExecuter.Student> studentDictionary = new Dictionary<string, eSchoolPlusQueryExecuter.Student>();
 
-            List<Student> students = new List<Student>();
 
             APIRequest studentRequest = this.request.getCopy();
             studentRequest.setURL(url + "/eSchoolPLUS/Student");
-            students = studentRequest.sendRequest().Cast<Student>().ToList();
+            List<Student> students = studentRequest.sendRequest().Cast<Student>().ToList();
 
             foreach (Student stu in students)
             {
@@ -1148,7 +1128,6 @@ namespace DataLinkSharedClasses
                         DateTime time = DateTime.Now;
                         requestTime = time.Subtract(before);
 
-                        RootObject output = new RootObject();
                         var urlSections = url.Split('/');
                         // Index 6 is the path segment right after "/eSchoolPLUS" or "/OneRoster"
                         // when the base URL itself has three path segments, so this depends on the
@@ -1162,7 +1141,7 @@ namespace DataLinkSharedClasses
                         // payload must arrive wrapped in one extra outer character pair. OneRoster
                         // bodies are wrapped in square brackets above for exactly that reason; a
                         // body without such a wrapper would lose real JSON and fail to parse.
-                        output = Newtonsoft.Json.JsonConvert.DeserializeObject<RootObject>(result.Substring(1, result.Length - 2));
+                        RootObject output = Newtonsoft.Json.JsonConvert.DeserializeObject<RootObject>(result.Substring(1, result.Length - 2));
                         PropertyInfo[] infos = output.GetType().GetProperties();
                         // Every list property of RootObject except pagingInfo is appended, so
                         // whichever collection the endpoint filled is returned without the caller
