@@ -63,8 +63,6 @@ namespace DataLinkSharedClasses
             values.TryGetValue("organizationid", out orgid);
             string sectionid = "";
             values.TryGetValue("sectionid", out sectionid);
-            string type = "";
-            values.TryGetValue("type", out type);
             List<dynamic> returnList = new List<dynamic>();
 
             APIRequest studentRequest = this.request.getCopy();
@@ -113,14 +111,14 @@ namespace DataLinkSharedClasses
                         if (dateCheck == att.attendanceDate) { } else
                         {
                             dateCheck = att.attendanceDate;
-                            foreach (var cod in att.AttendanceValues)
+                            foreach (var attendanceValue in att.AttendanceValues)
                             {
                                 // An unknown code leaves an empty AttendanceCode in place, so the
                                 // description is null rather than the lookup throwing.
                                 AttendanceCode currentCode = new AttendanceCode();
-                                if (attendanceCodeDictionary.ContainsKey(cod.attendanceCodeUniqueId))
+                                if (attendanceCodeDictionary.ContainsKey(attendanceValue.attendanceCodeUniqueId))
                                 {
-                                    attendanceCodeDictionary.TryGetValue(cod.attendanceCodeUniqueId, out currentCode);
+                                    attendanceCodeDictionary.TryGetValue(attendanceValue.attendanceCodeUniqueId, out currentCode);
                                 }
 
                                 returnList.Add(new Object[] { orgid, studentNum, att.attendanceDate, currentCode.attendanceCode, currentCode.attendanceDescription });
@@ -181,16 +179,12 @@ namespace DataLinkSharedClasses
         {
             List<Object> results = new List<dynamic>();
             string outFile = "";
-            // This string is built but never read in this method.
-            string extended = "{'type':'" + name + "', 'extension':'" + value + "'}";
-
-            List<string> filterDates = new List<string>();
 
             // These lookups are loaded on every call, whatever the query type, so each export
             // costs the extra School, District and Student requests up front.
             Dictionary<string, string> orgDictionary = GetOrgDict();
             Dictionary<string, eSchoolPlusQueryExecuter.Student> studentDictionary = GetStudentInfo();
-            bool hasHeader = false;
+            bool append = false;
             var sw = new Stopwatch();
             sw.Start();
             switch (name)
@@ -198,12 +192,10 @@ namespace DataLinkSharedClasses
                 //core tables
 
                 case "Organization":
-                    List<School> school = new List<School>();
-                    List<District> district = new List<District>();
                     APIRequest schoolRequest = this.request.getCopy();
 
                     schoolRequest.setURL(url + "/eSchoolPLUS/School");
-                    school = schoolRequest.sendRequest().Cast<School>().ToList();
+                    List<School> school = schoolRequest.sendRequest().Cast<School>().ToList();
 
                     results.Add(new Object[] { "organizationid", "organizationinternalID", "name", "type", "address", "state", "phoneNumber" });
                     foreach (School sch in school)
@@ -231,23 +223,22 @@ namespace DataLinkSharedClasses
                     APIRequest districtRequest = this.request.getCopy();
 
                     districtRequest.setURL(url + "/eSchoolPlus/District");
-                    district = districtRequest.sendRequest().Cast<District>().ToList();
+                    List<District> district = districtRequest.sendRequest().Cast<District>().ToList();
 
                     foreach (District dist in district)
                     {
                         results.Add(new Object[] { dist.districtId, dist.uniqueId, dist.districtName, "DISTRICT", "", dist.districtState, dist.phone });
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Students":
-                    List<StudentSummary> students = new List<StudentSummary>();
                     APIRequest studentRequest = this.request.getCopy();
 
 
                     studentRequest.setURL(url + "/eSchoolPLUS/StudentSummary");
-                    students = studentRequest.sendRequest().Cast<StudentSummary>().ToList();
+                    List<StudentSummary> students = studentRequest.sendRequest().Cast<StudentSummary>().ToList();
 
                     string org = "";
                     Dictionary<string, StudentNextYear> nextYearDictionary = new Dictionary<string, StudentNextYear>();
@@ -316,15 +307,14 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
                 case "Staff":
-                    List<Staff> staff = new List<Staff>();
                     APIRequest staffRequest = this.request.getCopy();
 
 
                     staffRequest.setURL(url + "/eSchoolPLUS/Staff");
-                    staff = staffRequest.sendRequest().Cast<Staff>().ToList();
+                    List<Staff> staff = staffRequest.sendRequest().Cast<Staff>().ToList();
 
                     results.Add(new Object[] { "organizationid", "teacherid", "teacherinternalID", "webLoginID", "firstName", "lastName", "middleName", "emailAddress", "roleid" });
 
@@ -355,22 +345,21 @@ namespace DataLinkSharedClasses
                             }
                         }
                     }
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
                 case "Parents":
-                    List<StudentSummary> studentsParents = new List<StudentSummary>();
                     APIRequest studentParentsRequest = this.request.getCopy();
                     List<string> parentsList = new List<string>();
 
                     studentParentsRequest.setURL(url + "/eSchoolPLUS/StudentSummary");
-                    studentsParents = studentParentsRequest.sendRequest().Cast<StudentSummary>().ToList();
+                    List<StudentSummary> studentsParents = studentParentsRequest.sendRequest().Cast<StudentSummary>().ToList();
 
                     results.Add(new Object[] { "organizationid", "parentid", "studentid", "firstName", "lastName", "Relationship", "webLoginID", "primaryphoneNumber", "homephoneNumber", "workphoneNumber","workphoneNumber2", "mobilephoneNumber", "mobilephoneNumber2", "mobilephoneNumber3", "smsNumber", "smsNumber2", "smsNumber3", "otherphoneNumber1", "emailAddress", "preferredLanguage1ID", "address1", "city", "state", "zip" });
 
-                    foreach (StudentSummary stu1 in studentsParents)
+                    foreach (StudentSummary stu in studentsParents)
                     {
 
-                        foreach (StudentContact cont in stu1.StudentContacts)
+                        foreach (StudentContact cont in stu.StudentContacts)
                         {
 
                             // Only contacts of type "G" become parent rows. The "Contacts" export
@@ -391,7 +380,7 @@ namespace DataLinkSharedClasses
                                 string mobilephone4 = "";
                                 org = "";
 
-                                foreach (Enrollment enroll in stu1.Enrollments)
+                                foreach (Enrollment enroll in stu.Enrollments)
                                 {
                                     // The org comes from the last enrollment without an exit date.
                                     // A contact whose student has none is skipped by the empty-org
@@ -459,7 +448,7 @@ namespace DataLinkSharedClasses
                                 // The sms columns reuse the mobile values shifted by one: sms1 is
                                 // mobile, sms2 is mobile2 and sms3 is mobile3. otherphone takes
                                 // the "P2" number.
-                                results.Add(new Object[] {  org, cont.contactId, stu1.studentId, cont.firstName, cont.lastName, cont.relationCode, parentwebid, primaryphone, homephone, workphone, workphone2, mobilephone, mobilephone2, mobilephone3, mobilephone,
+                                results.Add(new Object[] {  org, cont.contactId, stu.studentId, cont.firstName, cont.lastName, cont.relationCode, parentwebid, primaryphone, homephone, workphone, workphone2, mobilephone, mobilephone2, mobilephone3, mobilephone,
                                     mobilephone2, mobilephone3, mobilephone4, cont.email, cont.languageCode, cont.streetNumber+" "+ cont.streetPrefix+" "+cont.streetName+" "+cont.streetType+" "+cont.apartment, cont.city, cont.state, cont.zipcode});
                             }
 
@@ -467,21 +456,20 @@ namespace DataLinkSharedClasses
                     }
 
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
                 case "Contacts":
-                    List<StudentSummary> studentsContact = new List<StudentSummary>();
                     APIRequest studentContactRequest = this.request.getCopy();
 
                     studentContactRequest.setURL(url + "/eSchoolPLUS/StudentSummary");
-                    studentsContact = studentContactRequest.sendRequest().Cast<StudentSummary>().ToList();
+                    List<StudentSummary> studentsContact = studentContactRequest.sendRequest().Cast<StudentSummary>().ToList();
 
                     results.Add(new Object[] { "organizationid", "parentid", "studentid", "firstName", "lastName", "webLoginID", "primaryphoneNumber", "homephoneNumber", "workphoneNumber", "mobilephoneNumber", "mobilephoneNumber2" , "smsNumber", "smsNumber2", "emailAddress"});
 
-                    foreach (StudentSummary stu1 in studentsContact)
+                    foreach (StudentSummary stu in studentsContact)
                     {
 
-                        foreach (StudentContact cont in stu1.StudentContacts)
+                        foreach (StudentContact cont in stu.StudentContacts)
                         {
 
                             if (cont.livingWith.ToLower() != "yes" || cont.contactType != "O")
@@ -498,7 +486,7 @@ namespace DataLinkSharedClasses
 
                                 org = "";
 
-                                foreach (Enrollment enroll in stu1.Enrollments)
+                                foreach (Enrollment enroll in stu.Enrollments)
                                 {
                                     if (enroll.exitDate == null)
                                     {
@@ -548,22 +536,21 @@ namespace DataLinkSharedClasses
 
                                 // The mobile and sms values repeat in the sms columns, as in
                                 // the Parents export. The "P2" number has no column here.
-                                results.Add(new Object[] { org, cont.contactId, stu1.studentId, cont.firstName, cont.lastName, parentwebid, primaryphone, homephone, workphone, mobilephone, smsphone, mobilephone, smsphone, cont.email});
+                                results.Add(new Object[] { org, cont.contactId, stu.studentId, cont.firstName, cont.lastName, parentwebid, primaryphone, homephone, workphone, mobilephone, smsphone, mobilephone, smsphone, cont.email});
                             }
 
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
                 case "Attendance":
-                    List<AttendanceCode> attendanceCodes = new List<AttendanceCode>();
                     Dictionary<string, AttendanceCode> attendanceCodeDictionary = new Dictionary<string, AttendanceCode>();
                     Student student = new Student();
                     APIRequest attendanceRequest = this.request.getCopy();
 
                     attendanceRequest.setURL(url + "/eSchoolPLUS/AttendanceCode");
-                    attendanceCodes = attendanceRequest.sendRequest().Cast<AttendanceCode>().ToList();
+                    List<AttendanceCode> attendanceCodes = attendanceRequest.sendRequest().Cast<AttendanceCode>().ToList();
                     foreach (AttendanceCode code in attendanceCodes)
                     {
                         if (!attendanceCodeDictionary.ContainsKey(code.uniqueId))
@@ -573,9 +560,8 @@ namespace DataLinkSharedClasses
                     }
 
 
-                    List<StudentAttendanceByPeriod> attendanceSummaries = new List<StudentAttendanceByPeriod>();
                     attendanceRequest.setURL(url + "/eSchoolPLUS/StudentAttendanceByPeriod");
-                    attendanceSummaries = attendanceRequest.sendRequest().Cast<StudentAttendanceByPeriod>().ToList();
+                    List<StudentAttendanceByPeriod> attendanceSummaries = attendanceRequest.sendRequest().Cast<StudentAttendanceByPeriod>().ToList();
 
                     results.Add(new Object[] { "organizationid", "studentid", "date", "category", "description", "period" });
                     foreach (StudentAttendanceByPeriod summary in attendanceSummaries)
@@ -585,16 +571,16 @@ namespace DataLinkSharedClasses
                         // per record.
                         AttendanceCode currentCode = new AttendanceCode();
                         student = new Student();
-                        foreach (AttendanceValue code in summary.AttendanceValues)
+                        foreach (AttendanceValue attendanceValue in summary.AttendanceValues)
                         {
                             org = "";
                             if (orgDictionary.ContainsKey(summary.uniqueSchoolId))
                             {
                                 orgDictionary.TryGetValue(summary.uniqueSchoolId, out org);
                             }
-                            if (attendanceCodeDictionary.ContainsKey(code.attendanceCodeUniqueId))
+                            if (attendanceCodeDictionary.ContainsKey(attendanceValue.attendanceCodeUniqueId))
                             {
-                                attendanceCodeDictionary.TryGetValue(code.attendanceCodeUniqueId, out currentCode);
+                                attendanceCodeDictionary.TryGetValue(attendanceValue.attendanceCodeUniqueId, out currentCode);
                             }
                             if (studentDictionary.ContainsKey(summary.uniqueStudentId))
                             {
@@ -606,15 +592,14 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Terms":
-                    List<Calendar> calendar = new List<Calendar>();
                     APIRequest calendarRequest = this.request.getCopy();
 
                     calendarRequest.setURL(url + "/eSchoolPLUS/Calendar");
-                    calendar = calendarRequest.sendRequest().Cast<Calendar>().ToList();
+                    List<Calendar> calendar = calendarRequest.sendRequest().Cast<Calendar>().ToList();
 
                     results.Add(new Object[] { "organizationid", "termid", "name", "startDate", "endDate" });
                     foreach (Calendar cal in calendar)
@@ -646,17 +631,16 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Daily Attendance":
-                    List<AttendanceCode> dailyAttendanceCodes = new List<AttendanceCode>();
                     Dictionary<string, AttendanceCode> dailyAttendanceCodeDictionary = new Dictionary<string, AttendanceCode>();
                     Student dailyStudent = new Student();
                     APIRequest dailyAttendanceRequest = this.request.getCopy();
 
                     dailyAttendanceRequest.setURL(url + "/eSchoolPLUS/AttendanceCode");
-                    dailyAttendanceCodes = dailyAttendanceRequest.sendRequest().Cast<AttendanceCode>().ToList();
+                    List<AttendanceCode> dailyAttendanceCodes = dailyAttendanceRequest.sendRequest().Cast<AttendanceCode>().ToList();
                     foreach (AttendanceCode code in dailyAttendanceCodes)
                     {
                         if (!dailyAttendanceCodeDictionary.ContainsKey(code.uniqueId))
@@ -666,26 +650,25 @@ namespace DataLinkSharedClasses
                     }
 
 
-                    List<StudentAttendanceByPeriod> dailyAttendanceSummaries = new List<StudentAttendanceByPeriod>();
                     // Only today's attendance, with the date in yyyy-MM-dd form.
                     dailyAttendanceRequest.setURL(url + "/eSchoolPLUS/StudentAttendanceByPeriod/filter/attendanceDate/" + DateTime.Today.ToString("yyyy-MM-dd"));
-                    dailyAttendanceSummaries = dailyAttendanceRequest.sendRequest().Cast<StudentAttendanceByPeriod>().ToList();
+                    List<StudentAttendanceByPeriod> dailyAttendanceSummaries = dailyAttendanceRequest.sendRequest().Cast<StudentAttendanceByPeriod>().ToList();
 
                     results.Add(new Object[] { "organizationid", "studentid", "date", "category", "description", "period" });
                     foreach (StudentAttendanceByPeriod summary in dailyAttendanceSummaries)
                     {
                         AttendanceCode currentCode = new AttendanceCode();
                         dailyStudent = new Student();
-                        foreach (AttendanceValue code in summary.AttendanceValues)
+                        foreach (AttendanceValue attendanceValue in summary.AttendanceValues)
                         {
                             org = "";
                             if (orgDictionary.ContainsKey(summary.uniqueSchoolId))
                             {
                                 orgDictionary.TryGetValue(summary.uniqueSchoolId, out org);
                             }
-                            if (dailyAttendanceCodeDictionary.ContainsKey(code.attendanceCodeUniqueId))
+                            if (dailyAttendanceCodeDictionary.ContainsKey(attendanceValue.attendanceCodeUniqueId))
                             {
-                                dailyAttendanceCodeDictionary.TryGetValue(code.attendanceCodeUniqueId, out currentCode);
+                                dailyAttendanceCodeDictionary.TryGetValue(attendanceValue.attendanceCodeUniqueId, out currentCode);
                             }
                             if (studentDictionary.ContainsKey(summary.uniqueStudentId))
                             {
@@ -696,15 +679,14 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Courses":
-                    List<Course> course = new List<Course>();
                     APIRequest courseRequest = this.request.getCopy();
 
                     courseRequest.setURL(url + "/OneRoster/Courses");
-                    course = courseRequest.sendRequest().Cast<Course>().ToList();
+                    List<Course> course = courseRequest.sendRequest().Cast<Course>().ToList();
 
                     results.Add(new Object[] { "organizationid", "courseid", "name" });
 
@@ -720,19 +702,18 @@ namespace DataLinkSharedClasses
                         results.Add(new Object[] { org, cor.courseCode, cor.title });
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
 
                 case "Sections":
-                    List<CourseSection> sections = new List<CourseSection>();
                     APIRequest sectionRequest = this.request.getCopy();
                     // teacher is emptied for each section, so a section with no qualifying staff
                     // has none. When several staff qualify, the last one wins.
                     string teacher = "";
 
                     sectionRequest.setURL(url + "/eSchoolPLUS/CourseSection");
-                    sections = sectionRequest.sendRequest().Cast<CourseSection>().ToList();
+                    List<CourseSection> sections = sectionRequest.sendRequest().Cast<CourseSection>().ToList();
 
                     results.Add(new Object[] { "organizationid", "sectionid", "courseid", "teacherinternalID", "period", "room" });
 
@@ -766,17 +747,15 @@ namespace DataLinkSharedClasses
                         results.Add(new Object[] { org, section.uniqueId, section.courseId, teacher, period, section.roomId });
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
 
                 case "Schedule":
-                    List<CourseSectionRoster> schedules = new List<CourseSectionRoster>();
-                    List<StudentSummary> studentList = new List<StudentSummary>();
                     APIRequest scheduleRequest = this.request.getCopy();
 
                     scheduleRequest.setURL(url + "/eSchoolPLUS/CourseSectionRoster");
-                    schedules = scheduleRequest.sendRequest().Cast<CourseSectionRoster>().ToList();
+                    List<CourseSectionRoster> schedules = scheduleRequest.sendRequest().Cast<CourseSectionRoster>().ToList();
 
                     results.Add(new Object[] { "organizationid", "sectionid", "studentid", "startDate", "endDate" });
 
@@ -832,27 +811,26 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Bus Routes":
-                    List<StudentTransportation> transportationList = new List<StudentTransportation>();
                     APIRequest transportationRequest = this.request.getCopy();
 
                     transportationRequest.setURL(url + "/eSchoolPLUS/StudentTransportation");
-                    transportationList = transportationRequest.sendRequest().Cast<StudentTransportation>().ToList();
+                    List<StudentTransportation> transportationList = transportationRequest.sendRequest().Cast<StudentTransportation>().ToList();
 
                     results.Add(new Object[] { "organizationid", "studentid", "busid", "routeType", "stopDescription", "dropOffTime", "pickUpTime" });
 
-                    foreach (StudentTransportation transportList in transportationList)
+                    foreach (StudentTransportation transport in transportationList)
                     {
-                        foreach (TravelDetail detail in transportList.TravelDetails)
+                        foreach (TravelDetail detail in transport.TravelDetails)
                         {
                             student = new Student();
                             org = "";
-                            if (studentDictionary.ContainsKey(transportList.uniqueStudentId))
+                            if (studentDictionary.ContainsKey(transport.uniqueStudentId))
                             {
-                                studentDictionary.TryGetValue(transportList.uniqueStudentId, out student);
+                                studentDictionary.TryGetValue(transport.uniqueStudentId, out student);
                             }
                             // org ends as the last known school among all of the student's
                             // enrollments. An unknown student has null Enrollments and keeps
@@ -867,7 +845,7 @@ namespace DataLinkSharedClasses
                             // Any direction other than "toSchool" is treated as PM. The time goes
                             // to dropOff for AM and to pickUp for PM, in line with the header
                             // order after routeType.
-                            if (transportList.travelDirection == "toSchool")
+                            if (transport.travelDirection == "toSchool")
                             {
                                 results.Add(new Object[] { org, student.studentId, detail.busNumber, "AM", detail.busStopDescription, detail.busStopTime, "" });
                             }
@@ -878,16 +856,15 @@ namespace DataLinkSharedClasses
                         }
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
 
                 case "Assignments":
-                    List<LineItem> lineitems = new List<LineItem>();
                     APIRequest assignmentRequest = this.request.getCopy();
 
                     assignmentRequest.setURL(url + "/OneRoster/LineItems");
-                    lineitems = assignmentRequest.sendRequest().Cast<LineItem>().ToList();
+                    List<LineItem> lineitems = assignmentRequest.sendRequest().Cast<LineItem>().ToList();
                     this.log.writeLog("Found " + lineitems.Count() + " Assignments", false);
 
                     assignmentRequest.setURL(url + "/OneRoster/categories");
@@ -939,17 +916,16 @@ namespace DataLinkSharedClasses
 
 
                     }
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
 
                 case "Assignment Scores":
                     Dictionary<string, LineItem> lineItemDictionary = new Dictionary<string, LineItem>();
 
-                    List<Result> resultsList = new List<Result>();
                     APIRequest assignmentScoreRequests = this.request.getCopy();
 
                     assignmentScoreRequests.setURL(url + "/OneRoster/results");
-                    resultsList = assignmentScoreRequests.sendRequest().Cast<Result>().ToList();
+                    List<Result> resultsList = assignmentScoreRequests.sendRequest().Cast<Result>().ToList();
 
                     assignmentScoreRequests.setURL(url + "/OneRoster/lineitems");
                     lineitems = assignmentScoreRequests.sendRequest().Cast<LineItem>().ToList();
@@ -957,7 +933,7 @@ namespace DataLinkSharedClasses
                     assignmentScoreRequests.setURL(url + "/OneRoster/classes");
                     classesList = assignmentScoreRequests.sendRequest().Cast<Class>().ToList();
 
-                    Dictionary<string, string> assignmentSectionDictionary = new Dictionary<string, string>();
+                    Dictionary<string, string> assignmentOrgDictionary = new Dictionary<string, string>();
 
                     orgClassDictionary = new Dictionary<string, string>();
                     foreach (var cl in classesList)
@@ -969,29 +945,29 @@ namespace DataLinkSharedClasses
                     }
                     foreach (var lineItem in lineitems)
                     {
-                        string temp = "";
+                        string orgid = "";
                         if (!lineItemDictionary.ContainsKey(lineItem.sourcedId))
                         {
                             lineItemDictionary[lineItem.sourcedId] = lineItem;
                         }
                         if (orgClassDictionary.ContainsKey(lineItem.@class.sourcedId))
                         {
-                            orgClassDictionary.TryGetValue(lineItem.@class.sourcedId, out temp);
+                            orgClassDictionary.TryGetValue(lineItem.@class.sourcedId, out orgid);
                         }
-                        if (orgDictionary.ContainsKey(temp))
+                        if (orgDictionary.ContainsKey(orgid))
                         {
-                            orgDictionary.TryGetValue(temp, out temp);
+                            orgDictionary.TryGetValue(orgid, out orgid);
                         }
-                        if (!assignmentSectionDictionary.ContainsKey(lineItem.sourcedId))
+                        if (!assignmentOrgDictionary.ContainsKey(lineItem.sourcedId))
                         {
-                            assignmentSectionDictionary[lineItem.sourcedId] = temp;
+                            assignmentOrgDictionary[lineItem.sourcedId] = orgid;
                         }
                     }
 
                     results.Add(new Object[] { "organizationid", "assignmentid", "sectionid", "studentid", "percent", "grade", "points" });
                     foreach (Result res in resultsList)
                     {
-                        string temporgid = "";
+                        string orgid = "";
                         LineItem line = new LineItem();
                         student = new Student();
                         if (lineItemDictionary.ContainsKey(res.lineitem.sourcedId))
@@ -1004,9 +980,9 @@ namespace DataLinkSharedClasses
                             studentDictionary.TryGetValue(res.student.sourcedId, out student);
                         }
 
-                        if (assignmentSectionDictionary.ContainsKey(res.lineitem.sourcedId))
+                        if (assignmentOrgDictionary.ContainsKey(res.lineitem.sourcedId))
                         {
-                            assignmentSectionDictionary.TryGetValue(res.lineitem.sourcedId, out temporgid);
+                            assignmentOrgDictionary.TryGetValue(res.lineitem.sourcedId, out orgid);
                         }
 
                         // The percentage is score over max times 100, rounded to 2 places. For
@@ -1015,17 +991,17 @@ namespace DataLinkSharedClasses
                         // has a null resultValue and throws.
                         decimal score = Convert.ToDecimal(res.score);
                         decimal max = Convert.ToDecimal(line.resultValue.max);
-                        string per = "0";
+                        string percent = "0";
                         if (max != 0)
                         {
-                            per = decimal.Round((score / max) * 100, 2) + "";
+                            percent = decimal.Round((score / max) * 100, 2) + "";
                         }
 
                         // The sectionid column holds the class sourcedId taken from the line item.
-                        results.Add(new Object[] { temporgid, res.lineitem.sourcedId, line.@class.sourcedId, student.studentId, per, "", res.score });
+                        results.Add(new Object[] { orgid, res.lineitem.sourcedId, line.@class.sourcedId, student.studentId, percent, "", res.score });
                     }
 
-                    outFile = createFile(outputFileName, results, hasHeader);
+                    outFile = createFile(outputFileName, results, append);
                     break;
             }
             sw.Stop();
@@ -1044,12 +1020,10 @@ namespace DataLinkSharedClasses
         public Dictionary<string, string> GetOrgDict()
         {
             Dictionary<string, string> orgDictionary = new Dictionary<string, string>();
-            List<School> school = new List<School>();
-            List<District> district = new List<District>();
 
             APIRequest schoolRequest = this.request.getCopy();
             schoolRequest.setURL(url + "/eSchoolPLUS/School");
-            school = schoolRequest.sendRequest().Cast<School>().ToList();
+            List<School> school = schoolRequest.sendRequest().Cast<School>().ToList();
 
             foreach (School sch in school)
             {
@@ -1062,7 +1036,7 @@ namespace DataLinkSharedClasses
             APIRequest districtRequest = this.request.getCopy();
 
             districtRequest.setURL(url + "/eSchoolPlus/District");
-            district = districtRequest.sendRequest().Cast<District>().ToList();
+            List<District> district = districtRequest.sendRequest().Cast<District>().ToList();
 
             foreach (District dist in district)
             {
@@ -1083,11 +1057,10 @@ namespace DataLinkSharedClasses
         {
             Dictionary<string, eSchoolPlusQueryExecuter.Student> studentDictionary = new Dictionary<string, eSchoolPlusQueryExecuter.Student>();
 
-            List<Student> students = new List<Student>();
 
             APIRequest studentRequest = this.request.getCopy();
             studentRequest.setURL(url + "/eSchoolPLUS/Student");
-            students = studentRequest.sendRequest().Cast<Student>().ToList();
+            List<Student> students = studentRequest.sendRequest().Cast<Student>().ToList();
 
             foreach (Student stu in students)
             {
@@ -1122,10 +1095,10 @@ namespace DataLinkSharedClasses
             public string consumerSecret { get; set; }
             public int attempts { get; set; }
 
-            public APIRequest(string k, string s)
+            public APIRequest(string consumerKey, string consumerSecret)
             {
-                this.consumerKey = k;
-                this.consumerSecret = s;
+                this.consumerKey = consumerKey;
+                this.consumerSecret = consumerSecret;
                 result = "";
             }
 
@@ -1144,19 +1117,17 @@ namespace DataLinkSharedClasses
                 decimal numOfPages = GetNumOfPages();
                 List<Object> listOfObjects = new List<Object>();
                 int i = 0;
-                var logger = new DataLinkLogger();
                 while (numOfPages > 0)
                 {
                     try
                     {
                         DateTime before = DateTime.Now;
-                        urlWithPage = SetURL(this.url, i);
+                        urlWithPage = GetPageURL(this.url, i);
 
-                        result = Encoding.UTF8.GetString(new MemoryStream(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", "")).ToArray());
+                        result = Encoding.UTF8.GetString(OAuth.Download("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", ""));
                         DateTime time = DateTime.Now;
                         requestTime = time.Subtract(before);
 
-                        RootObject output = new RootObject();
                         var urlSections = url.Split('/');
                         // Index 6 is the path segment right after "/eSchoolPLUS" or "/OneRoster"
                         // when the base URL itself has three path segments, so this depends on the
@@ -1170,7 +1141,7 @@ namespace DataLinkSharedClasses
                         // payload must arrive wrapped in one extra outer character pair. OneRoster
                         // bodies are wrapped in square brackets above for exactly that reason; a
                         // body without such a wrapper would lose real JSON and fail to parse.
-                        output = Newtonsoft.Json.JsonConvert.DeserializeObject<RootObject>(result.Substring(1, result.Length - 2));
+                        RootObject output = Newtonsoft.Json.JsonConvert.DeserializeObject<RootObject>(result.Substring(1, result.Length - 2));
                         PropertyInfo[] infos = output.GetType().GetProperties();
                         // Every list property of RootObject except pagingInfo is appended, so
                         // whichever collection the endpoint filled is returned without the caller
@@ -1181,9 +1152,9 @@ namespace DataLinkSharedClasses
                             {
                                 if (info.GetValue(output) != null)
                                 {
-                                    object change = info.GetValue(output);
-                                    IEnumerable<Object> convert = (IEnumerable<Object>)change;
-                                    listOfObjects.AddRange(convert);
+                                    object value = info.GetValue(output);
+                                    IEnumerable<Object> items = (IEnumerable<Object>)value;
+                                    listOfObjects.AddRange(items);
 
                                 }
                             }
@@ -1203,16 +1174,16 @@ namespace DataLinkSharedClasses
             }
 
             /// <summary>
-            /// The parameter is a zero-based page index, despite its name.
+            /// Returns url with the limit and offset that ask for the zero-based page pageIndex.
             /// </summary>
-            public string SetURL(string url, decimal numOfPages)
+            public string GetPageURL(string url, decimal pageIndex)
             {
                 string urlWithPage = "";
                 // The offset is the page index times 3000 plus one, so page 1 asks for offset 3001
                 // and page 2 for 6001. Page 0 sends no offset at all.
-                decimal offset = ((numOfPages * 3000) + 1);
+                decimal offset = ((pageIndex * 3000) + 1);
 
-                if (numOfPages == 0)
+                if (pageIndex == 0)
                 {
                     urlWithPage = url + "?limit=3000";
                 }
@@ -1238,7 +1209,7 @@ namespace DataLinkSharedClasses
                 HttpWebRequest request = OAuth.buildRequest("GET", "HMAC-SHA1", urlWithPage, this.consumerKey, this.consumerSecret, "", "", "");
 
                 string sCount = "";
-                decimal numOfPages;
+                decimal totalCount;
 
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -1249,12 +1220,12 @@ namespace DataLinkSharedClasses
                     }
                 }
 
-                numOfPages = Convert.ToDecimal(sCount);
+                totalCount = Convert.ToDecimal(sCount);
                 // The page count is the total from the X-Total-Count header divided by the page
                 // size and rounded up. For example, 7,500 records give 2.5, which rounds to 3
                 // pages, and 0 records give 0 pages, so the loop never runs. A missing header
                 // converts to 0 in the same way.
-                numOfPage = Math.Ceiling(numOfPages / 3000);
+                numOfPage = Math.Ceiling(totalCount / 3000);
 
                 return numOfPage;
             }
