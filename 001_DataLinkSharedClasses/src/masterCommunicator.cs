@@ -30,7 +30,7 @@ namespace DataLinkSharedClasses
         public string masterLocation { get; set; }
         public string masterCheckinLocation { get
             {
-                return masterLocation + "checkin/";
+                return masterLocation + Constants.masterCheckInLocation;
             }
         }
         private CheckInJSON checkInJson;
@@ -71,8 +71,7 @@ namespace DataLinkSharedClasses
             try
             {
                 BARFJson JSONresponse = (BARFJson)jss.Deserialize(output, typeof(BARFJson));
-                dataLinkDataSet JSONlink = convertBarfToData(JSONresponse).Item1;
-                return JSONlink;
+                return convertBarfToData(JSONresponse).Item1;
             }
             catch (Exception ex)
             {
@@ -90,8 +89,7 @@ namespace DataLinkSharedClasses
             try
             {
                 var response = (Credential)jss.Deserialize(output, typeof(Credential));
-                var processed = new Tuple<string, string, string, string, int>(response.host, response.username, response.password, response.name, response.id);
-                return processed;
+                return new Tuple<string, string, string, string, int>(response.host, response.username, response.password, response.name, response.id);
             }
             catch {
                 this.log.writeLog("Error getting credentials:" + output, false);
@@ -189,7 +187,7 @@ namespace DataLinkSharedClasses
             if (JSONresponse.QueryGroups.Count > 0)
             {
                 var queryRow = newData.QueryClass.NewQueryClassRow();
-                queryRow.queryClassID = -1;
+                queryRow.queryClassID = Constants.customQueryClassID;
                 queryRow.name = "Custom";
                 newData.QueryClass.AddQueryClassRow(queryRow);
 
@@ -239,7 +237,7 @@ namespace DataLinkSharedClasses
                         if (Convert.ToString(dataSet.queryGroupid) != "")
                             dataRow.queryClassID = (int)dataSet.queryGroupid;
                         else
-                            dataRow.queryClassID = -1;
+                            dataRow.queryClassID = Constants.customQueryClassID;
                         newData.DataSet.AddDataSetRow(dataRow);
 
                         foreach (UserQuery customerQuery in dataSet.userqueries)
@@ -269,13 +267,13 @@ namespace DataLinkSharedClasses
                             newData.Schedule.AddScheduleRow(scheduleRow);
                         }
 
-                        foreach (DatasetFile query in dataSet.datasetfiles)
+                        foreach (DatasetFile file in dataSet.datasetfiles)
                         {
-                            var datasetRow = newData.File.NewFileRow();
-                            datasetRow.fileID = query.id;
-                            datasetRow.dataSetID = dataSet.id;
-                            datasetRow.dataPath = query.dataPath;
-                            newData.File.AddFileRow(datasetRow);
+                            var fileRow = newData.File.NewFileRow();
+                            fileRow.fileID = file.id;
+                            fileRow.dataSetID = dataSet.id;
+                            fileRow.dataPath = file.dataPath;
+                            newData.File.AddFileRow(fileRow);
 
                         }
                         foreach (DatasetCustomList query in dataSet.queryCustomList)
@@ -605,7 +603,7 @@ namespace DataLinkSharedClasses
             }
         }
 
-        public void uploadAlarm(string error, String location, int dataSouceID)
+        public void uploadAlarm(string error, String location, int dataSourceID)
         {
         }
 
@@ -772,13 +770,13 @@ namespace DataLinkSharedClasses
 
         private Dataset dataSetToJSON(dataLinkDataSet.DataSetRow set)
         {
-            var datasets = new List<DatasetFile>();
-            foreach (dataLinkDataSet.FileRow datasetFile in allDataLinkSettings.File.Select("dataSetID=" + set.dataSetID))
+            var datasetFiles = new List<DatasetFile>();
+            foreach (dataLinkDataSet.FileRow fileRow in allDataLinkSettings.File.Select("dataSetID=" + set.dataSetID))
             {
-                var ds = new DatasetFile();
-                ds.id = datasetFile.fileID;
-                ds.dataPath = datasetFile.dataPath;
-                datasets.Add(ds);
+                var file = new DatasetFile();
+                file.id = fileRow.fileID;
+                file.dataPath = fileRow.dataPath;
+                datasetFiles.Add(file);
             }
 
             var schedules = new List<Schedule>();
@@ -813,7 +811,7 @@ namespace DataLinkSharedClasses
             var dataset = new Dataset();
             dataset.id = set.dataSetID;
             dataset.name = set.name;
-            if (set.queryClassID != -1)
+            if (set.queryClassID != Constants.customQueryClassID)
             {
                 dataset.queryGroupid = set.queryClassID;
                 dataset.queryCustomList = new List<DatasetCustomList>();
@@ -831,7 +829,7 @@ namespace DataLinkSharedClasses
                 dataset.queryCustomList = queryCustomLists;
             }
             dataset.schedules = schedules;
-            dataset.datasetfiles = datasets;
+            dataset.datasetfiles = datasetFiles;
             dataset.userqueries = userqueries;
             return dataset;
         }
