@@ -63,7 +63,6 @@ namespace DataLinkSharedClasses
         {
             List<object> results;
             string toReturn = "";
-            string nameOfQuery = name;
             // A fresh connection is built for each export and disposed on exit. The one from the
             // constructor is kept for testConnection and openConnection.
             using (OleDbConnection connection = new OleDbConnection(builder.ConnectionString))

@@ -17,12 +17,12 @@ namespace DataLinkSharedClasses
         private int timeout;
         // Values for the query's ? markers, in their order.
         public List<string> parameters = new List<string>();
-        public ODBCQueryExecuter(string odbcName, string user, string pass, bool testmode, int to = 3000)
+        public ODBCQueryExecuter(string odbcName, string user, string pass, bool testmode, int queryTimeout = 3000)
         {
             // The name is used as an ODBC data source name, so the driver and server come from
             // that DSN's settings.
             string connectionString = "DSN=" + odbcName;
-            timeout = to;
+            timeout = queryTimeout;
             // Empty credentials are left out rather than sent as blank Uid or Pwd values.
             if (user != "")
             {
@@ -98,7 +98,6 @@ namespace DataLinkSharedClasses
         }
         public override string executeQueryAndCreateFile(string name, string value, string outputFileName)
         {
-            string nameOfQuery = name;
             OdbcDataReader reader;
             List<object> results = new List<object>();
             try
@@ -146,7 +145,7 @@ namespace DataLinkSharedClasses
                 // Any failure closes the connection and becomes a message that names the query. An
                 // exception from createFile lands here too.
                 connection.Close();
-                return "There was a problem executing your " + nameOfQuery + " query. Results: " + e.Message;
+                return "There was a problem executing your " + name + " query. Results: " + e.Message;
             }
         }
     }

@@ -18,7 +18,6 @@ namespace DataLinkSharedClasses
         /// </summary>
         public OracleQueryExecuter(string host, string SID, string user, string pass, string port, bool testmode, string timeout = "300")
         {
-            /*first create the connection string, then create the actual connection object*/
             if (timeout == "")
                 timeout = "300";
             queryTimeout = Convert.ToInt32(timeout);
@@ -75,7 +74,6 @@ namespace DataLinkSharedClasses
         {
             List<object> results;
             string toReturn = "";
-            string nameOfQuery = name;
 
             // A failure while constructing the connection object usually comes from the client
             // library failing to load, not from the database.
@@ -103,7 +101,7 @@ namespace DataLinkSharedClasses
                 }
                 catch (Exception e)
                 {
-                    return "There was a problem executing your " + nameOfQuery + " query. Results: " + e.Message;
+                    return "There was a problem executing your " + name + " query. Results: " + e.Message;
                 }
 
                 results = new List<object>();

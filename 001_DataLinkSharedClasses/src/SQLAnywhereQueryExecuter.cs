@@ -79,7 +79,6 @@ namespace DataLinkSharedClasses
         {
             SADataReader reader;
             List<object> results = new List<object>();
-            string nameOfQuery = name;
             // Only opening the connection and starting the reader are guarded. Errors while
             // reading rows or writing files propagate to the caller, after the connection is closed.
             try
@@ -92,7 +91,7 @@ namespace DataLinkSharedClasses
             catch (Exception e)
             {
                 connection.Close();
-                return "There was a problem executing your " + nameOfQuery + " query. Results: " + e.Message;
+                return "There was a problem executing your " + name + " query. Results: " + e.Message;
             }
 
             string returnMessage = "";
