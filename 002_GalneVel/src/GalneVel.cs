@@ -293,8 +293,8 @@ namespace GalneVel {
 			// Response data will come back as a new data set. It will replace all tables inside our old data set object.
 			var checkInResult = master.checkIn();
 
-			var premirgeable = checkInResult.Item4;
-			var mergeable = checkInResult.Item5;
+			var reloadGenerals = checkInResult.Item4;
+			var reloadSpecifics = checkInResult.Item5;
 
 			if (checkInResult.Item1 == null && checkInResult.Item3 == "OK") {
 				log.writeLog("Checked in; no updates", false); //if the result is null and the message is "ok", no changes: pass
@@ -319,7 +319,7 @@ namespace GalneVel {
 						runningDataSets = runningDataSets.Except(finishedSets).ToList();
 					} else {
 						foreach (System.Data.DataTable t in responseData.Tables) {
-							if (premirgeable && Constants.generalsTables.Contains(t.TableName) || mergeable && Constants.specificsTables.Contains(t.TableName) || t.TableName == "SISCentralRequest") {
+							if (reloadGenerals && Constants.generalsTables.Contains(t.TableName) || reloadSpecifics && Constants.specificsTables.Contains(t.TableName) || t.TableName == "SISCentralRequest") {
 								allDataLinkData.Tables[t.TableName].Clear();
 								allDataLinkData.Merge(t);
 							}
