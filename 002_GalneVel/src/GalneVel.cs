@@ -1215,18 +1215,17 @@ namespace GalneVel {
 						foreach (dataLinkDataSet.ScheduleRow s in allDataLinkData.Schedule.Select("dataSetID=" + ds.dataSetID)) {
 
 							//We will always use the same tolerance -- 5 minutes to 0
-							var s1 = s;
 							
 							//Now, only match schedules that are for today.
 							
 							NextRunTime = DateTime.Today;
-							if ((bool)s1[NextRunTime.DayOfWeek.ToString()]) {
+							if ((bool)s[NextRunTime.DayOfWeek.ToString()]) {
 								TimeSpan time = s.timeToExecute;
 
-								var jitter = new TimeSpan(0, 5, 0);
+								var tolerance = new TimeSpan(0, 5, 0);
 
 								NextRunTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute, 0);
-								if ((time - NextRunTime.TimeOfDay) <= jitter && (time - NextRunTime.TimeOfDay) >= TimeSpan.Zero) {
+								if ((time - NextRunTime.TimeOfDay) <= tolerance && (time - NextRunTime.TimeOfDay) >= TimeSpan.Zero) {
 									if (!setDict.Keys.Contains(time)) setDict[time] = new HashSet<dataLinkDataSet.DataSetRow>();
 									setDict[time].Add(ds);
 								}
