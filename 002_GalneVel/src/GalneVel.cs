@@ -394,9 +394,7 @@ namespace GalneVel {
 		}
 
 		private void runSISCentralRequests(List<SISCentralRequest> requests) {
-			List<string> finishedResultIDs = new List<string>();
 			log.writeLog("Found " + requests.Count + " SIS Central request(s)", false);
-			var jss = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
 			foreach (var request in requests)
 			{
 				//INITIALIZE IMPERSONATION
@@ -448,7 +446,6 @@ namespace GalneVel {
 
 					log.writeLog("Found query " + sq.name.ToUpper() + " to run for the request. Running...", false);
 
-					List<object> result = new List<object>();
 					bool runSuccessful = true;
 					//InformationNow is special. We don't want to check for duplicates in rows, since we will almost never get a whole column of nulls, so just add everything!
 					if (sq.SoftwareRow.name == "InformationNow-API")
@@ -461,7 +458,7 @@ namespace GalneVel {
 						log.writeLog(sq.name.ToUpper() + " query finished running in: " + elapsedTime, false);
 						foreach (var r in results)
 						{
-							toSend.Enqueue((r));
+							toSend.Enqueue(r);
 						}
 
 					}
@@ -504,12 +501,9 @@ namespace GalneVel {
 								foreach (object[] row in thisSection) {
 									if (request.requestTypeName.Contains("person"))
 									{
-										int dictCounter = Array.IndexOf(headers, "sourcedId.sourcedId");
 										//Make new Person, roles, and memberships
-										Person p;
 										Role role = new Role();
-										p = new Person();
-										role = new Role();
+										Person p = new Person();
 										InstitutionRole instRole = new InstitutionRole();
 										instRole.primaryRoleType = true;
 
@@ -530,7 +524,7 @@ namespace GalneVel {
 											p.roles.Add("institutionRole", role);
 										}
 
-										dictCounter = -1;
+										var dictCounter = -1;
 										foreach (var column in headers)
 										{
 											dictCounter++;
