@@ -238,10 +238,9 @@ namespace GalneVel {
 		}
 
 		private static void addFirewallRule() {
-			INetFwMgr manager = null;
 			// Create a new firewall policy manager to get the type of current profile
 			Type managerType = Type.GetTypeFromProgID("HNetCfg.FwMgr");
-			manager = (INetFwMgr) Activator.CreateInstance(managerType);
+			INetFwMgr manager = (INetFwMgr) Activator.CreateInstance(managerType);
 
 			try {
 				// Get the type of the firewall rule (that has a limited set of properties)
@@ -1099,7 +1098,7 @@ namespace GalneVel {
 
 		private Extensions createExtension(string name, object value) {
 			var newExtension = new Extensions();
-			newExtension.name = name.ToString().Split('.')[1];
+			newExtension.name = name.Split('.')[1];
 			newExtension.value = value.ToString();
 			//Typing heuristics:
 
@@ -1146,9 +1145,6 @@ namespace GalneVel {
 		}
 
 		private bool uploadJson(string result, string resultID, string key, string secret, string returnUrl) {
-			string OAuthKey = key;
-			string OAuthSecret = secret;
-
 			//Upload our JSON to the specified URL.
 			string url = returnUrl + string.Format("/v1/sis/external/integrationresult/{0}", resultID);
 
@@ -1158,7 +1154,7 @@ namespace GalneVel {
 				counter++;
 				if (counter > 10) { break; } //stop after 10 failed attempts
 
-				HttpWebResponse response = OAuth.uploadToUrl("POST", "HMAC-SHA1", url, OAuthKey, OAuthSecret, "", "", result);
+				HttpWebResponse response = OAuth.uploadToUrl("POST", "HMAC-SHA1", url, key, secret, "", "", result);
 				if (response == null) { break; }
 
 				if (response.StatusCode == HttpStatusCode.Created) success = true;
@@ -1632,8 +1628,7 @@ namespace GalneVel {
 
 		public List<object> resultsToObjects(List<object> results) {
 			var resultObjects = new List<object>();
-			var headerRow = results[0];
-			var headers = (object[])headerRow; //for some reason, we need to serialize the first result
+			var headers = (object[])results[0]; //for some reason, we need to serialize the first result
 			foreach (var row in results.Skip(1)) {
 				//convert into a dictionary
 				var rowDict = new Dictionary<string, string>();
