@@ -123,14 +123,14 @@ namespace GalneVel {
 					regKey.SetValue("InstallID", installID);
 					regKey.SetValue("MasterLocation", "https://dlmaster.example/");
 				} else {
-					// Read String[] of subkeys 
-					var subKeys = regKey.GetValueNames();
+					// Read String[] of value names 
+					var valueNames = regKey.GetValueNames();
 
 					// Get InstallID
 					log.writeLog("Key existed. Loading", false);
 					installID = regKey.GetValue("InstallID").ToString();
 
-					if (!subKeys.Contains("MasterLocation")) {
+					if (!valueNames.Contains("MasterLocation")) {
 						regKey.SetValue("MasterLocation", "https://dlmaster.example/");
 					}
 				}
@@ -270,10 +270,10 @@ namespace GalneVel {
 				WebResponse resp = req.GetResponse();
 				var sr = new StreamReader(resp.GetResponseStream());
 				var response = sr.ReadToEnd().Trim();
-				var a = response.Split(':');
-				var a2 = a[1].Substring(1);
-				var a3 = a2.Split('<');
-				IP = a3[0];
+				var parts = response.Split(':');
+				var afterColon = parts[1].Substring(1);
+				var ipAndMarkup = afterColon.Split('<');
+				IP = ipAndMarkup[0];
 			} catch {
 				IP = "";
 			}
