@@ -1419,10 +1419,10 @@ namespace GalneVel {
 		private void runDataSet(dataLinkDataSet.DataSetRow dataSet) {
 			try {
 				lock (allDataLinkData) { // the check-in thread enumerates and replaces the list of runs and merges into the settings
-				var updatedSet = new RunningDataSet(dataSet, allDataLinkData, GalneVelEventLog, master, getDataSourceDict(dataSet.ConfigurationRow.dataSourceID));
-				var runSetThread = new Thread(updatedSet.runDataSet);
+				var runningSet = new RunningDataSet(dataSet, allDataLinkData, GalneVelEventLog, master, getDataSourceDict(dataSet.ConfigurationRow.dataSourceID));
+				var runSetThread = new Thread(runningSet.runDataSet);
 				runSetThread.Start();
-				runningDataSets.Add(updatedSet);
+				runningDataSets.Add(runningSet);
 				}
 			} catch (Exception ex) {
 				log.writeLog("(" + dataSet.ConfigurationRow.name + ") (DS:" + dataSet.name + " Thread crashed with exception " + ex, EventLogEntryType.Error, false);
@@ -1521,11 +1521,11 @@ namespace GalneVel {
 					//Serializer:
 
 					var serializer = new JavaScriptSerializer();
-					LiveRequestJSON p = (LiveRequestJSON)serializer.Deserialize(jsonString, typeof(LiveRequestJSON));
+					LiveRequestJSON liveRequest = (LiveRequestJSON)serializer.Deserialize(jsonString, typeof(LiveRequestJSON));
 
-					dsID = p.dataSourceID.ToString();
-					liveDataType = p.liveDataType;
-					var varmap = p.varmap;
+					dsID = liveRequest.dataSourceID.ToString();
+					liveDataType = liveRequest.liveDataType;
+					var varmap = liveRequest.varmap;
 
 					//Build our list of possible live queries -- PER DataSource!
 					var thisDs = allDataLinkData.DataSource.FindBydataSourceID(Convert.ToInt32(dsID));
@@ -1577,9 +1577,9 @@ namespace GalneVel {
 					//Well... that was easy!
 					//Now, we send it back as JSON to the client. A custom script should parse it, clean it, and other business logic should happen.
 					List<Object> resultList = new List<object>();
-					foreach (List<Object> ob in results) {
-						foreach (Object ob1 in ob) {
-							resultList.Add(ob1);
+					foreach (List<Object> section in results) {
+						foreach (Object row in section) {
+							resultList.Add(row);
 						}
 					}
 
@@ -1598,8 +1598,8 @@ namespace GalneVel {
 					//naive implementation: dump the result object into string.
 					foreach (var o in resultList) {
 						//What happens here is, we dump the result into the string and send that back. However, the result is serialized into a JSON, which luckily is supported out of the box by C#!
-						var json2 = JsonConvert.SerializeObject(o);
-						logWr.writeLog("JSON: " + json2, false);
+						var json = JsonConvert.SerializeObject(o);
+						logWr.writeLog("JSON: " + json, false);
 					}
 
 					//Instead of sending the headers back, dump them into the results above. I know it doesn't make sense but it simplifies things. We give the full object documentation on the website for the response. 
