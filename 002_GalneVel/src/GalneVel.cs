@@ -738,47 +738,47 @@ namespace GalneVel {
 												//These are specific to our integration with Powerschool
 												//They are Extensions.
 												case "guardian1HomePhone":
-													var a = new Extensions();
-													a.name = "guardian1HomePhone";
-													a.type = "String";
-													a.value = row[dictCounter].ToString();
-													p.extensions.Add(a); break;
+													var guardian1HomePhone = new Extensions();
+													guardian1HomePhone.name = "guardian1HomePhone";
+													guardian1HomePhone.type = "String";
+													guardian1HomePhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian1HomePhone); break;
 												case "guardian2HomePhone":
-													var a1 = new Extensions();
-													a1.name = "guardian2HomePhone";
-													a1.type = "String";
-													a1.value = row[dictCounter].ToString();
-													p.extensions.Add(a1); break;
+													var guardian2HomePhone = new Extensions();
+													guardian2HomePhone.name = "guardian2HomePhone";
+													guardian2HomePhone.type = "String";
+													guardian2HomePhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian2HomePhone); break;
 												case "guardian1WorkPhone":
-													var a2 = new Extensions();
-													a2.name = "guardian1WorkPhone";
-													a2.type = "String";
-													a2.value = row[dictCounter].ToString();
-													p.extensions.Add(a2); break;
+													var guardian1WorkPhone = new Extensions();
+													guardian1WorkPhone.name = "guardian1WorkPhone";
+													guardian1WorkPhone.type = "String";
+													guardian1WorkPhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian1WorkPhone); break;
 												case "guardian2WorkPhone":
-													var a3 = new Extensions();
-													a3.name = "guardian2WorkPhone";
-													a3.type = "String";
-													a3.value = row[dictCounter].ToString();
-													p.extensions.Add(a3); break;
+													var guardian2WorkPhone = new Extensions();
+													guardian2WorkPhone.name = "guardian2WorkPhone";
+													guardian2WorkPhone.type = "String";
+													guardian2WorkPhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian2WorkPhone); break;
 												case "guardian1MobilePhone":
-													var a4 = new Extensions();
-													a4.name = "guardian1MobilePhone";
-													a4.type = "String";
-													a4.value = row[dictCounter].ToString();
-													p.extensions.Add(a4); break;
+													var guardian1MobilePhone = new Extensions();
+													guardian1MobilePhone.name = "guardian1MobilePhone";
+													guardian1MobilePhone.type = "String";
+													guardian1MobilePhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian1MobilePhone); break;
 												case "guardian2MobilePhone":
-													var a5 = new Extensions();
-													a5.name = "guardian2MobilePhone";
-													a5.type = "String";
-													a5.value = row[dictCounter].ToString();
-													p.extensions.Add(a5); break;
+													var guardian2MobilePhone = new Extensions();
+													guardian2MobilePhone.name = "guardian2MobilePhone";
+													guardian2MobilePhone.type = "String";
+													guardian2MobilePhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian2MobilePhone); break;
 												case "guardianEmail":
-													var a7 = new Extensions();
-													a7.name = "guardianEmail";
-													a7.type = "String";
-													a7.value = row[dictCounter].ToString();
-													p.extensions.Add(a7); break;
+													var guardianEmail = new Extensions();
+													guardianEmail.name = "guardianEmail";
+													guardianEmail.type = "String";
+													guardianEmail.value = row[dictCounter].ToString();
+													p.extensions.Add(guardianEmail); break;
 
 
 												default:
