@@ -1458,8 +1458,7 @@ namespace GalneVel {
 					//Search for our specific row
 					DataRow[] rows = allDataLinkData.DataSource.Select("name='" + (ds.Key ?? "").Replace("'", "''") + "'");
 					for (int i = 0; i < rows.Length; i++) {
-						dataLinkDataSet.DataSourceRow dataRow = (dataLinkDataSet.DataSourceRow)rows[i];
-						thisDS = dataRow;
+						thisDS = (dataLinkDataSet.DataSourceRow)rows[i];
 						break;
 					}
 
