@@ -123,14 +123,14 @@ namespace GalneVel {
 					regKey.SetValue("InstallID", installID);
 					regKey.SetValue("MasterLocation", "https://dlmaster.example/");
 				} else {
-					// Read String[] of subkeys 
-					var subKeys = regKey.GetValueNames();
+					// Read String[] of value names 
+					var valueNames = regKey.GetValueNames();
 
 					// Get InstallID
 					log.writeLog("Key existed. Loading", false);
 					installID = regKey.GetValue("InstallID").ToString();
 
-					if (!subKeys.Contains("MasterLocation")) {
+					if (!valueNames.Contains("MasterLocation")) {
 						regKey.SetValue("MasterLocation", "https://dlmaster.example/");
 					}
 				}
@@ -238,10 +238,9 @@ namespace GalneVel {
 		}
 
 		private static void addFirewallRule() {
-			INetFwMgr manager = null;
 			// Create a new firewall policy manager to get the type of current profile
 			Type managerType = Type.GetTypeFromProgID("HNetCfg.FwMgr");
-			manager = (INetFwMgr) Activator.CreateInstance(managerType);
+			INetFwMgr manager = (INetFwMgr) Activator.CreateInstance(managerType);
 
 			try {
 				// Get the type of the firewall rule (that has a limited set of properties)
@@ -271,10 +270,10 @@ namespace GalneVel {
 				WebResponse resp = req.GetResponse();
 				var sr = new StreamReader(resp.GetResponseStream());
 				var response = sr.ReadToEnd().Trim();
-				var a = response.Split(':');
-				var a2 = a[1].Substring(1);
-				var a3 = a2.Split('<');
-				IP = a3[0];
+				var parts = response.Split(':');
+				var afterColon = parts[1].Substring(1);
+				var ipAndMarkup = afterColon.Split('<');
+				IP = ipAndMarkup[0];
 			} catch {
 				IP = "";
 			}
@@ -293,8 +292,8 @@ namespace GalneVel {
 			// Response data will come back as a new data set. It will replace all tables inside our old data set object.
 			var checkInResult = master.checkIn();
 
-			var premirgeable = checkInResult.Item4;
-			var mergeable = checkInResult.Item5;
+			var reloadGenerals = checkInResult.Item4;
+			var reloadSpecifics = checkInResult.Item5;
 
 			if (checkInResult.Item1 == null && checkInResult.Item3 == "OK") {
 				log.writeLog("Checked in; no updates", false); //if the result is null and the message is "ok", no changes: pass
@@ -319,7 +318,7 @@ namespace GalneVel {
 						runningDataSets = runningDataSets.Except(finishedSets).ToList();
 					} else {
 						foreach (System.Data.DataTable t in responseData.Tables) {
-							if (premirgeable && Constants.generalsTables.Contains(t.TableName) || mergeable && Constants.specificsTables.Contains(t.TableName) || t.TableName == "SISCentralRequest") {
+							if (reloadGenerals && Constants.generalsTables.Contains(t.TableName) || reloadSpecifics && Constants.specificsTables.Contains(t.TableName) || t.TableName == "SISCentralRequest") {
 								allDataLinkData.Tables[t.TableName].Clear();
 								allDataLinkData.Merge(t);
 							}
@@ -394,9 +393,7 @@ namespace GalneVel {
 		}
 
 		private void runSISCentralRequests(List<SISCentralRequest> requests) {
-			List<string> finishedResultIDs = new List<string>();
 			log.writeLog("Found " + requests.Count + " SIS Central request(s)", false);
-			var jss = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
 			foreach (var request in requests)
 			{
 				//INITIALIZE IMPERSONATION
@@ -448,7 +445,6 @@ namespace GalneVel {
 
 					log.writeLog("Found query " + sq.name.ToUpper() + " to run for the request. Running...", false);
 
-					List<object> result = new List<object>();
 					bool runSuccessful = true;
 					//InformationNow is special. We don't want to check for duplicates in rows, since we will almost never get a whole column of nulls, so just add everything!
 					if (sq.SoftwareRow.name == "InformationNow-API")
@@ -461,7 +457,7 @@ namespace GalneVel {
 						log.writeLog(sq.name.ToUpper() + " query finished running in: " + elapsedTime, false);
 						foreach (var r in results)
 						{
-							toSend.Enqueue((r));
+							toSend.Enqueue(r);
 						}
 
 					}
@@ -504,12 +500,9 @@ namespace GalneVel {
 								foreach (object[] row in thisSection) {
 									if (request.requestTypeName.Contains("person"))
 									{
-										int dictCounter = Array.IndexOf(headers, "sourcedId.sourcedId");
 										//Make new Person, roles, and memberships
-										Person p;
 										Role role = new Role();
-										p = new Person();
-										role = new Role();
+										Person p = new Person();
 										InstitutionRole instRole = new InstitutionRole();
 										instRole.primaryRoleType = true;
 
@@ -530,7 +523,7 @@ namespace GalneVel {
 											p.roles.Add("institutionRole", role);
 										}
 
-										dictCounter = -1;
+										var dictCounter = -1;
 										foreach (var column in headers)
 										{
 											dictCounter++;
@@ -745,47 +738,47 @@ namespace GalneVel {
 												//These are specific to our integration with Powerschool
 												//They are Extensions.
 												case "guardian1HomePhone":
-													var a = new Extensions();
-													a.name = "guardian1HomePhone";
-													a.type = "String";
-													a.value = row[dictCounter].ToString();
-													p.extensions.Add(a); break;
+													var guardian1HomePhone = new Extensions();
+													guardian1HomePhone.name = "guardian1HomePhone";
+													guardian1HomePhone.type = "String";
+													guardian1HomePhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian1HomePhone); break;
 												case "guardian2HomePhone":
-													var a1 = new Extensions();
-													a1.name = "guardian2HomePhone";
-													a1.type = "String";
-													a1.value = row[dictCounter].ToString();
-													p.extensions.Add(a1); break;
+													var guardian2HomePhone = new Extensions();
+													guardian2HomePhone.name = "guardian2HomePhone";
+													guardian2HomePhone.type = "String";
+													guardian2HomePhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian2HomePhone); break;
 												case "guardian1WorkPhone":
-													var a2 = new Extensions();
-													a2.name = "guardian1WorkPhone";
-													a2.type = "String";
-													a2.value = row[dictCounter].ToString();
-													p.extensions.Add(a2); break;
+													var guardian1WorkPhone = new Extensions();
+													guardian1WorkPhone.name = "guardian1WorkPhone";
+													guardian1WorkPhone.type = "String";
+													guardian1WorkPhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian1WorkPhone); break;
 												case "guardian2WorkPhone":
-													var a3 = new Extensions();
-													a3.name = "guardian2WorkPhone";
-													a3.type = "String";
-													a3.value = row[dictCounter].ToString();
-													p.extensions.Add(a3); break;
+													var guardian2WorkPhone = new Extensions();
+													guardian2WorkPhone.name = "guardian2WorkPhone";
+													guardian2WorkPhone.type = "String";
+													guardian2WorkPhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian2WorkPhone); break;
 												case "guardian1MobilePhone":
-													var a4 = new Extensions();
-													a4.name = "guardian1MobilePhone";
-													a4.type = "String";
-													a4.value = row[dictCounter].ToString();
-													p.extensions.Add(a4); break;
+													var guardian1MobilePhone = new Extensions();
+													guardian1MobilePhone.name = "guardian1MobilePhone";
+													guardian1MobilePhone.type = "String";
+													guardian1MobilePhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian1MobilePhone); break;
 												case "guardian2MobilePhone":
-													var a5 = new Extensions();
-													a5.name = "guardian2MobilePhone";
-													a5.type = "String";
-													a5.value = row[dictCounter].ToString();
-													p.extensions.Add(a5); break;
+													var guardian2MobilePhone = new Extensions();
+													guardian2MobilePhone.name = "guardian2MobilePhone";
+													guardian2MobilePhone.type = "String";
+													guardian2MobilePhone.value = row[dictCounter].ToString();
+													p.extensions.Add(guardian2MobilePhone); break;
 												case "guardianEmail":
-													var a7 = new Extensions();
-													a7.name = "guardianEmail";
-													a7.type = "String";
-													a7.value = row[dictCounter].ToString();
-													p.extensions.Add(a7); break;
+													var guardianEmail = new Extensions();
+													guardianEmail.name = "guardianEmail";
+													guardianEmail.type = "String";
+													guardianEmail.value = row[dictCounter].ToString();
+													p.extensions.Add(guardianEmail); break;
 
 
 												default:
@@ -1105,7 +1098,7 @@ namespace GalneVel {
 
 		private Extensions createExtension(string name, object value) {
 			var newExtension = new Extensions();
-			newExtension.name = name.ToString().Split('.')[1];
+			newExtension.name = name.Split('.')[1];
 			newExtension.value = value.ToString();
 			//Typing heuristics:
 
@@ -1152,9 +1145,6 @@ namespace GalneVel {
 		}
 
 		private bool uploadJson(string result, string resultID, string key, string secret, string returnUrl) {
-			string OAuthKey = key;
-			string OAuthSecret = secret;
-
 			//Upload our JSON to the specified URL.
 			string url = returnUrl + string.Format("/v1/sis/external/integrationresult/{0}", resultID);
 
@@ -1164,7 +1154,7 @@ namespace GalneVel {
 				counter++;
 				if (counter > 10) { break; } //stop after 10 failed attempts
 
-				HttpWebResponse response = OAuth.uploadToUrl("POST", "HMAC-SHA1", url, OAuthKey, OAuthSecret, "", "", result);
+				HttpWebResponse response = OAuth.uploadToUrl("POST", "HMAC-SHA1", url, key, secret, "", "", result);
 				if (response == null) { break; }
 
 				if (response.StatusCode == HttpStatusCode.Created) success = true;
@@ -1215,18 +1205,17 @@ namespace GalneVel {
 						foreach (dataLinkDataSet.ScheduleRow s in allDataLinkData.Schedule.Select("dataSetID=" + ds.dataSetID)) {
 
 							//We will always use the same tolerance -- 5 minutes to 0
-							var s1 = s;
 							
 							//Now, only match schedules that are for today.
 							
 							NextRunTime = DateTime.Today;
-							if ((bool)s1[NextRunTime.DayOfWeek.ToString()]) {
+							if ((bool)s[NextRunTime.DayOfWeek.ToString()]) {
 								TimeSpan time = s.timeToExecute;
 
-								var jitter = new TimeSpan(0, 5, 0);
+								var tolerance = new TimeSpan(0, 5, 0);
 
 								NextRunTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute, 0);
-								if ((time - NextRunTime.TimeOfDay) <= jitter && (time - NextRunTime.TimeOfDay) >= TimeSpan.Zero) {
+								if ((time - NextRunTime.TimeOfDay) <= tolerance && (time - NextRunTime.TimeOfDay) >= TimeSpan.Zero) {
 									if (!setDict.Keys.Contains(time)) setDict[time] = new HashSet<dataLinkDataSet.DataSetRow>();
 									setDict[time].Add(ds);
 								}
@@ -1430,10 +1419,10 @@ namespace GalneVel {
 		private void runDataSet(dataLinkDataSet.DataSetRow dataSet) {
 			try {
 				lock (allDataLinkData) { // the check-in thread enumerates and replaces the list of runs and merges into the settings
-				var updatedSet = new RunningDataSet(dataSet, allDataLinkData, GalneVelEventLog, master, getDataSourceDict(dataSet.ConfigurationRow.dataSourceID));
-				var runSetThread = new Thread(updatedSet.runDataSet);
+				var runningSet = new RunningDataSet(dataSet, allDataLinkData, GalneVelEventLog, master, getDataSourceDict(dataSet.ConfigurationRow.dataSourceID));
+				var runSetThread = new Thread(runningSet.runDataSet);
 				runSetThread.Start();
-				runningDataSets.Add(updatedSet);
+				runningDataSets.Add(runningSet);
 				}
 			} catch (Exception ex) {
 				log.writeLog("(" + dataSet.ConfigurationRow.name + ") (DS:" + dataSet.name + " Thread crashed with exception " + ex, EventLogEntryType.Error, false);
@@ -1469,8 +1458,7 @@ namespace GalneVel {
 					//Search for our specific row
 					DataRow[] rows = allDataLinkData.DataSource.Select("name='" + (ds.Key ?? "").Replace("'", "''") + "'");
 					for (int i = 0; i < rows.Length; i++) {
-						dataLinkDataSet.DataSourceRow dataRow = (dataLinkDataSet.DataSourceRow)rows[i];
-						thisDS = dataRow;
+						thisDS = (dataLinkDataSet.DataSourceRow)rows[i];
 						break;
 					}
 
@@ -1532,11 +1520,11 @@ namespace GalneVel {
 					//Serializer:
 
 					var serializer = new JavaScriptSerializer();
-					LiveRequestJSON p = (LiveRequestJSON)serializer.Deserialize(jsonString, typeof(LiveRequestJSON));
+					LiveRequestJSON liveRequest = (LiveRequestJSON)serializer.Deserialize(jsonString, typeof(LiveRequestJSON));
 
-					dsID = p.dataSourceID.ToString();
-					liveDataType = p.liveDataType;
-					var varmap = p.varmap;
+					dsID = liveRequest.dataSourceID.ToString();
+					liveDataType = liveRequest.liveDataType;
+					var varmap = liveRequest.varmap;
 
 					//Build our list of possible live queries -- PER DataSource!
 					var thisDs = allDataLinkData.DataSource.FindBydataSourceID(Convert.ToInt32(dsID));
@@ -1588,9 +1576,9 @@ namespace GalneVel {
 					//Well... that was easy!
 					//Now, we send it back as JSON to the client. A custom script should parse it, clean it, and other business logic should happen.
 					List<Object> resultList = new List<object>();
-					foreach (List<Object> ob in results) {
-						foreach (Object ob1 in ob) {
-							resultList.Add(ob1);
+					foreach (List<Object> section in results) {
+						foreach (Object row in section) {
+							resultList.Add(row);
 						}
 					}
 
@@ -1609,8 +1597,8 @@ namespace GalneVel {
 					//naive implementation: dump the result object into string.
 					foreach (var o in resultList) {
 						//What happens here is, we dump the result into the string and send that back. However, the result is serialized into a JSON, which luckily is supported out of the box by C#!
-						var json2 = JsonConvert.SerializeObject(o);
-						logWr.writeLog("JSON: " + json2, false);
+						var json = JsonConvert.SerializeObject(o);
+						logWr.writeLog("JSON: " + json, false);
 					}
 
 					//Instead of sending the headers back, dump them into the results above. I know it doesn't make sense but it simplifies things. We give the full object documentation on the website for the response. 
@@ -1639,8 +1627,7 @@ namespace GalneVel {
 
 		public List<object> resultsToObjects(List<object> results) {
 			var resultObjects = new List<object>();
-			var headerRow = results[0];
-			var headers = (object[])headerRow; //for some reason, we need to serialize the first result
+			var headers = (object[])results[0]; //for some reason, we need to serialize the first result
 			foreach (var row in results.Skip(1)) {
 				//convert into a dictionary
 				var rowDict = new Dictionary<string, string>();
