@@ -150,11 +150,11 @@ namespace TallaNix
                 case -1: //no queries, only files
                     tabControl1.TabPages.Remove(tabPage1);
                     tabControl1.TabPages.Remove(tabPage2);
-                    thisDataSet.queryClassID = -1;
+                    thisDataSet.queryClassID = Constants.customQueryClassID;
                     break;
                 case 0: //only files and custom queries
                     tabControl1.TabPages.Remove(tabPage1);
-                    thisDataSet.queryClassID = -1;
+                    thisDataSet.queryClassID = Constants.customQueryClassID;
                     break;
                 default:
                     defaultQueries = new BindingList<dataLinkDataSet.QueryRow>();
@@ -176,12 +176,12 @@ namespace TallaNix
 
                     BindingList<dataLinkDataSet.QueryClassRow> classes = new BindingList<dataLinkDataSet.QueryClassRow>();
                     //custom type needs to be first then followed by the avalible classes in alphabetical order...so the blank one goes at the end 
-                    classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(1));
+                    classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(Constants.allQueryClassID));
                     foreach (var item in queryClasses)
                     {
                         classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(item));
                     }
-                    classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(-1));
+                    classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(Constants.customQueryClassID));
 
                     defaultQuerySetDropdown.DisplayMember = "name";
                     defaultQuerySetDropdown.ValueMember = "queryClassID";
@@ -194,7 +194,7 @@ namespace TallaNix
                         defaultQuerySetDropdown.SelectedValue = thisDataSet.queryClassID;
 
                         // A dataset saved with hand-picked queries gets its saved links checked.
-                        if(thisDataSet.queryClassID == -1)
+                        if(thisDataSet.queryClassID == Constants.customQueryClassID)
                             populateQueriesDropdown();
                     }
                     else
@@ -220,7 +220,7 @@ namespace TallaNix
         private void populateQueriesDropdown()
         {
             //-1 means the user wants to pick their own queries
-            if ((int)defaultQuerySetDropdown.SelectedValue == -1)
+            if ((int)defaultQuerySetDropdown.SelectedValue == Constants.customQueryClassID)
             {
                 foreach (DataRow dr in allDataLinkSettings.DataSetQueryList.Select("dataSetID=" + thisDataSet.dataSetID))
                 {
@@ -232,7 +232,7 @@ namespace TallaNix
                     if (index != -1)
                         queriesListBox.SetItemChecked(index, true);
                 }
-            }else if ((int)defaultQuerySetDropdown.SelectedValue != 1)// if its not defined just go with the default 
+            }else if ((int)defaultQuerySetDropdown.SelectedValue != Constants.allQueryClassID)// if its not defined just go with the default 
             {
                 foreach (DataRow dr in allDataLinkSettings.Query.Select("softwareID = " + software + " AND queryClassID=" + (int)defaultQuerySetDropdown.SelectedValue))
                 {
@@ -289,7 +289,7 @@ namespace TallaNix
             // Links are rewritten only for class -1, where the user picks queries by hand. For
             // software -1 and 0 the query list has no items, so every existing link of this
             // dataset is removed here.
-            if (thisDataSet.queryClassID == -1) { 
+            if (thisDataSet.queryClassID == Constants.customQueryClassID) { 
 
                 List<int> deletedCustomQueryListable = new List<int>();
                 //used just for lookup
@@ -556,12 +556,12 @@ namespace TallaNix
             }
             // Set to -1 first, then to the selected class unless that class is -1.
             if(!populateOnly)
-                thisDataSet.queryClassID = -1;
+                thisDataSet.queryClassID = Constants.customQueryClassID;
 
             populateQueriesDropdown(); 
 
             //user always gets to define queries
-            if ((int)defaultQuerySetDropdown.SelectedValue == -1)
+            if ((int)defaultQuerySetDropdown.SelectedValue == Constants.customQueryClassID)
             {
                 queriesListBox.Enabled = true;
             }
