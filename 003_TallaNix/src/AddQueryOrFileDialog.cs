@@ -64,7 +64,7 @@ namespace TallaNix
         int dataSetID;
 
         /// <summary>
-        /// List of deleted custom queries to allow rollback
+        /// List of deleted query links (DataSetQueryList ids) to allow rollback
         /// </summary>
         List<int> deletedCustomQueryList;
 
@@ -291,7 +291,7 @@ namespace TallaNix
             // dataset is removed here.
             if (thisDataSet.queryClassID == Constants.customQueryClassID) { 
 
-                List<int> deletedCustomQueryListable = new List<int>();
+                List<int> deletedLinkIDs = new List<int>();
                 //used just for lookup
                 List<int> queryIDs = new List<int>();
                 //make copy so its easier to get queries correct
@@ -311,7 +311,7 @@ namespace TallaNix
 
                     //see our checked items have any of the existing queries selected in the master table
                     if (!queryIDs.Contains(existingDataSetQueryListRow.queryID))
-                        deletedCustomQueryListable.Add(existingDataSetQueryListRow.dataSetQueryListID);
+                        deletedLinkIDs.Add(existingDataSetQueryListRow.dataSetQueryListID);
                     else //if it did remove it from the selected query row list (these are new unsaved links represented by dataset id 0)
                         queryIDs.Remove(existingDataSetQueryListRow.queryID);
                 }
@@ -321,25 +321,25 @@ namespace TallaNix
                 {
                     if (queryIDs.Contains(row.queryID))
                     {
-                        dataLinkDataSet.DataSetQueryListRow indey = allDataLinkSettings.DataSetQueryList.NewDataSetQueryListRow();
+                        dataLinkDataSet.DataSetQueryListRow newLink = allDataLinkSettings.DataSetQueryList.NewDataSetQueryListRow();
                         // The new link gets the id of this dataset row, which is added to the
                         // table only at save when it is new.
-                        indey.dataSetID = thisDataSet.dataSetID;
-                        indey.queryID = row.queryID;
-                        allDataLinkSettings.DataSetQueryList.AddDataSetQueryListRow(indey);
+                        newLink.dataSetID = thisDataSet.dataSetID;
+                        newLink.queryID = row.queryID;
+                        allDataLinkSettings.DataSetQueryList.AddDataSetQueryListRow(newLink);
                         
                     }
                 }
 
                 //delete all relationships to the master table then at the end of the config we delete the relationship
-                foreach (int deletedHash in deletedCustomQueryListable)
+                foreach (int deletedLinkID in deletedLinkIDs)
                 {
-                    dataLinkDataSet.DataSetQueryListRow existingDataSetQueryListRow = allDataLinkSettings.DataSetQueryList.FindBydataSetQueryListID(deletedHash);
+                    dataLinkDataSet.DataSetQueryListRow existingDataSetQueryListRow = allDataLinkSettings.DataSetQueryList.FindBydataSetQueryListID(deletedLinkID);
                     allDataLinkSettings.DataSetQueryList.RemoveDataSetQueryListRow(existingDataSetQueryListRow);
                 }
 
                 //push list back to our dataset to use when deleting the query row if its still in use
-                deletedCustomQueryList = deletedCustomQueryListable;
+                deletedCustomQueryList = deletedLinkIDs;
             }
             // Cleared before Close so that FormClosing keeps the changes.
             cancel = false;
@@ -434,7 +434,7 @@ namespace TallaNix
             // When both boxes are empty, nothing is saved and no message is shown.
             if (queryNameTextBox.Text != "" || queryTextBox.Text != "")
             {
-                List<string> queries = new List<string> { "DROP ", "INSERT ", "ALTER ", "FLUSH ", "START ", "STOP " };//aka no-select queries
+                List<string> forbiddenCommands = new List<string> { "DROP ", "INSERT ", "ALTER ", "FLUSH ", "START ", "STOP " };//aka no-select queries
 
                 bool validSQLStatement = true;
 
@@ -444,7 +444,7 @@ namespace TallaNix
                 }
                 else
                 {
-                    foreach (string item in queries)
+                    foreach (string item in forbiddenCommands)
                     {
                         string queryText = queryTextBox.Text.ToUpper();
                         // Keywords are matched with a trailing space anywhere in the upper-cased
@@ -579,7 +579,7 @@ namespace TallaNix
         /// <summary>
         /// On item selected populate custom queries
         /// </summary>
-        private void queryListBox_SelectedIndexChanged(object sender, EventArgs e)
+        private void customQueryListBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             //clear out queries in case they change their mind
             queryNameTextBox.Clear();
@@ -724,7 +724,7 @@ namespace TallaNix
             this.customQueryListBox.Name = "customQueryListBox";
             this.customQueryListBox.Size = new System.Drawing.Size(295, 212);
             this.customQueryListBox.TabIndex = 6;
-            this.customQueryListBox.SelectedIndexChanged += new System.EventHandler(this.queryListBox_SelectedIndexChanged);
+            this.customQueryListBox.SelectedIndexChanged += new System.EventHandler(this.customQueryListBox_SelectedIndexChanged);
             // 
             // addCustomQueryButton
             // 
