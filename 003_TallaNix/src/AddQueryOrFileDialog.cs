@@ -127,9 +127,7 @@ namespace TallaNix
             customQueries = new BindingList<dataLinkDataSet.CustomerQueryRow>();
             foreach (DataRow row in allDataLinkSettings.CustomerQuery.Select("dataSetID=" + dataSetID))
             {
-                //copy data
-                dataLinkDataSet.CustomerQueryRow custQuery = (dataLinkDataSet.CustomerQueryRow)row;
-                customQueries.Add(custQuery);
+                customQueries.Add((dataLinkDataSet.CustomerQueryRow)row);
             }
 
             //populate controls
@@ -236,8 +234,7 @@ namespace TallaNix
             {
                 foreach (DataRow dr in allDataLinkSettings.Query.Select("softwareID = " + software + " AND queryClassID=" + (int)defaultQuerySetDropdown.SelectedValue))
                 {
-                    dataLinkDataSet.QueryRow q = (dataLinkDataSet.QueryRow)dr;
-                    int index = queriesListBox.Items.IndexOf(q);
+                    int index = queriesListBox.Items.IndexOf(dr);
 
                     if (index != -1)
                         queriesListBox.SetItemChecked(index, true);
@@ -494,9 +491,7 @@ namespace TallaNix
                         customQueries.Clear();
                         foreach (DataRow r in allDataLinkSettings.CustomerQuery.Select("dataSetID=" + thisDataSet.dataSetID))
                         {
-                            //copy data
-                            dataLinkDataSet.CustomerQueryRow custQuery = (dataLinkDataSet.CustomerQueryRow)r;
-                            customQueries.Add(custQuery);
+                            customQueries.Add((dataLinkDataSet.CustomerQueryRow)r);
                         }
                     }
                     else
@@ -550,9 +545,7 @@ namespace TallaNix
 
             foreach (DataRow row in allDataLinkSettings.Query.Select("softwareID = " + software))
             {
-                dataLinkDataSet.QueryRow existingQuery = (dataLinkDataSet.QueryRow)row;
-
-                defaultQueries.Add(existingQuery);
+                defaultQueries.Add((dataLinkDataSet.QueryRow)row);
             }
             // Set to -1 first, then to the selected class unless that class is -1.
             if(!populateOnly)
