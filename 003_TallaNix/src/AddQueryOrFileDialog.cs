@@ -193,7 +193,7 @@ namespace TallaNix
 
                         // A dataset saved with hand-picked queries gets its saved links checked.
                         if(thisDataSet.queryClassID == Constants.customQueryClassID)
-                            populateQueriesDropdown();
+                            checkQueriesOfSelectedSet();
                     }
                     else
                     {
@@ -213,9 +213,9 @@ namespace TallaNix
 
         #region class methods
         /// <summary>
-        /// Populates the query dropdown with avalible queries
+        /// Checks the queries of the set selected in the dropdown
         /// </summary>
-        private void populateQueriesDropdown()
+        private void checkQueriesOfSelectedSet()
         {
             //-1 means the user wants to pick their own queries
             if ((int)defaultQuerySetDropdown.SelectedValue == Constants.customQueryClassID)
@@ -537,7 +537,7 @@ namespace TallaNix
         /// </summary>
         private void defaultQuerySetDropdown_SelectedIndexChanged(object sender, EventArgs e)
         {
-            // Refilling the bound list drops all check marks, and populateQueriesDropdown only
+            // Refilling the bound list drops all check marks, and checkQueriesOfSelectedSet only
             // ever checks items. Clearing first is what unchecks queries from a previous
             // selection.
             defaultQueries.Clear();
@@ -551,7 +551,7 @@ namespace TallaNix
             if(!populateOnly)
                 thisDataSet.queryClassID = Constants.customQueryClassID;
 
-            populateQueriesDropdown(); 
+            checkQueriesOfSelectedSet(); 
 
             //user always gets to define queries
             if ((int)defaultQuerySetDropdown.SelectedValue == Constants.customQueryClassID)
