@@ -64,7 +64,7 @@ namespace TallaNix
         int dataSetID;
 
         /// <summary>
-        /// List of deleted custom queries to allow rollback
+        /// List of deleted query links (DataSetQueryList ids) to allow rollback
         /// </summary>
         List<int> deletedCustomQueryList;
 
@@ -127,9 +127,7 @@ namespace TallaNix
             customQueries = new BindingList<dataLinkDataSet.CustomerQueryRow>();
             foreach (DataRow row in allDataLinkSettings.CustomerQuery.Select("dataSetID=" + dataSetID))
             {
-                //copy data
-                dataLinkDataSet.CustomerQueryRow custQuery = (dataLinkDataSet.CustomerQueryRow)row;
-                customQueries.Add(custQuery);
+                customQueries.Add((dataLinkDataSet.CustomerQueryRow)row);
             }
 
             //populate controls
@@ -150,11 +148,11 @@ namespace TallaNix
                 case -1: //no queries, only files
                     tabControl1.TabPages.Remove(tabPage1);
                     tabControl1.TabPages.Remove(tabPage2);
-                    thisDataSet.queryClassID = -1;
+                    thisDataSet.queryClassID = Constants.customQueryClassID;
                     break;
                 case 0: //only files and custom queries
                     tabControl1.TabPages.Remove(tabPage1);
-                    thisDataSet.queryClassID = -1;
+                    thisDataSet.queryClassID = Constants.customQueryClassID;
                     break;
                 default:
                     defaultQueries = new BindingList<dataLinkDataSet.QueryRow>();
@@ -176,12 +174,12 @@ namespace TallaNix
 
                     BindingList<dataLinkDataSet.QueryClassRow> classes = new BindingList<dataLinkDataSet.QueryClassRow>();
                     //custom type needs to be first then followed by the avalible classes in alphabetical order...so the blank one goes at the end 
-                    classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(1));
+                    classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(Constants.allQueryClassID));
                     foreach (var item in queryClasses)
                     {
                         classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(item));
                     }
-                    classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(-1));
+                    classes.Add(allDataLinkSettings.QueryClass.FindByqueryClassID(Constants.customQueryClassID));
 
                     defaultQuerySetDropdown.DisplayMember = "name";
                     defaultQuerySetDropdown.ValueMember = "queryClassID";
@@ -194,8 +192,8 @@ namespace TallaNix
                         defaultQuerySetDropdown.SelectedValue = thisDataSet.queryClassID;
 
                         // A dataset saved with hand-picked queries gets its saved links checked.
-                        if(thisDataSet.queryClassID == -1)
-                            populateQueriesDropdown();
+                        if(thisDataSet.queryClassID == Constants.customQueryClassID)
+                            checkQueriesOfSelectedSet();
                     }
                     else
                     {
@@ -215,12 +213,12 @@ namespace TallaNix
 
         #region class methods
         /// <summary>
-        /// Populates the query dropdown with avalible queries
+        /// Checks the queries of the set selected in the dropdown
         /// </summary>
-        private void populateQueriesDropdown()
+        private void checkQueriesOfSelectedSet()
         {
             //-1 means the user wants to pick their own queries
-            if ((int)defaultQuerySetDropdown.SelectedValue == -1)
+            if ((int)defaultQuerySetDropdown.SelectedValue == Constants.customQueryClassID)
             {
                 foreach (DataRow dr in allDataLinkSettings.DataSetQueryList.Select("dataSetID=" + thisDataSet.dataSetID))
                 {
@@ -232,12 +230,11 @@ namespace TallaNix
                     if (index != -1)
                         queriesListBox.SetItemChecked(index, true);
                 }
-            }else if ((int)defaultQuerySetDropdown.SelectedValue != 1)// if its not defined just go with the default 
+            }else if ((int)defaultQuerySetDropdown.SelectedValue != Constants.allQueryClassID)// if its not defined just go with the default 
             {
                 foreach (DataRow dr in allDataLinkSettings.Query.Select("softwareID = " + software + " AND queryClassID=" + (int)defaultQuerySetDropdown.SelectedValue))
                 {
-                    dataLinkDataSet.QueryRow q = (dataLinkDataSet.QueryRow)dr;
-                    int index = queriesListBox.Items.IndexOf(q);
+                    int index = queriesListBox.Items.IndexOf(dr);
 
                     if (index != -1)
                         queriesListBox.SetItemChecked(index, true);
@@ -289,9 +286,9 @@ namespace TallaNix
             // Links are rewritten only for class -1, where the user picks queries by hand. For
             // software -1 and 0 the query list has no items, so every existing link of this
             // dataset is removed here.
-            if (thisDataSet.queryClassID == -1) { 
+            if (thisDataSet.queryClassID == Constants.customQueryClassID) { 
 
-                List<int> deletedCustomQueryListable = new List<int>();
+                List<int> deletedLinkIDs = new List<int>();
                 //used just for lookup
                 List<int> queryIDs = new List<int>();
                 //make copy so its easier to get queries correct
@@ -311,7 +308,7 @@ namespace TallaNix
 
                     //see our checked items have any of the existing queries selected in the master table
                     if (!queryIDs.Contains(existingDataSetQueryListRow.queryID))
-                        deletedCustomQueryListable.Add(existingDataSetQueryListRow.dataSetQueryListID);
+                        deletedLinkIDs.Add(existingDataSetQueryListRow.dataSetQueryListID);
                     else //if it did remove it from the selected query row list (these are new unsaved links represented by dataset id 0)
                         queryIDs.Remove(existingDataSetQueryListRow.queryID);
                 }
@@ -321,25 +318,25 @@ namespace TallaNix
                 {
                     if (queryIDs.Contains(row.queryID))
                     {
-                        dataLinkDataSet.DataSetQueryListRow indey = allDataLinkSettings.DataSetQueryList.NewDataSetQueryListRow();
+                        dataLinkDataSet.DataSetQueryListRow newLink = allDataLinkSettings.DataSetQueryList.NewDataSetQueryListRow();
                         // The new link gets the id of this dataset row, which is added to the
                         // table only at save when it is new.
-                        indey.dataSetID = thisDataSet.dataSetID;
-                        indey.queryID = row.queryID;
-                        allDataLinkSettings.DataSetQueryList.AddDataSetQueryListRow(indey);
+                        newLink.dataSetID = thisDataSet.dataSetID;
+                        newLink.queryID = row.queryID;
+                        allDataLinkSettings.DataSetQueryList.AddDataSetQueryListRow(newLink);
                         
                     }
                 }
 
                 //delete all relationships to the master table then at the end of the config we delete the relationship
-                foreach (int deletedHash in deletedCustomQueryListable)
+                foreach (int deletedLinkID in deletedLinkIDs)
                 {
-                    dataLinkDataSet.DataSetQueryListRow existingDataSetQueryListRow = allDataLinkSettings.DataSetQueryList.FindBydataSetQueryListID(deletedHash);
+                    dataLinkDataSet.DataSetQueryListRow existingDataSetQueryListRow = allDataLinkSettings.DataSetQueryList.FindBydataSetQueryListID(deletedLinkID);
                     allDataLinkSettings.DataSetQueryList.RemoveDataSetQueryListRow(existingDataSetQueryListRow);
                 }
 
                 //push list back to our dataset to use when deleting the query row if its still in use
-                deletedCustomQueryList = deletedCustomQueryListable;
+                deletedCustomQueryList = deletedLinkIDs;
             }
             // Cleared before Close so that FormClosing keeps the changes.
             cancel = false;
@@ -434,7 +431,7 @@ namespace TallaNix
             // When both boxes are empty, nothing is saved and no message is shown.
             if (queryNameTextBox.Text != "" || queryTextBox.Text != "")
             {
-                List<string> queries = new List<string> { "DROP ", "INSERT ", "ALTER ", "FLUSH ", "START ", "STOP " };//aka no-select queries
+                List<string> forbiddenCommands = new List<string> { "DROP ", "INSERT ", "ALTER ", "FLUSH ", "START ", "STOP " };//aka no-select queries
 
                 bool validSQLStatement = true;
 
@@ -444,7 +441,7 @@ namespace TallaNix
                 }
                 else
                 {
-                    foreach (string item in queries)
+                    foreach (string item in forbiddenCommands)
                     {
                         string queryText = queryTextBox.Text.ToUpper();
                         // Keywords are matched with a trailing space anywhere in the upper-cased
@@ -494,9 +491,7 @@ namespace TallaNix
                         customQueries.Clear();
                         foreach (DataRow r in allDataLinkSettings.CustomerQuery.Select("dataSetID=" + thisDataSet.dataSetID))
                         {
-                            //copy data
-                            dataLinkDataSet.CustomerQueryRow custQuery = (dataLinkDataSet.CustomerQueryRow)r;
-                            customQueries.Add(custQuery);
+                            customQueries.Add((dataLinkDataSet.CustomerQueryRow)r);
                         }
                     }
                     else
@@ -542,7 +537,7 @@ namespace TallaNix
         /// </summary>
         private void defaultQuerySetDropdown_SelectedIndexChanged(object sender, EventArgs e)
         {
-            // Refilling the bound list drops all check marks, and populateQueriesDropdown only
+            // Refilling the bound list drops all check marks, and checkQueriesOfSelectedSet only
             // ever checks items. Clearing first is what unchecks queries from a previous
             // selection.
             defaultQueries.Clear();
@@ -550,18 +545,16 @@ namespace TallaNix
 
             foreach (DataRow row in allDataLinkSettings.Query.Select("softwareID = " + software))
             {
-                dataLinkDataSet.QueryRow existingQuery = (dataLinkDataSet.QueryRow)row;
-
-                defaultQueries.Add(existingQuery);
+                defaultQueries.Add((dataLinkDataSet.QueryRow)row);
             }
             // Set to -1 first, then to the selected class unless that class is -1.
             if(!populateOnly)
-                thisDataSet.queryClassID = -1;
+                thisDataSet.queryClassID = Constants.customQueryClassID;
 
-            populateQueriesDropdown(); 
+            checkQueriesOfSelectedSet(); 
 
             //user always gets to define queries
-            if ((int)defaultQuerySetDropdown.SelectedValue == -1)
+            if ((int)defaultQuerySetDropdown.SelectedValue == Constants.customQueryClassID)
             {
                 queriesListBox.Enabled = true;
             }
@@ -579,7 +572,7 @@ namespace TallaNix
         /// <summary>
         /// On item selected populate custom queries
         /// </summary>
-        private void queryListBox_SelectedIndexChanged(object sender, EventArgs e)
+        private void customQueryListBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             //clear out queries in case they change their mind
             queryNameTextBox.Clear();
@@ -724,7 +717,7 @@ namespace TallaNix
             this.customQueryListBox.Name = "customQueryListBox";
             this.customQueryListBox.Size = new System.Drawing.Size(295, 212);
             this.customQueryListBox.TabIndex = 6;
-            this.customQueryListBox.SelectedIndexChanged += new System.EventHandler(this.queryListBox_SelectedIndexChanged);
+            this.customQueryListBox.SelectedIndexChanged += new System.EventHandler(this.customQueryListBox_SelectedIndexChanged);
             // 
             // addCustomQueryButton
             // 
