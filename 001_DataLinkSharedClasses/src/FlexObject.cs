@@ -15,7 +15,7 @@ namespace DataLinkSharedClasses
     {
         public enum Genders { M, F }
 
-        public class FlexOrganizaiton
+        public class FlexOrganization
         {
             public enum OrganizationTypes { ELEMENTARY, MIDDLE, HIGH }
             public string organizationid { get; set; }

@@ -186,10 +186,10 @@ namespace DataLinkSharedClasses
             {
                 case "organization":
                     var schools = (List<School>)sender.sendRequest<List<School>>("/schools");
-                    var orgs = new List<FlexObject.FlexOrganizaiton>();
+                    var orgs = new List<FlexObject.FlexOrganization>();
                     foreach (School s in schools)
                     {
-                        FlexObject.FlexOrganizaiton organization = new FlexObject.FlexOrganizaiton();
+                        FlexObject.FlexOrganization organization = new FlexObject.FlexOrganization();
                         // Inactive schools are left out of the file, although an organization
                         // object is still created for them.
                         if (s.IsActive)

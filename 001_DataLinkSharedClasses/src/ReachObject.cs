@@ -20,7 +20,7 @@ namespace DataLinkSharedClasses
             public string contact { get; set; }
 
             /// <summary>
-            /// Guessed from the school name as FlexOrganizaiton.setOrganizationType does.
+            /// Guessed from the school name as FlexOrganization.setOrganizationType does.
             /// </summary>
             public void setOrganizationType(string schoolName)
             {

@@ -1570,17 +1570,17 @@ namespace DataLinkSharedClasses
                         break;
                     }
 
-                    List<FlexObject.FlexOrganizaiton> flexOrgs = new List<FlexObject.FlexOrganizaiton>();
+                    List<FlexObject.FlexOrganization> flexOrgs = new List<FlexObject.FlexOrganization>();
                     foreach (var org in schools)
                     {
-                        FlexObject.FlexOrganizaiton flexOrg = new FlexObject.FlexOrganizaiton();
+                        FlexObject.FlexOrganization flexOrg = new FlexObject.FlexOrganization();
                         // The endpoint doesn't provide organization type, we will have to guess based on name
                         if (org.SchoolName.ToLower().Contains("elementary"))
-                            flexOrg.type = FlexObject.FlexOrganizaiton.OrganizationTypes.ELEMENTARY;
+                            flexOrg.type = FlexObject.FlexOrganization.OrganizationTypes.ELEMENTARY;
                         else if (org.SchoolName.ToLower().Contains("middle") || org.SchoolName.ToLower().Contains("junior") || org.SchoolName.ToLower().Contains("jr"))
-                            flexOrg.type = FlexObject.FlexOrganizaiton.OrganizationTypes.MIDDLE;
+                            flexOrg.type = FlexObject.FlexOrganization.OrganizationTypes.MIDDLE;
                         else if (org.SchoolName.ToLower().Contains("high"))
-                            flexOrg.type = FlexObject.FlexOrganizaiton.OrganizationTypes.HIGH;
+                            flexOrg.type = FlexObject.FlexOrganization.OrganizationTypes.HIGH;
 
                         // Only the first address is exported, and a school with no addresses
                         // throws here.

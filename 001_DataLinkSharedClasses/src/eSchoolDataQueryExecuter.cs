@@ -512,10 +512,10 @@ namespace DataLinkSharedClasses
                     // Schools are paged 500 at a time.
                     var schoolList = requestAll(APIUrl, 500);
                     List<School> allSchools = schoolList.Cast<School>().ToList();
-                    List<FlexObject.FlexOrganizaiton> organizations = new List<FlexObject.FlexOrganizaiton>();
+                    List<FlexObject.FlexOrganization> organizations = new List<FlexObject.FlexOrganization>();
 
                     foreach (School school in allSchools) {
-                        FlexObject.FlexOrganizaiton newOrg = new FlexObject.FlexOrganizaiton();
+                        FlexObject.FlexOrganization newOrg = new FlexObject.FlexOrganization();
                         newOrg.organizationid = school.id.ToString();
                         newOrg.name = school.name;
                         newOrg.phoneNumber = school.phoneNumber;
@@ -533,7 +533,7 @@ namespace DataLinkSharedClasses
                         organizations.Add(newOrg);
                     }
 
-                    //This calls a method in FlexObjects.cs. This method takes the list of FlexOrganizaiton objects and returns 
+                    //This calls a method in FlexObjects.cs. This method takes the list of FlexOrganization objects and returns 
                     //a list of properties with the value in a list
                     //the parameters passed here are truncate file? (T/F)
                     longList = FlexObject.getFlexFile(organizations);
